@@ -1,0 +1,17 @@
+using ZalviRel.Core.Enums;
+
+namespace ZalviRel.UI.Services;
+
+public interface IFolderPicker
+{
+    bool IsSupported { get; }
+
+    Task<string?> PickFolderAsync(string? title = null);
+}
+
+public interface IThumbnailUrlProvider
+{
+    string GetThumbnailUrl(string contentHash);
+    string GetPreviewUrl(string contentHash);
+    string GetProxyUrl(string contentHash, ProxyArtifact artifact);
+}

@@ -1,0 +1,304 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace ZalviRel.Interfaces.Editing
+{
+    /// <summary>
+    /// SessionPath is not nullable, so it is expected to hold a value even when Status is not
+    /// Opened.
+    /// </summary>
+    public sealed record CaptureOneOpenResult(
+        CaptureOneOpenStatus Status,
+        int MovedFiles,
+        string SessionPath);
+}
+namespace ZalviRel.Interfaces.Editing
+{
+    /// <summary>
+    /// ProjectName and ErrorDetail are nullable and may be null, for example when Status is
+    /// NoAssets.
+    /// </summary>
+    public sealed record DaVinciResolveOpenResult(
+        DaVinciResolveOpenStatus Status,
+        string? ProjectName,
+        int ImportedClipCount,
+        string? ErrorDetail);
+}
+namespace ZalviRel.Interfaces.Editing
+{
+    public sealed record BridgeBin(
+        string Name,
+        IReadOnlyList<string> FilePaths);
+}
+namespace ZalviRel.Interfaces.Editing
+{
+    /// <summary>
+    /// RenderOutputFolder is optional and may be null.
+    /// </summary>
+    public sealed record BridgeRequest(
+        string ProjectName,
+        IReadOnlyList<BridgeBin> Bins,
+        string? RenderOutputFolder);
+}
+namespace ZalviRel.Interfaces.Editing
+{
+    public sealed record BridgeResult(
+        BridgeStatus Status,
+        int ImportedClipCount,
+        string? Message);
+}
+namespace ZalviRel.Interfaces.Editing
+{
+    public sealed class NullEditorLauncher : IEditorLauncher
+    {
+        public bool IsSupported => false;
+
+        /// <summary>
+        /// Always returns false without touching filePath, so a null or missing path is not an
+        /// error here.
+        /// </summary>
+        public bool TryOpen(string filePath) => false;
+    }
+}
+namespace ZalviRel.Interfaces.Editing
+{
+    /// <summary>
+    /// ProcessedFiles counts up toward TotalFiles. For example, 3 of 12 means 25 percent.
+    /// </summary>
+    public sealed record WorkingMoveProgress(
+        int ProcessedFiles,
+        int TotalFiles,
+        string CurrentFileName);
+}
+namespace ZalviRel.Interfaces.Devices
+{
+    public sealed class RemovableDeviceEventArgs : EventArgs
+    {
+        public RemovableDeviceEventArgs(Core.Models.Devices.RemovableDevice device)
+        {
+            Device = device;
+        }
+
+        public Core.Models.Devices.RemovableDevice Device { get; }
+    }
+}
+namespace ZalviRel.Interfaces.Devices
+{
+    public sealed class NullRemovableDeviceWatcher : IRemovableDeviceWatcher
+    {
+        /// <summary>
+        /// Always empty, and the same instance on every read.
+        /// </summary>
+        public IReadOnlyList<Core.Models.Devices.RemovableDevice> Devices { get; } = Array.Empty<Core.Models.Devices.RemovableDevice>();
+
+        /// <summary>
+        /// Handlers passed to add are dropped, so DeviceConnected never fires and unsubscribing has
+        /// nothing to undo.
+        /// </summary>
+        public event EventHandler<RemovableDeviceEventArgs>? DeviceConnected
+        {
+            add { }
+            remove { }
+        }
+
+        /// <summary>
+        /// DeviceDisconnected drops its handlers the same way, so callers can still subscribe and
+        /// unsubscribe without a null check.
+        /// </summary>
+        public event EventHandler<RemovableDeviceEventArgs>? DeviceDisconnected
+        {
+            add { }
+            remove { }
+        }
+
+        /// <summary>
+        /// Start and Dispose do nothing, so calling either in any order, or more than once, is
+        /// harmless.
+        /// </summary>
+        public void Start()
+        {
+        }
+        public void Dispose()
+        {
+        }
+    }
+}
+namespace ZalviRel.Interfaces.Devices
+{
+    public interface IRemovableDeviceWatcher : IDisposable
+    {
+        IReadOnlyList<Core.Models.Devices.RemovableDevice> Devices { get; }
+        event EventHandler<RemovableDeviceEventArgs>? DeviceConnected;
+        event EventHandler<RemovableDeviceEventArgs>? DeviceDisconnected;
+        void Start();
+    }
+}
+namespace ZalviRel.Interfaces.Editing
+{
+    public enum BridgeStatus
+    {
+        Ok,
+        NotRunning,
+        ScriptingUnavailable,
+        Error
+    }
+}
+namespace ZalviRel.Interfaces.Editing
+{
+    public enum CaptureOneOpenStatus
+    {
+        Opened,
+        LaunchFailed,
+        NoAssets,
+        TemplateMissing
+    }
+}
+namespace ZalviRel.Interfaces.Editing
+{
+    public enum DaVinciResolveOpenStatus
+    {
+        Opened,
+        NoAssets,
+        NotRunning,
+        ScriptingUnavailable,
+        BridgeError
+    }
+}
+namespace ZalviRel.Interfaces.Editing
+{
+    public interface ICaptureOneEditingService
+    {
+        Task<CaptureOneOpenResult> OpenAsync(Guid shootingId, bool includeAllAssets, IProgress<WorkingMoveProgress>? progress = null, CancellationToken cancellationToken = default);
+        Task<int> MoveBackToLibraryAsync(Guid shootingId, IProgress<WorkingMoveProgress>? progress = null, CancellationToken cancellationToken = default);
+        Task<bool> IsWorkingMoveEnabledAsync(CancellationToken cancellationToken = default);
+        Task<bool> HasExportsAsync(Guid shootingId, CancellationToken cancellationToken = default);
+        Task<int> LinkExportsAsync(Guid shootingId, CancellationToken cancellationToken = default);
+        /// <summary>
+        /// The returned handle belongs to the caller, who disposes it to end the watch.
+        /// </summary>
+        Task<IDisposable> WatchExportsAsync(Guid shootingId, Action onExportsChanged, CancellationToken cancellationToken = default);
+    }
+}
+namespace ZalviRel.Interfaces.Editing
+{
+    public interface IDaVinciResolveBridge
+    {
+        Task<BridgeResult> EnsureProjectAsync(BridgeRequest request, CancellationToken cancellationToken = default);
+    }
+}
+namespace ZalviRel.Interfaces.Editing
+{
+    public interface IDaVinciResolveEditingService
+    {
+        Task<DaVinciResolveOpenResult> OpenAsync(Guid shootingId, bool includeAllAssets, CancellationToken cancellationToken = default);
+        Task<bool> HasRendersAsync(Guid shootingId, CancellationToken cancellationToken = default);
+        Task<int> LinkRendersAsync(Guid shootingId, CancellationToken cancellationToken = default);
+        /// <summary>
+        /// The returned handle belongs to the caller, the same as with WatchExportsAsync.
+        /// </summary>
+        Task<IDisposable> WatchRendersAsync(Guid shootingId, Action onRendersChanged, CancellationToken cancellationToken = default);
+    }
+}
+namespace ZalviRel.Interfaces.Editing
+{
+    public interface IEditorLauncher
+    {
+        bool IsSupported { get; }
+        bool TryOpen(string filePath);
+    }
+}
+namespace ZalviRel.Interfaces.Ingest
+{
+    public interface ICaptureMetadataBackfillService
+    {
+        Task<int> BackfillAsync(CancellationToken cancellationToken = default);
+    }
+}
+namespace ZalviRel.Interfaces.Ingest
+{
+    public interface IContentHasher
+    {
+        Task<string> ComputeHashAsync(string filePath, IProgress<long>? bytesRead = null, CancellationToken cancellationToken = default);
+        /// <summary>
+        /// Progress reports byte counts as long, so files larger than the int range still report
+        /// correctly.
+        /// </summary>
+        Task<string> CopyAndComputeHashAsync(string sourcePath, string targetPath, IProgress<long>? bytesCopied = null, CancellationToken cancellationToken = default);
+    }
+}
+namespace ZalviRel.Interfaces.Ingest
+{
+    public interface IIngestScanObserver
+    {
+        void FilesDiscovered(IReadOnlyList<Core.Ingest.IngestSourceFile> files);
+        void ItemScanned(Core.Ingest.IngestScanItem item, bool thumbnailAvailable);
+    }
+}
+namespace ZalviRel.Interfaces.Ingest
+{
+    public interface IIngestService
+    {
+        Task<Core.Ingest.IngestScanResult> ScanAsync(string sourceRoot, IProgress<Core.Ingest.IngestProgress>? progress = null, IIngestScanObserver? observer = null, CancellationToken cancellationToken = default);
+        /// <summary>
+        /// With the default of false, source files are copied and left on the card or drive.
+        /// </summary>
+        Task<Core.Ingest.IngestResult> ImportAsync(Core.Ingest.IngestScanResult scan, Guid shootingId, bool moveSourceFiles = false, IProgress<Core.Ingest.IngestProgress>? progress = null, CancellationToken cancellationToken = default);
+    }
+}
+namespace ZalviRel.Interfaces.Media
+{
+    public interface ICaptureMetadataExtractor
+    {
+        Task<Core.Media.CaptureMetadata> ExtractAsync(string sourcePath, Core.Enums.AssetMediaType mediaType, CancellationToken cancellationToken = default);
+    }
+}
+namespace ZalviRel.Interfaces.Media
+{
+    public interface IThumbnailService
+    {
+        /// <summary>
+        /// Synchronous lookup that returns null when the path is not there; GenerateAsync or
+        /// GetOrCreateAsync produces it.
+        /// </summary>
+        string? TryGetCachedPath(string contentHash);
+        Task<string?> GenerateAsync(string sourcePath, Core.Enums.AssetMediaType mediaType, string contentHash, CancellationToken cancellationToken = default);
+        Task<string?> GetOrCreateAsync(Core.Models.Asset asset, string? contentHash = null, CancellationToken cancellationToken = default);
+        string? TryGetCachedPreviewPath(string contentHash);
+        Task<string?> GeneratePreviewAsync(string sourcePath, Core.Enums.AssetMediaType mediaType, string contentHash, CancellationToken cancellationToken = default);
+        Task<string?> GetOrCreatePreviewAsync(Core.Models.Asset asset, string? contentHash = null, CancellationToken cancellationToken = default);
+    }
+}
+namespace ZalviRel.Interfaces.Media
+{
+    public interface IVideoProbeService
+    {
+        Task<Core.Media.VideoProbe> ProbeAsync(string sourcePath, CancellationToken cancellationToken = default);
+    }
+}
+namespace ZalviRel.Interfaces.Media
+{
+    public interface IVideoProxyService
+    {
+        Core.Enums.ProxyState GetState(string contentHash);
+        string? TryGetArtifactPath(string contentHash, Core.Enums.ProxyArtifact artifact);
+        void Enqueue(Core.Models.Asset asset);
+        /// <summary>
+        /// The caller owns the returned handle. The callback receives a string argument.
+        /// </summary>
+        IDisposable Subscribe(Action<string> onCompleted);
+    }
+}
+namespace ZalviRel.Interfaces.Media
+{
+    public interface IVideoSplitService
+    {
+        /// <summary>
+        /// With the default of Keep, the source asset stays unless the caller passes another
+        /// retention.
+        /// </summary>
+        Task<Core.Media.VideoSplitResult> SplitAsync(Guid sourceAssetId, IReadOnlyList<Core.Media.SplitSegment> segments, Core.Enums.AssetRetention sourceRetention = Core.Enums.AssetRetention.Keep, IProgress<Core.Media.VideoSplitProgress>? progress = null, CancellationToken cancellationToken = default);
+        Task<Core.Media.VideoProbe> ProbeAsync(Guid sourceAssetId, CancellationToken cancellationToken = default);
+    }
+}

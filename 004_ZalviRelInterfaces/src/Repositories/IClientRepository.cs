@@ -1,0 +1,28 @@
+using ZalviRel.Core.Models;
+
+namespace ZalviRel.Interfaces.Repositories;
+
+public interface IClientRepository
+{
+    Task<IReadOnlyList<Client>> GetAllAsync(CancellationToken cancellationToken = default);
+
+    Task<int> CountAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Two dictionaries keyed by Guid, one of project counts and one of shooting counts.
+    /// </summary>
+    Task<(IReadOnlyDictionary<Guid, int> ProjectCounts, IReadOnlyDictionary<Guid, int> ShootingCounts)> GetReferenceCountsAsync(CancellationToken cancellationToken = default);
+
+    Task<Client?> GetByIdAsync(Guid id, CancellationToken cancellationToken = default);
+
+    Task AddAsync(Client client, CancellationToken cancellationToken = default);
+
+    Task UpdateAsync(Client client, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Sets the active flag by id, separate from UpdateAsync and DeleteAsync.
+    /// </summary>
+    Task SetActiveAsync(Guid id, bool active, CancellationToken cancellationToken = default);
+
+    Task DeleteAsync(Guid id, CancellationToken cancellationToken = default);
+}

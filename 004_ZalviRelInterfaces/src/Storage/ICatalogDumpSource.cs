@@ -1,0 +1,14 @@
+namespace ZalviRel.Interfaces.Storage;
+
+/// <summary>
+/// The authoritative-copy source (DESIGN.md §16.2): a restorable dump of the catalog (TECH_SPEC §11.2).
+/// </summary>
+public interface ICatalogDumpSource
+{
+    /// <summary>
+    /// A consistent dump written to the exact <paramref name="targetPath"/> — a path the Archive chose
+    /// next to an object it already holds and may write — or <c>false</c> when no catalog exists yet.
+    /// The host never names a destination.
+    /// </summary>
+    Task<bool> TryWriteDumpAsync(string targetPath, CancellationToken cancellationToken = default);
+}

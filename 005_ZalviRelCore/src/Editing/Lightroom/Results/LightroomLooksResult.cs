@@ -1,0 +1,16 @@
+namespace ZalviRel.Core.Editing.Lightroom.Results;
+
+/// <summary>
+/// OpenCatalog is optional and defaults to null.
+/// </summary>
+public sealed record LightroomLooksResult(
+    LightroomLooksStatus Status,
+    string? OpenCatalog = null
+);
+
+public enum LightroomLooksStatus {
+    Ok,
+    LightroomRunning,
+    MissingPhotos,
+    Error
+}

@@ -1,0 +1,9 @@
+namespace ZalviRel.Core.Enums.Media;
+
+public enum RenditionFormat
+{
+    Avif,
+
+    /// <summary>Fallback for runtimes without AVIF encoding (Android).</summary>
+    Jpeg
+}

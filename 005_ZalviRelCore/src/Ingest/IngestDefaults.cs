@@ -1,0 +1,35 @@
+using ZalviRel.Core.Enums;
+
+namespace ZalviRel.Core.Ingest;
+
+/// <summary>Default library root, when the setting is unset.</summary>
+public static class IngestDefaults
+{
+    public const string LibraryRootSettingKey = "LibraryRoot";
+
+    /// <summary>
+    /// The library folder under the OS Pictures folder, falling back to local application data
+    /// and then to the application's base directory.
+    /// </summary>
+    public static string DefaultLibraryRoot()
+    {
+        // DoNotVerify returns the path even if the folder does not exist yet. An empty result
+        // means the OS defines no such folder, so fall back.
+        var pictures = Environment.GetFolderPath(
+            Environment.SpecialFolder.MyPictures, Environment.SpecialFolderOption.DoNotVerify);
+
+        if (string.IsNullOrWhiteSpace(pictures))
+        {
+            pictures = Environment.GetFolderPath(
+                Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify);
+        }
+
+        if (string.IsNullOrWhiteSpace(pictures))
+        {
+            pictures = AppContext.BaseDirectory;
+        }
+
+        // The library root is always the "ingest.studio" subfolder of whichever base was found.
+        return Path.Combine(pictures, "ingest.studio");
+    }
+}

@@ -1,0 +1,44 @@
+namespace ZalviRel.Core.Storage.DiskBackup;
+
+public static class DiskBackupDefaults
+{
+    /// <summary>
+    /// Catalog export written into each backup.
+    /// </summary>
+    public const string CatalogFileName = "catalog.json";
+
+    /// <summary>
+    /// Catalog dump written beside the JSON export.
+    /// </summary>
+    public const string DumpFileName = "catalog.dump";
+
+    /// <summary>
+    /// Report written into each disk backup; the shooting check writes its own separately.
+    /// </summary>
+    public const string ReportFileName = "backup-report.txt";
+
+    /// <summary>
+    /// Settings key for the disk backup target folder.
+    /// </summary>
+    public const string TargetSettingKey = "DiskBackupTarget";
+
+    /// <summary>
+    /// Settings key recording when the last disk backup ran.
+    /// </summary>
+    public const string LastRunSettingKey = "LastDiskBackup";
+}
+
+/// <summary>
+/// Why a disk backup did not start; None lets it run.
+/// </summary>
+public enum DiskBackupRefusal
+{
+    None,
+    TargetNotUsable,
+    /// <summary>
+    /// The target lies inside the library it would back up.
+    /// </summary>
+    TargetInsideLibrary,
+    NotEnoughSpace,
+    NothingToBackUp
+}

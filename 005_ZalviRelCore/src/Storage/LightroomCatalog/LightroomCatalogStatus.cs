@@ -1,0 +1,42 @@
+namespace ZalviRel.Core.Storage.LightroomCatalog;
+
+/// <summary>
+/// Result of pushing a Lightroom catalog to the cloud.
+/// </summary>
+public enum LightroomCatalogPushStatus
+{
+    Pushed,
+    NoManifest,
+    NotConfigured,
+    Failed,
+    /// <summary>
+    /// The cloud copy changed since the last pull, so nothing was overwritten.
+    /// </summary>
+    Conflict
+}
+
+/// <summary>
+/// How a restore treats a local catalog that already exists.
+/// </summary>
+public enum LightroomCatalogRestoreMode
+{
+    OnlyIfMissing,
+    TakeCloud,
+    KeepLocal
+}
+
+/// <summary>
+/// Result of restoring a Lightroom catalog from the cloud.
+/// </summary>
+public enum LightroomCatalogRestoreStatus
+{
+    NotInCloud,
+    UpToDate,
+    Restored,
+    Differs,
+    KeptLocal,
+    /// <summary>
+    /// The local catalog is open, so it was not replaced.
+    /// </summary>
+    Open
+}
