@@ -1,4 +1,4 @@
-using ZalviRel.Core.Catalog.CatalogResults;
+using static ZalviRel.Core.Catalog.CatalogResults;
 using ZalviRel.Core.Configuration;
 using ZalviRel.Core.Editing.Lightroom;
 using ZalviRel.Core.Enums;

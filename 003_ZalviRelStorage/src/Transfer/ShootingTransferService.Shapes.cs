@@ -1,5 +1,5 @@
 using ZalviRel.Core.Archive;
-using ZalviRel.Core.Catalog.CatalogResults;
+using static ZalviRel.Core.Catalog.CatalogResults;
 using ZalviRel.Core.Configuration;
 using ZalviRel.Core.Ingest;
 using ZalviRel.Core.Ingest.Files;

@@ -3,52 +3,10 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace ZalviRel.Interfaces.Editing
-{
-    /// <summary>
-    /// SessionPath is not nullable, so it is expected to hold a value even when Status is not
-    /// Opened.
-    /// </summary>
-    public sealed record CaptureOneOpenResult(
-        CaptureOneOpenStatus Status,
-        int MovedFiles,
-        string SessionPath);
-}
-namespace ZalviRel.Interfaces.Editing
-{
-    /// <summary>
-    /// ProjectName and ErrorDetail are nullable and may be null, for example when Status is
-    /// NoAssets.
-    /// </summary>
-    public sealed record DaVinciResolveOpenResult(
-        DaVinciResolveOpenStatus Status,
-        string? ProjectName,
-        int ImportedClipCount,
-        string? ErrorDetail);
-}
-namespace ZalviRel.Interfaces.Editing
-{
-    public sealed record BridgeBin(
-        string Name,
-        IReadOnlyList<string> FilePaths);
-}
-namespace ZalviRel.Interfaces.Editing
-{
-    /// <summary>
-    /// RenderOutputFolder is optional and may be null.
-    /// </summary>
-    public sealed record BridgeRequest(
-        string ProjectName,
-        IReadOnlyList<BridgeBin> Bins,
-        string? RenderOutputFolder);
-}
-namespace ZalviRel.Interfaces.Editing
-{
-    public sealed record BridgeResult(
-        BridgeStatus Status,
-        int ImportedClipCount,
-        string? Message);
-}
+using ZalviRel.Core.Editing;
+using ZalviRel.Core.Editing.Resolve;
+using ZalviRel.Core.Models.Devices;
+
 namespace ZalviRel.Interfaces.Editing
 {
     public sealed class NullEditorLauncher : IEditorLauncher
@@ -62,28 +20,6 @@ namespace ZalviRel.Interfaces.Editing
         public bool TryOpen(string filePath) => false;
     }
 }
-namespace ZalviRel.Interfaces.Editing
-{
-    /// <summary>
-    /// ProcessedFiles counts up toward TotalFiles. For example, 3 of 12 means 25 percent.
-    /// </summary>
-    public sealed record WorkingMoveProgress(
-        int ProcessedFiles,
-        int TotalFiles,
-        string CurrentFileName);
-}
-namespace ZalviRel.Interfaces.Devices
-{
-    public sealed class RemovableDeviceEventArgs : EventArgs
-    {
-        public RemovableDeviceEventArgs(Core.Models.Devices.RemovableDevice device)
-        {
-            Device = device;
-        }
-
-        public Core.Models.Devices.RemovableDevice Device { get; }
-    }
-}
 namespace ZalviRel.Interfaces.Devices
 {
     public sealed class NullRemovableDeviceWatcher : IRemovableDeviceWatcher
@@ -91,7 +27,7 @@ namespace ZalviRel.Interfaces.Devices
         /// <summary>
         /// Always empty, and the same instance on every read.
         /// </summary>
-        public IReadOnlyList<Core.Models.Devices.RemovableDevice> Devices { get; } = Array.Empty<Core.Models.Devices.RemovableDevice>();
+        public IReadOnlyList<RemovableDevice> Devices { get; } = Array.Empty<RemovableDevice>();
 
         /// <summary>
         /// Handlers passed to add are dropped, so DeviceConnected never fires and unsubscribing has
@@ -129,41 +65,10 @@ namespace ZalviRel.Interfaces.Devices
 {
     public interface IRemovableDeviceWatcher : IDisposable
     {
-        IReadOnlyList<Core.Models.Devices.RemovableDevice> Devices { get; }
+        IReadOnlyList<RemovableDevice> Devices { get; }
         event EventHandler<RemovableDeviceEventArgs>? DeviceConnected;
         event EventHandler<RemovableDeviceEventArgs>? DeviceDisconnected;
         void Start();
-    }
-}
-namespace ZalviRel.Interfaces.Editing
-{
-    public enum BridgeStatus
-    {
-        Ok,
-        NotRunning,
-        ScriptingUnavailable,
-        Error
-    }
-}
-namespace ZalviRel.Interfaces.Editing
-{
-    public enum CaptureOneOpenStatus
-    {
-        Opened,
-        LaunchFailed,
-        NoAssets,
-        TemplateMissing
-    }
-}
-namespace ZalviRel.Interfaces.Editing
-{
-    public enum DaVinciResolveOpenStatus
-    {
-        Opened,
-        NoAssets,
-        NotRunning,
-        ScriptingUnavailable,
-        BridgeError
     }
 }
 namespace ZalviRel.Interfaces.Editing
@@ -232,26 +137,26 @@ namespace ZalviRel.Interfaces.Ingest
 {
     public interface IIngestScanObserver
     {
-        void FilesDiscovered(IReadOnlyList<Core.Ingest.IngestSourceFile> files);
-        void ItemScanned(Core.Ingest.IngestScanItem item, bool thumbnailAvailable);
+        void FilesDiscovered(IReadOnlyList<Core.Ingest.Scan.IngestSourceFile> files);
+        void ItemScanned(Core.Ingest.Scan.IngestScanItem item, bool thumbnailAvailable);
     }
 }
 namespace ZalviRel.Interfaces.Ingest
 {
     public interface IIngestService
     {
-        Task<Core.Ingest.IngestScanResult> ScanAsync(string sourceRoot, IProgress<Core.Ingest.IngestProgress>? progress = null, IIngestScanObserver? observer = null, CancellationToken cancellationToken = default);
+        Task<Core.Ingest.Scan.IngestScanResult> ScanAsync(string sourceRoot, IProgress<Core.Ingest.IngestProgress>? progress = null, IIngestScanObserver? observer = null, CancellationToken cancellationToken = default);
         /// <summary>
         /// With the default of false, source files are copied and left on the card or drive.
         /// </summary>
-        Task<Core.Ingest.IngestResult> ImportAsync(Core.Ingest.IngestScanResult scan, Guid shootingId, bool moveSourceFiles = false, IProgress<Core.Ingest.IngestProgress>? progress = null, CancellationToken cancellationToken = default);
+        Task<Core.Ingest.IngestResult> ImportAsync(Core.Ingest.Scan.IngestScanResult scan, Guid shootingId, bool moveSourceFiles = false, IProgress<Core.Ingest.IngestProgress>? progress = null, CancellationToken cancellationToken = default);
     }
 }
 namespace ZalviRel.Interfaces.Media
 {
     public interface ICaptureMetadataExtractor
     {
-        Task<Core.Media.CaptureMetadata> ExtractAsync(string sourcePath, Core.Enums.AssetMediaType mediaType, CancellationToken cancellationToken = default);
+        Task<Core.Media.CaptureMetadata> ExtractAsync(string sourcePath, Core.Enums.Assets.AssetMediaType mediaType, CancellationToken cancellationToken = default);
     }
 }
 namespace ZalviRel.Interfaces.Media
@@ -263,27 +168,27 @@ namespace ZalviRel.Interfaces.Media
         /// GetOrCreateAsync produces it.
         /// </summary>
         string? TryGetCachedPath(string contentHash);
-        Task<string?> GenerateAsync(string sourcePath, Core.Enums.AssetMediaType mediaType, string contentHash, CancellationToken cancellationToken = default);
-        Task<string?> GetOrCreateAsync(Core.Models.Asset asset, string? contentHash = null, CancellationToken cancellationToken = default);
+        Task<string?> GenerateAsync(string sourcePath, Core.Enums.Assets.AssetMediaType mediaType, string contentHash, CancellationToken cancellationToken = default);
+        Task<string?> GetOrCreateAsync(Core.Models.Assets.Asset asset, string? contentHash = null, CancellationToken cancellationToken = default);
         string? TryGetCachedPreviewPath(string contentHash);
-        Task<string?> GeneratePreviewAsync(string sourcePath, Core.Enums.AssetMediaType mediaType, string contentHash, CancellationToken cancellationToken = default);
-        Task<string?> GetOrCreatePreviewAsync(Core.Models.Asset asset, string? contentHash = null, CancellationToken cancellationToken = default);
+        Task<string?> GeneratePreviewAsync(string sourcePath, Core.Enums.Assets.AssetMediaType mediaType, string contentHash, CancellationToken cancellationToken = default);
+        Task<string?> GetOrCreatePreviewAsync(Core.Models.Assets.Asset asset, string? contentHash = null, CancellationToken cancellationToken = default);
     }
 }
 namespace ZalviRel.Interfaces.Media
 {
     public interface IVideoProbeService
     {
-        Task<Core.Media.VideoProbe> ProbeAsync(string sourcePath, CancellationToken cancellationToken = default);
+        Task<Core.Media.Videos.VideoProbe> ProbeAsync(string sourcePath, CancellationToken cancellationToken = default);
     }
 }
 namespace ZalviRel.Interfaces.Media
 {
     public interface IVideoProxyService
     {
-        Core.Enums.ProxyState GetState(string contentHash);
-        string? TryGetArtifactPath(string contentHash, Core.Enums.ProxyArtifact artifact);
-        void Enqueue(Core.Models.Asset asset);
+        Core.Enums.Media.ProxyState GetState(string contentHash);
+        string? TryGetArtifactPath(string contentHash, Core.Enums.Media.ProxyArtifact artifact);
+        void Enqueue(Core.Models.Assets.Asset asset);
         /// <summary>
         /// The caller owns the returned handle. The callback receives a string argument.
         /// </summary>
@@ -298,7 +203,7 @@ namespace ZalviRel.Interfaces.Media
         /// With the default of Keep, the source asset stays unless the caller passes another
         /// retention.
         /// </summary>
-        Task<Core.Media.VideoSplitResult> SplitAsync(Guid sourceAssetId, IReadOnlyList<Core.Media.SplitSegment> segments, Core.Enums.AssetRetention sourceRetention = Core.Enums.AssetRetention.Keep, IProgress<Core.Media.VideoSplitProgress>? progress = null, CancellationToken cancellationToken = default);
-        Task<Core.Media.VideoProbe> ProbeAsync(Guid sourceAssetId, CancellationToken cancellationToken = default);
+        Task<Core.Media.Videos.VideoSplitResult> SplitAsync(Guid sourceAssetId, IReadOnlyList<Core.Media.Videos.SplitSegment> segments, Core.Enums.Assets.AssetRetention sourceRetention = Core.Enums.Assets.AssetRetention.Keep, IProgress<Core.Media.Videos.VideoSplitProgress>? progress = null, CancellationToken cancellationToken = default);
+        Task<Core.Media.Videos.VideoProbe> ProbeAsync(Guid sourceAssetId, CancellationToken cancellationToken = default);
     }
 }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using ZalviRel.Core.Models;
+using ZalviRel.Core.Models.Assets;
 
 namespace ZalviRel.Interfaces.Repositories
 {

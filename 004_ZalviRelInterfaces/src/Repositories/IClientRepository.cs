@@ -1,4 +1,4 @@
-using ZalviRel.Core.Models;
+using ZalviRel.Core.Models.Shootings;
 
 namespace ZalviRel.Interfaces.Repositories;
 

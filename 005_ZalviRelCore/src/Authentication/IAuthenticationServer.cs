@@ -43,5 +43,8 @@ public enum PasswordChangeOutcome
     /// <summary>
     /// Server URL or anon key missing in Settings, so no request was made.
     /// </summary>
-    NotConfigured
+    NotConfigured,
+
+    /// <summary>The provider offers no password change.</summary>
+    NotSupported
 }

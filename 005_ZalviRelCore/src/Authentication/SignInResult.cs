@@ -1,5 +1,3 @@
-using ZalviRel.Core.Enums.Authentication;
-
 namespace ZalviRel.Core.Authentication;
 
 /// <summary>

@@ -2,13 +2,6 @@ using ZalviRel.Core.Enums;
 
 namespace ZalviRel.Core.Catalog;
 
-/// <summary>What <see cref="CatalogEvent"/> signals: a catalog collection/area changed, or one collection's
-/// published bytes were rebuilt.</summary>
-public enum CatalogEventKind {
-    Area,
-    CollectionRepublished
-}
-
 /// <summary>
 /// A point-in-time "this catalog collection changed" signal. Transport-neutral by design: a producer publishes a
 /// payload string (see <see cref="ForArea"/> / <see cref="ForCollection"/>) that a consumer turns back into an event

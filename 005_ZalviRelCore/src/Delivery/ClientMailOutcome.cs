@@ -23,5 +23,9 @@ public enum ClientMailOutcome
     /// <summary>
     /// The project or client could not be found.
     /// </summary>
-    NotFound
+    NotFound,
+    Sent,
+    NotConfigured,
+    Failed,
+    InvalidRecipient,
 }

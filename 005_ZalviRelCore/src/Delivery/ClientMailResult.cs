@@ -1,13 +1,5 @@
 namespace ZalviRel.Core.Delivery;
 
-public enum ClientMailOutcome
-{
-    Sent,
-    NotConfigured,
-    Failed,
-    InvalidRecipient
-}
-
 /// <summary>
 /// Recipient may be null, so callers cannot assume an address exists for any outcome.
 /// </summary>

@@ -20,5 +20,9 @@ public enum ShootingDeliveryOutcome
     /// <summary>
     /// The shooting does not exist, so no collection was touched.
     /// </summary>
-    NotFound
+    NotFound,
+    Uploaded,
+    NotConfigured,
+    Failed,
+    NoFiles,
 }

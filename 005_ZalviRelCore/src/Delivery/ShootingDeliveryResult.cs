@@ -1,13 +1,5 @@
 namespace ZalviRel.Core.Delivery;
 
-public enum ShootingDeliveryOutcome
-{
-    Uploaded,
-    NotConfigured,
-    Failed,
-    NoFiles
-}
-
 /// <summary>
 /// CollectionId, Url and AccessCode are nullable because outcomes other than Uploaded may have no
 /// collection to report.

@@ -89,9 +89,9 @@ public sealed record ServerUpdateStatus(
     int ExitCode = 0)
 {
     /// <summary>No update is in progress.</summary>
-    public bool IsTerminal => Phase is ServerUpdatePhase.None or ServerUpdatePhase.Updated
-        or ServerUpdatePhase.Failed or ServerUpdatePhase.BrokenUnrecoverable;
+    public bool IsTerminal => Phase is ServerUpdatePhase.Idle or ServerUpdatePhase.Healthy
+        or ServerUpdatePhase.Failed or ServerUpdatePhase.RolledBack;
 
     /// <summary>The update failed somewhere.</summary>
-    public bool WentWrong => Phase is ServerUpdatePhase.Failed or ServerUpdatePhase.BrokenUnrecoverable;
+    public bool WentWrong => Phase is ServerUpdatePhase.Failed or ServerUpdatePhase.RolledBack;
 }

@@ -26,5 +26,6 @@ public enum BackgroundJobKind
     MetadataBackfill,
     OfflineCopy,
     ResolveProxies,
-    ResolveRender
+    ResolveRender,
+    ShootingExport,
 }

@@ -1,5 +1,5 @@
 using ZalviRel.Core.Enums;
-using ZalviRel.Core.Models;
+using ZalviRel.Core.Ingest.Scan;
 
 namespace ZalviRel.Core.Ingest;
 

@@ -1,5 +1,5 @@
 using ZalviRel.Core.Enums;
-using ZalviRel.Core.Models;
+using ZalviRel.Core.Models.Shootings;
 
 namespace ZalviRel.Core.Lifecycle;
 

@@ -2,16 +2,6 @@ using ZalviRel.Core.Models;
 
 namespace ZalviRel.Core.Platform;
 
-/// <summary>Identifies a participant: tablet (seat) or Desktop, Windows or macOS.</summary>
-public enum SeatModel
-{
-    /// <summary>
-    /// Both values are platforms, so SeatModel records which operating system a seat runs on.
-    /// </summary>
-    Windows,
-    Mac,
-}
-
 /// <summary>
 /// A licence a person needs to use ingest. Ingest is a commercial product: a general use call
 /// checks for a valid licence (sold as seat bundles: 2 / 5 / 10 / 30) and normally blocks

@@ -15,5 +15,6 @@ public enum AssetOriginState
     /// <summary>
     /// No reachable copy remains.
     /// </summary>
-    Lost
+    Lost,
+    Unknown,
 }

@@ -1,8 +1,8 @@
 using ZalviRel.CatalogClient.Http;
 using ZalviRel.Core.Analysis;
 using ZalviRel.Core.Catalog;
-using ZalviRel.Core.Catalog.CatalogRequests;
-using ZalviRel.Core.Catalog.CatalogResults;
+using static ZalviRel.Core.Catalog.CatalogRequests;
+using static ZalviRel.Core.Catalog.CatalogResults;
 using ZalviRel.Core.Enums;
 using ZalviRel.Core.Enums.Assets;
 using ZalviRel.Core.Media;

@@ -1,5 +1,5 @@
 using ZalviRel.Core.Catalog;
-using ZalviRel.Core.Catalog.CatalogRequests;
+using static ZalviRel.Core.Catalog.CatalogRequests;
 using ZalviRel.Core.Configuration;
 using ZalviRel.Core.Editing.Lightroom;
 using ZalviRel.Core.Editing.Resolve;

@@ -1,5 +1,5 @@
 using System.Runtime.ExceptionServices;
-using ZalviRel.Core.Catalog.CatalogResults;
+using static ZalviRel.Core.Catalog.CatalogResults;
 using ZalviRel.Core.Configuration;
 using ZalviRel.Core.Enums.Assets;
 using ZalviRel.Core.Ingest;

@@ -1,4 +1,4 @@
-using ZalviRel.Core.Catalog.CatalogResults;
+using static ZalviRel.Core.Catalog.CatalogResults;
 using ZalviRel.Core.Ingest.Scan;
 
 namespace ZalviRel.UI.Pages.Import;

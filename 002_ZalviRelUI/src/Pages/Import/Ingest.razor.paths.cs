@@ -4,7 +4,7 @@ using System.IO;
 using BlazorBlueprint.Components;
 using BlazorBlueprint.Primitives;
 using ZalviRel.Core.Catalog;
-using ZalviRel.Core.Catalog.CatalogResults;
+using static ZalviRel.Core.Catalog.CatalogResults;
 using ZalviRel.Core.Enums;
 using ZalviRel.Core.Ingest;
 using ZalviRel.Core.Ingest.Files;

@@ -1,4 +1,4 @@
-using ZalviRel.Core.Catalog.CatalogResults;
+using static ZalviRel.Core.Catalog.CatalogResults;
 using ZalviRel.Core.Models.Assets;
 
 namespace ZalviRel.Interfaces.Repositories.Assets;

@@ -1,4 +1,4 @@
-using ZalviRel.Core.Catalog.CatalogRequests;
+using static ZalviRel.Core.Catalog.CatalogRequests;
 using ZalviRel.Core.Enums.Assets;
 
 namespace ZalviRel.Interfaces.Repositories.Assets;

@@ -2,13 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace ZalviRel.Core.Diagnostics.Hardware;
 
-public enum SystemInfoStatus
-{
-    Available,
-    NotConfigured,
-    Unreachable
-}
-
 /// <summary>
 /// Each factory fills only the fields its status uses: Info is set only for Available, Message only
 /// for Unreachable.

@@ -15,4 +15,19 @@ public enum DaVinciResolveExportStatus
 
     /// <summary>The Resolve export did not succeed.</summary>
     Failed,
+    UpToDate,
+    NoAssets,
+    NotRunning,
+    ScriptingUnavailable,
+    Busy,
+    BridgeError,
+    /// <summary>
+    /// The Resolve project file changed after the last sync, so nothing was overwritten.
+    /// </summary>
+    ProjectFileNewer,
+    Conflict,
+    /// <summary>
+    /// Nothing was sent to Resolve.
+    /// </summary>
+    NotSent,
 }

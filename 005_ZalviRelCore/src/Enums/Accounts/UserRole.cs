@@ -6,5 +6,6 @@ namespace ZalviRel.Core.Enums.Accounts;
 public enum UserRole
 {
     Member,
-    Admin
+    Admin,
+    Customer,
 }

@@ -14,5 +14,8 @@ public enum AssetCopyKind
     /// </summary>
     ArchiveDrive,
     Bucket,
-    GoogleDrive
+    GoogleDrive,
+    HostAsSource,
+    HostAsDestination,
+    Off,
 }

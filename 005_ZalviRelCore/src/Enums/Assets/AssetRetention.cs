@@ -10,5 +10,8 @@ public enum AssetRetention
 
     /// <summary>The editor's verdict, by gesture: still reachable, carries
     /// no keywords, hidden from the rungs by default.</summary>
-    Discarded
+    Discarded,
+
+    /// <summary>A split leaves its source as it was.</summary>
+    Keep
 }

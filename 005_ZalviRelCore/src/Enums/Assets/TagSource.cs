@@ -11,5 +11,6 @@ public enum TagSource
     Subject,
 
     /// <summary>From the detector vocabulary — class names paired with evidence.</summary>
-    Detection
+    Detection,
+    Editor,
 }

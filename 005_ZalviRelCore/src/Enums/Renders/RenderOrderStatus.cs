@@ -32,4 +32,15 @@ public enum RenderOrderStatus
     DownloadFailed,
     /// <summary>Hub-side only: the 24-hour window closed with the order still unfinished — staging swept its file.</summary>
     Expired,
+    /// <summary>Recorded, waiting for the rendering host to claim it.</summary>
+    Waiting,
+    /// <summary>
+    /// A host has claimed the order and is rendering.
+    /// </summary>
+    Rendering,
+
+    /// <summary>Files produced, media manager uploading them.</summary>
+    Uploading,
+    Completed,
+    Cancelled,
 }

@@ -53,6 +53,12 @@ public class Shooting : BaseType, ISoftDeletable
     /// <summary>The kind of shooting.</summary>
     public ShootingKind Kind { get; set; }
 
+    /// <summary>Where the shooting is in its work; ShootingLifecycle guards the moves.</summary>
+    public ShootingState State { get; set; }
+
+    /// <summary>The project's catch-all shooting for material not sorted into a named one.</summary>
+    public bool IsGeneral { get; set; }
+
     /// <summary>
     /// Which vendor owns this shooting for editing (ENDEAVOURS → S10-8). Derived from the clocking
     /// host using first-party host identity, not a <c>users</c> account — this prototype has no

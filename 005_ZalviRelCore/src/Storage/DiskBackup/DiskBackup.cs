@@ -19,6 +19,17 @@ public enum DiskBackupRefusal
     /// <summary>The catalog's drive is missing or damaged; backing up beside a broken one leaves
     /// nothing beneath the folder the operator can see in Explorer.</summary>
     UnhealthyCatalogDrive,
+    NoMediaPath,
+    DestinationNotConnected,
+    NothingMissing,
+    AllUnavailable,
+    NotEnoughSpace,
+    TargetNotUsable,
+    /// <summary>
+    /// The target lies inside the library it would back up.
+    /// </summary>
+    TargetInsideLibrary,
+    NothingToBackUp,
 }
 
 /// <summary>The outcome of one disk-backup run.</summary>

@@ -28,17 +28,3 @@ public static class DiskBackupDefaults
     public const string LastRunSettingKey = "LastDiskBackup";
 }
 
-/// <summary>
-/// Why a disk backup did not start; None lets it run.
-/// </summary>
-public enum DiskBackupRefusal
-{
-    None,
-    TargetNotUsable,
-    /// <summary>
-    /// The target lies inside the library it would back up.
-    /// </summary>
-    TargetInsideLibrary,
-    NotEnoughSpace,
-    NothingToBackUp
-}

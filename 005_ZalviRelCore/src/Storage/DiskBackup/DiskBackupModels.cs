@@ -1,15 +1,5 @@
 namespace ZalviRel.Core.Storage.DiskBackup;
 
-public enum DiskBackupRefusal
-{
-    None,
-    NoMediaPath,
-    DestinationNotConnected,
-    NothingMissing,
-    AllUnavailable,
-    NotEnoughSpace
-}
-
 public sealed record DiskBackupPlan(
     DiskBackupRefusal Refusal,
     int Files,

@@ -12,7 +12,10 @@ public enum LightroomCatalogPushStatus
     /// <summary>
     /// The cloud copy changed since the last pull, so nothing was overwritten.
     /// </summary>
-    Conflict
+    Conflict,
+    Uploaded,
+    UpToDate,
+    Stale,
 }
 
 /// <summary>
@@ -22,7 +25,8 @@ public enum LightroomCatalogRestoreMode
 {
     OnlyIfMissing,
     TakeCloud,
-    KeepLocal
+    KeepLocal,
+    UseWhatIsThere,
 }
 
 /// <summary>
@@ -38,5 +42,8 @@ public enum LightroomCatalogRestoreStatus
     /// <summary>
     /// The local catalog is open, so it was not replaced.
     /// </summary>
-    Open
+    Open,
+    NoCloudCatalog,
+    LocalChanged,
+    Failed,
 }

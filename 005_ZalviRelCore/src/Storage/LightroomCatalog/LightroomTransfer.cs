@@ -3,34 +3,9 @@ using ZalviRel.Core.Storage.Transfer;
 
 namespace ZalviRel.Core.Storage.LightroomCatalog;
 
-/// <summary>
-/// Outcome of pushing a catalog; the result also carries the catalog hash and the failures per
-/// file.
-/// </summary>
-public enum LightroomCatalogPushStatus
-{
-    Uploaded,
-    UpToDate,
-    Stale,
-    Conflict,
-    Failed
-}
-
 /// <summary>Ergebnis eines Katalog-Uploads.</summary>
 public sealed record LightroomCatalogPushResult(LightroomCatalogPushStatus Status, string CatalogHash,
     IReadOnlyList<ShootingTransferFailure> Failed);
-
-/// <summary>
-/// Outcome of restoring a catalog from the cloud.
-/// </summary>
-public enum LightroomCatalogRestoreStatus
-{
-    Restored,
-    NoCloudCatalog,
-    UpToDate,
-    LocalChanged,
-    Failed
-}
 
 /// <summary>
 /// The timestamps are optional and only set when the status needs them, for example to compare the

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using ZalviRel.Core.Catalog.CatalogRequests;
+using static ZalviRel.Core.Catalog.CatalogRequests;
 using ZalviRel.Core.Enums.Assets;
 using ZalviRel.Interfaces.Ingest;
 using ZalviRel.Interfaces.Media;

@@ -28,7 +28,7 @@ public static class LightroomExportPresets {
         Sharpening: LightroomExportSharpening.None,
         SharpeningAmount: LightroomExportSharpeningAmount.Standard,
         Metadata: LightroomExportMetadata.All,
-        BuiltIn: true);
+        RemoveLocation: false);
 
     /// <summary>
     /// Parses the stored JSON blob into a list.

@@ -10,9 +10,3 @@ public sealed record LightroomAiKeywordsResult(
     string? Error = null
 );
 
-public enum LightroomAiKeywordsStatus {
-    Ok,
-    NoCatalog,
-    LightroomRunning,
-    Error
-}

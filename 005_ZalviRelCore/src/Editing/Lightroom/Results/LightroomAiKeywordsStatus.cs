@@ -40,5 +40,9 @@ public enum LightroomAiKeywordsStatus
     /// <summary>
     /// An unexpected error; nothing is known to have been written.
     /// </summary>
-    Failed
+    Failed,
+    Ok,
+    NoCatalog,
+    LightroomRunning,
+    Error,
 }

@@ -8,9 +8,3 @@ public sealed record LightroomLooksResult(
     string? OpenCatalog = null
 );
 
-public enum LightroomLooksStatus {
-    Ok,
-    LightroomRunning,
-    MissingPhotos,
-    Error
-}

@@ -48,5 +48,9 @@ public enum LightroomLooksStatus
     /// <summary>
     /// An unexpected error while starting the render.
     /// </summary>
-    Failed
+    Failed,
+    Ok,
+    LightroomRunning,
+    MissingPhotos,
+    Error,
 }

@@ -1,5 +1,3 @@
-using ZalviRel.Core.Editing.EditingContract;
-
 namespace ZalviRel.Core.Editing.Lightroom.Results;
 
 /// <summary>Does not throw — consume-first.</summary>
