@@ -54,7 +54,7 @@ public sealed partial class SupabaseIdentityProvider : IIdentityProvider
       // token the provider rejected.
       if (string.IsNullOrWhiteSpace(refreshToken))
       {
-         return Task.FromResult(SignInResult.Failed(SignInFailure.Rejected));
+         return Task.FromResult(SignInResult.Failed(SignInFailure.InvalidCredentials));
       }
 
       return PostGrantAsync("refresh_token", new { refresh_token = refreshToken }, cancellationToken);
@@ -73,11 +73,11 @@ public sealed partial class SupabaseIdentityProvider : IIdentityProvider
       {
          // Only outage and missing configuration are told apart; any other sign-in failure,
          // including an unconfirmed e-mail, counts as a wrong current password.
-         return sign.Failure == SignInFailure.ProviderFailure
-            ? PasswordChangeOutcome.ProviderFailure
-            : sign.Failure == SignInFailure.ProviderNotConfigured
-               ? PasswordChangeOutcome.ProviderNotConfigured
-               : PasswordChangeOutcome.CurrentPasswordMismatch;
+         return sign.Failure == SignInFailure.Unreachable
+            ? PasswordChangeOutcome.Unreachable
+            : sign.Failure == SignInFailure.NotConfigured
+               ? PasswordChangeOutcome.NotConfigured
+               : PasswordChangeOutcome.CurrentPasswordWrong;
       }
 
       // Succeeded implies Identity is set, so the null-forgiving operator is relied on here.
@@ -90,7 +90,7 @@ public sealed partial class SupabaseIdentityProvider : IIdentityProvider
       Uri? baseUri = _options.BaseUri;
       if (baseUri is null)
       {
-         return PasswordChangeOutcome.ProviderNotConfigured;
+         return PasswordChangeOutcome.NotConfigured;
       }
 
       // The base URI needs a trailing slash, or its last path segment is replaced by this relative
@@ -129,7 +129,7 @@ public sealed partial class SupabaseIdentityProvider : IIdentityProvider
       catch (Exception exception) when (exception is HttpRequestException or JsonException or OperationCanceledException)
       {
          LogProviderUnreachable(endpoint, exception);
-         return PasswordChangeOutcome.ProviderFailure;
+         return PasswordChangeOutcome.Unreachable;
       }
    }
 
@@ -140,7 +140,7 @@ public sealed partial class SupabaseIdentityProvider : IIdentityProvider
       // Both checks are needed: BaseUri may be set while IsConfigured is still false.
       if (baseUri is null || !_options.IsConfigured)
       {
-         return SignInResult.Failed(SignInFailure.ProviderNotConfigured);
+         return SignInResult.Failed(SignInFailure.NotConfigured);
       }
 
       // grantType is only ever one of the fixed literals passed in this class, so it is not
@@ -162,7 +162,7 @@ public sealed partial class SupabaseIdentityProvider : IIdentityProvider
          if ((int)response.StatusCode >= 500 || response.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
          {
             LogProviderFailed(endpoint, (int)response.StatusCode);
-            return SignInResult.Failed(SignInFailure.ProviderFailure);
+            return SignInResult.Failed(SignInFailure.Unreachable);
          }
 
          await using Stream body2 = await response.Content.ReadAsStreamAsync(cancellationToken);
@@ -180,7 +180,7 @@ public sealed partial class SupabaseIdentityProvider : IIdentityProvider
       catch (Exception exception) when (exception is HttpRequestException or JsonException or OperationCanceledException)
       {
          LogProviderUnreachable(endpoint, exception);
-         return SignInResult.Failed(SignInFailure.ProviderFailure);
+         return SignInResult.Failed(SignInFailure.Unreachable);
       }
    }
 
@@ -194,14 +194,14 @@ public sealed partial class SupabaseIdentityProvider : IIdentityProvider
          !userElem.TryGetProperty("id", out JsonElement idElem) ||
          !Guid.TryParse(idElem.GetString(), out Guid identityId))
       {
-         return SignInResult.Failed(SignInFailure.ProviderFailure);
+         return SignInResult.Failed(SignInFailure.Unreachable);
       }
 
       string? email = userElem.TryGetProperty("email", out JsonElement mailElem) ? mailElem.GetString() : null;
       // An account without an e-mail cannot be signed in, even though the tokens were issued.
       if (string.IsNullOrWhiteSpace(email))
       {
-         return SignInResult.Failed(SignInFailure.ProviderFailure);
+         return SignInResult.Failed(SignInFailure.Unreachable);
       }
 
       // `user_metadata` is a JSON object the provider fills with whatever the account
@@ -254,8 +254,8 @@ public sealed partial class SupabaseIdentityProvider : IIdentityProvider
    private static SignInFailure ReadFailure(JsonElement root)
    {
       string? code = ReadErrorCode(root);
-      // Only email_not_confirmed is told apart; every other code, or none at all, means Rejected.
-      return code == "email_not_confirmed" ? SignInFailure.NotConfirmed : SignInFailure.Rejected;
+      // Only email_not_confirmed is told apart; every other code, or none at all, means InvalidCredentials.
+      return code == "email_not_confirmed" ? SignInFailure.EmailNotConfirmed : SignInFailure.InvalidCredentials;
    }
 
    // Supabase names the code `error_code` in current releases and `error` in older ones.

@@ -18,7 +18,7 @@ namespace ZalviRel.Interfaces.Authentication;
 public interface ISessionStore
 {
     /// <summary>Reads the session, or null when none is cached.</summary>
-    Task<StoredSession> ReadAsync(CancellationToken cancellationToken = default);
+    Task<StoredSession?> ReadAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Replaces whatever session is cached with the given one.

@@ -168,6 +168,8 @@ namespace ZalviRel.Interfaces.Media
         /// GetOrCreateAsync produces it.
         /// </summary>
         string? TryGetCachedPath(string contentHash);
+        /// <summary>True when the file behind the hash was found to be a format no renderer reads.</summary>
+        bool IsUnsupported(string contentHash);
         Task<string?> GenerateAsync(string sourcePath, Core.Enums.Assets.AssetMediaType mediaType, string contentHash, CancellationToken cancellationToken = default);
         Task<string?> GetOrCreateAsync(Core.Models.Assets.Asset asset, string? contentHash = null, CancellationToken cancellationToken = default);
         string? TryGetCachedPreviewPath(string contentHash);

@@ -1,3 +1,5 @@
+using ZalviRel.Core.Catalog;
+using ZalviRel.Core.Models.Assets;
 using ZalviRel.Core.Models.Shootings;
 
 namespace ZalviRel.Interfaces.Repositories;
@@ -11,7 +13,7 @@ public interface IClientRepository
     /// <summary>
     /// Two dictionaries keyed by Guid, one of project counts and one of shooting counts.
     /// </summary>
-    Task<(IReadOnlyDictionary<Guid, int> ProjectCounts, IReadOnlyDictionary<Guid, int> ShootingCounts)> GetReferenceCountsAsync(CancellationToken cancellationToken = default);
+    Task<ClientReferenceCounts> GetReferenceCountsAsync(CancellationToken cancellationToken = default);
 
     Task<Client?> GetByIdAsync(Guid id, CancellationToken cancellationToken = default);
 
@@ -25,4 +27,11 @@ public interface IClientRepository
     Task SetActiveAsync(Guid id, bool active, CancellationToken cancellationToken = default);
 
     Task DeleteAsync(Guid id, CancellationToken cancellationToken = default);
+
+    Task<IReadOnlyList<Client>> GetDeletedAsync(CancellationToken cancellationToken = default);
+
+    Task RestoreAsync(Guid id, CancellationToken cancellationToken = default);
+
+    /// <summary>Removes a deleted client for good; returns the assets whose files go with it.</summary>
+    Task<IReadOnlyList<Asset>> PurgeAsync(Guid id, CancellationToken cancellationToken = default);
 }

@@ -1,3 +1,4 @@
+using ZalviRel.Core.Models.Assets;
 using ZalviRel.Core.Models.Shootings;
 
 namespace ZalviRel.Interfaces.Repositories;
@@ -21,4 +22,11 @@ public interface IProjectRepository
     Task UpdateAsync(Project project, CancellationToken cancellationToken = default);
 
     Task DeleteAsync(Guid id, CancellationToken cancellationToken = default);
+
+    Task<IReadOnlyList<Project>> GetDeletedAsync(CancellationToken cancellationToken = default);
+
+    Task RestoreAsync(Guid id, CancellationToken cancellationToken = default);
+
+    /// <summary>Removes a deleted project for good; returns the assets whose files go with it.</summary>
+    Task<IReadOnlyList<Asset>> PurgeAsync(Guid id, CancellationToken cancellationToken = default);
 }

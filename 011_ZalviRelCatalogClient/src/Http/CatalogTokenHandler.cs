@@ -138,7 +138,7 @@ public sealed partial class CatalogTokenHandler : DelegatingHandler
 
             // A renewal that could not reach the provider proves nothing about the credential, so it is
             // not treated as one that was refused.
-            if (refreshed.Failure is SignInFailure.ProviderUnavailable or SignInFailure.ServerFailure)
+            if (refreshed.Failure is SignInFailure.Unreachable)
             {
                 LogRenewalUnreachable(refreshed.Failure);
                 // The stale access token is still sent; the session is kept so a later request can

@@ -52,6 +52,6 @@ public sealed class ApiAssetDerivationRepository : IAssetDerivationRepository
 
       // Listeners hear of the change only after the server accepted the post; a throwing send
       // notifies nobody.
-      _notifier?.Notify(CatalogArea.Derivations);
+      _notifier?.Notify(CatalogArea.Assets);
    }
 }

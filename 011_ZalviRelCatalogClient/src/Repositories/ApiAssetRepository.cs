@@ -16,8 +16,8 @@ namespace ZalviRel.CatalogClient.Repositories;
 
 /// <summary>
 /// Forwards every asset repository operation to the remote catalog host. Writes that change tags,
-/// labels, ratings, locations, retention or trash state raise CatalogArea.Tags, and copy
-/// registration raises CatalogArea.Backups; the notifier is optional, so with no notifier the
+/// labels, ratings, locations, retention, copies or trash state raise CatalogArea.Assets; the
+/// notifier is optional, so with no notifier the
 /// writes still happen but nobody is signalled.
 /// </summary>
 public sealed class ApiAssetRepository
@@ -36,7 +36,7 @@ public sealed class ApiAssetRepository
 	public async Task<IReadOnlyList<Asset>> QueryAsync (AssetQuery query, CancellationToken cancellationToken = default) =>
 		await client.GetAsync<List<Asset>> (
 			Filters ("assets", query).
-				Add ("sort", query.Sort).
+				Add<AssetSortOrder> ("sort", query.Sort).
 				Add ("limit", query.Limit).
 				Add ("offset", query.Offset).
 				ToString (),
@@ -96,22 +96,22 @@ public sealed class ApiAssetRepository
 
 	/// <summary>Replaces an asset's tags by name.</summary>
 	/// <remarks>
-	/// The source is sent as a query parameter (default <see cref="TagSource.User"/>).
+	/// The source is sent as a query parameter (default <see cref="TagSource.Editor"/>).
 	/// Only user edits notify the catalog.
 	/// </remarks>
-	public async Task SetTagsAsync (Guid assetId, IReadOnlyList<string> tagNames, TagSource source = TagSource.User, CancellationToken cancellationToken = default)
+	public async Task SetTagsAsync (Guid assetId, IReadOnlyList<string> tagNames, TagSource source = TagSource.Editor, CancellationToken cancellationToken = default)
 	{
 		// The source goes into the query string, not the body, because the body holds only the
 		// list of tag names.
-		var query = new CatalogQuery ($"assets/{assetId}/tags").Add ("source", source);
+		var query = new CatalogQuery ($"assets/{assetId}/tags").Add<TagSource> ("source", source);
 
 		await client.SendAsync (HttpMethod.Put, query.ToString (), tagNames, cancellationToken);
 
 		// Tags written by other sources, such as analysis, go to the host without a notification,
 		// so listeners refresh only after a user edit.
-		if (source == TagSource.User)
+		if (source == TagSource.Editor)
 		{
-			notifier?.Notify (CatalogArea.Tags);
+			notifier?.Notify (CatalogArea.Assets);
 		}
 	}
 
@@ -129,19 +129,19 @@ public sealed class ApiAssetRepository
 	public async Task AddTagAsync (IReadOnlyCollection<Guid> assetIds, string tagName, CancellationToken cancellationToken = default)
 	{
 		await client.SendAsync (HttpMethod.Put, "assets/tags/add", new BulkTag (assetIds, tagName), cancellationToken);
-		notifier?.Notify (CatalogArea.Tags);
+		notifier?.Notify (CatalogArea.Assets);
 	}
 
 	public async Task RemoveTagAsync (IReadOnlyCollection<Guid> assetIds, string tagName, CancellationToken cancellationToken = default)
 	{
 		await client.SendAsync (HttpMethod.Put, "assets/tags/remove", new BulkTag (assetIds, tagName), cancellationToken);
-		notifier?.Notify (CatalogArea.Tags);
+		notifier?.Notify (CatalogArea.Assets);
 	}
 
 	public async Task SetColorLabelAsync (IReadOnlyCollection<Guid> assetIds, string? colorLabel, CancellationToken cancellationToken = default)
 	{
 		await client.SendAsync (HttpMethod.Put, "assets/color-label", new BulkColorLabel (assetIds, colorLabel), cancellationToken);
-		notifier?.Notify (CatalogArea.Tags);
+		notifier?.Notify (CatalogArea.Assets);
 	}
 
 	public async Task<IReadOnlyList<Asset>> GetByIdsAsync (IReadOnlyCollection<Guid> ids, CancellationToken cancellationToken = default) =>
@@ -153,19 +153,19 @@ public sealed class ApiAssetRepository
 	public async Task SetStorageLocationAsync (Guid assetId, StorageLocation location, CancellationToken cancellationToken = default)
 	{
 		await client.SendAsync (HttpMethod.Put, $"assets/{assetId}/storage-location", location, cancellationToken);
-		notifier?.Notify (CatalogArea.Tags);
+		notifier?.Notify (CatalogArea.Assets);
 	}
 
 	public async Task SetArchiveStateAsync (Guid assetId, StorageLocation location, Guid? archiveTargetId, CancellationToken cancellationToken = default)
 	{
 		await client.SendAsync (HttpMethod.Put, $"assets/{assetId}/archive-state", new ArchiveState (location, archiveTargetId), cancellationToken);
-		notifier?.Notify (CatalogArea.Tags);
+		notifier?.Notify (CatalogArea.Assets);
 	}
 
 	public async Task SetEditedVersionAsync (Guid assetId, string? editedContentHash, string? editedRelativePath, CancellationToken cancellationToken = default)
 	{
 		await client.SendAsync (HttpMethod.Put, $"assets/{assetId}/edited-version", new EditedVersion (editedContentHash, editedRelativePath), cancellationToken);
-		notifier?.Notify (CatalogArea.Tags);
+		notifier?.Notify (CatalogArea.Assets);
 	}
 
 	public async Task<int> MoveRelativeFolderAsync (Guid shootingId, string oldFolder, string newFolder, CancellationToken cancellationToken = default)
@@ -177,7 +177,7 @@ public sealed class ApiAssetRepository
 		// or unknown folder raises no refresh.
 		if (moved > 0)
 		{
-			notifier?.Notify (CatalogArea.Tags);
+			notifier?.Notify (CatalogArea.Assets);
 		}
 		
 		return moved;
@@ -186,13 +186,13 @@ public sealed class ApiAssetRepository
 	public async Task SetShootingAsync (IReadOnlyCollection<Guid> assetIds, Guid shootingId, CancellationToken cancellationToken = default)
 	{
 		await client.SendAsync (HttpMethod.Put, "assets/shooting", new BulkShooting (assetIds, shootingId), cancellationToken);
-		notifier?.Notify (CatalogArea.Tags);
+		notifier?.Notify (CatalogArea.Assets);
 	}
 
 	public async Task RelocateAsync (Guid assetId, Guid shootingId, string fileName, string relativePath, string? editedRelativePath, CancellationToken cancellationToken = default)
 	{
 		await client.SendAsync (HttpMethod.Put, $"assets/{assetId}/relocation", new Relocation (shootingId, fileName, relativePath, editedRelativePath), cancellationToken);
-		notifier?.Notify (CatalogArea.Tags);
+		notifier?.Notify (CatalogArea.Assets);
 	}
 
 	public async Task RelocateManyAsync (IReadOnlyList<AssetRelocation> relocations, CancellationToken cancellationToken = default)
@@ -207,7 +207,7 @@ public sealed class ApiAssetRepository
 		}
 
 		await client.SendAsync (HttpMethod.Put, "assets/relocation", new BulkRelocation (relocations), cancellationToken);
-		notifier?.Notify (CatalogArea.Tags);
+		notifier?.Notify (CatalogArea.Assets);
 	}
 
 	/// <summary>
@@ -225,7 +225,7 @@ public sealed class ApiAssetRepository
 		}
 
 		await client.SendAsync (HttpMethod.Put, "assets/rating", new BulkRating (assetIds, rating), cancellationToken);
-		notifier?.Notify (CatalogArea.Tags);
+		notifier?.Notify (CatalogArea.Assets);
 	}
 
 	public async Task SetEditorPickAsync (IReadOnlyCollection<Guid> assetIds, EditorPick? pick, CancellationToken cancellationToken = default)
@@ -236,7 +236,7 @@ public sealed class ApiAssetRepository
 		}
 
 		await client.SendAsync (HttpMethod.Put, "assets/editor-pick", new BulkEditorPick (assetIds, pick), cancellationToken);
-		notifier?.Notify (CatalogArea.Tags);
+		notifier?.Notify (CatalogArea.Assets);
 	}
 
 	public async Task SetTagsAsync (IReadOnlyCollection<AssetTagNames> assets, TagSource source, CancellationToken cancellationToken = default)
@@ -247,7 +247,7 @@ public sealed class ApiAssetRepository
 		}
 
 		await client.SendAsync (HttpMethod.Put, "assets/tags", new BulkTags (source, assets), cancellationToken);
-		notifier?.Notify (CatalogArea.Tags);
+		notifier?.Notify (CatalogArea.Assets);
 	}
 
 	public async Task SetLooksAsync (IReadOnlyCollection<AssetLook> looks, CancellationToken cancellationToken = default)
@@ -258,13 +258,13 @@ public sealed class ApiAssetRepository
 		}
 
 		await client.SendAsync (HttpMethod.Put, "assets/looks", looks, cancellationToken);
-		notifier?.Notify (CatalogArea.Tags);
+		notifier?.Notify (CatalogArea.Assets);
 	}
 
 	public async Task SetRetentionAsync (Guid assetId, AssetRetention retention, CancellationToken cancellationToken = default)
 	{
 		await client.SendAsync (HttpMethod.Put, $"assets/{assetId}/retention", retention, cancellationToken);
-		notifier?.Notify (CatalogArea.Tags);
+		notifier?.Notify (CatalogArea.Assets);
 	}
 
 	public async Task SetRetentionAsync (IReadOnlyCollection<Guid> assetIds, AssetRetention retention, CancellationToken cancellationToken = default)
@@ -275,7 +275,7 @@ public sealed class ApiAssetRepository
 		}
 
 		await client.SendAsync (HttpMethod.Put, "assets/retention", new BulkRetention (assetIds, retention), cancellationToken);
-		notifier?.Notify (CatalogArea.Tags);
+		notifier?.Notify (CatalogArea.Assets);
 	}
 
 	/// <summary>
@@ -302,13 +302,13 @@ public sealed class ApiAssetRepository
 	public async Task RegisterCopiesAsync (AssetCopyKind kind, Guid targetId, IReadOnlyCollection<AssetCopyRecord> copies, DateTime verifiedAt, CancellationToken cancellationToken = default)
 	{
 		await client.SendAsync (HttpMethod.Post, "assets/copies", new RegisterCopies (kind, targetId, copies, verifiedAt), cancellationToken);
-		notifier?.Notify (CatalogArea.Backups);
+		notifier?.Notify (CatalogArea.Assets);
 	}
 
 	public async Task RemoveCopiesAsync (AssetCopyKind kind, Guid targetId, IReadOnlyCollection<Guid> assetIds, CancellationToken cancellationToken = default)
 	{
 		await client.SendAsync (HttpMethod.Post, "assets/copies/remove", new RemoveCopies (kind, targetId, assetIds), cancellationToken);
-		notifier?.Notify (CatalogArea.Backups);
+		notifier?.Notify (CatalogArea.Assets);
 	}
 
 	public async Task<IReadOnlyList<AssetCopy>> GetCopiesAsync (Guid? shootingId = null, Guid? assetId = null, CancellationToken cancellationToken = default) =>
@@ -339,7 +339,7 @@ public sealed class ApiAssetRepository
 		// callers should use this list rather than the input.
 		var trashed = await client.PostAsync<IReadOnlyCollection<Guid>, List<Asset>> ("assets/trash", assetIds, cancellationToken);
 
-		notifier?.Notify (CatalogArea.Tags);
+		notifier?.Notify (CatalogArea.Assets);
 
 		return trashed;
 	}
@@ -353,7 +353,7 @@ public sealed class ApiAssetRepository
 
 		await client.SendAsync (HttpMethod.Post, "assets/untrash", assetIds, cancellationToken);
 
-		notifier?.Notify (CatalogArea.Tags);
+		notifier?.Notify (CatalogArea.Assets);
 	}
 
 	public async Task<IReadOnlyList<Asset>> GetTrashedAsync (CancellationToken cancellationToken = default) =>
@@ -373,7 +373,7 @@ public sealed class ApiAssetRepository
 		// even when it comes back empty.
 		var purged = await client.PostAsync<IReadOnlyCollection<Guid>, List<Asset>> ("assets/purge", assetIds, cancellationToken);
 
-		notifier?.Notify (CatalogArea.Tags);
+		notifier?.Notify (CatalogArea.Assets);
 
 		return purged;
 	}

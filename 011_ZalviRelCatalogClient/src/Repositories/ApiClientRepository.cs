@@ -52,7 +52,7 @@ public sealed class ApiClientRepository(CatalogHttpClient catalog, ICatalogNotif
 
         // The notifier is optional; with none wired, writes still succeed but no list refresh is
         // signalled.
-        notifier?.Notify(CatalogArea.ClientList);
+        notifier?.Notify(CatalogArea.Clients);
     }
 
     public async Task UpdateAsync(global::ZalviRel.Core.Models.Shootings.Client client, CancellationToken cancellationToken = default)
@@ -62,13 +62,13 @@ public sealed class ApiClientRepository(CatalogHttpClient catalog, ICatalogNotif
         // The route uses the entity's own Id, so an entity that was never added goes to an Id the
         // server did not stamp.
         await catalog.SendAsync<global::ZalviRel.Core.Models.Shootings.Client>(HttpMethod.Put, $"clients/{client.Id}", client, cancellationToken);
-        notifier?.Notify(CatalogArea.ClientList);
+        notifier?.Notify(CatalogArea.Clients);
     }
 
     public async Task SetActiveAsync(Guid id, bool active, CancellationToken cancellationToken = default)
     {
         await catalog.SendAsync<bool>(HttpMethod.Put, $"clients/{id}/active", active, cancellationToken);
-        notifier?.Notify(CatalogArea.ClientList);
+        notifier?.Notify(CatalogArea.Clients);
     }
 
     /// <summary>
@@ -78,8 +78,8 @@ public sealed class ApiClientRepository(CatalogHttpClient catalog, ICatalogNotif
     public async Task DeleteAsync(Guid id, CancellationToken cancellationToken = default)
     {
         await catalog.SendAsync(HttpMethod.Delete, $"clients/{id}", cancellationToken);
-        notifier?.Notify(CatalogArea.ClientList);
-        notifier?.Notify(CatalogArea.ClientDeletedAssets);
+        notifier?.Notify(CatalogArea.Clients);
+        notifier?.Notify(CatalogArea.Assets);
     }
 
     public async Task<IReadOnlyList<global::ZalviRel.Core.Models.Shootings.Client>> GetDeletedAsync(CancellationToken cancellationToken = default) =>
@@ -88,8 +88,8 @@ public sealed class ApiClientRepository(CatalogHttpClient catalog, ICatalogNotif
     public async Task RestoreAsync(Guid id, CancellationToken cancellationToken = default)
     {
         await catalog.SendAsync(HttpMethod.Post, $"clients/{id}/restore", cancellationToken);
-        notifier?.Notify(CatalogArea.ClientList);
-        notifier?.Notify(CatalogArea.ClientDeletedAssets);
+        notifier?.Notify(CatalogArea.Clients);
+        notifier?.Notify(CatalogArea.Assets);
     }
 
     /// <summary>
@@ -99,8 +99,8 @@ public sealed class ApiClientRepository(CatalogHttpClient catalog, ICatalogNotif
     public async Task<IReadOnlyList<Asset>> PurgeAsync(Guid id, CancellationToken cancellationToken = default)
     {
         var purged = await catalog.SendAsync<IReadOnlyList<Asset>>(HttpMethod.Delete, $"clients/{id}/purge", cancellationToken);
-        notifier?.Notify(CatalogArea.ClientList);
-        notifier?.Notify(CatalogArea.ClientDeletedAssets);
+        notifier?.Notify(CatalogArea.Clients);
+        notifier?.Notify(CatalogArea.Assets);
         return purged;
     }
 }

@@ -70,7 +70,7 @@ public sealed class ApiCollectionRepository(CatalogHttpClient client, ICatalogNo
         collection.LastModified = created.LastModified;
         collection.ConcurrencyToken = created.ConcurrencyToken;
 
-        notifier?.Notify(CatalogArea.CollectionList);
+        notifier?.Notify(CatalogArea.Collections);
     }
 
     public async Task UpdateAsync(Collection collection, CancellationToken cancellationToken = default)
@@ -81,13 +81,13 @@ public sealed class ApiCollectionRepository(CatalogHttpClient client, ICatalogNo
         // RemoveItemsAsync and ReorderItemsAsync.
         DropItems(collection);
         await client.SendAsync<Collection>(HttpMethod.Put, $"collections/{collection.Id}", collection, cancellationToken);
-        notifier?.Notify(CatalogArea.CollectionList);
+        notifier?.Notify(CatalogArea.Collections);
     }
 
     public async Task DeleteAsync(Guid id, CancellationToken cancellationToken = default)
     {
         await client.SendAsync(HttpMethod.Delete, $"collections/{id}", cancellationToken);
-        notifier?.Notify(CatalogArea.CollectionList);
+        notifier?.Notify(CatalogArea.Collections);
     }
 
     public async Task<IReadOnlyList<Collection>> GetDeletedAsync(CancellationToken cancellationToken = default) =>
@@ -96,13 +96,13 @@ public sealed class ApiCollectionRepository(CatalogHttpClient client, ICatalogNo
     public async Task RestoreAsync(Guid id, CancellationToken cancellationToken = default)
     {
         await client.SendAsync(HttpMethod.Post, $"collections/{id}/restore", cancellationToken);
-        notifier?.Notify(CatalogArea.CollectionList);
+        notifier?.Notify(CatalogArea.Collections);
     }
 
     public async Task PurgeAsync(Guid id, CancellationToken cancellationToken = default)
     {
         await client.SendAsync(HttpMethod.Delete, $"collections/{id}/purge", cancellationToken);
-        notifier?.Notify(CatalogArea.CollectionList);
+        notifier?.Notify(CatalogArea.Collections);
     }
 
     /// <summary>
@@ -111,7 +111,7 @@ public sealed class ApiCollectionRepository(CatalogHttpClient client, ICatalogNo
     public async Task AddItemsAsync(Guid collectionId, IReadOnlyCollection<Guid> assetIds, CancellationToken cancellationToken = default)
     {
         await client.SendAsync(HttpMethod.Post, $"collections/{collectionId}/items", assetIds, cancellationToken);
-        notifier?.Notify(CatalogArea.CollectionList);
+        notifier?.Notify(CatalogArea.Collections);
     }
 
     /// <summary>
@@ -120,7 +120,7 @@ public sealed class ApiCollectionRepository(CatalogHttpClient client, ICatalogNo
     public async Task RemoveItemsAsync(Guid collectionId, IReadOnlyCollection<Guid> itemIds, CancellationToken cancellationToken = default)
     {
         await client.SendAsync(HttpMethod.Post, $"collections/{collectionId}/items/removed", itemIds, cancellationToken);
-        notifier?.Notify(CatalogArea.CollectionList);
+        notifier?.Notify(CatalogArea.Collections);
     }
 
     /// <summary>
@@ -130,7 +130,7 @@ public sealed class ApiCollectionRepository(CatalogHttpClient client, ICatalogNo
     public async Task ReorderItemsAsync(Guid collectionId, IReadOnlyList<Guid> itemIds, CancellationToken cancellationToken = default)
     {
         await client.SendAsync(HttpMethod.Put, $"collections/{collectionId}/items/order", itemIds, cancellationToken);
-        notifier?.Notify(CatalogArea.CollectionList);
+        notifier?.Notify(CatalogArea.Collections);
     }
 
     /// <summary>
@@ -155,7 +155,7 @@ public sealed class ApiCollectionRepository(CatalogHttpClient client, ICatalogNo
     public async Task SetClientSelectionAsync(Guid itemId, bool selected, CancellationToken cancellationToken = default)
     {
         await client.SendAsync(HttpMethod.Put, $"collections/items/{itemId}/client-selection", selected, cancellationToken);
-        notifier?.Notify(CatalogArea.CollectionList);
+        notifier?.Notify(CatalogArea.Collections);
     }
 
     // Saving a collection sends it without items, so it never pushes an item list held from an

@@ -166,20 +166,20 @@ public sealed class ApiUploadRepository(CatalogHttpClient catalog, ICatalogNotif
         access.Created = added.Created;
         access.LastModified = added.LastModified;
         access.ConcurrencyToken = added.ConcurrencyToken;
-        notifier?.Notify(CatalogArea.Upload);
+        notifier?.Notify(CatalogArea.Uploads);
     }
 
     public async Task UpdateAccessAsync(UploadAccess access, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(access);
         await catalog.SendAsync(HttpMethod.Put, $"uploads/access/{access.Id}", access, cancellationToken);
-        notifier?.Notify(CatalogArea.Upload);
+        notifier?.Notify(CatalogArea.Uploads);
     }
 
     public async Task DeleteAccessAsync(Guid id, CancellationToken cancellationToken = default)
     {
         await catalog.SendAsync(HttpMethod.Delete, $"uploads/access/{id}", cancellationToken);
-        notifier?.Notify(CatalogArea.Upload);
+        notifier?.Notify(CatalogArea.Uploads);
     }
 
     // Очередь догрузки: клиент её читает; добавление и отметка получения на клиенте не поддерживаются.
@@ -200,7 +200,7 @@ public sealed class ApiUploadRepository(CatalogHttpClient catalog, ICatalogNotif
     public async Task DeleteItemAsync(Guid id, CancellationToken cancellationToken = default)
     {
         await catalog.SendAsync(HttpMethod.Delete, $"uploads/items/{id}", cancellationToken);
-        notifier?.Notify(CatalogArea.Upload);
+        notifier?.Notify(CatalogArea.Uploads);
     }
 
     /// <summary>

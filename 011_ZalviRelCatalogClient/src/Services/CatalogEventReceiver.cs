@@ -125,7 +125,7 @@ public sealed partial class CatalogEventReceiver : IAsyncDisposable
         {
             switch (received.Kind)
             {
-                case CatalogEventKind.AreaChanged:
+                case CatalogEventKind.Area:
                     QueueArea(received.Area);
                     break;
                 case CatalogEventKind.CollectionRepublished:

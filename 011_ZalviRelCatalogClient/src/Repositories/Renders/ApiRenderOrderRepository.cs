@@ -38,7 +38,7 @@ public sealed class ApiRenderOrderRepository : IRenderOrderRepository
         var added = await _catalog.PostAsync<RenderOrder, RenderOrder>("render-orders", order, cancellationToken).ConfigureAwait(false);
         // Notification follows only a successful post; a failed one throws first and nothing is
         // announced.
-        _notifier?.Notify(CatalogArea.Renders);
+        _notifier?.Notify(CatalogArea.RenderOrders);
         return added;
     }
 
@@ -62,7 +62,7 @@ public sealed class ApiRenderOrderRepository : IRenderOrderRepository
         var change = await _catalog.PostAsync<RenderOrderProgress, RenderOrderChange>($"render-orders/{id}/progress", progress, cancellationToken).ConfigureAwait(false);
         // Progress the server declines to apply (Changed false) is not announced, so listeners
         // refresh only on real changes.
-        if (change.Changed) _notifier?.Notify(CatalogArea.Renders);
+        if (change.Changed) _notifier?.Notify(CatalogArea.RenderOrders);
         return change.Changed;
     }
 
@@ -71,7 +71,7 @@ public sealed class ApiRenderOrderRepository : IRenderOrderRepository
         // Cancel has no request body; an order already finished or cancelled comes back as Changed
         // false rather than an error.
         var change = await _catalog.SendAsync<RenderOrderChange>(HttpMethod.Post, $"render-orders/{id}/cancel", cancellationToken).ConfigureAwait(false);
-        if (change.Changed) _notifier?.Notify(CatalogArea.Renders);
+        if (change.Changed) _notifier?.Notify(CatalogArea.RenderOrders);
         return change.Changed;
     }
 
