@@ -2,6 +2,7 @@ using ZalviRel.UI.Localization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
 using BlazorBlueprint.Components;
+using ZalviRel.Core.Models.Devices;
 using ZalviRel.Interfaces.Devices;
 
 namespace ZalviRel.UI.Components;

@@ -319,8 +319,8 @@ public class BackgroundActivityIndicator : ComponentBase, IDisposable {
         }
 
         var arrow = job.Bytes?.Direction switch {
-            TransferDirection.Upload => "\u2191 ",
-            TransferDirection.Download => "\u2193 ",
+            TransferDirection.Up => "\u2191 ",
+            TransferDirection.Down => "\u2193 ",
             _ => string.Empty,
         };
 

@@ -3,6 +3,7 @@
 using BlazorBlueprint.Icons.Lucide.Components;
 using ZalviRel.UI.Localization;
 using ZalviRel.UI.Services;
+using ZalviRel.UI.Services.Jobs;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Routing;

@@ -18,7 +18,7 @@ public static class AssetOriginDisplay
         {
             AssetOriginState.OnDrive => localizer["Origin_OnDrive"],
             AssetOriginState.Elsewhere => localizer["Origin_Elsewhere"],
-            AssetOriginState.CloudOnly => localizer["LocalCopy_CloudOnly"],
+            AssetOriginState.Released => localizer["LocalCopy_CloudOnly"],
             AssetOriginState.Lost => localizer["Origin_Lost"],
             _ => string.Empty
         };
@@ -31,7 +31,7 @@ public static class AssetOriginDisplay
         {
             AssetOriginState.OnDrive => localizer["Origin_OnDriveHint"],
             AssetOriginState.Elsewhere => localizer["Origin_ElsewhereHint"],
-            AssetOriginState.CloudOnly => localizer["Origin_ReleasedHint"],
+            AssetOriginState.Released => localizer["Origin_ReleasedHint"],
             AssetOriginState.Lost => localizer["Origin_LostHint"],
             _ => string.Empty
         };
@@ -44,7 +44,7 @@ public static class AssetOriginDisplay
     {
         AssetOriginState.OnDrive => "hard-drive",
         AssetOriginState.Elsewhere => "monitor",
-        AssetOriginState.CloudOnly => "cloud",
+        AssetOriginState.Released => "cloud",
         AssetOriginState.Lost => "triangle-alert",
         _ => string.Empty
     };

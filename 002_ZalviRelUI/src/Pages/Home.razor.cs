@@ -1,8 +1,10 @@
 using BlazorBlueprint.Components;
 using BlazorBlueprint.Icons.Lucide.Components;
 using ZalviRel.Core.Enums;
-using ZalviRel.Core.Models;
+using ZalviRel.Core.Catalog;
+using ZalviRel.Core.Models.Shootings;
 using ZalviRel.Interfaces.Repositories;
+using ZalviRel.Interfaces.Repositories.Assets;
 using ZalviRel.UI.Localization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
@@ -34,7 +36,7 @@ public partial class Home
     {
         _clientCount = await ClientRepository.CountAsync();
         _projectCount = await ProjectRepository.CountAsync();
-        _assetCount = await AssetRepository.CountAsync();
+        _assetCount = await AssetRepository.CountAsync(new AssetQuery());
 
         var shootings = await ShootingRepository.GetAllAsync();
         // Counts general shootings too, unlike the recent list below.

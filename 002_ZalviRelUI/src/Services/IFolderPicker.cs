@@ -1,4 +1,4 @@
-using ZalviRel.Core.Enums;
+using ZalviRel.Core.Enums.Media;
 
 namespace ZalviRel.UI.Services;
 

@@ -7,5 +7,8 @@ public enum ShootingKind
 {
     Photo,
     Unsorted,
-    Video
+    Video,
+
+    /// <summary>Material from outside the studio's own shoots, named by its title alone.</summary>
+    External
 }

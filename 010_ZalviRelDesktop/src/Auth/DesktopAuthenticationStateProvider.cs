@@ -172,69 +172,67 @@ public sealed partial class DesktopAuthenticationStateProvider : AuthenticationS
     }
 
     /// <summary>
-    /// Verifies credentials against the catalog and establishes the persisted session. The
-    /// store is written before the catalog is consulted and removed again when sign-in
-    /// does not succeed.
+    /// Verifies credentials with the identity provider, resolves the account in the catalog and
+    /// establishes the persisted session; a refused sign-in leaves no session behind.
     /// </summary>
-    public async Task<DesktopSignInError?> SignInAsync(
+    public async Task<DesktopSignInError> SignInAsync(
         string email,
         string password,
         CancellationToken cancellationToken = default)
     {
         if (!AccountsEnabled)
         {
-            return DesktopSignInError.AccountsUnavailable;
+            return DesktopSignInError.NotConfigured;
         }
 
-        var normalized = EmailNormalizer.Normalize(email);
-        var claims = await _identityProvider.SignInAsync(SignInAttempt.ForEmail(normalized, password), cancellationToken);
+        var normalized = email.Trim().ToLowerInvariant();
+        var signIn = await _identityProvider.SignInAsync(normalized, password, cancellationToken);
 
-        var identity = claims is null
-            ? null
-            : ProviderIdentity.Validate(claims);
+        if (!signIn.Succeeded)
+        {
+            return signIn.Failure switch
+            {
+                SignInFailure.EmailNotConfirmed => DesktopSignInError.EmailNotConfirmed,
+                SignInFailure.Unreachable => DesktopSignInError.ProviderUnreachable,
+                SignInFailure.NotConfigured => DesktopSignInError.NotConfigured,
+                _ => DesktopSignInError.InvalidCredentials
+            };
+        }
 
-        if (identity is not null && !string.Equals(identity.Email, normalized, StringComparison.Ordinal))
+        var identity = signIn.Identity!;
+
+        if (!string.Equals(identity.Email?.Trim().ToLowerInvariant(), normalized, StringComparison.Ordinal))
         {
             return DesktopSignInError.InvalidCredentials;
-        }
-
-        var session = identity is null
-            ? null
-            : StoredSession.FromTokens(identity.UserId, normalized, identity.DisplayName, identity.Role, identity.ExpiresAt);
-
-        if (session is not null)
-        {
-            await _sessions.WriteAsync(session, cancellationToken);
         }
 
         UserSignInResolution resolution;
         try
         {
-            resolution = await _users.ResolveSignInAsync(normalized, cancellationToken);
+            resolution = await _users.ResolveSignInAsync(identity.ProviderUserId, normalized, identity.DisplayName ?? normalized, cancellationToken);
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
             LogSignInFailed(exception);
             await _sessions.ClearAsync(cancellationToken);
-            return DesktopSignInError.CatalogUnavailable;
+            return DesktopSignInError.ProviderUnreachable;
         }
 
-        if (resolution.Outcome != LoginOutcome.Success)
+        if (resolution.Outcome == LoginOutcome.Admitted && resolution.User is { } user)
         {
-            await _sessions.ClearAsync(cancellationToken);
-        }
-        else
-        {
-            Publish(new AuthenticationState(BuildPrincipal(resolution.User!)));
-            return null;
+            await _sessions.WriteAsync(
+                new StoredSession(user.Id, identity.ProviderUserId, normalized, user.DisplayName ?? normalized, user.Role,
+                    _clock.GetUtcNow(), identity.AccessToken ?? string.Empty, identity.RefreshToken ?? string.Empty, identity.ExpiresAt),
+                cancellationToken);
+            Publish(new AuthenticationState(BuildPrincipal(user)));
+            return DesktopSignInError.None;
         }
 
+        await _sessions.ClearAsync(cancellationToken);
         return resolution.Outcome switch
         {
-            LoginOutcome.InvalidCredentials => DesktopSignInError.InvalidCredentials,
-            LoginOutcome.Locked => DesktopSignInError.Locked,
+            LoginOutcome.NotInvited => DesktopSignInError.NotInvited,
             LoginOutcome.Deactivated => DesktopSignInError.Deactivated,
-            LoginOutcome.CatalogUnavailable => DesktopSignInError.CatalogUnavailable,
             _ => DesktopSignInError.InvalidCredentials
         };
     }

@@ -1,5 +1,3 @@
-using ZalviRel.Interfaces.Identity;
-
 namespace ZalviRel.Desktop.Auth;
 
 /// <summary>

@@ -68,7 +68,7 @@ public sealed partial class RenderOrderNotifier : IDisposable
                 // A failed order without an error code still reports as failed through the
                 // fallback code; a null code means success.
                 _sink.JobEnded(
-                    BackgroundJobKind.Render,
+                    BackgroundJobKind.ResolveRender,
                     $"{order.ShootingTitle} · {order.TimelineName}",
                     order.Status == RenderOrderStatus.Failed
                         ? order.ErrorCode ?? "render.failed"

@@ -231,7 +231,7 @@ public sealed partial class SystemNotifications : ISystemNotificationSink, IDisp
             {
                 BackgroundJobKind.Backup => _strings["SystemNotification_BackedUpFormat", title].Value,
                 BackgroundJobKind.Import => _strings["SystemNotification_ImportedFormat", title].Value,
-                BackgroundJobKind.Render => _strings["SystemNotification_RenderedFormat", title].Value,
+                BackgroundJobKind.ResolveRender => _strings["SystemNotification_RenderedFormat", title].Value,
                 _ => null,
             },
         };

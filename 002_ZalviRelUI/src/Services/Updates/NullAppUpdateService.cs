@@ -10,7 +10,7 @@ public sealed class NullAppUpdateService : IAppUpdateService
     public bool IsSupported => false;
 
     /// <inheritdoc/>
-    public AppUpdateStatus Status => AppUpdateStatus.None;
+    public AppUpdateStatus Status => AppUpdateStatus.Idle;
 
     /// <inheritdoc/>
     public string? AvailableVersion => null;
@@ -29,7 +29,7 @@ public sealed class NullAppUpdateService : IAppUpdateService
     }
 
     /// <inheritdoc/>
-    public Task<AppUpdateCheckResult> CheckAsync() => Task.FromResult(AppUpdateCheckResult.UpToDate);
+    public Task<AppUpdateCheckResult> CheckAsync() => Task.FromResult(AppUpdateCheckResult.Idle);
 
     /// <inheritdoc/>
     public Task DownloadAsync() => Task.CompletedTask;

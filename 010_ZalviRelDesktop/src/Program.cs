@@ -1,0 +1,146 @@
+using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Photino.Blazor;
+using Velopack;
+using ZalviRel.CatalogClient;
+using ZalviRel.CatalogClient.Services;
+using ZalviRel.Core.Configuration;
+using ZalviRel.Core.Configuration.Settings;
+using ZalviRel.Desktop.Auth;
+using ZalviRel.Desktop.Components;
+using ZalviRel.Desktop.Platform;
+using ZalviRel.Desktop.Server;
+using ZalviRel.Identity;
+using ZalviRel.Interfaces.Authentication;
+using ZalviRel.Interfaces.Devices;
+using ZalviRel.Interfaces.Diagnostics;
+using ZalviRel.Interfaces.Editing;
+using ZalviRel.Interfaces.Repositories;
+using ZalviRel.Interfaces.Repositories.Platform;
+using ZalviRel.Interfaces.Work;
+using ZalviRel.UI;
+using ZalviRel.UI.Services.Hosting;
+using ZalviRel.UI.Services.Jobs;
+using ZalviRel.UI.Services.Platform;
+using ZalviRel.UI.Services.Updates;
+
+namespace ZalviRel.Desktop;
+
+/// <summary>The desktop program: composes the parts and opens the window.</summary>
+public static class Program
+{
+    [STAThread]
+    public static void Main(string[] args)
+    {
+        VelopackApp.Build().Run();
+
+        var builder = PhotinoBlazorAppBuilder.CreateDefault(args);
+        AddDesktop(builder.Services, BuildConfiguration(args));
+        builder.RootComponents.Add<App>("#app");
+
+        var app = builder.Build();
+        Attach(app);
+        app.MainWindow.SetTitle("ZalviRel").SetSize(1400, 900).Center();
+        app.Run();
+    }
+
+    /// <summary>appsettings.json beside the program and the environment, then the server address
+    /// stored on this machine, which wins over both.</summary>
+    public static IConfiguration BuildConfiguration(string[] args)
+    {
+        var configuration = new ConfigurationBuilder()
+            .SetBasePath(AppContext.BaseDirectory)
+            .AddJsonFile("appsettings.json", optional: true)
+            .AddEnvironmentVariables()
+            .AddCommandLine(args)
+            .Build();
+
+        using var machine = new MachineSettingsStore();
+        var stored = machine.GetAsync("ServerBaseUrl").GetAwaiter().GetResult();
+        var overrides = ServerConnection.MachineAddressOverride(stored)
+            .Select(entry => new KeyValuePair<string, string?>(entry.Key, entry.Value));
+        return new ConfigurationBuilder()
+            .AddConfiguration(configuration)
+            .AddInMemoryCollection(overrides)
+            .Build();
+    }
+
+    /// <summary>Every registration of the program, the UI's last.</summary>
+    public static IServiceCollection AddDesktop(this IServiceCollection services, IConfiguration configuration)
+    {
+        services.AddSingleton(configuration);
+        services.AddLogging(logging => logging.AddConsole());
+        services.AddLocalization();
+
+        services.AddIdentityProvider(configuration);
+        services.AddSingleton<ISessionStore, FileSessionStore>();
+        services.AddSingleton<ICurrentActor, StationActor>();
+        services.AddSingleton(TimeProvider.System);
+        services.AddSingleton<ICatalogNotifier, CatalogNotifier>();
+
+        services.AddCatalogClient(configuration);
+        services.AddManagedStorage();
+
+        services.AddSingleton<ServerConnection>();
+        services.AddSingleton<ISystemInfoProvider, RemoteSystemInfoProvider>();
+        services.AddSingleton<IServerUpdateService, RemoteServerUpdateService>();
+        services.AddScoped<ILicenceProvider, ServerLicenceProvider>();
+        services.AddScoped<IStorageUsageProvider, ServerStorageUsageProvider>();
+        services.AddSingleton<IRemovableDeviceWatcher, NullRemovableDeviceWatcher>();
+
+        var accounts = IdentityOptions(configuration).IsConfigured;
+        services.AddScoped(provider => new DesktopAuthenticationStateProvider(
+            provider.GetRequiredService<IIdentityProvider>(),
+            provider.GetRequiredService<IUserRepository>(),
+            provider.GetRequiredService<ISessionStore>(),
+            provider.GetRequiredService<TimeProvider>(),
+            provider.GetRequiredService<ILogger<DesktopAuthenticationStateProvider>>(),
+            accounts));
+        services.AddScoped<AuthenticationStateProvider>(provider => provider.GetRequiredService<DesktopAuthenticationStateProvider>());
+        services.AddScoped<ISignOutService, DesktopSignOutService>();
+        if (accounts)
+        {
+            services.AddSingleton(new SignInView(typeof(LoginView)));
+        }
+
+        services.AddSingleton<DesktopFolderPicker>();
+        services.AddSingleton<IFolderPicker>(provider => provider.GetRequiredService<DesktopFolderPicker>());
+        services.AddSingleton<DesktopFilePicker>();
+        services.AddSingleton<IFilePicker>(provider => provider.GetRequiredService<DesktopFilePicker>());
+        services.AddSingleton<DesktopSystemNotifier>();
+        services.AddSingleton<ISystemNotifier>(provider => provider.GetRequiredService<DesktopSystemNotifier>());
+        services.AddSingleton<ISystemNotificationSink, SystemNotifications>();
+        services.AddSingleton<DesktopCompanionWindow>();
+        services.AddSingleton<ICompanionWindow>(provider => provider.GetRequiredService<DesktopCompanionWindow>());
+        services.AddSingleton<IEditorLauncher, DesktopEditorLauncher>();
+        services.AddSingleton<IGoogleDriveSignIn, LoopbackGoogleDriveSignIn>();
+        services.AddSingleton(provider => new VelopackUpdateService(
+            configuration["Updates:FeedUrl"] ?? AppContext.BaseDirectory,
+            provider.GetRequiredService<ILogger<VelopackUpdateService>>()));
+        services.AddSingleton<IAppUpdateService>(provider => provider.GetRequiredService<VelopackUpdateService>());
+
+        return services.AddZalviRelUi();
+    }
+
+    /// <summary>The wiring that needs the window, and the background work the parts start.</summary>
+    private static void Attach(PhotinoBlazorApp app)
+    {
+        var services = app.Services;
+        services.GetRequiredService<DesktopFolderPicker>().Window = app.MainWindow;
+        services.GetRequiredService<DesktopFilePicker>().Window = app.MainWindow;
+        services.GetRequiredService<DesktopSystemNotifier>().Attach(app.MainWindow);
+        services.GetRequiredService<DesktopCompanionWindow>().Application = app;
+
+        var updates = services.GetRequiredService<VelopackUpdateService>();
+        updates.Window = app.MainWindow;
+        updates.Activity = services.GetRequiredService<IBackgroundActivity>();
+        updates.Exit = app.MainWindow.Close;
+
+        services.GetRequiredService<CatalogEventReceiver>().Start();
+    }
+
+    private static SupabaseOptions IdentityOptions(IConfiguration configuration) =>
+        ZalviRel.Identity.DependencyInjection.ReadOptions(configuration);
+}
