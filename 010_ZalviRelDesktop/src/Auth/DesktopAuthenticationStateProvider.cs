@@ -172,8 +172,9 @@ public sealed partial class DesktopAuthenticationStateProvider : AuthenticationS
     }
 
     /// <summary>
-    /// Verifies credentials with the identity provider, resolves the account in the catalog and
-    /// establishes the persisted session; a refused sign-in leaves no session behind.
+    /// Verifies credentials with the identity provider, then resolves the account in the catalog.
+    /// The session is written before the catalog is consulted and removed again when sign-in
+    /// does not succeed.
     /// </summary>
     public async Task<DesktopSignInError> SignInAsync(
         string email,
@@ -206,6 +207,11 @@ public sealed partial class DesktopAuthenticationStateProvider : AuthenticationS
             return DesktopSignInError.InvalidCredentials;
         }
 
+        // The catalog is asked with the provider's tokens, so the session holds them first.
+        var session = new StoredSession(Guid.Empty, identity.ProviderUserId, normalized, identity.DisplayName ?? normalized,
+            UserRole.Member, _clock.GetUtcNow(), identity.AccessToken ?? string.Empty, identity.RefreshToken ?? string.Empty, identity.ExpiresAt);
+        await _sessions.WriteAsync(session, cancellationToken);
+
         UserSignInResolution resolution;
         try
         {
@@ -221,8 +227,7 @@ public sealed partial class DesktopAuthenticationStateProvider : AuthenticationS
         if (resolution.Outcome == LoginOutcome.Admitted && resolution.User is { } user)
         {
             await _sessions.WriteAsync(
-                new StoredSession(user.Id, identity.ProviderUserId, normalized, user.DisplayName ?? normalized, user.Role,
-                    _clock.GetUtcNow(), identity.AccessToken ?? string.Empty, identity.RefreshToken ?? string.Empty, identity.ExpiresAt),
+                session with { UserId = user.Id, DisplayName = user.DisplayName ?? normalized, Role = user.Role },
                 cancellationToken);
             Publish(new AuthenticationState(BuildPrincipal(user)));
             return DesktopSignInError.None;
