@@ -167,6 +167,8 @@ public sealed partial class DesktopAuthenticationStateProvider : AuthenticationS
 
     public void Dispose()
     {
+        // The window's scope disposes it once as itself and once as AuthenticationStateProvider.
+        if (_shutdown.IsCancellationRequested) return;
         _shutdown.Cancel();
         _shutdown.Dispose();
     }
