@@ -10,9 +10,21 @@ using ZalviRel.Core.Configuration;
 using ZalviRel.Core.Configuration.Settings;
 using ZalviRel.Desktop.Auth;
 using ZalviRel.Desktop.Components;
+using ZalviRel.Desktop.Media;
 using ZalviRel.Desktop.Platform;
 using ZalviRel.Desktop.Server;
+using ZalviRel.Devices.Drives;
+using ZalviRel.Devices.Watchers;
 using ZalviRel.Identity;
+using ZalviRel.Ingest.Import;
+using ZalviRel.Interfaces.Archive;
+using ZalviRel.Interfaces.Ingest;
+using ZalviRel.Interfaces.Media;
+using ZalviRel.Media.Maintenance;
+using ZalviRel.Media.Metadata;
+using ZalviRel.Media.Portfolio;
+using ZalviRel.Media.Thumbnails;
+using ZalviRel.Media.Videos;
 using ZalviRel.Interfaces.Authentication;
 using ZalviRel.Interfaces.Devices;
 using ZalviRel.Interfaces.Diagnostics;
@@ -21,6 +33,7 @@ using ZalviRel.Interfaces.Repositories;
 using ZalviRel.Interfaces.Repositories.Platform;
 using ZalviRel.Interfaces.Work;
 using ZalviRel.UI;
+using IThumbnailUrlProvider = ZalviRel.UI.Services.IThumbnailUrlProvider;
 using ZalviRel.UI.Services.Hosting;
 using ZalviRel.UI.Services.Jobs;
 using ZalviRel.UI.Services.Platform;
@@ -83,12 +96,30 @@ public static class Program
         services.AddCatalogClient(configuration);
         services.AddManagedStorage();
 
-        services.AddSingleton<ServerConnection>();
-        services.AddSingleton<ISystemInfoProvider, RemoteSystemInfoProvider>();
-        services.AddSingleton<IServerUpdateService, RemoteServerUpdateService>();
+        services.AddScoped<ServerConnection>();
+        services.AddScoped<ISystemInfoProvider, RemoteSystemInfoProvider>();
+        services.AddScoped<IServerUpdateService, RemoteServerUpdateService>();
         services.AddScoped<ILicenceProvider, ServerLicenceProvider>();
         services.AddScoped<IStorageUsageProvider, ServerStorageUsageProvider>();
-        services.AddSingleton<IRemovableDeviceWatcher, NullRemovableDeviceWatcher>();
+        services.AddSingleton(new PortfolioAvailability(true));
+
+        // The media, device and ingest classes no Add* covers.
+        services.AddSingleton<IContentHasher, XxHash128ContentHasher>();
+        services.AddSingleton<IArchiveDriveScanner, ArchiveDriveScanner>();
+        services.AddSingleton<IRemovableDeviceWatcher, PollingRemovableDeviceWatcher>();
+        services.AddScoped<IThumbnailService, ThumbnailService>();
+        services.AddScoped<ICaptureMetadataExtractor, CaptureMetadataExtractor>();
+        services.AddScoped<IVideoProbeService, VideoProbeService>();
+        services.AddSingleton<IVideoProxyService, VideoProxyService>();
+        services.AddScoped<IVideoSplitService, VideoSplitService>();
+        services.AddScoped<IResolveProxyEncoder, ResolveProxyEncoder>();
+        services.AddSingleton<IPortfolioRenditionService, PortfolioRenditionService>();
+        services.AddScoped<ShootingCheckService>();
+        services.AddSingleton<IShootingCheckRunner, ShootingCheckRunner>();
+        services.AddScoped<IPurgedFileCleanup, PurgedFileCleanup>();
+        services.AddSingleton<MediaCacheSweeper>();
+        services.AddSingleton<ServerMediaFetcher>();
+        services.AddSingleton<IThumbnailUrlProvider, MediaUrls>();
 
         var accounts = IdentityOptions(configuration).IsConfigured;
         services.AddScoped(provider => new DesktopAuthenticationStateProvider(
@@ -138,6 +169,9 @@ public static class Program
         updates.Activity = services.GetRequiredService<IBackgroundActivity>();
         updates.Exit = app.MainWindow.Close;
 
+        MediaSchemeHandlers.Register(app, services.GetRequiredService<DesktopCompanionWindow>());
+        services.GetRequiredService<IRemovableDeviceWatcher>().Start();
+        services.GetRequiredService<MediaCacheSweeper>();
         services.GetRequiredService<CatalogEventReceiver>().Start();
     }
 

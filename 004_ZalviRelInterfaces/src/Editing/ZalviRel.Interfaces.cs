@@ -181,7 +181,10 @@ namespace ZalviRel.Interfaces.Media
 {
     public interface IVideoProbeService
     {
-        Task<Core.Media.Videos.VideoProbe> ProbeAsync(string sourcePath, CancellationToken cancellationToken = default);
+        /// <summary>Null when ffprobe cannot read the file.</summary>
+        Task<Core.Media.Videos.VideoProbe?> ProbeAsync(string sourcePath, CancellationToken cancellationToken = default);
+        /// <summary>The container's duration alone; null when it cannot be read.</summary>
+        Task<TimeSpan?> ProbeDurationAsync(string sourcePath, CancellationToken cancellationToken = default);
     }
 }
 namespace ZalviRel.Interfaces.Media
@@ -206,6 +209,6 @@ namespace ZalviRel.Interfaces.Media
         /// retention.
         /// </summary>
         Task<Core.Media.Videos.VideoSplitResult> SplitAsync(Guid sourceAssetId, IReadOnlyList<Core.Media.Videos.SplitSegment> segments, Core.Enums.Assets.AssetRetention sourceRetention = Core.Enums.Assets.AssetRetention.Keep, IProgress<Core.Media.Videos.VideoSplitProgress>? progress = null, CancellationToken cancellationToken = default);
-        Task<Core.Media.Videos.VideoProbe> ProbeAsync(Guid sourceAssetId, CancellationToken cancellationToken = default);
+        Task<Core.Media.Videos.VideoProbe?> ProbeAsync(Guid sourceAssetId, CancellationToken cancellationToken = default);
     }
 }

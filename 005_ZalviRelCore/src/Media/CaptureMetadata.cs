@@ -61,6 +61,21 @@ public sealed record CaptureMetadata
     /// <summary>ffprobe average frame rate, fps.</summary>
     public double? FrameRate { get; init; }
 
+    public TimeSpan? Duration { get; init; }
+
+    /// <summary>The size as displayed, after the file's orientation is applied.</summary>
+    public int? PixelWidth { get; init; }
+
+    public int? PixelHeight { get; init; }
+
+    // From the XMP sidecar, when there is one.
+
+    public int? Rating { get; init; }
+
+    public string? ColorLabel { get; init; }
+
+    public IReadOnlyList<string> Keywords { get; init; } = [];
+
     /// <summary>Shared empty record — every asset has one, even when ExifTool returned nothing.</summary>
     public static readonly CaptureMetadata Empty = new();
 }

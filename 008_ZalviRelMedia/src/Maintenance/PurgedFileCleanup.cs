@@ -4,16 +4,11 @@ using ZalviRel.Core.Media;
 using ZalviRel.Core.Media.Checks;
 using ZalviRel.Core.Media.Videos;
 using ZalviRel.Core.Models.Assets;
-using ZalviRel.Core.Naming;
-using ZalviRel.Core.Naming.Vocabularies;
-using ZalviRel.Core.Storage.Jobs;
-using ZalviRel.Core.Usb;
-using ZalviRel.Core.Volumes;
 using ZalviRel.Interfaces.Archive;
 using ZalviRel.Interfaces.Media;
 using ZalviRel.Interfaces.Repositories;
 using ZalviRel.Interfaces.Repositories.Assets;
-using ZalviRel.Media.FileTypes;
+using ZalviRel.Media.Sources;
 using ZalviRel.Media.Thumbnails;
 using ZalviRel.Media.Videos;
 using Microsoft.Extensions.Logging;
@@ -49,7 +44,8 @@ public sealed partial class PurgedFileCleanup(
         // one entry.
         var claimedHashes = assets
             .SelectMany(static asset => new[] { asset.ContentHash, asset.EditedContentHash, asset.LookContentHash })
-            .Where(static hash => hash.Length > 0)
+            .Where(static hash => !string.IsNullOrEmpty(hash))
+            .Select(static hash => hash!)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         var removedMedia = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -57,16 +53,17 @@ public sealed partial class PurgedFileCleanup(
 
         foreach (var asset in assets)
         {
-            if (!MediaRoots.TryResolve(asset.Path, out var root))
+            if (await SourceRoots.ResolveAsync(_settings, _archiveDrives, asset.StorageLocation, asset.ArchiveTargetId,
+                    asset.RelativePath, cancellationToken) is not { } root)
             {
                 continue;
             }
 
             // Joins the relative path to its root and refuses anything that resolves outside it,
             // such as "../", so a bad catalogue path can't delete elsewhere.
-            if (Inside(root, asset.Path) is not { } path)
+            if (Inside(root, asset.RelativePath!) is not { } path)
             {
-                LogRefusedOutsideRoot(asset.Path);
+                LogRefusedOutsideRoot(asset.RelativePath!);
                 continue;
             }
 
@@ -99,7 +96,8 @@ public sealed partial class PurgedFileCleanup(
                      .Select(static directory => Path.TrimEndingDirectorySeparator(directory))
                      .ToHashSet(StringComparer.OrdinalIgnoreCase))
         {
-            foreach (var sidecar in MediaSidecars.Files(root))
+            foreach (var sidecar in Directory.EnumerateFiles(root).Where(static file =>
+                         MediaSidecars.Extensions.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase)))
             {
                 // A sidecar that was itself in the purge list is already gone, and one whose stem
                 // still has a surviving media file stays with that file.
@@ -122,7 +120,7 @@ public sealed partial class PurgedFileCleanup(
         }
 
         // Derivatives for fully-purged content hashes.
-        var stillClaimed = await _catalog.GetClaimedAmongAsync(claimedHashes, cancellationToken);
+        var stillClaimed = await _catalog.GetExistingHashesAsync(claimedHashes, cancellationToken);
         // Only hashes the catalogue no longer claims lose their thumbnails, previews, failure
         // markers and proxies; a hash another asset still holds keeps its caches.
         foreach (var hash in claimedHashes.Where(hash => !stillClaimed.Contains(hash)))
@@ -131,12 +129,15 @@ public sealed partial class PurgedFileCleanup(
         }
 
         // Newly-empty folders go, bounded by the archive root / working folders.
-        var roots = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { MediaRoots.WorkingRoot };
-        if (_settings.Get().ArchivePath is { Length: > 0 } archiveRoot)
+        var roots = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var key in new[] { "WorkingRoot", "LibraryRoot" })
         {
-            roots.Add(Path.TrimEndingDirectorySeparator(archiveRoot));
+            if (await _settings.GetValueAsync(key, cancellationToken) is { Length: > 0 } settingRoot)
+            {
+                roots.Add(Path.TrimEndingDirectorySeparator(settingRoot));
+            }
         }
-        roots.UnionWith(await _archiveDrives.GetRootsAsync(cancellationToken));
+        roots.UnionWith((await _archiveDrives.GetConnectedTargetsAsync(cancellationToken)).Select(static drive => drive.RootPath));
 
         // Deepest folders first, so a child emptied and removed can leave its parent empty for the
         // same or a later pass.
@@ -147,7 +148,7 @@ public sealed partial class PurgedFileCleanup(
 
         LogCleanedUp(files, cacheFiles, keptPaths.Count);
 
-        return new PurgedFileCleanupResult(files, cacheFiles, bytesFreed, keptPaths);
+        return new PurgedFileCleanupResult(files, cacheFiles, bytesFreed, keptPaths.Count);
     }
 
     /// <summary>

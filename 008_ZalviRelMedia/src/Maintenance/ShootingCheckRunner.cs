@@ -110,7 +110,7 @@ public sealed partial class ShootingCheckRunner : IShootingCheckRunner, IDisposa
 
         // Jobs is optional — a host that never records queue activity still runs checks.
         var activity = scope.ServiceProvider.GetService<IBackgroundActivity>();
-        var job = activity?.Start(BackgroundJobKind.ShootingCheck, title) ?? Guid.Empty;
+        var job = activity?.Start(BackgroundJobKind.Check, title) ?? Guid.Empty;
 
         try
         {

@@ -44,8 +44,6 @@ public sealed partial class CaptureMetadataExtractor : ICaptureMetadataExtractor
 	{
 		try
 		{
-			if (mediaType == AssetMediaType.Document)
-				return CaptureMetadata.Empty;
 			if (mediaType == AssetMediaType.Video)
 				return await ExtractVideoMetadataAsync(sourcePath, cancellationToken);
 			if (!MediaFileTypes.IsRawPhoto(sourcePath))
@@ -130,11 +128,11 @@ public sealed partial class CaptureMetadataExtractor : ICaptureMetadataExtractor
 	{
 		using MagickImage image = new();
 		image.Ping(sourcePath);
-		OrientationType orientation = image.Orientation;
+		Orientation orientation = image.Orientation;
 		// These four EXIF orientations turn the image a quarter turn, so width and height are
 		// swapped to report the size as displayed.
-		bool rotated = orientation is OrientationType.LeftTop or OrientationType.RightTop
-			or OrientationType.LeftBottom or OrientationType.RightBottom;
+		bool rotated = orientation is Orientation.LeftTop or Orientation.RightTop
+			or Orientation.LeftBottom or Orientation.RightBottom;
 		int width = (int)(rotated ? image.Height : image.Width);
 		int height = (int)(rotated ? image.Width : image.Height);
 		IExifProfile? profile = image.GetExifProfile();

@@ -21,13 +21,13 @@ public static class PortfolioRenditionCache
         var extension = format switch
         {
             RenditionFormat.Avif => "avif",
-            RenditionFormat.Jpg => "jpg",
+            RenditionFormat.Jpeg => "jpg",
             _ => throw new ArgumentOutOfRangeException(nameof(format))
         };
 
         // The two-character shard needs the validated hash to be at least two characters long.
         return Path.Combine(cacheRoot, contentHash.Substring(0, 2),
-            $"{contentHash}.{size.ToString().ToLowerInvariant()}{(variant == RenditionVariant.Original ? "" : ".wm")}.{extension}");
+            $"{contentHash}.{size.ToString().ToLowerInvariant()}{(variant == RenditionVariant.Plain ? "" : ".wm")}.{extension}");
     }
 
     /// <summary>

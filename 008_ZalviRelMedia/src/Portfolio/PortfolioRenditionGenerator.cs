@@ -150,7 +150,7 @@ internal static class PortfolioRenditionGenerator
         (image.Quality, image.Format) = format switch
         {
             RenditionFormat.Avif => (55u, ImageMagick.MagickFormat.Avif),
-            RenditionFormat.Jpg => (82u, ImageMagick.MagickFormat.Jpg),
+            RenditionFormat.Jpeg => (82u, ImageMagick.MagickFormat.Jpg),
             _ => throw new ArgumentOutOfRangeException(nameof(format))
         };
         image.Write(targetPath);
@@ -204,7 +204,7 @@ internal static class PortfolioRenditionGenerator
     /// <exception cref="ImageMagick.MagickException"/>
     /// <exception cref="ArgumentOutOfRangeException"/>
     internal static void Generate(string sourcePath, string targetPath, RenditionSize size, RenditionFormat format,
-        RenditionVariant variant = RenditionVariant.Original, ZalviRel.Core.Configuration.PublishingCredits? credits = null,
+        RenditionVariant variant = RenditionVariant.Plain, ZalviRel.Core.Configuration.PublishingCredits? credits = null,
         byte[]? watermarkOverlay = null)
     {
         using var source = LoadSource(sourcePath);

@@ -3,7 +3,6 @@ using System.Threading.Channels;
 using ZalviRel.Core.Configuration;
 using ZalviRel.Core.Enums;
 using ZalviRel.Core.Enums.Media;
-using ZalviRel.Core.Extensions;
 using ZalviRel.Core.Media;
 using ZalviRel.Core.Media.Publishing;
 using ZalviRel.Core.Models.Assets;
@@ -218,16 +217,16 @@ public sealed partial class PortfolioRenditionService : IPortfolioRenditionServi
         return collection.Items
             // A row without a root-relative path cannot be resolved against a source root below,
             // and should not fail the collection's whole pass, so it is skipped.
-            .Where(item => item.Asset.RelativePath() is not null)
+            .Where(item => PublishedSource.RelativePath(item.Asset) is not null)
             .Select(item => new RenditionJob(
                 PublishedSource.ContentHash(item.Asset),
-                item.Asset.RelativePath()!,
-                item.Asset.StorageLocation(),
+                PublishedSource.RelativePath(item.Asset)!,
+                PublishedSource.StorageLocation(item.Asset),
                 collection.Watermark,
                 collection.AllowZipDownload,
                 item.Asset.ArchiveTargetId,
                 IsVideo: item.Asset is Video,
-                FromLook: item.Asset.FromLook()))
+                FromLook: PublishedSource.FromLook(item.Asset)))
             .ToList();
     }
 
@@ -418,7 +417,7 @@ public sealed partial class PortfolioRenditionService : IPortfolioRenditionServi
         var variant = watermark ? RenditionVariant.Watermarked : RenditionVariant.Plain;
         foreach (var (size, format) in RenditionDefaults.All)
         {
-            if (size == RenditionSize.FullSize && !includeFullSize)
+            if (size == RenditionSize.Full && !includeFullSize)
             {
                 continue;
             }
@@ -430,7 +429,7 @@ public sealed partial class PortfolioRenditionService : IPortfolioRenditionServi
         // watermarked, plus one plain full-size JPEG.
         if (watermark && includeFullSize)
         {
-            yield return new WantedRendition(RenditionSize.FullSize, RenditionFormat.Jpeg, RenditionVariant.Plain);
+            yield return new WantedRendition(RenditionSize.Full, RenditionFormat.Jpeg, RenditionVariant.Plain);
         }
     }
 
@@ -483,7 +482,7 @@ public sealed partial class PortfolioRenditionService : IPortfolioRenditionServi
 
                 foreach (var item in full.Items)
                 {
-                    if (item.Asset.RelativePath() is null)
+                    if (PublishedSource.RelativePath(item.Asset) is null)
                     {
                         continue;
                     }

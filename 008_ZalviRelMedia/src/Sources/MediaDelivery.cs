@@ -1,3 +1,6 @@
+using ZalviRel.Core.Models.Assets;
+using ZalviRel.Interfaces.Repositories;
+
 namespace ZalviRel.Media.Sources;
 
 /// <summary>Generation throttle and content types for media delivery.</summary>
@@ -30,6 +33,21 @@ public static class MediaDelivery
     /// Extensions include the leading dot; matching is case-insensitive, and unknown ones are
     /// served as a generic binary stream.
     /// </summary>
+    /// <summary>The file of an audio asset on this machine, with its content type; null for any
+    /// other asset, or when the file is not here.</summary>
+    public static async Task<RecordingFile?> FindRecordingAsync(Asset? asset, ISettingsRepository settings,
+        CancellationToken cancellationToken = default)
+    {
+        if (asset is not Audio || await SourceRoots.ResolveAsync(settings, null, asset.StorageLocation, asset.ArchiveTargetId,
+                asset.RelativePath, cancellationToken) is not { } root)
+        {
+            return null;
+        }
+
+        var path = Path.Combine(root, asset.RelativePath!.Replace('/', Path.DirectorySeparatorChar));
+        return File.Exists(path) ? new RecordingFile(path, AudioContentType(Path.GetExtension(path))) : null;
+    }
+
     internal static string AudioContentType(string extension) => extension.ToLowerInvariant() switch
     {
         ".wav" => "audio/wav",

@@ -11,7 +11,7 @@ public static class ProxyCache
     /// </summary>
     private static string Suffix(ProxyArtifact artifact) => artifact switch
     {
-        ProxyArtifact.Proxy => ".proxy.mp4",
+        ProxyArtifact.Video => ".proxy.mp4",
         ProxyArtifact.Filmstrip => ".filmstrip.jpg",
         ProxyArtifact.Waveform => ".waveform.png",
         _ => throw new ArgumentOutOfRangeException(nameof(artifact), artifact, null)
@@ -19,7 +19,7 @@ public static class ProxyCache
 
     public static string ContentType(ProxyArtifact artifact) => artifact switch
     {
-        ProxyArtifact.Proxy => "video/mp4",
+        ProxyArtifact.Video => "video/mp4",
         ProxyArtifact.Filmstrip => "image/jpeg",
         ProxyArtifact.Waveform => "image/png",
         _ => throw new ArgumentOutOfRangeException(nameof(artifact), artifact, null)

@@ -2,7 +2,6 @@ using ZalviRel.Core.Enums.Media;
 using ZalviRel.Core.Media.Videos;
 using ZalviRel.Media.Sources;
 using ZalviRel.Media.Thumbnails;
-using ZalviRel.Media.Transcode;
 using Microsoft.Extensions.Logging;
 
 namespace ZalviRel.Media.Videos;

@@ -8,7 +8,6 @@ using ZalviRel.Interfaces.Media;
 using ZalviRel.Interfaces.Repositories;
 using ZalviRel.Media.Sources;
 using ZalviRel.Media.Thumbnails;
-using ZalviRel.Media.Transcode;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -89,12 +88,12 @@ public sealed partial class VideoProxyService : IVideoProxyService, IDisposable
         // after a restart.
         if (VideoProxyGenerator.VideoExists(_cacheRoot, contentHash))
         {
-            return ProxyState.Complete;
+            return ProxyState.Ready;
         }
 
         // Unknown hashes report None; entries are never removed after a job finishes, so the last
         // result stays visible.
-        return _inFlight.TryGetValue(contentHash, out ProxyState state) ? state : ProxyState.None;
+        return _inFlight.TryGetValue(contentHash, out ProxyState state) ? state : ProxyState.Missing;
     }
 
     /// <inheritdoc />
@@ -129,9 +128,9 @@ public sealed partial class VideoProxyService : IVideoProxyService, IDisposable
 
         // Pending/Generating already mean "don't enqueue again"; Failed and Complete (whose proxy is gone)
         // are workable and get a fresh Pending.
-        bool claimed = _inFlight.TryAdd(hash, ProxyState.Pending)
-                       || _inFlight.TryUpdate(hash, ProxyState.Pending, ProxyState.Failed)
-                       || _inFlight.TryUpdate(hash, ProxyState.Pending, ProxyState.Complete);
+        bool claimed = _inFlight.TryAdd(hash, ProxyState.Queued)
+                       || _inFlight.TryUpdate(hash, ProxyState.Queued, ProxyState.Failed)
+                       || _inFlight.TryUpdate(hash, ProxyState.Queued, ProxyState.Ready);
         // Another caller holds this hash as Pending or Generating, so the existing job will cover
         // it.
         if (!claimed)
@@ -171,7 +170,7 @@ public sealed partial class VideoProxyService : IVideoProxyService, IDisposable
             await foreach (ProxyJob job in _queue.Reader.ReadAllAsync(_shutdown.Token))
             {
                 // Marked before the work starts so Enqueue refuses duplicates while this job runs.
-                _inFlight[job.ContentHash] = ProxyState.Generating;
+                _inFlight[job.ContentHash] = ProxyState.Running;
                 bool ok;
                 try
                 {
@@ -189,7 +188,7 @@ public sealed partial class VideoProxyService : IVideoProxyService, IDisposable
                 }
 
                 // Set before Notify so subscribers reading GetState see the final state.
-                _inFlight[job.ContentHash] = ok ? ProxyState.Complete : ProxyState.Failed;
+                _inFlight[job.ContentHash] = ok ? ProxyState.Ready : ProxyState.Failed;
                 Notify(job.ContentHash);
             }
         }

@@ -1,3 +1,4 @@
+using ZalviRel.Core.Configuration;
 using ZalviRel.Core.Enums.Assets;
 using ZalviRel.Core.Enums.Media;
 using ZalviRel.Core.Ingest.Files;
@@ -5,7 +6,6 @@ using ZalviRel.Core.Media;
 using ZalviRel.Core.Media.Videos;
 using ZalviRel.Core.Models;
 using ZalviRel.Core.Models.Assets;
-using ZalviRel.Core.Settings;
 using ZalviRel.Interfaces.Archive;
 using ZalviRel.Interfaces.Ingest;
 using ZalviRel.Interfaces.Media;
@@ -56,7 +56,7 @@ public sealed partial class VideoSplitService(
 
     public async Task<VideoSplitResult> SplitAsync(Guid sourceAssetId,
         IReadOnlyList<SplitSegment> segments,
-        AssetRetention sourceRetention = AssetRetention.Archive,
+        AssetRetention sourceRetention = AssetRetention.Archived,
         IProgress<VideoSplitProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
@@ -101,8 +101,8 @@ public sealed partial class VideoSplitService(
             // In-points snap back and out-points snap forward, so the cut never starts later or
             // ends earlier than the selection. For example, with keyframes at 0, 2 and 4 s, a
             // 2.5–3.5 s selection becomes 2–4 s.
-            var snappedIn = videoProbe.SnapToKeyframe(segment.InSeconds, KeyframeSnap.Previous);
-            var snappedOut = videoProbe.SnapToKeyframe(segment.OutSeconds, KeyframeSnap.Next);
+            var snappedIn = videoProbe.SnapToKeyframe(segment.InSeconds, KeyframeSnap.Floor);
+            var snappedOut = videoProbe.SnapToKeyframe(segment.OutSeconds, KeyframeSnap.Ceil);
             progress?.Report(new VideoSplitProgress(index, segments.Count, null));
 
             // Equal snapped values mean no keyframe interval separates the two points, and a
@@ -137,19 +137,19 @@ public sealed partial class VideoSplitService(
         // so the footage the failed takes covered survives.
         var allCut = created == segments.Count;
         // Retention changes only when at least one take was created. Archive or other non-Keep
-        // values apply even after a partial failure, but Delete needs every segment cut, so with 2
+        // values apply even after a partial failure, but Discarded needs every segment cut, so with 2
         // of 3 takes made the source stays Keep.
         if (created > 0 && sourceRetention != AssetRetention.Keep
-            && (sourceRetention is not AssetRetention.Delete || allCut))
+            && (sourceRetention is not AssetRetention.Discarded || allCut))
         {
             await marks.SetRetentionAsync(source.Id, sourceRetention, cancellationToken);
             appliedRetention = sourceRetention;
-            if (sourceRetention is AssetRetention.Delete)
+            if (sourceRetention is AssetRetention.Discarded)
             {
                 TryDelete(sourcePath);
             }
         }
-        else if (created > 0 && sourceRetention is AssetRetention.Delete)
+        else if (created > 0 && sourceRetention is AssetRetention.Discarded)
         {
             LogSourceKept(source.Id, created, segments.Count);
         }
@@ -255,7 +255,7 @@ public sealed partial class VideoSplitService(
         {
             SourceAssetId = source.Id,
             DerivedAssetId = subclip.Id,
-            Kind = DerivationKind.Segment,
+            Kind = DerivationKind.Split,
             SourceInSeconds = snappedIn,
             SourceOutSeconds = snappedOut,
         }, cancellationToken);

@@ -4,7 +4,6 @@ using ZalviRel.Core.Enums.Assets;
 using ZalviRel.Core.Media.Videos;
 using ZalviRel.Core.Models;
 using ZalviRel.Core.Models.Assets;
-using ZalviRel.Core.Settings;
 using ZalviRel.Interfaces.Ingest;
 using ZalviRel.Interfaces.Media;
 using ZalviRel.Interfaces.Archive;
