@@ -24,6 +24,8 @@ public sealed class StandIn : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Environment.SetEnvironmentVariable(AppDirectories.DataDirectoryVariable, DataDirectory);
+        // The media caches live under the user's data folder; the tests keep theirs apart.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(DataDirectory, "user"));
         Server = StandInServer.Create(["--urls", "http://127.0.0.1:0", "--Storage:Folder", Path.Combine(DataDirectory, "bucket")]);
         await Server.StartAsync();
         BaseUrl = Server.Urls.First();
