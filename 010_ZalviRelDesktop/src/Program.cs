@@ -13,10 +13,15 @@ using ZalviRel.Desktop.Components;
 using ZalviRel.Desktop.Media;
 using ZalviRel.Desktop.Platform;
 using ZalviRel.Desktop.Server;
+using ZalviRel.Analysis.Analyzers;
+using ZalviRel.Analysis.Models;
+using ZalviRel.Analysis.Services;
 using ZalviRel.Devices.Drives;
+using ZalviRel.Diagnostics;
 using ZalviRel.Devices.Watchers;
 using ZalviRel.Identity;
 using ZalviRel.Ingest.Import;
+using ZalviRel.Interfaces.Analysis;
 using ZalviRel.Interfaces.Archive;
 using ZalviRel.Interfaces.Ingest;
 using ZalviRel.Interfaces.Media;
@@ -96,6 +101,7 @@ public static class Program
         services.AddCatalogClient(configuration);
         services.AddManagedStorage();
 
+        services.AddDiagnostics();
         services.AddScoped<ServerConnection>();
         services.AddScoped<ISystemInfoProvider, RemoteSystemInfoProvider>();
         services.AddScoped<IServerUpdateService, RemoteServerUpdateService>();
@@ -120,6 +126,26 @@ public static class Program
         services.AddSingleton<MediaCacheSweeper>();
         services.AddSingleton<ServerMediaFetcher>();
         services.AddSingleton<IThumbnailUrlProvider, MediaUrls>();
+
+        // Analysis: duplicates and sharpness need no models; subjects and detections wait for the
+        // server's licence and fetch their models from the manifest the settings name.
+        services.AddSingleton<IAssetAnalysisQueue, AssetAnalysisQueue>();
+        services.AddScoped<IAssetAnalyzer, SharpnessAnalyzer>();
+        services.AddScoped<IAssetAnalyzer, DuplicatesAnalyzer>();
+        services.AddScoped<IAssetAnalyzer, SubjectAnalyzer>();
+        services.AddScoped<IAssetAnalyzer, ObjectDetectionAnalyzer>();
+        services.AddScoped<DuplicateClusterService>();
+        services.AddScoped(provider => new AnalysisEntitlement(async cancellationToken =>
+            await provider.GetRequiredService<ILicenceProvider>().GetAsync(cancellationToken) is { } licence
+            && (licence.ValidUntil is null || licence.ValidUntil > DateTime.UtcNow)));
+        services.AddSingleton(new ModelStoreOptions
+        {
+            ManifestUrl = configuration["Analysis:ModelManifestUrl"] ?? string.Empty,
+        });
+        services.AddSingleton(provider => new ModelStore(new HttpClient(), provider.GetRequiredService<ModelStoreOptions>(),
+            provider.GetRequiredService<ILogger<ModelStore>>()));
+        services.AddSingleton<SubjectModel>();
+        services.AddSingleton<DetectionModel>();
 
         var accounts = IdentityOptions(configuration).IsConfigured;
         services.AddScoped(provider => new DesktopAuthenticationStateProvider(

@@ -1,4 +1,4 @@
-using ZalviRel.Core.Enums;
+using ZalviRel.Core.Enums.Assets;
 
 namespace ZalviRel.Core.Ingest;
 
@@ -6,6 +6,10 @@ namespace ZalviRel.Core.Ingest;
 public static class IngestDefaults
 {
     public const string LibraryRootSettingKey = "LibraryRoot";
+
+    /// <summary>The kinds of media an import takes into the library.</summary>
+    public static IReadOnlySet<AssetMediaType> ImportedMediaTypes { get; } =
+        new HashSet<AssetMediaType> { AssetMediaType.Photo, AssetMediaType.Video, AssetMediaType.Audio };
 
     /// <summary>
     /// The library folder under the OS Pictures folder, falling back to local application data

@@ -12,6 +12,9 @@ public sealed class IngestResult
 
     public required bool Cancelled { get; init; }
 
+    /// <summary>Every shooting the run filed into: the chosen one and any it was routed on to.</summary>
+    public IReadOnlyList<Guid> ShootingIds { get; init; } = [];
+
     /// <summary>
     /// Each count re-scans Items on every access. Items with any other status fall into none of the
     /// three totals.

@@ -31,7 +31,6 @@ public static class SelfTestSamples
         ".m2ts",
         ".mkv",
         ".mxf",
-        ".arw",
     });
 
     /// <summary>
@@ -39,6 +38,7 @@ public static class SelfTestSamples
     /// </summary>
     public static IReadOnlyList<string> UncoveredExtensions { get; } = new ReadOnlyCollection<string>(new[]
     {
+        ".arw",
         ".heic",
         ".heif",
         ".crm",

@@ -102,16 +102,16 @@ public sealed partial class SelfTestService(
         // Steps run in a fixed order and never stop the run. A step that depends on an earlier one
         // checks RunState and returns Skipped when the value it needs was never filled in.
         Record(await MeasureAsync(SelfTestStepKind.Environment, () => CheckEnvironmentAsync(state, cancellationToken)));
-        Record(await MeasureAsync(SelfTestStepKind.CatalogEntries, () => CreateCatalogEntriesAsync(state, cancellationToken)));
+        Record(await MeasureAsync(SelfTestStepKind.Catalog, () => CreateCatalogEntriesAsync(state, cancellationToken)));
         Record(await MeasureAsync(SelfTestStepKind.Ingest, () => ImportSamplesAsync(state, cancellationToken)));
         Record(await MeasureAsync(SelfTestStepKind.Deduplication, () => CheckDeduplicationAsync(state, cancellationToken)));
-        Record(await MeasureAsync(SelfTestStepKind.Thumbnails, () => CheckRenditionsAsync(state, cancellationToken)));
+        Record(await MeasureAsync(SelfTestStepKind.Media, () => CheckRenditionsAsync(state, cancellationToken)));
         Record(await MeasureAsync(SelfTestStepKind.Metadata, () => CheckMetadataAsync(state, cancellationToken)));
         Record(await MeasureAsync(SelfTestStepKind.Platform, () => CheckPlatformAsync(state, cancellationToken)));
         // The storage round trip and the catalog dump read no run state, so they run even when
         // every earlier step failed. Both are also public and can run alone.
         Record(await CheckStorageAsync(cancellationToken));
-        Record(await MeasureAsync(SelfTestStepKind.BackupConsistency, () => CheckBackupAsync(state, cancellationToken)));
+        Record(await MeasureAsync(SelfTestStepKind.BackupCheck, () => CheckBackupAsync(state, cancellationToken)));
         Record(await CheckCatalogDumpAsync(cancellationToken));
         // Cleanup gets CancellationToken.None so a cancelled run still removes what it created. A
         // cancellation inside an earlier step is caught by MeasureAsync and recorded as a failed
@@ -125,7 +125,7 @@ public sealed partial class SelfTestService(
 
     /// <inheritdoc />
     public Task<SelfTestStep> CheckStorageAsync(CancellationToken cancellationToken = default) =>
-        MeasureAsync(SelfTestStepKind.StorageRoundTrip, () => CheckSignedUrlAsync(cancellationToken));
+        MeasureAsync(SelfTestStepKind.SignedUrl, () => CheckSignedUrlAsync(cancellationToken));
 
     /// <inheritdoc />
     public Task<SelfTestStep> CheckCatalogDumpAsync(CancellationToken cancellationToken = default) =>
@@ -373,7 +373,7 @@ public sealed partial class SelfTestService(
             : "Files, shooting and client removed. " +
               $"{discarded} asset entries stay in the index as discarded — hidden everywhere, kept so deduplication keeps working.";
 
-        return new StepOutcome(SelfTestStatus.Succeeded, message, []);
+        return new StepOutcome(SelfTestStatus.Passed, message, []);
     }
 
     // --- Steps ---
@@ -452,7 +452,7 @@ public sealed partial class SelfTestService(
         }
 
         return problems.Count == 0
-            ? new StepOutcome(SelfTestStatus.Succeeded,
+            ? new StepOutcome(SelfTestStatus.Passed,
                 $"'{tools.Ffmpeg}' and '{tools.Ffprobe}' found, library folder '{libraryRoot}' writable.", [])
             : new StepOutcome(SelfTestStatus.Failed, string.Join(" ", problems), []);
     }
@@ -486,7 +486,7 @@ public sealed partial class SelfTestService(
                 "The test shooting could not be read back after being written.",
                 [])
             : new StepOutcome(
-                SelfTestStatus.Succeeded, "Client and shooting created and read back.", []);
+                SelfTestStatus.Passed, "Client and shooting created and read back.", []);
     }
 
     /// <summary>
@@ -531,14 +531,8 @@ public sealed partial class SelfTestService(
                 $"The scan found {scan.Items.Count} of {expectedCount} test files.", []);
         }
 
-        // Only items classed as fresh are imported. Shootings are not created for files that would
-        // fall outside the test shooting.
-        IngestResult result = await ingest.ImportAsync(
-            scan.Accepting(ReturningKind.Fresh),
-            shootingId,
-            createMissingShootings: false,
-            confirmBackedUpCopies: true,
-            cancellationToken: cancellationToken);
+        // Files returning from the bin or after a purge are not imported, only the fresh ones.
+        IngestResult result = await ingest.ImportAsync(scan, shootingId, cancellationToken: cancellationToken);
 
         // Sibling shootings are recorded before any failure check, so the cleanup removes them
         // even when the import reported failures.
@@ -569,7 +563,7 @@ public sealed partial class SelfTestService(
         // Exactly one imported file means only the unique file was new. The samples were already
         // indexed from an earlier run, where their entries were left as discarded.
         return new StepOutcome(
-            SelfTestStatus.Succeeded,
+            SelfTestStatus.Passed,
             result.ImportedCount == 1
                 ? $"Nothing new to copy besides this run's unique file — all {expectedCount - 1} sample files " +
                   "were already in the catalog from an earlier run, and all test files are indexed."
@@ -591,7 +585,7 @@ public sealed partial class SelfTestService(
         // The rescan also covers the unique file, so it has to be known now too.
         return rescan.NewCount == 0
             ? new StepOutcome(
-                SelfTestStatus.Succeeded, $"All {rescan.KnownCount} files recognised as already present.", [])
+                SelfTestStatus.Passed, $"All {rescan.KnownCount} files recognised as already present.", [])
             : new StepOutcome(
                 SelfTestStatus.Failed, $"{rescan.NewCount} files would be imported a second time.", []);
     }
@@ -659,7 +653,7 @@ public sealed partial class SelfTestService(
                 "No thumbnail or preview for: " + string.Join(", ", without.Distinct(StringComparer.OrdinalIgnoreCase)), []);
         }
 
-        // Completed rather than Succeeded, and the line carries the list of extensions that had no
+        // Completed rather than Passed, and the line carries the list of extensions that had no
         // sample.
         return new StepOutcome(
             SelfTestStatus.Completed,
@@ -692,7 +686,7 @@ public sealed partial class SelfTestService(
         }
 
         return !string.IsNullOrEmpty(asset.CameraModel)
-            ? new StepOutcome(SelfTestStatus.Succeeded, $"Capture metadata read from the RAW: {asset.CameraModel}.", [])
+            ? new StepOutcome(SelfTestStatus.Passed, $"Capture metadata read from the RAW: {asset.CameraModel}.", [])
             : new StepOutcome(
                 SelfTestStatus.Failed,
                 "The RAW carries no camera model — the RAW decoder could not read it.", []);
@@ -772,7 +766,7 @@ public sealed partial class SelfTestService(
             }
 
             return new StepOutcome(
-                SelfTestStatus.Succeeded,
+                SelfTestStatus.Passed,
                 $"{bytes.Length} bytes uploaded and read back through pre-signed URLs, " +
                 $"checksum verified by the bucket.", []);
         }
@@ -787,7 +781,7 @@ public sealed partial class SelfTestService(
             }
             catch (Exception exception) when (exception is not OperationCanceledException)
             {
-                LogStepFailed(SelfTestStepKind.StorageRoundTrip, exception);
+                LogStepFailed(SelfTestStepKind.SignedUrl, exception);
             }
         }
     }
@@ -822,7 +816,7 @@ public sealed partial class SelfTestService(
                 cancellationToken: cancellationToken))
             .Where(shooting =>
                 states.TryGetValue(shooting.Id, out ShootingBackupState backupState)
-                && backupState == ShootingBackupState.Backed
+                && backupState == ShootingBackupState.BackedUp
                 && shooting.Id != state.ShootingId
                 && !shooting.Title.StartsWith("__selftest__", StringComparison.Ordinal))
             .ToList();
@@ -872,7 +866,7 @@ public sealed partial class SelfTestService(
         if (verifiable.Count == 0)
         {
             return new StepOutcome(
-                SelfTestStatus.Succeeded,
+                SelfTestStatus.Passed,
                 $"'{chosen.Title}': all {keys.Count} object(s) present. None of them is small enough " +
                 "to fetch back and re-hash here.", []);
         }
@@ -904,7 +898,7 @@ public sealed partial class SelfTestService(
             }
 
             return new StepOutcome(
-                SelfTestStatus.Succeeded,
+                SelfTestStatus.Passed,
                 $"'{chosen.Title}': all {keys.Count} object(s) present, and " +
                 $"'{expected.FileName}{expected.FileExtension}' ({smallest.Value} bytes) still matches " +
                 "its hash.", []);
@@ -920,7 +914,7 @@ public sealed partial class SelfTestService(
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             {
-                LogStepFailed(SelfTestStepKind.BackupConsistency, exception);
+                LogStepFailed(SelfTestStepKind.BackupCheck, exception);
             }
         }
     }
@@ -974,7 +968,7 @@ public sealed partial class SelfTestService(
         }
 
         return new StepOutcome(
-            SelfTestStatus.Succeeded,
+            SelfTestStatus.Passed,
             $"{dumps.Count} dump(s) in the bucket, newest {Path.GetFileName(newest.Key)} " +
             $"({newest.Value.SizeBytes} bytes, {age.TotalHours:0} hours old).", []);
     }

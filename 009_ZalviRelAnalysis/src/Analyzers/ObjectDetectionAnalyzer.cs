@@ -36,7 +36,7 @@ public sealed class ObjectDetectionAnalyzer : IAssetAnalyzer
         _entitlement = entitlement;
     }
 
-    public AssetAnalysisKind Kind => AssetAnalysisKind.ObjectDetection;
+    public AssetAnalysisKind Kind => AssetAnalysisKind.Objects;
 
     /// <summary>The published detection model's key, once <see cref="DetectionModel"/> has resolved one.</summary>
     public string? ModelKey => _model.Descriptor?.Key;

@@ -97,7 +97,7 @@ public sealed partial class SubjectAnalyzer : IAssetAnalyzer
         await _analyses.SetEmbeddingAsync(asset.Id, Embeddings.Pack(embedding), descriptor.Key, cancellationToken);
 
         // An empty answer is still written, so tags from an earlier run do not linger.
-        await _marks.SetTagsAsync(asset.Id, tags, TagSource.Model, cancellationToken);
+        await _marks.SetTagsAsync(asset.Id, tags, TagSource.Subject, cancellationToken);
 
         return true;
     }

@@ -84,7 +84,7 @@ public sealed partial class SubjectModel : IDisposable
             // load on every image.
             _attempted = true;
 
-            var descriptor = await _models.GetModelAsync(ModelTask.SubjectEmbedding, cancellationToken);
+            var descriptor = await _models.GetModelAsync(ModelTask.ZeroShotEmbedding, cancellationToken);
             if (descriptor is null)
             {
                 LogNoModelPublished();

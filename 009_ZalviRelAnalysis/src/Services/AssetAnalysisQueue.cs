@@ -84,7 +84,7 @@ public sealed partial class AssetAnalysisQueue : IAssetAnalysisQueue, IDisposabl
         {
             _queuedTotal++;
             if (_activity is not null && _job == Guid.Empty)
-                _job = _activity.Start(BackgroundJobKind.AssetAnalysis, string.Empty);
+                _job = _activity.Start(BackgroundJobKind.Analysis, string.Empty);
             trackerId = _job;
             total = _queuedTotal;
             done = _doneTotal;

@@ -20,6 +20,10 @@ public static class SelfTestDefaults
 public enum SelfTestStatus
 {
     Passed,
+
+    /// <summary>Passed, with parts that could not be tested named in the step.</summary>
+    Completed,
+
     Failed,
 
     /// <summary>No Studio connection configured — nothing to test.</summary>
