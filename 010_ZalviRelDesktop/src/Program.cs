@@ -38,7 +38,6 @@ using ZalviRel.Interfaces.Repositories;
 using ZalviRel.Interfaces.Repositories.Platform;
 using ZalviRel.Interfaces.Work;
 using ZalviRel.UI;
-using IThumbnailUrlProvider = ZalviRel.UI.Services.IThumbnailUrlProvider;
 using ZalviRel.UI.Services.Hosting;
 using ZalviRel.UI.Services.Jobs;
 using ZalviRel.UI.Services.Platform;

@@ -1,5 +1,5 @@
 using ZalviRel.Core.Enums.Media;
-using ZalviRel.UI.Services;
+using ZalviRel.UI.Services.Hosting;
 
 namespace ZalviRel.Desktop.Media;
 

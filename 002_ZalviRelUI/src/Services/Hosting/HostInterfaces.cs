@@ -1,3 +1,4 @@
+using ZalviRel.Core.Enums.Media;
 using ZalviRel.Core.Enums;
 
 namespace ZalviRel.UI.Services.Hosting;
@@ -58,4 +59,12 @@ public interface IBackgroundHost
     bool StartsAtLogin { get; }
 
     void SetStartAtLogin(bool enabled);
+}
+
+/// <summary>The addresses the window loads a content hash's thumbnail, preview and proxy artifacts from.</summary>
+public interface IThumbnailUrlProvider
+{
+    string GetThumbnailUrl(string contentHash);
+    string GetPreviewUrl(string contentHash);
+    string GetProxyUrl(string contentHash, ProxyArtifact artifact);
 }
