@@ -19,7 +19,7 @@ public static class ShootingFolderFeedback
         IStringLocalizer<Strings> localizer,
         ShootingFolderMoveResult result)
     {
-        if (result.Status == ShootingFolderMoveStatus.Silent)
+        if (result.Status == ShootingFolderMoveStatus.Unchanged)
         {
             return;
         }
@@ -36,7 +36,7 @@ public static class ShootingFolderFeedback
             case ShootingFolderMoveStatus.Moved:
                 toasts.Success(message, title);
                 break;
-            case ShootingFolderMoveStatus.DayTargetOccupied:
+            case ShootingFolderMoveStatus.TargetExists:
                 toasts.Error(message, title);
                 break;
             default:
@@ -45,7 +45,7 @@ public static class ShootingFolderFeedback
         }
         // The project warning is independent of the move status, so it can follow a success toast
         // as a second toast.
-        if (result.ResolveProject is { Status: not BridgeStatus.NotNeeded } bridge)
+        if (result.ResolveProject is { Status: not BridgeStatus.Ok } bridge)
         {
             toasts.Warning(
                 localizer["ShootingFolder_ResolveProjectNotRenamed", bridge.Message ?? bridge.Status.ToString()],

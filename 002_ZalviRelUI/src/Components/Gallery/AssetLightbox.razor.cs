@@ -367,13 +367,26 @@ public partial class AssetLightbox : ComponentBase, IAsyncDisposable
             return "Viewer_RevealNoPath";
         }
 
-        return location == StorageLocation.Archived ? "Viewer_RevealArchived" : null;
+        return location == StorageLocation.Archive ? "Viewer_RevealArchived" : null;
     }
 
     /// <summary>
     /// If the combined path has no directory part, GetDirectoryName returns null and the root
     /// itself is opened.
     /// </summary>
+    /// <summary>The roots the current asset's paths start from: the working root for a working
+    /// copy, otherwise the library roots; null when the working root is not set.</summary>
+    private async Task<IReadOnlyList<string>> ResolveStorageRootsAsync()
+    {
+        if (Current.StorageLocation != StorageLocation.Working)
+        {
+            return await Settings.GetLibraryRootsAsync();
+        }
+
+        var working = await Settings.GetValueAsync("WorkingRoot");
+        return string.IsNullOrWhiteSpace(working) ? null : [working];
+    }
+
     internal static string RevealFolder(string root, string relativePath) =>
         Path.GetDirectoryName(Path.Combine(root, relativePath)) ?? root;
 
@@ -915,7 +928,7 @@ public partial class AssetLightbox : ComponentBase, IAsyncDisposable
         if (CurrentOrigin is { } origin)
         {
             builder.OpenElement(24, "span");
-            builder.AddAttribute(25, "class", "lightbox-origin " + (origin == AssetOriginState.Missing ? "lightbox-origin-alarming" : null));
+            builder.AddAttribute(25, "class", "lightbox-origin " + (origin == AssetOriginState.Lost ? "lightbox-origin-alarming" : null));
             builder.AddAttribute(26, "role", "status");
             builder.OpenComponent<LucideIcon>(27);
             builder.AddComponentParameter(28, "Name", AssetOriginDisplay.Icon(origin));

@@ -131,6 +131,8 @@ public partial class Assets : ComponentBase, IDisposable
         || _filterOnlyClusterBest || _filterTags.Count > 0 || _filterColorLabels.Count > 0
         || !string.IsNullOrWhiteSpace(_filterSearch);
 
+    private int ActiveFilterCount => ActiveChips.Count;
+
     /// <summary>The named chips of the currently active filter.</summary>
     private IReadOnlyList<FilterChip> ActiveChips
     {
@@ -230,7 +232,7 @@ public partial class Assets : ComponentBase, IDisposable
         _typeOptions =
         [
             new SelectOption<AssetMediaType?>(null, L["Filter_AllTypes"]),
-            new SelectOption<AssetMediaType?>(AssetMediaType.Image, L["Assets_TypePhoto"]),
+            new SelectOption<AssetMediaType?>(AssetMediaType.Photo, L["Assets_TypePhoto"]),
             new SelectOption<AssetMediaType?>(AssetMediaType.Video, L["Assets_TypeVideo"]),
             new SelectOption<AssetMediaType?>(AssetMediaType.Audio, L["Assets_TypeAudio"])
         ];
@@ -272,7 +274,7 @@ public partial class Assets : ComponentBase, IDisposable
             .Concat(shootings.Select(shooting => new SelectOption<Guid?>(shooting.Id, ZalviRel.UI.Localization.ShootingDisplay.Label(shooting, L))))
             .ToList();
         _moveShootingOptions = shootings.Select(shooting => new SelectOption<Guid?>(shooting.Id, ZalviRel.UI.Localization.ShootingDisplay.Label(shooting, L))).ToList();
-        _photoShootingIds = shootings.Where(shooting => shooting.Kind == ShootingKind.Store).Select(shooting => shooting.Id).ToHashSet();
+        _photoShootingIds = shootings.Where(shooting => shooting.Kind == ShootingKind.Photo).Select(shooting => shooting.Id).ToHashSet();
 
         (_cameraFacetOptions, _lensFacetOptions, _colorLabelFacetOptions) = await facetsTask;
         _tagFacetOptions = await tagsTask;
@@ -409,7 +411,7 @@ public partial class Assets : ComponentBase, IDisposable
     private void OnCatalogChanged(CatalogArea area)
     {
         // An asset was removed somewhere in the catalog: reload the results.
-        if (area == CatalogArea.AssetRemoved)
+        if (area == CatalogArea.Assets)
         {
             _ = InvokeAsync(async () =>
             {
@@ -419,7 +421,7 @@ public partial class Assets : ComponentBase, IDisposable
         }
 
         // A collection changed — the add menu's targets must be current.
-        if (area == CatalogArea.CollectionsChanged)
+        if (area == CatalogArea.Collections)
         {
             _ = InvokeAsync(async () =>
             {

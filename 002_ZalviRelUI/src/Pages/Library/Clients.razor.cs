@@ -62,6 +62,8 @@ public partial class Clients : ComponentBase, IDisposable
     /// <summary>Status filter: only active clients, only inactive ones, or both.</summary>
     private bool? _activeFilter;
 
+    private bool HasActiveFilter => !string.IsNullOrWhiteSpace(_search) || _activeFilter is not null;
+
     /// <summary>Whether a save is already running, so a double-click cannot commit the record twice.</summary>
     private bool _saving;
 

@@ -108,7 +108,7 @@ public class Collections : ComponentBase, IDisposable
     private string GalleryLink =>
         _editing?.Visibility switch
         {
-            CollectionVisibility.Protected when _editing.AccessCode is { } code => $"g/{code}",
+            CollectionVisibility.Code when _editing.AccessCode is { } code => $"g/{code}",
             CollectionVisibility.Public when _editing.Slug is { Length: > 0 } slug => $"p/{slug}",
             _ => null,
         } is { } path
@@ -195,7 +195,7 @@ public class Collections : ComponentBase, IDisposable
     private static BadgeVariant VisibilityBadgeVariant(CollectionVisibility visibility) => visibility switch
     {
         CollectionVisibility.Private => BadgeVariant.Secondary,
-        CollectionVisibility.Protected => BadgeVariant.Outline,
+        CollectionVisibility.Code => BadgeVariant.Outline,
         CollectionVisibility.Public => BadgeVariant.Default,
         _ => BadgeVariant.Secondary,
     };
@@ -769,7 +769,7 @@ public class Collections : ComponentBase, IDisposable
     {
         // Reloading is skipped while a form is open, so a change made elsewhere does not alter the
         // list being used to validate the slug.
-        if (area == CatalogArea.CollectionData && _editing == null)
+        if (area == CatalogArea.Collections && _editing == null)
         {
             // The event can arrive from another client's context, so the reload runs through the
             // renderer's dispatcher.
@@ -1039,7 +1039,7 @@ public class Collections : ComponentBase, IDisposable
             builder.CloseElement();
         }
 
-        if (editing.Visibility == CollectionVisibility.Protected)
+        if (editing.Visibility == CollectionVisibility.Code)
         {
             builder.OpenElement(74, "div");
             builder.AddAttribute(75, "class", "form-field");
@@ -1150,7 +1150,7 @@ public class Collections : ComponentBase, IDisposable
                 RenderIcon(builder, 140, "copy", L["Action_Copy"]);
                 builder.CloseElement();
                 builder.CloseElement();
-                if (editing.Visibility == CollectionVisibility.Protected)
+                if (editing.Visibility == CollectionVisibility.Code)
                 {
                     builder.OpenElement(141, "p");
                     builder.AddAttribute(142, "class", "form-hint");

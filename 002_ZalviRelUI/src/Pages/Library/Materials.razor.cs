@@ -126,8 +126,8 @@ public partial class Materials : ComponentBase, IDisposable
     {
         // AlreadyInLibrary counts as added, so picking files that are already present still shows
         // the success toast.
-        int added = results.Count(result => result.Status is MaterialAddStatus.Added or MaterialAddStatus.AlreadyInLibrary);
-        int unsupported = results.Count(result => result.Status == MaterialAddStatus.Unsupported);
+        int added = results.Count(result => result.Status is MaterialAddStatus.Added or MaterialAddStatus.AlreadyThere);
+        int unsupported = results.Count(result => result.Status == MaterialAddStatus.WrongKind);
         int wrongKind = results.Count(result => result.Status == MaterialAddStatus.WrongKind);
 
         if (results.Any(result => result.Status == MaterialAddStatus.NoCloud))

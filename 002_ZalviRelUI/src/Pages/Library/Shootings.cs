@@ -77,6 +77,10 @@ public partial class Shootings : ComponentBase, IDisposable
     private void OpenDetail(Shooting shooting) =>
         Navigation.NavigateTo($"shootings/{shooting.Id}");
 
+    /// <summary>The backup states the list can be filtered by; a shooting without assets has none.</summary>
+    private static readonly ShootingBackupState[] FilterableBackupStates =
+        [ShootingBackupState.NeverBackedUp, ShootingBackupState.Pending, ShootingBackupState.BackedUp];
+
     protected override async Task OnInitializedAsync()
     {
         Notifier.Changed += OnCatalogChanged;
@@ -220,8 +224,8 @@ public partial class Shootings : ComponentBase, IDisposable
 
     private string PlaceName(CopyPlaceSummary place) => place.Kind switch
     {
-        AssetCopyKind.Cloud => L["Copies_CloudStorage"],
-        AssetCopyKind.Drive => L["Drive_CardTitle"],
+        AssetCopyKind.Bucket => L["Copies_CloudStorage"],
+        AssetCopyKind.GoogleDrive => L["Drive_CardTitle"],
         _ => _placeNames.GetValueOrDefault(place.TargetId) ?? place.TargetId.ToString()[..8],
     };
 
@@ -241,14 +245,14 @@ public partial class Shootings : ComponentBase, IDisposable
 
         // Only archive targets have a last-seen time, because LoadPlaceNamesAsync fills
         // _driveLastSeen from archive targets alone.
-        if (place.Kind == AssetCopyKind.Archive && _driveLastSeen.TryGetValue(place.TargetId, out var seen))
+        if (place.Kind == AssetCopyKind.ArchiveDrive && _driveLastSeen.TryGetValue(place.TargetId, out var seen))
         {
             yield return L["Archive_LastSeenFormat", DateLabel(seen)].Value;
         }
 
         // A directory copy counts as within reach only when it belongs to this installation. Every
         // other directory is flagged.
-        if (place.Kind == AssetCopyKind.Directory && place.TargetId != HostIdentity.InstallationId)
+        if (place.Kind == AssetCopyKind.Library && place.TargetId != HostIdentity.InstallationId)
         {
             yield return L["Copies_OutOfReach"].Value;
         }
@@ -401,7 +405,7 @@ public partial class Shootings : ComponentBase, IDisposable
         // While the editor is open, catalogue changes are ignored, so a reload does not refresh
         // the list under an edit in progress. Changes to areas other than the library are ignored
         // too.
-        if (area == CatalogArea.Library && _editing is null)
+        if (area == CatalogArea.Shootings && _editing is null)
         {
             // The notifier may raise this event outside the renderer's context, so the reload is
             // marshalled through InvokeAsync. The returned task is discarded on purpose.
@@ -817,9 +821,9 @@ public partial class Shootings : ComponentBase, IDisposable
         columns.AddComponentParameter(262, "CellTemplate", (RenderFragment<Shooting>)(shooting => cell =>
         {
             var backup = _backupStates.GetValueOrDefault(shooting.Id);
-            // None shows a dash. Partial and Complete get muted badges, and every other state
+            // NoAssets shows a dash. Pending and BackedUp get muted badges, and every other state
             // falls through to the destructive variant.
-            if (backup == ShootingBackupState.None)
+            if (backup == ShootingBackupState.NoAssets)
             {
                 cell.AddMarkupContent(263, "—");
             }
@@ -829,8 +833,8 @@ public partial class Shootings : ComponentBase, IDisposable
                 // Any new backup state shows as destructive until it gets its own case here.
                 cell.AddComponentParameter(265, "Variant", backup switch
                 {
-                    ShootingBackupState.Partial => BadgeVariant.Outline,
-                    ShootingBackupState.Complete => BadgeVariant.Secondary,
+                    ShootingBackupState.Pending => BadgeVariant.Outline,
+                    ShootingBackupState.BackedUp => BadgeVariant.Secondary,
                     _ => BadgeVariant.Destructive,
                 });
                 cell.AddAttribute(266, "ChildContent", (RenderFragment)(content =>
@@ -913,7 +917,7 @@ public partial class Shootings : ComponentBase, IDisposable
             cell.CloseElement();
 
             // Inbox shootings get no delete button in the list.
-            if (shooting.Kind != ShootingKind.Inbox)
+            if (shooting.Kind != ShootingKind.Unsorted)
             {
                 cell.OpenElement(315, "button");
                 cell.AddAttribute(316, "class", "icon-button");
