@@ -20,6 +20,7 @@ using ZalviRel.Devices.Drives;
 using ZalviRel.Diagnostics;
 using ZalviRel.Devices.Watchers;
 using ZalviRel.Identity;
+using ZalviRel.Ingest.Folders;
 using ZalviRel.Ingest.Import;
 using ZalviRel.Interfaces.Analysis;
 using ZalviRel.Interfaces.Archive;
@@ -110,6 +111,8 @@ public static class Program
 
         // The media, device and ingest classes no Add* covers.
         services.AddSingleton<IContentHasher, XxHash128ContentHasher>();
+        services.AddScoped<IShootingFolderService, ShootingFolderService>();
+        services.AddSingleton<IAssetMoveRunner, AssetMoveRunner>();
         services.AddSingleton<IArchiveDriveScanner, ArchiveDriveScanner>();
         services.AddSingleton<IRemovableDeviceWatcher, PollingRemovableDeviceWatcher>();
         services.AddScoped<IThumbnailService, ThumbnailService>();

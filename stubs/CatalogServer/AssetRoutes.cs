@@ -320,8 +320,9 @@ public static class AssetRoutes
         if (Number("focalLengthMax") is { } focalMax) assets = assets.Where(asset => asset.FocalLengthMm <= focalMax);
         if (Date("dateTakenFrom") is { } from) assets = assets.Where(asset => (asset.DateTaken ?? asset.Created) >= from);
         if (Date("dateTakenTo") is { } to) assets = assets.Where(asset => (asset.DateTaken ?? asset.Created) < to);
-        if (One("unassigned") is { } unassigned) assets = assets.Where(asset => (asset.ShootingId is null) == bool.Parse(unassigned));
-        if (Number("minRating") is { } minRating) assets = assets.Where(asset => asset.Rating >= minRating);
+        if (One("unassigned") == "true") assets = assets.Where(asset => asset.ShootingId is null);
+        // A minimum of 0 is "any rating", unrated assets included.
+        if (Number("minRating") is { } minRating and > 0) assets = assets.Where(asset => asset.Rating >= minRating);
         if (Number("maxSharpnessScore") is { } maxSharpness) assets = assets.Where(asset => asset.SharpnessScore <= maxSharpness);
         if (One("onlyClusterBest") == "true") assets = assets.Where(asset => asset.DuplicateClusterId is null || asset.IsSuggestedBestInCluster);
         foreach (var tag in All("tagNames")) assets = assets.Where(asset => asset.AssetTags.Any(link => string.Equals(link.Tag.Name, tag, StringComparison.OrdinalIgnoreCase)));

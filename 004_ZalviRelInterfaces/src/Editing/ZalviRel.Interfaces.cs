@@ -91,6 +91,8 @@ namespace ZalviRel.Interfaces.Editing
     public interface IDaVinciResolveBridge
     {
         Task<BridgeResult> EnsureProjectAsync(BridgeRequest request, CancellationToken cancellationToken = default);
+        /// <summary>Puts a Resolve project on a new name, as its shooting's folder was renamed.</summary>
+        Task<BridgeResult> RenameProjectAsync(string oldName, string newName, CancellationToken cancellationToken = default);
     }
 }
 namespace ZalviRel.Interfaces.Editing

@@ -66,7 +66,7 @@ public sealed class ShootingFolderService(
         // Ordinal on purpose: a case-only difference still counts as a rename.
         if (string.Equals(currentFolder, targetFolder, StringComparison.Ordinal))
         {
-            return new ShootingFolderMoveResult(ShootingFolderMoveStatus.NothingToMove, currentFolder);
+            return new ShootingFolderMoveResult(ShootingFolderMoveStatus.Unchanged, currentFolder);
         }
 
         var libraryRoot = await settings.GetValueAsync("LibraryRoot", cancellationToken)
@@ -95,7 +95,7 @@ public sealed class ShootingFolderService(
         // stay unchanged.
         if (!sourceExists && !targetExists)
         {
-            return new ShootingFolderMoveResult(ShootingFolderMoveStatus.NothingToMove, currentFolder);
+            return new ShootingFolderMoveResult(ShootingFolderMoveStatus.Unchanged, currentFolder);
         }
 
         var oldName = IOPath.GetFileName(sourcePath);
@@ -109,7 +109,7 @@ public sealed class ShootingFolderService(
                 targetExists &&
                 string.Equals(sourcePath, targetPath, StringComparison.OrdinalIgnoreCase);
             // A different folder already owns the target name; merging into it is never attempted.
-            if (targetExists && !sameFolderCaseChange) return new(ShootingFolderMoveStatus.ConflictingFolder, currentFolder);
+            if (targetExists && !sameFolderCaseChange) return new(ShootingFolderMoveStatus.TargetExists, currentFolder);
             try
             {
                 // The parent of the target may not exist yet when the pattern nests folders.
@@ -133,7 +133,7 @@ public sealed class ShootingFolderService(
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             {
-                return new ShootingFolderMoveResult(ShootingFolderMoveStatus.MoveFailed, currentFolder);
+                return new ShootingFolderMoveResult(ShootingFolderMoveStatus.Failed, currentFolder);
             }
 
             // Runs only after a fresh move, so a resumed move does not rename these files a second
@@ -149,7 +149,7 @@ public sealed class ShootingFolderService(
         BridgeResult? project = null;
         // Skipped on resume because the earlier attempt may already have renamed the project.
         // Skipped when the last folder segments match, because then only a parent folder changed.
-        if (!resuming && resolve is not null && shooting.Kind == ShootingKind.Footage
+        if (!resuming && resolve is not null && shooting.Kind == ShootingKind.Video
             && !string.Equals(oldName, newName, StringComparison.Ordinal))
         {
             project = await resolve.RenameProjectAsync(oldName, newName, cancellationToken);
@@ -159,7 +159,7 @@ public sealed class ShootingFolderService(
     }
 
     /// <summary>
-    /// Runs the single move for each selected shooting in turn. NothingToMove is counted nowhere,
+    /// Runs the single move for each selected shooting in turn. Unchanged is counted nowhere,
     /// and every other status is tallied as refused under its own key.
     /// </summary>
     public async Task<ShootingFolderBatchResult> MoveManyToCurrentNamesAsync(
@@ -174,7 +174,7 @@ public sealed class ShootingFolderService(
         foreach (var shooting in selected)
         {
             var result = await MoveToCurrentNameAsync(shooting.Id, cancellationToken);
-            if (result.Status is ShootingFolderMoveStatus.NothingToMove)
+            if (result.Status is ShootingFolderMoveStatus.Unchanged)
             {
                 continue;
             }
@@ -206,28 +206,23 @@ public sealed class ShootingFolderService(
         // Assets with no stored path do not block the move.
         if (shootingAssets.Any(asset => asset.RelativePath is not null && !asset.RelativePath.StartsWith(prefix, StringComparison.Ordinal)))
         {
-            return ShootingFolderMoveStatus.Inconsistent;
+            return ShootingFolderMoveStatus.MixedFolders;
         }
 
         // The shooting is being edited, or its Lightroom catalog is open.
         if (editingLockOwner is not null)
         {
-            return ShootingFolderMoveStatus.EditingLockActive;
+            return ShootingFolderMoveStatus.ShootingInEditing;
         }
 
         if (LightroomCatalogFolder.IsOpen(currentFolderPath))
         {
-            return ShootingFolderMoveStatus.CatalogOpen;
-        }
-
-        if (shootingAssets.Any(asset => asset.StorageLocation == StorageLocation.Importing))
-        {
-            return ShootingFolderMoveStatus.Importing;
+            return ShootingFolderMoveStatus.LightroomCatalogOpen;
         }
 
         if (shootingAssets.Any(asset => asset.StorageLocation == StorageLocation.Working))
         {
-            return ShootingFolderMoveStatus.WorkingFilePresent;
+            return ShootingFolderMoveStatus.WorkingCopiesStaged;
         }
 
         // Another machine that holds the shooting's media would lose track of it.
@@ -235,7 +230,7 @@ public sealed class ShootingFolderService(
         // Entries for this machine are ignored; any other host holding the shooting blocks the
         // move.
         return presence.Any(entry => !HostIdentity.IsThisMachine(entry.HostId))
-            ? ShootingFolderMoveStatus.PresentOnOtherMachine
+            ? ShootingFolderMoveStatus.OtherHostsHoldFiles
             : null;
     }
 
@@ -291,8 +286,8 @@ public sealed class ShootingFolderService(
         // still importing are skipped anyway when files move, so they do not cause one to be
         // created.
         Destination? sibling = batch.Any(asset =>
-            BelongsToSibling(asset) && (!moveFiles || asset.StorageLocation != StorageLocation.Importing))
-                ? await Prepare(await ShootingSiblings.EnsureAsync(shootings, target, ShootingKind.Footage, cancellationToken))
+            BelongsToSibling(asset) && (!moveFiles || asset.StorageLocation != StorageLocation.Working))
+                ? await Prepare(await ShootingSiblings.EnsureAsync(shootings, target, ShootingKind.Video, cancellationToken))
                 : null;
         Destination[] destinations = sibling is null ? [chosen] : [chosen, sibling];
 
@@ -318,7 +313,7 @@ public sealed class ShootingFolderService(
             {
                 // Destination null means a sibling-kind asset whose sibling was never prepared,
                 // which can only be an importing asset while moving files.
-                if (destination is null || (moveFiles && asset.StorageLocation == StorageLocation.Importing))
+                if (destination is null || (moveFiles && asset.StorageLocation == StorageLocation.Working))
                 {
                     skipped.Add($"{name}: staged in the working directory — finish editing first.");
                 }

@@ -11,14 +11,13 @@ namespace ZalviRel.Ingest.Shootings;
 internal static class ShootingSiblings
 {
     /// <summary>
-    /// The kind of shooting an asset belongs to. An asset of a known media type that
-    /// is filed under a video shooting belongs in an image shooting; otherwise the
-    /// target's kind stands.
+    /// The kind of shooting an asset belongs to. A photo filed under a video shooting
+    /// belongs in a photo shooting; otherwise the target's kind stands.
     /// </summary>
     public static ShootingKind KindFor(ShootingKind target, AssetMediaType mediaType)
     {
-        if (target == ShootingKind.Video && mediaType != AssetMediaType.Unknown)
-            return ShootingKind.Image;
+        if (target == ShootingKind.Video && mediaType == AssetMediaType.Photo)
+            return ShootingKind.Photo;
 
         return target;
     }
@@ -38,9 +37,9 @@ internal static class ShootingSiblings
         ArgumentNullException.ThrowIfNull(shootings);
         ArgumentNullException.ThrowIfNull(origin);
 
-        // An archive is returned as is even when the kind differs, so an archive shooting is never
+        // The unsorted catch-all is returned as is even when the kind differs, so it is never
         // split into siblings.
-        if (origin.Kind == ShootingKind.Archive || origin.Kind == kind)
+        if (origin.Kind == ShootingKind.Unsorted || origin.Kind == kind)
             return origin;
 
         // A shooting without its own client takes its project's client, so a sibling that inherits
