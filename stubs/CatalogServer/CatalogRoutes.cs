@@ -88,9 +88,9 @@ public static class CatalogRoutes
         api.MapDelete("clients/{id:guid}/purge", (Guid id) => s.Run(() => s.Purge(s.Get(s.Clients, id)), CatalogArea.Clients, CatalogArea.Projects, CatalogArea.Shootings, CatalogArea.Assets));
 
         // --- projects -----------------------------------------------------------------------
-        api.MapGet("projects", () => s.Run(() => s.LiveRows(s.Projects).OrderBy(project => project.Title, StringComparer.CurrentCultureIgnoreCase).ToList()));
+        api.MapGet("projects", () => s.Run(() => s.LiveRows(s.Projects).Select(project => Join(s, project)).OrderBy(project => project.Title, StringComparer.CurrentCultureIgnoreCase).ToList()));
         api.MapGet("projects/count", () => s.Run(() => s.Projects.Values.Count(Live)));
-        api.MapGet("projects/{id:guid}", (Guid id) => s.Run(() => s.GetLive(s.Projects, id)));
+        api.MapGet("projects/{id:guid}", (Guid id) => s.Run(() => s.GetLive(s.Projects, id) is { } project ? Join(s, project) : null));
         api.MapGet("projects/deleted", () => s.Run(() => s.DeletedRows(s.Projects)));
         api.MapPost("projects", ([FromBody] Project project) => s.Run(() => Refs(s, project.ClientId, null) ?? s.Add(s.Projects, Bare(project)), CatalogArea.Projects));
         api.MapPut("projects/{id:guid}", (Guid id, [FromBody] Project project) => s.Run(() => Refs(s, project.ClientId, null) ?? s.Replace(s.Projects, id, Bare(project)), CatalogArea.Projects));
@@ -212,9 +212,18 @@ public static class CatalogRoutes
     private static List<Shooting> Shootings(Store s, IEnumerable<Shooting> shootings) =>
         shootings.Select(shooting => Decorate(s, shooting)).OrderByDescending(shooting => shooting.ProductionDate ?? shooting.Created).ThenBy(shooting => shooting.Title).ToList();
 
+    /// <summary>Reads answer with the client a project belongs to, as the client strips it before it sends.</summary>
+    private static Project Join(Store s, Project project)
+    {
+        project.Client = project.ClientId is { } clientId ? s.GetLive(s.Clients, clientId) : null;
+        return project;
+    }
+
     /// <summary>The last backup times are not stored on the shooting: they are read from its assets' copies.</summary>
     private static Shooting Decorate(Store s, Shooting shooting)
     {
+        shooting.Client = shooting.ClientId is { } clientId ? s.GetLive(s.Clients, clientId) : null;
+        shooting.Project = shooting.ProjectId is { } projectId && s.GetLive(s.Projects, projectId) is { } project ? Join(s, project) : null;
         var assets = s.Assets.Values.Where(asset => asset.ShootingId == shooting.Id).Select(asset => asset.Id).ToHashSet();
         var copies = s.Copies.Where(copy => assets.Contains(copy.AssetId) && BackupKinds.Contains(copy.Kind)).ToList();
         shooting.LastBackupAt = copies.Count == 0 ? null : copies.Max(copy => copy.VerifiedAt);
