@@ -11,13 +11,13 @@ namespace ZalviRel.Ingest.Shootings;
 internal static class ShootingSiblings
 {
     /// <summary>
-    /// The kind of shooting an asset belongs to. A photo filed under a video shooting
-    /// belongs in a photo shooting; otherwise the target's kind stands.
+    /// The kind of shooting an asset belongs to. Video or audio filed under a photo shooting
+    /// belongs in a video shooting; otherwise the target's kind stands.
     /// </summary>
     public static ShootingKind KindFor(ShootingKind target, AssetMediaType mediaType)
     {
-        if (target == ShootingKind.Video && mediaType == AssetMediaType.Photo)
-            return ShootingKind.Photo;
+        if (target == ShootingKind.Photo && mediaType != AssetMediaType.Photo)
+            return ShootingKind.Video;
 
         return target;
     }
