@@ -113,6 +113,8 @@ public static class Program
         services.AddSingleton<IContentHasher, XxHash128ContentHasher>();
         services.AddScoped<IShootingFolderService, ShootingFolderService>();
         services.AddSingleton<IAssetMoveRunner, AssetMoveRunner>();
+        services.AddScoped<IIngestService, IngestService>();
+        services.AddSingleton<IIngestRunner, IngestRunner>();
         services.AddSingleton<IArchiveDriveScanner, ArchiveDriveScanner>();
         services.AddSingleton<IRemovableDeviceWatcher, PollingRemovableDeviceWatcher>();
         services.AddScoped<IThumbnailService, ThumbnailService>();

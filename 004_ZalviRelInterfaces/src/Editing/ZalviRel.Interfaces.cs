@@ -147,11 +147,13 @@ namespace ZalviRel.Interfaces.Ingest
 {
     public interface IIngestService
     {
-        Task<Core.Ingest.Scan.IngestScanResult> ScanAsync(string sourceRoot, IProgress<Core.Ingest.IngestProgress>? progress = null, IIngestScanObserver? observer = null, CancellationToken cancellationToken = default);
+        Task<Core.Ingest.Scan.IngestScanResult> ScanAsync(string sourceRoot, IProgress<Core.Ingest.IngestProgress>? progress = null, IIngestScanObserver? observer = null, bool offline = false, CancellationToken cancellationToken = default);
         /// <summary>
         /// With the default of false, source files are copied and left on the card or drive.
         /// </summary>
-        Task<Core.Ingest.IngestResult> ImportAsync(Core.Ingest.Scan.IngestScanResult scan, Guid shootingId, bool moveSourceFiles = false, IProgress<Core.Ingest.IngestProgress>? progress = null, CancellationToken cancellationToken = default);
+        Task<Core.Ingest.IngestResult> ImportAsync(Core.Ingest.Scan.IngestScanResult scan, Guid shootingId, bool moveSourceFiles = false, bool queueAnalysis = true, IProgress<Core.Ingest.IngestProgress>? progress = null, CancellationToken cancellationToken = default);
+        /// <summary>Copies the new files into a batch of the offline folder; nothing enters the catalog.</summary>
+        Task<Core.Ingest.IngestResult> CopyOfflineAsync(Core.Ingest.Scan.IngestScanResult scan, IProgress<Core.Ingest.IngestProgress>? progress = null, CancellationToken cancellationToken = default);
     }
 }
 namespace ZalviRel.Interfaces.Media

@@ -11,6 +11,12 @@ public static class IngestDefaults
     public static IReadOnlySet<AssetMediaType> ImportedMediaTypes { get; } =
         new HashSet<AssetMediaType> { AssetMediaType.Photo, AssetMediaType.Video, AssetMediaType.Audio };
 
+    /// <summary>Folders of system and camera housekeeping that a scan never walks into.</summary>
+    public static IReadOnlySet<string> JunkDirectoryNames { get; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+    {
+        "System Volume Information", "$RECYCLE.BIN", ".Trashes", ".Trash", ".Spotlight-V100", ".fseventsd", ".TemporaryItems", "@eaDir", "lost+found"
+    };
+
     /// <summary>
     /// The library folder under the OS Pictures folder, falling back to local application data
     /// and then to the application's base directory.

@@ -163,8 +163,8 @@ public sealed partial class IngestRunner : IIngestRunner, IDisposable
 	  // skipped through the null-conditional.
 	  var job = activity?.Start(
 		run.ShootingId is null
-		  ? BackgroundJobKind.Offload
-		  : BackgroundJobKind.Ingest,
+		  ? BackgroundJobKind.OfflineCopy
+		  : BackgroundJobKind.Import,
 		run.SourceName) ?? Guid.Empty;
 
 	  try
@@ -262,7 +262,7 @@ public sealed partial class IngestRunner : IIngestRunner, IDisposable
 			value.ProcessedFiles,
 			value.TotalFiles,
 			value.CurrentFileName,
-			new(value.ProcessedBytes, value.TotalBytes, TransferDirection.Download));
+			new(value.ProcessedBytes, value.TotalBytes, TransferDirection.Down));
 		  _runner.Changed?.Invoke();
 		}
 	}

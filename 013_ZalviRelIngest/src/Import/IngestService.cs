@@ -464,7 +464,7 @@ public sealed partial class IngestService : IIngestService
                 {
                     // A bin entry without an asset id stands for content deleted outright; one
                     // with an id is still in the trash.
-                    returning.Add(content.ContentHash, content.AssetId is null ? ReturningKind.Deleted : ReturningKind.Trashed);
+                    returning.Add(content.ContentHash, content.AssetId is null ? ReturningKind.Purged : ReturningKind.InBin);
                 }
             }
 
@@ -615,7 +615,7 @@ public sealed partial class IngestService : IIngestService
                         break;
                     }
 
-                    yield return new IngestSourceFile(file.FullName, file.Name, file.Length, kind, HasSidecar: MediaSidecars.FindAll(file.FullName).Count > 0);
+                    yield return new IngestSourceFile(file.FullName, file.Name, file.Length, kind, HasSidecars: MediaSidecars.FindAll(file.FullName).Count > 0);
                     break;
                 }
             }
@@ -710,7 +710,7 @@ public sealed partial class IngestService : IIngestService
             await _analyses.SetCaptureMetadataAsync(asset.Id, metadata, cancellationToken);
             if (metadata.Keywords.Count > 0)
             {
-                await _marks.SetTagsAsync(asset.Id, metadata.Keywords, TagSource.SidecarXmp, cancellationToken);
+                await _marks.SetTagsAsync(asset.Id, metadata.Keywords, TagSource.Sidecar, cancellationToken);
             }
         }
         catch (Exception error) when (error is not OperationCanceledException)
@@ -845,7 +845,7 @@ public sealed partial class IngestService : IIngestService
         onRegistered?.Invoke();
         if (metadata.Keywords.Count > 0)
         {
-            await _marks.SetTagsAsync(asset.Id, metadata.Keywords, TagSource.SidecarXmp, cancellationToken);
+            await _marks.SetTagsAsync(asset.Id, metadata.Keywords, TagSource.Sidecar, cancellationToken);
         }
 
         return asset;

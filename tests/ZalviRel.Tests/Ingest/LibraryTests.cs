@@ -1,4 +1,6 @@
+using ImageMagick;
 using ZalviRel.Core.Enums;
+using ZalviRel.Core.Ingest;
 using ZalviRel.Core.Models.Assets;
 using ZalviRel.Core.Models.Shootings;
 using ZalviRel.Interfaces.Ingest;
@@ -55,5 +57,44 @@ public class LibraryTests(StandIn standIn)
             Assert.Equal(asset.FileName, await File.ReadAllTextAsync(Path.Combine(Library, asset.RelativePath!)));
         }
         Assert.False(File.Exists(Path.Combine(Library, "probe", "photo.jpg")));
+    }
+
+    [Fact]
+    public async Task ACardIsScannedAndImportedAndASecondScanKnowsItsFiles()
+    {
+        await standIn.Get<ISettingsRepository>().SetValueAsync("LibraryRoot", Library);
+        var card = Directory.CreateTempSubdirectory("zalvirel-card-").FullName;
+        Directory.CreateDirectory(Path.Combine(card, "DCIM", "100CANON"));
+        using (var image = new MagickImage(MagickColors.Orange, 64, 48))
+        {
+            image.Write(Path.Combine(card, "DCIM", "100CANON", "IMG_0001.JPG"));
+        }
+        await File.WriteAllTextAsync(Path.Combine(card, "DCIM", "100CANON", "IMG_0001.xmp"), "<x:xmpmeta xmlns:x=\"adobe:ns:meta/\"/>");
+        await File.WriteAllBytesAsync(Path.Combine(card, "DCIM", "100CANON", "MVI_0002.MP4"), [1, 2, 3]);
+        var shooting = new Shooting { Title = "Karte", ProductionDate = new DateTime(2026, 7, 1) };
+        await standIn.Get<IShootingRepository>().AddAsync(shooting);
+
+        var ingest = standIn.Get<IIngestService>();
+        var scan = await ingest.ScanAsync(card);
+        Assert.Equal((2, 0, 1), (scan.NewCount, scan.KnownCount, scan.WithSidecarsCount));
+
+        var runner = standIn.Get<IIngestRunner>();
+        var ended = new TaskCompletionSource();
+        runner.Changed += () => { if (runner.LastResult is not null || runner.Failure is not null) ended.TrySetResult(); };
+        Assert.True(runner.TryStart(scan, shooting.Id, "Karte"));
+        await ended.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Null(runner.Failure);
+        Assert.Equal(2, runner.LastResult.ImportedCount);
+        var imported = runner.LastResult.Items.ToDictionary(item => item.File.FileName, item => item.TargetPath);
+        Assert.True(File.Exists(imported["IMG_0001.JPG"]));
+        Assert.True(File.Exists(Path.ChangeExtension(imported["IMG_0001.JPG"], ".xmp")));
+        Assert.True(File.Exists(Path.Combine(card, "DCIM", "100CANON", "IMG_0001.JPG")));
+        Assert.Equal(2, runner.LastResult.ShootingIds.Count);
+        var video = (await standIn.Get<IShootingRepository>().GetByIdAsync(runner.LastResult.ShootingIds.Single(id => id != shooting.Id)))!;
+        Assert.Equal(ShootingKind.Video, video.Kind);
+
+        var again = await ingest.ScanAsync(card);
+        Assert.Equal((0, 2), (again.NewCount, again.KnownCount));
     }
 }
