@@ -6,7 +6,9 @@ namespace ZalviRel.UI.Localization;
 /// <summary>The icon that stands for an asset's kind of media where no picture of it is shown.</summary>
 public static class MediaTypeIcon
 {
-    public static string For(Asset asset) => AssetKind.Of(asset) switch
+    public static string For(Asset asset) => For(AssetKind.Of(asset));
+
+    public static string For(AssetMediaType mediaType) => mediaType switch
     {
         AssetMediaType.Video => "video",
         AssetMediaType.Audio => "music",

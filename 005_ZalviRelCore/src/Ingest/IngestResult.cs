@@ -15,6 +15,9 @@ public sealed class IngestResult
     /// <summary>Every shooting the run filed into: the chosen one and any it was routed on to.</summary>
     public IReadOnlyList<Guid> ShootingIds { get; init; } = [];
 
+    /// <summary>Sidecars of files the library already held, copied beside their library copy.</summary>
+    public int SidecarsAdopted { get; init; }
+
     /// <summary>
     /// Each count re-scans Items on every access. Items with any other status fall into none of the
     /// three totals.

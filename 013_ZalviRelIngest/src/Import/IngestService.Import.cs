@@ -28,7 +28,7 @@ public sealed partial class IngestService
 
         // Content the library already holds only brings its sidecars; content still in the bin
         // stays there.
-        await AdoptSidecarsForKnownAsync(scan, await _settings.GetLibraryRootsAsync(cancellationToken), moveSourceFiles, cancellationToken);
+        int sidecarsAdopted = await AdoptSidecarsForKnownAsync(scan, await _settings.GetLibraryRootsAsync(cancellationToken), moveSourceFiles, cancellationToken);
         List<IngestItemResult> results = [.. scan.Items
             .Where(item => item.IsKnown || item.Returning == ReturningKind.InBin)
             .Select(item => new IngestItemResult(item.File, IngestItemStatus.SkippedKnown, null!, null!))];
@@ -103,6 +103,7 @@ public sealed partial class IngestService
         {
             Items = results,
             Cancelled = cancelled,
+            SidecarsAdopted = sidecarsAdopted,
             ShootingIds = [.. targets.Values.Select(target => target.Shooting.Id).Distinct()]
         };
 

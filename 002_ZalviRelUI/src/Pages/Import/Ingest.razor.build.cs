@@ -167,8 +167,8 @@ public partial class Ingest
         }
         try
         {
-            var result = await Looks.RenderAsync(shootingId);
-            if (result.Status == LightroomLooksStatus.ConfirmationRequired)
+            var result = await Looks.RenderAsync(shootingId, false);
+            if (result.Status == LightroomLooksStatus.OtherCatalogOpen)
             {
                 var confirmed = await Dialogs.ConfirmAsync(
                     L["Ingest_LooksSwitchTitle"].Value,
@@ -198,8 +198,8 @@ public partial class Ingest
             _looksNotice = result.Status switch
             {
                 LightroomLooksStatus.NotInstalled or
-                LightroomLooksStatus.SelectionChanged or
-                LightroomLooksStatus.CatalogNeverOpened => LooksNotice.NeedsLightroom,
+                LightroomLooksStatus.PluginOutdated or
+                LightroomLooksStatus.NoTemplate => LooksNotice.NeedsLightroom,
                 LightroomLooksStatus.DidNotStart => LooksNotice.DidNotStart,
                 _ => LooksNotice.None
             };

@@ -15,11 +15,11 @@ public partial class Ingest
     private async Task LoadShootingOptionsAsync()
     {
         var shootings = await ShootingRepository.GetAllAsync();
-        // Mixed shootings lead; within a group the newest comes first, then by label.
+        // Photo shootings lead; within a group the newest comes first, then by label.
         _shootingOptions =
         [
             .. shootings
-                .OrderByDescending(shooting => shooting.Kind == ShootingKind.Mixed)
+                .OrderByDescending(shooting => shooting.Kind == ShootingKind.Photo)
                 .ThenByDescending(shooting => shooting.ProductionDate ?? DateTime.MinValue)
                 .ThenBy(shooting => ShootingDisplay.Label(shooting, L))
                 .Select(shooting => new SelectOption<Guid?>(shooting.Id, ShootingDisplay.Label(shooting, L)))
