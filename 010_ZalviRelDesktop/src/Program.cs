@@ -21,6 +21,7 @@ using ZalviRel.Diagnostics;
 using ZalviRel.Devices.Watchers;
 using ZalviRel.Identity;
 using ZalviRel.Ingest.Folders;
+using ZalviRel.Storage;
 using ZalviRel.Ingest.Import;
 using ZalviRel.Interfaces.Analysis;
 using ZalviRel.Interfaces.Archive;
@@ -99,9 +100,11 @@ public static class Program
         services.AddSingleton<ICatalogNotifier, CatalogNotifier>();
 
         services.AddCatalogClient(configuration);
+        services.AddStorage();
         services.AddManagedStorage();
 
         services.AddDiagnostics();
+        services.AddSelfTest();
         services.AddScoped<ServerConnection>();
         services.AddScoped<ISystemInfoProvider, RemoteSystemInfoProvider>();
         services.AddScoped<IServerUpdateService, RemoteServerUpdateService>();
@@ -203,6 +206,7 @@ public static class Program
         services.GetRequiredService<IRemovableDeviceWatcher>().Start();
         services.GetRequiredService<MediaCacheSweeper>();
         services.GetRequiredService<CatalogEventReceiver>().Start();
+        services.StartBackupQueue();
     }
 
     private static SupabaseOptions IdentityOptions(IConfiguration configuration) =>

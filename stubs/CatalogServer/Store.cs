@@ -196,10 +196,10 @@ public sealed class Store
         return NoContent;
     }
 
-    /// <summary>Removes a deleted row and what goes with it for good; answers the assets removed.</summary>
+    /// <summary>Removes a row, deleted or live, and what goes with it for good; answers the assets removed.</summary>
     public object Purge(BaseType? root)
     {
-        if (root is not ISoftDeletable { DeletedAt: not null }) return Results.NotFound();
+        if (root is null) return Results.NotFound();
         var tree = Tree(root);
         var shootings = tree.OfType<Shooting>().Select(shooting => shooting.Id).ToHashSet();
         var assets = RemoveAssets(Assets.Values.Where(asset => asset.ShootingId is { } id && shootings.Contains(id)).ToList());

@@ -55,7 +55,9 @@ public class NavMenu : ComponentBase, IDisposable
         builder.OpenElement(17, "nav");
         builder.AddAttribute(18, "class", "nav-footer");
         builder.AddAttribute(19, ScopeAttribute);
-        AddNavLink(builder, 20, "settings", "settings", "Nav_Settings");
+        builder.OpenComponent<BackgroundActivityIndicator>(21);
+        builder.CloseComponent();
+        AddNavLink(builder, 22, "settings", "settings", "Nav_Settings");
         builder.CloseElement();
 
         builder.CloseElement();

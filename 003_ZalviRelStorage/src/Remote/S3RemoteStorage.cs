@@ -48,7 +48,7 @@ public sealed class S3RemoteStorage : IRemoteStorage, IObjectSigner
 
     public async Task<RemoteStorageSettings> GetSettingsAsync(CancellationToken cancellationToken = default)
     {
-        IReadOnlyDictionary<string, string> values = await settingsRepository.GetValuesAsync(SettingKeys, cancellationToken);
+        IReadOnlyDictionary<string, string> values = await GetValuesAsync(SettingKeys, cancellationToken);
 
         return new RemoteStorageSettings(
             ServiceUrl: Value("S3ServiceUrl"),
@@ -57,12 +57,26 @@ public sealed class S3RemoteStorage : IRemoteStorage, IObjectSigner
             Prefix: Value("S3Prefix"),
             AccessKeyId: Value("S3AccessKeyId"),
             SecretAccessKey: Value("S3SecretAccessKey"),
-            ForcePathStyle: bool.TryParse(values.GetValueOrDefault("S3ForcePathStyle"), out bool force) && force,
-            Enabled: false); // the settings table carries no enable switch
+            ForcePathStyle: bool.TryParse(values.GetValueOrDefault("S3ForcePathStyle"), out bool force) && force);
 
         // Missing settings become empty strings and values are trimmed, so stray whitespace in a
         // stored key or bucket does not reach S3.
         string Value(string key) => values.GetValueOrDefault(key)?.Trim() ?? string.Empty;
+    }
+
+    /// <summary>The stored values of the given keys, one read per key; a key without a value is left out.</summary>
+    private async Task<IReadOnlyDictionary<string, string>> GetValuesAsync(
+        IReadOnlyList<string> keys, CancellationToken cancellationToken)
+    {
+        var values = new Dictionary<string, string>(StringComparer.Ordinal);
+        foreach (string key in keys)
+        {
+            if (await settingsRepository.GetValueAsync(key, cancellationToken) is { } value)
+            {
+                values[key] = value;
+            }
+        }
+        return values;
     }
 
     public async Task<RemoteStorageCheck> CheckAsync(CancellationToken cancellationToken = default)
@@ -73,7 +87,7 @@ public sealed class S3RemoteStorage : IRemoteStorage, IObjectSigner
         // exception.
         if (!configuration.IsConfigured)
         {
-            return new RemoteStorageCheck(Succeeded: false, Message: null);
+            return new RemoteStorageCheck(Success: false, Message: null);
         }
 
         try
@@ -89,11 +103,11 @@ public sealed class S3RemoteStorage : IRemoteStorage, IObjectSigner
                 MaxKeys = 1,
             }, cancellationToken);
 
-            return new RemoteStorageCheck(Succeeded: true, Message: null);
+            return new RemoteStorageCheck(Success: true, Message: null);
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
-            return new RemoteStorageCheck(Succeeded: false, Describe(exception));
+            return new RemoteStorageCheck(Success: false, Describe(exception));
         }
     }
 

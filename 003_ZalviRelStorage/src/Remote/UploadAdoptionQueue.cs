@@ -1,4 +1,6 @@
 using System.Threading.Channels;
+using ZalviRel.Core.Catalog;
+using ZalviRel.Core.Configuration;
 using ZalviRel.Core.Enums;
 using ZalviRel.Core.Ingest;
 using ZalviRel.Core.Ingest.Files;
@@ -6,9 +8,11 @@ using ZalviRel.Core.Ingest.Scan;
 using ZalviRel.Core.Storage.Remote;
 using ZalviRel.Interfaces.Ingest;
 using ZalviRel.Interfaces.Repositories;
+using ZalviRel.Interfaces.Repositories.Assets;
 using ZalviRel.Interfaces.Storage;
 using ZalviRel.Interfaces.Storage.Backup;
 using ZalviRel.Interfaces.Work;
+using ZalviRel.Storage.Transfer;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -129,8 +133,8 @@ public sealed partial class UploadAdoptionQueue : IUploadAdoption, IDisposable
         }
 
         var activity = services.GetService<IBackgroundActivity>();
-        var jobId = activity?.Start(BackgroundJobKind.InboxAdoption,
-            operation: $"{job.ItemIds.Count}") ?? Guid.Empty;
+        var jobId = activity?.Start(BackgroundJobKind.InboxAdopt,
+            title: $"{job.ItemIds.Count}") ?? Guid.Empty;
         // Each job gets its own staging folder, named with a fresh Guid, so two jobs never share
         // staged files.
         var staging = Path.Combine(libraryRoot, StagingFolderName, $"{Guid.CreateVersion7():N}");
@@ -156,20 +160,19 @@ public sealed partial class UploadAdoptionQueue : IUploadAdoption, IDisposable
                 // folder and never reach the pipeline.
                 var scan = await ingest.ScanAsync(
                     Path.Combine(staging, MediaFolderName),
-                    analysisProgress: null, observer: null,
-                    convertWorkingCopies: false,
+                    progress: null, observer: null,
                     cancellationToken: cancellationToken);
-                scan = scan.Accepting(ReturningKind.AutomatedAction);
+                scan = scan.Accepting(ReturningKind.Purged);
                 // Files are moved out of staging, not copied. Whatever is left in staging is
                 // discarded with the folder.
-                var result = await ingest.ImportAsync(scan, job.ShootingId, moveFiles: true,
-                    convertWorkingCopies: true, progress: null, cancellationToken);
+                var result = await ingest.ImportAsync(scan, job.ShootingId, moveSourceFiles: true,
+                    progress: null, cancellationToken: cancellationToken);
                 importedInto = result.ShootingIds;
 
                 // What actually filed is readable off the result: anything
                 // the pipeline refused stays in the inbox to retry.
                 var imported = result.Items
-                    .Where(item => item.Status is IngestItemStatus.FiledFile or IngestItemStatus.Duplicate)
+                    .Where(item => item.Status is IngestItemStatus.Imported or IngestItemStatus.SkippedKnown)
                     .Select(item => item.File.SourcePath)
                     .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
@@ -245,7 +248,7 @@ public sealed partial class UploadAdoptionQueue : IUploadAdoption, IDisposable
             var path = Path.Combine(folder, fileName);
 
             await storage.DownloadFileAsync(UploadKeys.ObjectKey(id), path,
-                progress: null, cancellationToken);
+                bytesReceived: null, cancellationToken);
 
             // The downloaded length must equal the size the upload announced. If 1000 bytes were
             // announced and 900 arrived, the copy is refused.
@@ -263,6 +266,42 @@ public sealed partial class UploadAdoptionQueue : IUploadAdoption, IDisposable
             (item.MediaType is null ? documents : media).Add(new StagedFile(id, path));
         }
         return new StagedUploads(media, documents);
+    }
+
+    /// <summary>
+    /// Files the staged documents into the Documents folder of the shooting's folder in the library,
+    /// and clears from the inbox each one that landed; returns how many did.
+    /// </summary>
+    private async Task<int> FileDocumentsAsync(IServiceProvider services, Guid shootingId,
+        List<StagedFile> documents, IUploadRepository uploads, IRemoteStorage storage,
+        CancellationToken cancellationToken)
+    {
+        var shooting = await services.GetRequiredService<IShootingRepository>().GetByIdAsync(shootingId, cancellationToken);
+        if (shooting is null)
+        {
+            LogNoShootingFolder(shootingId);
+            return 0;
+        }
+
+        var shootingAssets = await services.GetRequiredService<IAssetRepository>()
+            .QueryAsync(new AssetQuery { ShootingId = shootingId }, cancellationToken);
+        var libraryRoots = await services.GetRequiredService<ISettingsRepository>().GetLibraryRootsAsync(cancellationToken);
+        var folder = Path.Combine(AssetLocations.ShootingFolder(libraryRoots, shootingAssets, shooting), DocumentsFolderName);
+        Directory.CreateDirectory(folder);
+
+        var cleared = 0;
+        foreach (var (id, path) in documents)
+        {
+            // A name the folder already holds lands suffixed, as in staging.
+            var target = Path.Combine(folder, LibraryPathBuilder.MakeUniqueFileName(Path.GetFileName(path),
+                candidate => File.Exists(Path.Combine(folder, candidate))));
+            File.Move(path, target);
+            // As for media: the remote object first, then the upload record.
+            await storage.DeleteAsync(UploadKeys.ObjectKey(id), cancellationToken);
+            await uploads.DeleteItemAsync(id, cancellationToken);
+            cleared++;
+        }
+        return cleared;
     }
 
     private void TryRemove(string staging)

@@ -1,5 +1,6 @@
 using System.IO;
 using ZalviRel.Core.Archive;
+using ZalviRel.Core.Configuration;
 using ZalviRel.Core.Enums.Assets;
 using ZalviRel.Core.Ingest.Files;
 using ZalviRel.Core.Models.Assets;

@@ -103,7 +103,7 @@ public sealed partial class BackupQueue : IBackupQueue, IDisposable
             if (_passActivity is null)
             {
                 _passActivity = activity;
-                _passJob = activity.Start(BackgroundJobKind.BackupPass, string.Empty);
+                _passJob = activity.Start(BackgroundJobKind.BackupCheck, string.Empty);
                 _passDone = 0;
                 _passTotal = 0;
             }
@@ -257,14 +257,14 @@ public sealed partial class BackupQueue : IBackupQueue, IDisposable
             }
 
             var states = await scope.ServiceProvider.GetRequiredService<IShootingRepository>()
-                .QueryBackupStatesAsync(hostId: HostIdentity.Id, cancellationToken: cancellationToken);
+                .QueryBackupStatesAsync(presentOnHostId: HostIdentity.Id, cancellationToken: cancellationToken);
             var backupNeeded = states
-                .Where(pair => pair.Value is ShootingBackupState.Missing or ShootingBackupState.Partial)
+                .Where(pair => pair.Value is ShootingBackupState.NeverBackedUp or ShootingBackupState.Pending)
                 .Select(pair => pair.Key)
                 .Where(shootingId => !_incomplete.ContainsKey(shootingId))
                 .ToList();
             var retryIncomplete = includeComplete
-                ? states.Where(pair => pair.Value == ShootingBackupState.Incomplete).Select(pair => pair.Key).ToList()
+                ? states.Where(pair => pair.Value == ShootingBackupState.BackedUp).Select(pair => pair.Key).ToList()
                 : new List<Guid>();
 
             if (backupNeeded.Count > 0)
@@ -276,7 +276,7 @@ public sealed partial class BackupQueue : IBackupQueue, IDisposable
                 Enqueue(shootingId);
             }
             StartPass(scope.ServiceProvider.GetService<IBackgroundActivity>(), retryIncomplete.Count);
-            // Missing and partial shootings are queued above. Only exact comparison is metered and cancellable.
+            // Never backed up and pending shootings are queued above. Only exact comparison is metered and cancellable.
             foreach (var shootingId in retryIncomplete)
             {
                 // An id already waiting (for example queued as work) never reaches the maintenance

@@ -57,16 +57,16 @@ public sealed partial class LightroomCatalogTransfer : ILightroomCatalogTransfer
 
         if (currentManifest is null)
         {
-            return new LightroomCatalogPushResult(LightroomCatalogPushStatus.NoCloudCopy, null, Array.Empty<ShootingTransferFailure>());
+            return new LightroomCatalogPushResult(LightroomCatalogPushStatus.NoManifest, null, Array.Empty<ShootingTransferFailure>());
         }
 
         string? currentHash = CatalogHashOf(currentManifest);
 
         // A null hash means the cloud copy has no catalog yet, so any push is accepted. Otherwise
-        // the caller must name the hash it last saw, or the push is refused as Superseded.
+        // the caller must name the hash it last saw, or the push is refused as Conflict.
         if (currentHash is not null && currentHash != expectedCloudHash)
         {
-            return new LightroomCatalogPushResult(LightroomCatalogPushStatus.Superseded, null, Array.Empty<ShootingTransferFailure>());
+            return new LightroomCatalogPushResult(LightroomCatalogPushStatus.Conflict, null, Array.Empty<ShootingTransferFailure>());
         }
 
         // This is taken before the upload starts, so the backup stamp marks when the push began,
@@ -94,14 +94,14 @@ public sealed partial class LightroomCatalogTransfer : ILightroomCatalogTransfer
         if (refreshed is null)
         {
             // Another client deleted the shooting's manifest while the catalog was being written.
-            return new LightroomCatalogPushResult(LightroomCatalogPushStatus.NoCloudCopy, null, Array.Empty<ShootingTransferFailure>());
+            return new LightroomCatalogPushResult(LightroomCatalogPushStatus.NoManifest, null, Array.Empty<ShootingTransferFailure>());
         }
 
         string? refreshedHash = CatalogHashOf(refreshed);
 
         if (refreshedHash is not null && refreshedHash != expectedCloudHash)
         {
-            return new LightroomCatalogPushResult(LightroomCatalogPushStatus.Superseded, null, Array.Empty<ShootingTransferFailure>());
+            return new LightroomCatalogPushResult(LightroomCatalogPushStatus.Conflict, null, Array.Empty<ShootingTransferFailure>());
         }
 
         Shooting? shooting = await shootings.GetByIdAsync(shootingId, cancellationToken).ConfigureAwait(false);
@@ -111,7 +111,7 @@ public sealed partial class LightroomCatalogTransfer : ILightroomCatalogTransfer
         {
             // A user on another host has taken the editing lock while this upload was running,
             // so the manifest must stay sealed against a restore of the old catalog.
-            return new LightroomCatalogPushResult(LightroomCatalogPushStatus.Superseded, null, Array.Empty<ShootingTransferFailure>());
+            return new LightroomCatalogPushResult(LightroomCatalogPushStatus.Conflict, null, Array.Empty<ShootingTransferFailure>());
         }
 
         // A complete push owns the whole Lightroom folder. A partial push owns only the catalog
@@ -147,7 +147,7 @@ public sealed partial class LightroomCatalogTransfer : ILightroomCatalogTransfer
 
         // The returned hash becomes the caller's expectedCloudHash for the next push. It is null
         // when no uploaded file is the catalog itself.
-        return new LightroomCatalogPushResult(LightroomCatalogPushStatus.Succeeded, entries.FirstOrDefault(static entry => LightroomCatalogFolder.IsCatalog(entry.RelativePath))?.ContentHash, Array.Empty<ShootingTransferFailure>());
+        return new LightroomCatalogPushResult(LightroomCatalogPushStatus.Pushed, entries.FirstOrDefault(static entry => LightroomCatalogFolder.IsCatalog(entry.RelativePath))?.ContentHash, Array.Empty<ShootingTransferFailure>());
     }
 
     private static string? CatalogHashOf(ShootingManifest manifest) =>
@@ -158,7 +158,7 @@ public sealed partial class LightroomCatalogTransfer : ILightroomCatalogTransfer
     {
         if (!(await storage.GetSettingsAsync(cancellationToken).ConfigureAwait(false)).IsConfigured)
         {
-            return new LightroomCatalogRestoreResult(LightroomCatalogRestoreStatus.NotPresent);
+            return new LightroomCatalogRestoreResult(LightroomCatalogRestoreStatus.NotInCloud);
         }
 
         ShootingManifest? manifest = await primitives.TryReadManifestAsync(RemoteStorageDefaults.ShootingManifestKey(shootingId), cancellationToken).ConfigureAwait(false);
@@ -169,7 +169,7 @@ public sealed partial class LightroomCatalogTransfer : ILightroomCatalogTransfer
 
         if (catalog is null)
         {
-            return new LightroomCatalogRestoreResult(LightroomCatalogRestoreStatus.NotPresent);
+            return new LightroomCatalogRestoreResult(LightroomCatalogRestoreStatus.NotInCloud);
         }
 
         foreach (ShootingManifestArtefact entry in travelling)
@@ -192,18 +192,18 @@ public sealed partial class LightroomCatalogTransfer : ILightroomCatalogTransfer
             // A catalog that is being edited is never pulled over.
             if (LightroomCatalogFolder.IsOpen(shootingFolder))
             {
-                return new LightroomCatalogRestoreResult(LightroomCatalogRestoreStatus.CatalogOpen, cloudChangedAt, localChangedAt);
+                return new LightroomCatalogRestoreResult(LightroomCatalogRestoreStatus.Open, cloudChangedAt, localChangedAt);
             }
 
             LightroomCatalogSync? sync = LightroomCatalogSync.Read(shootingFolder);
             // Without a sync record both sides count as new, which sends an existing local catalog
-            // into the KeepLocal or KeepCloud handling.
+            // into the KeepLocal or TakeCloud handling.
             bool cloudIsNew = sync is null || sync.CloudHash != catalog.ContentHash;
             bool localIsNew = sync is null || localChangedAt > sync.LocalChangedAt;
 
             if (!cloudIsNew && !localIsNew)
             {
-                return new LightroomCatalogRestoreResult(LightroomCatalogRestoreStatus.InSync, cloudChangedAt, localChangedAt);
+                return new LightroomCatalogRestoreResult(LightroomCatalogRestoreStatus.UpToDate, cloudChangedAt, localChangedAt);
             }
 
             // With KeepLocal, a cloud change alone falls through to a normal restore; only a
@@ -212,21 +212,21 @@ public sealed partial class LightroomCatalogTransfer : ILightroomCatalogTransfer
             {
                 if (!cloudIsNew)
                 {
-                    return new LightroomCatalogRestoreResult(LightroomCatalogRestoreStatus.InSync, cloudChangedAt, localChangedAt);
+                    return new LightroomCatalogRestoreResult(LightroomCatalogRestoreStatus.UpToDate, cloudChangedAt, localChangedAt);
                 }
 
                 if (localIsNew)
                 {
-                    return new LightroomCatalogRestoreResult(LightroomCatalogRestoreStatus.Skipped, cloudChangedAt, localChangedAt);
+                    return new LightroomCatalogRestoreResult(LightroomCatalogRestoreStatus.KeptLocal, cloudChangedAt, localChangedAt);
                 }
             }
 
-            if (mode is LightroomCatalogRestoreMode.KeepCloud)
+            if (mode is LightroomCatalogRestoreMode.TakeCloud)
             {
                 // This cloud catalog has already been set aside beside the local one.
                 if (sync is not null && sync.CloudHash == catalog.ContentHash && sync.LocalChangedAt == DateTime.MinValue)
                 {
-                    return new LightroomCatalogRestoreResult(LightroomCatalogRestoreStatus.Replaced, cloudChangedAt, localChangedAt);
+                    return new LightroomCatalogRestoreResult(LightroomCatalogRestoreStatus.Restored, cloudChangedAt, localChangedAt);
                 }
 
                 // The aside folder is created before the download, so a failed fetch can leave it
@@ -239,7 +239,7 @@ public sealed partial class LightroomCatalogTransfer : ILightroomCatalogTransfer
                 // The false flag and MinValue record that the local catalog was not replaced, only
                 // given a sibling copy.
                 LightroomCatalogSync.Write(shootingFolder, new LightroomCatalogSync(catalog.ContentHash, DateTime.MinValue, false));
-                return new LightroomCatalogRestoreResult(LightroomCatalogRestoreStatus.Replaced, cloudChangedAt, localChangedAt);
+                return new LightroomCatalogRestoreResult(LightroomCatalogRestoreStatus.Restored, cloudChangedAt, localChangedAt);
             }
         }
 
@@ -272,7 +272,7 @@ public sealed partial class LightroomCatalogTransfer : ILightroomCatalogTransfer
                 if (LightroomCatalogFolder.IsOpen(shootingFolder))
                 {
                     FileCleanup.TryDelete(partial);
-                    return new LightroomCatalogRestoreResult(LightroomCatalogRestoreStatus.CatalogOpen, cloudChangedAt, localChangedAt);
+                    return new LightroomCatalogRestoreResult(LightroomCatalogRestoreStatus.Open, cloudChangedAt, localChangedAt);
                 }
 
                 string aside = Directory.CreateDirectory(AsideFolder(lightroom)).FullName;

@@ -55,14 +55,14 @@ public sealed partial class ResolveProjectTransfer : IResolveProjectTransfer
 
         if (!(await storage.GetSettingsAsync(cancellationToken)).IsConfigured)
         {
-            return new ResolveProjectPushResult(ResolveProjectPushStatus.NotConfigured, null);
+            return new ResolveProjectPushResult(ResolveProjectPushStatus.NotConfigured, null, null);
         }
 
         string manifestKey = RemoteStorageDefaults.ShootingManifestKey(shootingId);
         ShootingManifest? manifest = await primitives.TryReadManifestAsync(manifestKey, cancellationToken);
         if (manifest is null)
         {
-            return new ResolveProjectPushResult(ResolveProjectPushStatus.ManifestUnavailable, null);
+            return new ResolveProjectPushResult(ResolveProjectPushStatus.NoManifest, null, null);
         }
 
         // What this machine hashes over its local file decides whether there is anything to send
@@ -81,7 +81,7 @@ public sealed partial class ResolveProjectTransfer : IResolveProjectTransfer
         // left alone.
         if (ProjectFileOf(manifest)?.ContentHash == hash)
         {
-            return new ResolveProjectPushResult(ResolveProjectPushStatus.AlreadyUpToDate, hash);
+            return new ResolveProjectPushResult(ResolveProjectPushStatus.UpToDate, hash, null);
         }
 
         string? cloudHash = ProjectFileOf(manifest)?.ContentHash;
@@ -89,7 +89,7 @@ public sealed partial class ResolveProjectTransfer : IResolveProjectTransfer
         // Once an entry exists, a null expectedCloudHash always conflicts.
         if (cloudHash is not null && cloudHash != expectedCloudHash)
         {
-            return new ResolveProjectPushResult(ResolveProjectPushStatus.Conflict, null);
+            return new ResolveProjectPushResult(ResolveProjectPushStatus.Conflict, null, null);
         }
 
         // Captured before the upload, so the backup stamp is the time the push began, not when it
@@ -112,19 +112,19 @@ public sealed partial class ResolveProjectTransfer : IResolveProjectTransfer
         ShootingManifest? current = await primitives.TryReadManifestAsync(manifestKey, cancellationToken);
         if (current is null)
         {
-            return new ResolveProjectPushResult(ResolveProjectPushStatus.ManifestUnavailable, null);
+            return new ResolveProjectPushResult(ResolveProjectPushStatus.NoManifest, null, null);
         }
 
         if (ProjectFileOf(current)?.ContentHash is { } currentHash)
         {
             if (currentHash == hash)
             {
-                return new ResolveProjectPushResult(ResolveProjectPushStatus.AlreadyUpToDate, hash);
+                return new ResolveProjectPushResult(ResolveProjectPushStatus.UpToDate, hash, null);
             }
 
             if (currentHash != expectedCloudHash)
             {
-                return new ResolveProjectPushResult(ResolveProjectPushStatus.Conflict, null);
+                return new ResolveProjectPushResult(ResolveProjectPushStatus.Conflict, null, null);
             }
         }
 
@@ -135,7 +135,7 @@ public sealed partial class ResolveProjectTransfer : IResolveProjectTransfer
         if (current2?.EditingLockOwner is not null
             && (current2.EditingLockHostId is not { } holder || !HostIdentity.IsThisMachine(holder)))
         {
-            return new ResolveProjectPushResult(ResolveProjectPushStatus.Conflict, null);
+            return new ResolveProjectPushResult(ResolveProjectPushStatus.Conflict, null, null);
         }
 
         ShootingManifest updated = current with
@@ -158,7 +158,7 @@ public sealed partial class ResolveProjectTransfer : IResolveProjectTransfer
             LogResolveBackupNotStamped(shootingId, exception);
         }
 
-        return new ResolveProjectPushResult(ResolveProjectPushStatus.Success, hash);
+        return new ResolveProjectPushResult(ResolveProjectPushStatus.Pushed, hash, null);
     }
 
     /// <summary>Writes the project to <paramref name="projectFilePath"/>, verified.</summary>
@@ -177,7 +177,7 @@ public sealed partial class ResolveProjectTransfer : IResolveProjectTransfer
         ShootingManifest? manifest = await primitives.TryReadManifestAsync(manifestKey, cancellationToken);
         if (ProjectFileOf(manifest) is not { } entry)
         {
-            return new ResolveProjectFetchResult(ResolveProjectFetchStatus.NoProjectInCloud, null);
+            return new ResolveProjectFetchResult(ResolveProjectFetchStatus.NotInCloud, null);
         }
 
         string cloudHash = entry.ContentHash;
@@ -185,14 +185,14 @@ public sealed partial class ResolveProjectTransfer : IResolveProjectTransfer
         // Trusts the caller's known hash without rehashing. Only the file's existence is checked.
         if (cloudHash == knownHash && existsLocally)
         {
-            return new ResolveProjectFetchResult(ResolveProjectFetchStatus.UpToDate, cloudHash);
+            return new ResolveProjectFetchResult(ResolveProjectFetchStatus.Unchanged, cloudHash);
         }
 
         if (existsLocally && await hasher.ComputeHashAsync(projectFilePath, cancellationToken: cancellationToken) == cloudHash)
         {
             // The local file already matches the cloud, so nothing is written. It is still
-            // reported as Pulled, with the cloud hash.
-            return new ResolveProjectFetchResult(ResolveProjectFetchStatus.Pulled, cloudHash);
+            // reported as Fetched, with the cloud hash.
+            return new ResolveProjectFetchResult(ResolveProjectFetchStatus.Fetched, cloudHash);
         }
 
         Directory.CreateDirectory(Path.GetDirectoryName(projectFilePath)!);
@@ -223,7 +223,7 @@ public sealed partial class ResolveProjectTransfer : IResolveProjectTransfer
             throw;
         }
 
-        return new ResolveProjectFetchResult(ResolveProjectFetchStatus.Pulled, cloudHash);
+        return new ResolveProjectFetchResult(ResolveProjectFetchStatus.Fetched, cloudHash);
     }
 
     /// <summary>Writes the given files (a project's raw media and AVCHD) to their place in the shooting's folder, verified.</summary>

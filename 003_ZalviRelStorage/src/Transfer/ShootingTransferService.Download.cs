@@ -49,7 +49,7 @@ public sealed partial class ShootingTransferService
                 void Report(ShootingTransferPhase phase) => progress?.Report(new ShootingTransferProgress(
                     phase, processedFiles, work.Count, Interlocked.Read(in processedBytes.Value), totalBytes, fileName));
 
-                Report(ShootingTransferPhase.Media);
+                Report(ShootingTransferPhase.Downloading);
                 try
                 {
                     if (restoreTo is null)
@@ -59,7 +59,7 @@ public sealed partial class ShootingTransferService
                         string targetPath = await DownloadVerifiedAsync(entry, targetFolder, Report,
                             processedBytes, cancellationToken);
 
-                        Report(ShootingTransferPhase.Records);
+                        Report(ShootingTransferPhase.Registering);
                         // The record is added only after the file and its sidecar are in place, so
                         // an asset record never points at a file that did not land.
                         Guid assetId2 = await RegisterAssetAsync(entry, targetPath, libraryRoot, localShootingId, cancellationToken);
@@ -68,12 +68,12 @@ public sealed partial class ShootingTransferService
                     else
                     {
                         // A file the catalogue still knows is fetched back to where it was kept; an
-                        // archived one brought home is recorded as in the working library again.
+                        // archived one brought home is recorded as in the home library again.
                         await RestoreVerifiedAsync(entry, restoreTo, Report, processedBytes, cancellationToken);
                         // The archive state is changed only after the file is verified in place,
-                        // so an asset is never marked in the working library without its file.
+                        // so an asset is never marked in the home library without its file.
                         if (bringHome)
-                            await locations.SetArchiveStateAsync(assetId!.Value, StorageLocation.WorkingLibrary,
+                            await locations.SetArchiveStateAsync(assetId!.Value, StorageLocation.Home,
                                 null, cancellationToken);
                         // The asset id is set on every restore item, since lost and stranded items
                         // are always built with the asset's id.
@@ -132,7 +132,7 @@ public sealed partial class ShootingTransferService
             if (File.Exists(preferredPath))
             {
                 // A file at that name with the same content is this file already.
-                report(ShootingTransferPhase.Verify);
+                report(ShootingTransferPhase.Verifying);
                 // Only identical content is kept; a different file at that name is never
                 // overwritten and the download takes a unique name instead.
                 if (await hasher.ComputeHashAsync(preferredPath, cancellationToken: cancellationToken) == entry.ContentHash)
@@ -157,9 +157,9 @@ public sealed partial class ShootingTransferService
                     new DelegateProgress<long>(bytes =>
                     {
                         Interlocked.Add(ref processedBytes.Value, bytes);
-                        report(ShootingTransferPhase.Media);
+                        report(ShootingTransferPhase.Downloading);
                     }),
-                    () => report(ShootingTransferPhase.Verify), cancellationToken);
+                    () => report(ShootingTransferPhase.Verifying), cancellationToken);
 
                 // The move has no overwrite flag, so a file that took the name in the meantime
                 // makes this throw instead of being replaced.
@@ -208,9 +208,9 @@ public sealed partial class ShootingTransferService
                 new DelegateProgress<long>(bytes =>
                 {
                     Interlocked.Add(ref processedBytes.Value, bytes);
-                    report(ShootingTransferPhase.Media);
+                    report(ShootingTransferPhase.Downloading);
                 }),
-                () => report(ShootingTransferPhase.Verify), cancellationToken);
+                () => report(ShootingTransferPhase.Verifying), cancellationToken);
 
             // Overwriting is allowed here because this path is restored only when the plan found
             // no file there or an archived asset whose drive is not connected.

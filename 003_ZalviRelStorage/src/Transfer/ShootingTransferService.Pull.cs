@@ -1,4 +1,5 @@
 using static ZalviRel.Core.Catalog.CatalogResults;
+using ZalviRel.Core.Catalog;
 using ZalviRel.Core.Configuration;
 using ZalviRel.Core.Editing.Lightroom;
 using ZalviRel.Core.Enums;
@@ -13,6 +14,7 @@ using ZalviRel.Core.Storage.LightroomCatalog;
 using ZalviRel.Core.Storage.Remote;
 using ZalviRel.Core.Storage.ResolveProject;
 using ZalviRel.Core.Storage.Transfer;
+using ZalviRel.Interfaces.Repositories;
 using System.Text.Json;
 
 namespace ZalviRel.Storage.Transfer;
@@ -60,29 +62,37 @@ public sealed partial class ShootingTransferService
     }
 
     /// <summary>
-    /// Decides where the shooting's files land on this machine - the working library root and the
+    /// Decides where the shooting's files land on this machine - the primary library root and the
     /// shooting's folder under it - creating the shooting locally first when it is not here yet.
     /// </summary>
     private async Task<PullTarget> PreparePullTargetAsync(ShootingManifest manifest, CancellationToken cancellationToken)
     {
-        // The roots are copied into a list once, so the working root and the joined folder are
+        // The roots are copied into a list once, so the primary root and the joined folder are
         // built from the same snapshot.
-        IReadOnlyList<string> libraryRoots = [.. await LibraryRootsAccess.ReadAsync(settings, cancellationToken)];
-        var libraryRoot = LibraryRootsAccess.Working(libraryRoots);
+        IReadOnlyList<string> libraryRoots = [.. await settings.GetLibraryRootsAsync(cancellationToken)];
+        var libraryRoot = libraryRoots[0];
         // The shooting keeps the manifest's id, so a later pull finds it by GetByIdAsync instead
         // of creating another.
         Guid localShootingId = await EnsureShootingAsync(manifest, cancellationToken);
 
         return new PullTarget(libraryRoots, libraryRoot, localShootingId,
-            await assets.GetByShootingAsync(localShootingId, cancellationToken), manifest.DestinationFolder(),
-            LibraryRootsAccess.JoinWorking(libraryRoots, manifest.DestinationFolder()));
+            await assets.QueryAsync(new AssetQuery { ShootingId = localShootingId }, cancellationToken), DestinationFolder(manifest),
+            Path.Combine(libraryRoot, DestinationFolder(manifest).Replace('/', Path.DirectorySeparatorChar)));
     }
+
+    /// <summary>
+    /// The shooting's folder relative to the library root, '/'-separated: the library's built-in
+    /// layout from the manifest's client, date, title and kind.
+    /// </summary>
+    private static string DestinationFolder(ShootingManifest manifest) =>
+        LibraryPathBuilder.BuildShootingFolder(string.Empty, manifest.ClientName,
+            manifest.ProductionDate ?? DateTime.Today, manifest.Title, KindOf(manifest)).Replace('\\', '/');
 
     /// <summary>
     /// Plans a pull: the files this machine lacks (by content hash, leaving out what this library threw
     /// away for good) are fetched into the shooting's folder, the files the catalogue knows but the disk
     /// lost are fetched back to where they were, and with <paramref name="includeArchived"/> the archived
-    /// files whose drive is not connected are fetched into the working library. A file held here whose
+    /// files whose drive is not connected are fetched into the home library. A file held here whose
     /// assessment differs from the manifest is left alone and counted as diverged.
     /// </summary>
     private async Task<PullPlan> PlanPullAsync(ShootingManifest manifest, PullTarget target, bool includeArchived,
@@ -111,10 +121,10 @@ public sealed partial class ShootingTransferService
             missing = [.. missing.Where(entry => !buried.Contains(entry.ContentHash))];
         }
 
-        // Lost means a live working-library asset whose file is absent at its recorded path. Only
+        // Lost means a live home-library asset whose file is absent at its recorded path. Only
         // one asset per hash is kept, since one download restores one path.
         Dictionary<string, Asset> lost = localAssets
-            .Where(asset => asset.TrashedAt is null && asset.StorageLocation == StorageLocation.WorkingLibrary
+            .Where(asset => asset.TrashedAt is null && asset.StorageLocation == StorageLocation.Home
                 && asset.RelativePath is not null && !File.Exists(LibraryRoots.Combine(libraryRoots, asset.RelativePath)))
             .DistinctBy(asset => asset.ContentHash, StringComparer.Ordinal)
             .ToDictionary(asset => asset.ContentHash, StringComparer.Ordinal);
@@ -137,7 +147,7 @@ public sealed partial class ShootingTransferService
         var work = missing.Select(entry => new PullItem(entry, null, null))
             .Concat(manifest.Assets.Where(entry => lost.ContainsKey(entry.ContentHash))
                 .Select(entry => new PullItem(entry, LibraryRoots.Combine(libraryRoots, lost[entry.ContentHash].RelativePath!), lost[entry.ContentHash].Id)));
-        // A stranded file is restored under the working root at its recorded relative path; the
+        // A stranded file is restored under the primary library root at its recorded relative path; the
         // separators are converted for the local file system.
         if (includeArchived)
             work = work.Concat(manifest.Assets.Where(entry => stranded.ContainsKey(entry.ContentHash))
@@ -233,11 +243,11 @@ public sealed partial class ShootingTransferService
     }
 
     /// <summary>
-    /// A manifest the previous build wrote carries no kind: the shooting comes in as a session, the
-    /// column's own default.
+    /// A manifest the previous build wrote carries no kind: the shooting comes in as a photo shooting,
+    /// the column's own default.
     /// </summary>
     private static ShootingKind KindOf(ShootingManifest manifest) =>
-        manifest.Kind is ShootingKind.Shoot ? ShootingKind.Shoot : ShootingKind.Session;
+        manifest.Kind ?? ShootingKind.Photo;
 
     /// <summary>
     /// Adds the asset record for a downloaded file, carrying the manifest's capture metadata, its
@@ -248,7 +258,7 @@ public sealed partial class ShootingTransferService
         Guid shootingId, CancellationToken cancellationToken)
     {
         var fileName = Path.GetFileName(targetPath);
-        // Stored relative to the working root with forward slashes, whatever the local separator.
+        // Stored relative to the primary library root with forward slashes, whatever the local separator.
         var relativePath = Path.GetRelativePath(libraryRoot, targetPath).Replace('\\', '/');
         // Videos also take the duration, codec and frame rate; audio and every other kind take
         // only the common fields.
@@ -262,7 +272,7 @@ public sealed partial class ShootingTransferService
                 RelativePath = relativePath,
                 ShootingId = shootingId,
                 Retention = entry.Retention,
-                StorageLocation = StorageLocation.WorkingLibrary,
+                StorageLocation = StorageLocation.Home,
                 Duration = entry.Duration,
                 VideoCodec = entry.Metadata.VideoCodec,
                 FrameRate = entry.Metadata.FrameRate
@@ -275,7 +285,7 @@ public sealed partial class ShootingTransferService
                 RelativePath = relativePath,
                 ShootingId = shootingId,
                 Retention = entry.Retention,
-                StorageLocation = StorageLocation.WorkingLibrary
+                StorageLocation = StorageLocation.Home
             },
             _ => new Asset
             {
@@ -285,7 +295,7 @@ public sealed partial class ShootingTransferService
                 RelativePath = relativePath,
                 ShootingId = shootingId,
                 Retention = entry.Retention,
-                StorageLocation = StorageLocation.WorkingLibrary
+                StorageLocation = StorageLocation.Home
             }
         };
         ApplyCaptureMetadata(asset, entry.Metadata);
@@ -296,7 +306,7 @@ public sealed partial class ShootingTransferService
         // Only a non-empty keyword list is written, so a manifest with no keywords does not touch
         // the tags.
         if (entry.Metadata.Keywords.Count > 0)
-            await marks.SetTagsAsync(asset.Id, entry.Metadata.Keywords, TagSource.LocalDatabase, cancellationToken);
+            await marks.SetTagsAsync(asset.Id, entry.Metadata.Keywords, TagSource.Sidecar, cancellationToken);
 
         return asset.Id;
     }

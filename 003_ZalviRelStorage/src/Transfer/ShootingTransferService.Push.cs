@@ -1,5 +1,6 @@
 using ZalviRel.Core.Archive;
 using static ZalviRel.Core.Catalog.CatalogResults;
+using ZalviRel.Core.Catalog;
 using ZalviRel.Core.Configuration;
 using ZalviRel.Core.Editing.Lightroom;
 using ZalviRel.Core.Enums.Assets;
@@ -13,6 +14,7 @@ using ZalviRel.Core.Storage.LightroomCatalog;
 using ZalviRel.Core.Storage.Remote;
 using ZalviRel.Core.Storage.ResolveProject;
 using ZalviRel.Core.Storage.Transfer;
+using ZalviRel.Interfaces.Repositories;
 using System.Text.Json;
 
 namespace ZalviRel.Storage.Transfer;
@@ -34,16 +36,16 @@ public sealed partial class ShootingTransferService
         var shooting = await shootings.GetByIdAsync(shootingId, cancellationToken)
             ?? throw new InvalidOperationException($"Shooting '{shootingId}' does not exist.");
 
-        IReadOnlyList<string> libraryRoots = [.. await LibraryRootsAccess.ReadAsync(settings, cancellationToken)];
-        var workingRoot = LibraryRootsAccess.Working(libraryRoots);
-        var shootingAssets = (await assets.GetByShootingAsync(shootingId, cancellationToken))
+        IReadOnlyList<string> libraryRoots = [.. await settings.GetLibraryRootsAsync(cancellationToken)];
+        var workingRoot = await settings.GetValueAsync("WorkingRoot", cancellationToken);
+        var shootingAssets = (await assets.QueryAsync(new AssetQuery { ShootingId = shootingId }, cancellationToken))
             .ToList();
-        // Every asset is loaded so the manifest is built from full rows, with their tags and video
-        // fields, where the shooting's list may hold less.
-        IReadOnlyList<Asset> allAssets = await assets.GetAllAsync(cancellationToken);
-        // Losables and trashed assets are left out of the push; the trashed ones are kept apart so
+        // The shooting's assets are loaded again by id so the manifest is built from full rows, with
+        // their tags and video fields, where the shooting's list may hold less.
+        IReadOnlyList<Asset> allAssets = await assets.GetByIdsAsync([.. shootingAssets.Select(asset => asset.Id)], cancellationToken);
+        // Discarded and trashed assets are left out of the push; the trashed ones are kept apart so
         // their files are not shipped as artefacts.
-        var catalogAssets = shootingAssets.Where(asset => asset.Retention != AssetRetention.Losables
+        var catalogAssets = shootingAssets.Where(asset => asset.Retention != AssetRetention.Discarded
             && asset.TrashedAt is null).ToList();
         var trashedAssets = shootingAssets.Where(asset => asset.TrashedAt is not null).ToList();
         var fullAssets = allAssets.ToDictionary(asset => asset.Id);
@@ -80,7 +82,7 @@ public sealed partial class ShootingTransferService
         var booked = new List<AssetCopyRecord>(catalogAssets.Count);
 
         progress?.Report(new ShootingTransferProgress(
-            ShootingTransferPhase.Preparing, 0, catalogAssets.Count, 0, 0));
+            ShootingTransferPhase.Comparing, 0, catalogAssets.Count, 0, 0, null));
 
         // One size lookup for every hash, each key once, instead of a request per file.
         IReadOnlyDictionary<string, long> remoteSizes = await storage.GetSizesAsync(
@@ -192,7 +194,7 @@ public sealed partial class ShootingTransferService
 
         booked.AddRange(present.Select(candidate => new AssetCopyRecord(candidate.Asset.Id, candidate.SizeBytes)));
         // Cloud copies are booked under the empty id, with the push's start time.
-        await locations.RegisterCopiesAsync(AssetCopyKind.Cloud,
+        await locations.RegisterCopiesAsync(AssetCopyKind.Bucket,
             Guid.Empty, booked, startedAt, cancellationToken);
     }
 

@@ -79,8 +79,8 @@ public sealed partial class ShootingTransferService(
         // The finishing report is sent even after a cancellation, so a progress display always
         // ends.
         progress?.Report(new ShootingTransferProgress(
-            ShootingTransferPhase.Finishing, upload.ProcessedFiles, upload.Missing.Count,
-            upload.ProcessedBytes, upload.TotalBytes));
+            ShootingTransferPhase.Completed, upload.ProcessedFiles, upload.Missing.Count,
+            upload.ProcessedBytes, upload.TotalBytes, null));
 
         // Skipped counts the candidates the bucket already held plus the carried entries: with 10
         // pending, 3 of them missing and 2 carried, 10 - 3 + 2 = 9 files needed no upload.
@@ -103,7 +103,7 @@ public sealed partial class ShootingTransferService(
         IReadOnlyList<string> keys = await storage.ListKeysAsync(RemoteStorageDefaults.ShootingsPrefix(), cancellationToken);
         // Only keys ending in the manifest name count; the media objects under the same prefix are
         // left out. The ordinal comparison keeps the match exact and case-sensitive.
-        List<string> manifestKeys = [.. keys.Where(key => key.EndsWith(RemoteStorageDefaults.ShootingManifestName, StringComparison.Ordinal))];
+        List<string> manifestKeys = [.. keys.Where(key => key.EndsWith(RemoteStorageDefaults.ManifestFileName, StringComparison.Ordinal))];
         // One slot per key, written by index, so the parallel reads need no lock and each manifest
         // lands in its own place.
         var manifests = new ShootingManifest?[manifestKeys.Count];
@@ -127,7 +127,7 @@ public sealed partial class ShootingTransferService(
     /// Brings a shooting down from the remote bucket: each file this machine lacks lands in the
     /// shooting's folder, a file the catalogue knows but the disk lost is fetched back to where it was,
     /// and with <paramref name="includeArchived"/> an archived file whose drive is not connected is
-    /// fetched into the working library. A file this machine holds is never overwritten; where its
+    /// fetched into the home library. A file this machine holds is never overwritten; where its
     /// assessment differs from the manifest it is counted as diverged. The shooting's extra files and
     /// its Lightroom catalogue follow.
     /// </summary>
@@ -140,7 +140,7 @@ public sealed partial class ShootingTransferService(
         // refused leaves this machine untouched.
         ShootingManifest manifest = await ReadPullManifestAsync(shootingId, cancellationToken);
         progress?.Report(new ShootingTransferProgress(
-            ShootingTransferPhase.Preparing, 0, manifest.Assets.Count, 0, 0));
+            ShootingTransferPhase.Comparing, 0, manifest.Assets.Count, 0, 0, null));
 
         // The local shooting is created here, before the planning, so the plan can read the
         // shooting's assets.
@@ -153,15 +153,15 @@ public sealed partial class ShootingTransferService(
             await RestorePullExtrasAsync(shootingId, manifest, target, download.Failures, cancellationToken);
 
         // What landed here is recorded as a local copy on this installation.
-        await locations.RegisterCopiesAsync(AssetCopyKind.Local, HostIdentity.InstallationId,
+        await locations.RegisterCopiesAsync(AssetCopyKind.Library, HostIdentity.InstallationId,
             download.Landed, download.StartedAt, CancellationToken.None);
 
         // The byte counter is read atomically because the progress callbacks add to it with
         // Interlocked.
         long processedBytes = Interlocked.Read(in download.ProcessedBytes.Value);
         progress?.Report(new ShootingTransferProgress(
-            ShootingTransferPhase.Finishing, download.ProcessedFiles, plan.Work.Count,
-            processedBytes, plan.TotalBytes));
+            ShootingTransferPhase.Completed, download.ProcessedFiles, plan.Work.Count,
+            processedBytes, plan.TotalBytes, null));
 
         // Skipped is every manifest entry the plan did not fetch. Stranded files are counted only
         // when they were not asked for: with includeArchived they were fetched and are not

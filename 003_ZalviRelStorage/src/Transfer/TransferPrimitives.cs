@@ -127,7 +127,7 @@ internal sealed partial class TransferPrimitives
     /// Fetches one object from remote storage into a partial local file and confirms the bytes that
     /// arrived hash to the key they are named under, removing the partial file when they do not.
     /// </summary>
-    internal async Task FetchVerifiedAsync(string contentHash, string partialPath, string subject, IProgress<long> progress, Action verifying, CancellationToken cancellationToken)
+    internal async Task FetchVerifiedAsync(string contentHash, string partialPath, string subject, IProgress<long>? progress = null, Action? verifying = null, CancellationToken cancellationToken = default)
     {
         try
         {
