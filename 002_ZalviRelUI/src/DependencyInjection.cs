@@ -37,6 +37,7 @@ public static class DependencyInjection
         services.AddScoped<SidebarCounts>();
         // The light/dark colour-mode — one small scoped service.
         services.AddScoped<ThemeService>();
+        services.AddScoped<CatalogProbe>();
         // The Photos gallery's thumbnail size, persisted as an ZalviRel setting; loads lazily.
         services.AddScoped<GalleryPreferences>();
         // The in-app image editor's session. Scoped so a circuit gets its own session.

@@ -20,11 +20,15 @@ using ZalviRel.Devices.Drives;
 using ZalviRel.Diagnostics;
 using ZalviRel.Devices.Watchers;
 using ZalviRel.Identity;
+using ZalviRel.Ingest.Backup;
 using ZalviRel.Ingest.Folders;
+using ZalviRel.Ingest.HostWork;
 using ZalviRel.Storage;
 using ZalviRel.Ingest.Import;
+using ZalviRel.Ingest.Inventory;
 using ZalviRel.Interfaces.Analysis;
 using ZalviRel.Interfaces.Archive;
+using ZalviRel.Interfaces.Storage.Backup;
 using ZalviRel.Interfaces.Ingest;
 using ZalviRel.Interfaces.Media;
 using ZalviRel.Media.Maintenance;
@@ -111,6 +115,8 @@ public static class Program
         services.AddScoped<ILicenceProvider, ServerLicenceProvider>();
         services.AddScoped<IStorageUsageProvider, ServerStorageUsageProvider>();
         services.AddSingleton(new PortfolioAvailability(true));
+        // Accounts are administered on the server; the desktop invites and changes none.
+        services.AddSingleton(new ZalviRel.UI.Services.AccountAdministration(false));
 
         // The media, device and ingest classes no Add* covers.
         services.AddSingleton<IContentHasher, XxHash128ContentHasher>();
@@ -118,6 +124,14 @@ public static class Program
         services.AddSingleton<IAssetMoveRunner, AssetMoveRunner>();
         services.AddScoped<IIngestService, IngestService>();
         services.AddSingleton<IIngestRunner, IngestRunner>();
+        services.AddScoped<IRootRelocationService, RootRelocationService>();
+        services.AddSingleton<IRootRelocationRunner, RootRelocationRunner>();
+        services.AddScoped<IArchiveService, ArchiveService>();
+        services.AddScoped<IDiskBackupService, DiskBackupService>();
+        services.AddSingleton<IDiskBackupRunner, DiskBackupRunner>();
+        services.AddScoped<IInventoryDiscoveryService, InventoryDiscoveryService>();
+        services.AddScoped<IInventoryImportService, InventoryImportService>();
+        services.AddHostWork();
         services.AddSingleton<IArchiveDriveScanner, ArchiveDriveScanner>();
         services.AddSingleton<IRemovableDeviceWatcher, PollingRemovableDeviceWatcher>();
         services.AddScoped<IThumbnailService, ThumbnailService>();
@@ -207,6 +221,7 @@ public static class Program
         services.GetRequiredService<MediaCacheSweeper>();
         services.GetRequiredService<CatalogEventReceiver>().Start();
         services.StartBackupQueue();
+        services.StartHostWork();
     }
 
     private static SupabaseOptions IdentityOptions(IConfiguration configuration) =>

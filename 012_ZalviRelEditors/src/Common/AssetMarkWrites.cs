@@ -14,12 +14,12 @@ namespace ZalviRel.Editors.Common
     internal sealed class AssetMarkWrites
     {
         /// <summary>
-        /// Only manual and imported tags count as human keywords; tags from other sources are left
+        /// Only manual and editor tags count as human keywords; tags from other sources are left
         /// out. The list is sorted case-insensitively so two reads of the same asset compare in the
         /// same order.
         /// </summary>
         public static IReadOnlyList<string> HumanKeywords(Asset asset) =>
-            [.. asset.AssetTags.Where(link => link.Source is TagSource.Manual or TagSource.Import)
+            [.. asset.AssetTags.Where(link => link.Source is TagSource.Manual or TagSource.Editor)
                 .Select(link => link.Tag.Name).Order(StringComparer.OrdinalIgnoreCase)];
 
         /// <summary>
@@ -61,7 +61,7 @@ namespace ZalviRel.Editors.Common
         public void Label(string? label, Guid assetId) => Add(_labels, label ?? string.Empty, assetId);
 
         /// <summary>
-        /// Manual tags missing from the confirmed set are queued for removal by name. Imported tags
+        /// Manual tags missing from the confirmed set are queued for removal by name. Editor tags
         /// are not checked here.
         /// </summary>
         public void Keywords(Asset asset, IReadOnlyList<string> keywords)
@@ -84,7 +84,7 @@ namespace ZalviRel.Editors.Common
 
         /// <summary>
         /// Removals run before the keyword set is written. All keywords are then written with the
-        /// Import source, so removing afterwards could not tell manual tags apart. Calls are
+        /// Editor source, so removing afterwards could not tell manual tags apart. Calls are
         /// awaited one at a time, and a throw stops the remaining writes.
         /// </summary>
         public async Task ApplyAsync(IAssetMarkRepository marks, CancellationToken cancellationToken)
@@ -99,7 +99,7 @@ namespace ZalviRel.Editors.Common
                 await marks.RemoveTagAsync(ids, keyword, cancellationToken);
             // Skipped when empty, so no keyword call is made for a review without keyword edits.
             if (_keywords.Count > 0)
-                await marks.SetTagsAsync(_keywords, TagSource.Import, cancellationToken);
+                await marks.SetTagsAsync(_keywords, TagSource.Editor, cancellationToken);
         }
 
         private void Add<TKey>(Dictionary<TKey, List<Guid>> groups, TKey key, Guid assetId)

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using ZalviRel.Core.Configuration;
 using ZalviRel.Core.Ingest.Files;
 using ZalviRel.Core.Models.Assets;
 using ZalviRel.Interfaces.Ingest;

@@ -73,12 +73,12 @@ internal sealed class ExportFolderWatcher : IDisposable
 
     /// <summary>
     /// Both separators are accepted because the watcher can report either form. The file also needs
-    /// an export extension, so sidecars written into Output do not trigger a rescan.
+    /// a picture's extension, so sidecars written into Output do not trigger a rescan.
     /// </summary>
     private static bool IsExportFile(string relativePath)
         => (relativePath.StartsWith($"Output{Path.DirectorySeparatorChar}", StringComparison.OrdinalIgnoreCase)
                 || relativePath.StartsWith($"Output{Path.AltDirectorySeparatorChar}", StringComparison.OrdinalIgnoreCase))
-            && CaptureOne.CaptureOneEditingService.ExportExtensions.Contains(Path.GetExtension(relativePath));
+            && ZalviRel.Core.Ingest.Files.MediaFileTypes.Classify(relativePath) is ZalviRel.Core.Enums.Assets.AssetMediaType.Photo;
 
     public void Dispose()
     {

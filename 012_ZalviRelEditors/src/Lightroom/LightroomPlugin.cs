@@ -50,7 +50,7 @@ public static class LightroomPlugin
     // as it was.
     if (!File.Exists(Path.Combine(sourceDirectory, "Info.lua")))
     {
-      return LightroomPluginInstallStatus.NotBundled;
+      return LightroomPluginInstallStatus.SourceMissing;
     }
 
     var target = Path.Combine(modulesDirectory, FolderName);
@@ -80,7 +80,7 @@ public static class LightroomPlugin
     }
     catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
     {
-      return LightroomPluginInstallStatus.CannotWrite;
+      return LightroomPluginInstallStatus.Failed;
     }
   }
 

@@ -183,7 +183,7 @@ public sealed partial class LightroomRemovals : ILightroomRemovals, IDisposable
             // A catalog opening and emptying is about every one of its assets at once. There is
             // nothing in that for anyone to decide, and waiting would leave the alert up for as long
             // as the librarian has the catalog open.
-            if (report.Reason is not LightroomPresenceReason.Absent)
+            if (report.Reason is not LightroomPresenceReason.Connect)
             {
                 this.DecisionWanted?.Invoke(shooting);
             }
@@ -296,7 +296,7 @@ public sealed partial class LightroomRemovals : ILightroomRemovals, IDisposable
 
         Shooting? shooting = await services.GetRequiredService<IShootingRepository>()
             .GetByIdAsync(candidate, cancellationToken);
-        if (shooting is null || shooting.Kind == ShootingKind.RawArchive)
+        if (shooting is null || shooting.Kind == ShootingKind.Unsorted)
         {
             // A rebuildable working file has no importer's intent, so the failsafe that watches
             // for mass removals does not belong there. The index notices on its own.

@@ -2,6 +2,7 @@ using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using System.Net.Http;
+using ZalviRel.Core.Configuration;
 using ZalviRel.Core.Enums;
 using ZalviRel.Core.Enums.Materials;
 using ZalviRel.Core.Editing.Resolve;
@@ -96,17 +97,17 @@ public sealed partial class MaterialLibrary(
         var services = scope.ServiceProvider;
         var storage = services.GetRequiredService<IRemoteStorage>();
         // The cloud setting is read once for the whole batch. When it is off, every accepted path
-        // is answered CloudNotConfigured and nothing is hashed or stored.
+        // is answered NoCloud and nothing is hashed or stored.
         var cloud = (await storage.GetSettingsAsync(cancellationToken)).IsConfigured;
         var results = new List<MaterialAddResult>();
         foreach (var path in sourcePaths)
             if (!MaterialDefaults.Accepts(kind, path))
             {
-                results.Add(new MaterialAddResult(path, MaterialAddStatus.UnsupportedType, null));
+                results.Add(new MaterialAddResult(path, MaterialAddStatus.WrongKind, null));
             }
             else if (!cloud)
             {
-                results.Add(new MaterialAddResult(path, MaterialAddStatus.CloudNotConfigured, null));
+                results.Add(new MaterialAddResult(path, MaterialAddStatus.NoCloud, null));
             }
             else
             {
@@ -122,7 +123,7 @@ public sealed partial class MaterialLibrary(
                 }
             }
 
-        // Only Added or Restored changes what a pass would fetch, so AlreadyExisted, Failed and
+        // Only Added or Restored changes what a pass would fetch, so AlreadyThere, Failed and
         // the refusals start no pass.
         if (results.Exists(result => result.Status is MaterialAddStatus.Added
             or MaterialAddStatus.Restored)) RequestSync();
@@ -151,7 +152,7 @@ public sealed partial class MaterialLibrary(
         }
 
         if (existing is not null) return
-            new MaterialAddResult(path, MaterialAddStatus.AlreadyExisted, existing);
+            new MaterialAddResult(path, MaterialAddStatus.AlreadyThere, existing);
         // The object's address is derived from the content hash, so identical files share one
         // cloud object.
         var key = RemoteStorageDefaults.ObjectKey(hash);
@@ -429,7 +430,7 @@ public sealed partial class MaterialLibrary(
         {
             var result = await services.GetRequiredService<IDaVinciResolveBridge>()
                 .RefreshMaterialsAsync(fontsChanged, cancellationToken);
-            if (result.Status != BridgeStatus.Done)
+            if (result.Status != BridgeStatus.Ok)
                 LogResolveNotTold(logger, result.Status, result.Message);
         }
     }

@@ -35,7 +35,7 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
 
     /// <summary>
     /// Shared path of OpenAsync and OpenForRenderAsync. forRender never creates a project: it
-    /// returns NoProject when no .drp lies here, asks the bridge to export on open, and neither
+    /// returns ProjectFileUnavailable when no .drp lies here, asks the bridge to export on open, and neither
     /// watches for backup nor queues proxies.
     /// </summary>
     private async Task<DaVinciResolveOpenResult> OpenCoreAsync(Guid shootingId, bool show, bool forRender, CancellationToken cancellationToken)
@@ -43,7 +43,7 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
         EditingContext context = await LoadContextAsync(shootingId, cancellationToken);
         List<Asset> clips = ClipsOf(context);
         if (clips.Count is 0)
-            return new(DaVinciResolveOpenStatus.NoClips, ProjectName: null, 0);
+            return new(DaVinciResolveOpenStatus.NoAssets, ProjectName: null, 0, null);
 
         List<BridgeBin> bins =
         [
@@ -105,16 +105,16 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
                     // A cancellation the caller asked for is not caught here and ends the open;
                     // only a timeout-like cancellation counts as "cloud not asked".
                     if (!File.Exists(projectFilePath))
-                        return new(DaVinciResolveOpenStatus.NoProject, project, 0, ex.Message);
+                        return new(DaVinciResolveOpenStatus.ProjectFileUnavailable, project, 0, ex.Message);
                 }
             }
 
             // Checked after the fetch, because the cloud may just have delivered a .drp that
             // carries the project even with no clips on disk.
             if (emptyCatalog && !File.Exists(projectFilePath))
-                return new(DaVinciResolveOpenStatus.NoClips, project, 0);
+                return new(DaVinciResolveOpenStatus.NoAssets, project, 0, null);
             if (forRender && !File.Exists(projectFilePath))
-                return new(DaVinciResolveOpenStatus.NoProject, project, 0);
+                return new(DaVinciResolveOpenStatus.ProjectFileUnavailable, project, 0, null);
             // Without an earlier note nothing is carried forward; the import or export branch
             // below writes the first note.
             ResolveProjectSync? noteAfter = noteBefore is null
@@ -123,7 +123,7 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
 
             // The .drp must be taken in once it is not the one this device last noted.
             string? projectFileHash = File.Exists(projectFilePath)
-                ? await hasher.ComputeHashAsync(projectFilePath, progress: null, cancellationToken)
+                ? await hasher.ComputeHashAsync(projectFilePath, bytesRead: null, cancellationToken)
                 : null;
             // With no note every existing .drp counts as changed, so a first open on a device
             // always takes the file in and seeds again.
@@ -138,16 +138,14 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
                 projectFileChanged,
                 show,
                 markSeeds,
-                Reseed: projectFileChanged || !IsSeeded(shootingId),
-                Fonts: materials?.Folder,
+                SeedExisting: projectFileChanged || !IsSeeded(shootingId),
+                MaterialsFolder: materials?.Folder,
                 Proxies: [.. proxyClips.Where(clip => File.Exists(clip.ProxyPath)).Select(clip => new BridgeProxy(clip.ClipPath, clip.ProxyPath))],
-                LutFolder: materials?.LocalPaths(MaterialKind.Lut),
-                ContactSheetTemplateFolder: materials?.LocalPaths(MaterialKind.ContactSheetTemplate),
-                ExportForOpen: forRender), cancellationToken);
+                ForRender: forRender), cancellationToken);
             // Order matters: an import notes the hash just taken in; a new or missing project is
             // exported at once so the shooting holds a .drp; otherwise only a changed cloud hash
             // is noted.
-            if (result.Status is not BridgeStatus.Success)
+            if (result.Status is not BridgeStatus.Ok)
                 LogOpenFailed(logger, DaVinciResolveBridge.FailureLevel(result.Status), shootingId, result.Status, result.Message);
             else if (result.ProjectImported && projectFileHash != null)
                 WriteNote(shootingId, new ResolveProjectSync(projectFileHash, cloudHash, ProjectModifiedAt: null));
@@ -157,7 +155,7 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
                 WriteNote(shootingId, noteAfter);
             // Seeding is noted only after success, so a failed open seeds again next time and
             // SyncMarksAsync keeps answering NotSeeded until then.
-            if (result.Status is BridgeStatus.Success)
+            if (result.Status is BridgeStatus.Ok)
             {
                 NoteSeeded(shootingId);
                 // The first open is the signal that the shooting is being edited.
@@ -178,7 +176,7 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
     /// clip color, keywords and the good take.
     /// </summary>
     /// <remarks>
-    /// A project that was never seeded or is not open in Resolve gets NoProject or NotSeeded;
+    /// A project that was never seeded or is not open in Resolve gets NotOpen or NotSeeded;
     /// a mark Resolve has nothing for is left alone.
     /// </remarks>
     public async Task<ResolveMarksResult> SyncMarksAsync(Guid shootingId, CancellationToken cancellationToken = default)
@@ -188,18 +186,18 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
         EditingContext context = await LoadContextAsync(shootingId, cancellationToken);
         List<Asset> clips = ClipsOf(context);
         if (clips.Count is 0)
-            return new(ResolveMarksStatus.NoClips, 0);
+            return new(ResolveMarksStatus.NoAssets, 0, null);
         if (!IsSeeded(shootingId))
-            return new(ResolveMarksStatus.NotSeeded, 0);
+            return new(ResolveMarksStatus.NotSeeded, 0, null);
 
         BridgeResult read = await bridge.ReadMarksAsync(ProjectOf(context).Name, cancellationToken);
-        if (read.Status is not BridgeStatus.Success)
+        if (read.Status is not BridgeStatus.Ok)
         {
             LogMarksFailed(logger, DaVinciResolveBridge.FailureLevel(read.Status), shootingId, read.Status, read.Message);
             return new(MapMarksStatus(read.Status), 0, read.Message);
         }
         if (!read.ProjectOpen)
-            return new(ResolveMarksStatus.NoProject, 0);
+            return new(ResolveMarksStatus.NotOpen, 0, null);
 
         // First clip wins when two assets resolve to the same path; the key comparison follows the
         // platform's file-system case rule.
@@ -218,7 +216,7 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
         // A clip Resolve reports nothing for is a clip it does not know — never a reason to
         // clear the catalog's marks.
         if (reported.Count is 0)
-            return new(ResolveMarksStatus.Synced, 0);
+            return new(ResolveMarksStatus.Synced, 0, null);
 
         // Assets are loaded again so the comparison uses the current catalog values, not the ones
         // read at the start.
@@ -227,7 +225,7 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
         foreach (Asset asset in reportedAssets)
             Collect(writes, asset, reported[asset.Id]);
         await writes.ApplyAsync(marks, cancellationToken);
-        return new(ResolveMarksStatus.Synced, writes.Count);
+        return new(ResolveMarksStatus.Synced, writes.Count, null);
     }
 
     /// <summary>
@@ -283,11 +281,11 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
     /// <summary>One clip's reported marks folded into the writes — only what differs from the catalog.</summary>
     private static void Collect(AssetMarkWrites writes, Asset asset, ResolveClipMarks reported)
     {
-        // Only the Hand pick follows Resolve; any other pick value stays unless Resolve reports a
-        // good take, which then turns it into Hand.
-        if (reported.GoodTake && asset.EditorPick.GetValueOrDefault() is not EditorPick.Hand)
-            writes.Pick(EditorPick.Hand, asset.Id);
-        else if (!reported.GoodTake && asset.EditorPick.GetValueOrDefault() is EditorPick.Hand)
+        // Only the Picked pick follows Resolve; any other pick value stays unless Resolve reports a
+        // good take, which then turns it into Picked.
+        if (reported.GoodTake && asset.EditorPick.GetValueOrDefault() is not EditorPick.Picked)
+            writes.Pick(EditorPick.Picked, asset.Id);
+        else if (!reported.GoodTake && asset.EditorPick.GetValueOrDefault() is EditorPick.Picked)
             writes.Pick(EditorPick.None, asset.Id);
         // A missing catalog rating counts as 0, so a reported 0 causes no write.
         if ((asset.Rating ?? 0) != reported.Rating)
@@ -304,18 +302,18 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
 
     private static DaVinciResolveOpenStatus MapStatus(BridgeStatus status) => status switch
     {
-        BridgeStatus.Success => DaVinciResolveOpenStatus.Success,
-        BridgeStatus.NotInstalled => DaVinciResolveOpenStatus.NotInstalled,
-        BridgeStatus.TutorialMode => DaVinciResolveOpenStatus.TutorialMode,
-        BridgeStatus.ScriptingDisabled => DaVinciResolveOpenStatus.ScriptingDisabled,
+        BridgeStatus.Ok => DaVinciResolveOpenStatus.Opened,
+        BridgeStatus.NotRunning => DaVinciResolveOpenStatus.NotRunning,
+        BridgeStatus.Busy => DaVinciResolveOpenStatus.Busy,
+        BridgeStatus.ScriptingUnavailable => DaVinciResolveOpenStatus.ScriptingUnavailable,
         _ => DaVinciResolveOpenStatus.Failed,
     };
 
     private static ResolveMarksStatus MapMarksStatus(BridgeStatus status) => status switch
     {
-        BridgeStatus.NotInstalled => ResolveMarksStatus.NotInstalled,
-        BridgeStatus.TutorialMode => ResolveMarksStatus.TutorialMode,
-        _ => ResolveMarksStatus.Failed,
+        BridgeStatus.NotRunning => ResolveMarksStatus.NotRunning,
+        BridgeStatus.ScriptingUnavailable => ResolveMarksStatus.ScriptingUnavailable,
+        _ => ResolveMarksStatus.BridgeError,
     };
 
     [LoggerMessage(Level = LogLevel.Warning, Message = "Could not note that the Resolve project of shooting {ShootingId} got the catalog's marks; its marks are not read until the next open notes it.")]
@@ -333,7 +331,7 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
     {
         EditingContext context = await LoadContextAsync(shootingId, cancellationToken);
         if (ClipsOf(context).Count == 0)
-            return new(DaVinciResolveExportStatus.NoClips);
+            return new(DaVinciResolveExportStatus.NoAssets, ProjectOf(context).Name, ProjectOf(context).FilePath, null);
         (string projectName, string projectFilePath) = ProjectOf(context);
         await NoteGate.WaitAsync(cancellationToken);
         // The note is read inside the gate so the foreign-file check and the note written after
@@ -350,7 +348,7 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
     {
         EditingContext context = await LoadContextAsync(shootingId, cancellationToken);
         if (ClipsOf(context).Count == 0)
-            return new(DaVinciResolveExportStatus.NoClips);
+            return new(DaVinciResolveExportStatus.NoAssets, ProjectOf(context).Name, ProjectOf(context).FilePath, null);
         (string projectName, string projectFilePath) = ProjectOf(context);
         await NoteGate.WaitAsync(cancellationToken);
         try
@@ -361,13 +359,13 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
             if (await IsForeignAsync(projectFilePath, note, cancellationToken))
             {
                 LogProjectFileNewer(logger, shootingId);
-                return new(DaVinciResolveExportStatus.ProjectFileNewer, projectName, projectFilePath);
+                return new(DaVinciResolveExportStatus.ProjectFileNewer, projectName, projectFilePath, null);
             }
 
             // Resolve's ProjectModifiedAt is its own counter, compared only with the value this
             // device noted right after its own last export.
             BridgeResult read = await bridge.GetProjectModifiedAsync(projectName, cancellationToken);
-            if (read.Status is not BridgeStatus.Success)
+            if (read.Status is not BridgeStatus.Ok)
             {
                 LogModifiedFailed(logger, DaVinciResolveBridge.FailureLevel(read.Status), shootingId, read.Status, read.Message);
                 return new(MapExportStatus(read.Status), projectName, projectFilePath, read.Message);
@@ -381,21 +379,21 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
             {
                 // Nothing changed in Resolve: the file that lies here is sent as it is.
                 ResolveProjectPushResult? push = await PushAsync(shootingId, projectName, projectFilePath, note.CloudHash, cancellationToken);
-                // Pushed or AlreadyOnCloud take the hash that was sent; ShootingNotOnCloud and
+                // Pushed or UpToDate take the hash that was sent; NoManifest and
                 // NotConfigured clear it; any other result keeps the old hash.
                 string? cloudHash = CloudHashAfter(push, note.CloudHash);
                 if (cloudHash != note.CloudHash)
                     WriteNote(shootingId, note with { CloudHash = cloudHash });
                 // The shooting is not on the cloud yet; queueing a backup carries the .drp with
                 // it.
-                if (push?.Status is ResolveProjectPushStatus.ShootingNotOnCloud)
+                if (push?.Status is ResolveProjectPushStatus.NoManifest)
                     await QueuePushAsync(shootingId, cancellationToken);
                 DaVinciResolveExportStatus status = push?.Status switch
                 {
                     ResolveProjectPushStatus.Pushed => DaVinciResolveExportStatus.Exported,
-                    ResolveProjectPushStatus.ConflictOnCloud => DaVinciResolveExportStatus.PushConflict,
-                    ResolveProjectPushStatus.Failed => DaVinciResolveExportStatus.PushFailed,
-                    _ => DaVinciResolveExportStatus.Unchanged,
+                    ResolveProjectPushStatus.Conflict => DaVinciResolveExportStatus.Conflict,
+                    ResolveProjectPushStatus.Failed => DaVinciResolveExportStatus.Failed,
+                    _ => DaVinciResolveExportStatus.UpToDate,
                 };
                 return new(status, projectName, projectFilePath, push?.Failure);
             }
@@ -412,13 +410,13 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
         if (await IsForeignAsync(projectFilePath, note, cancellationToken))
         {
             LogProjectFileNewer(logger, shootingId);
-            return new(DaVinciResolveExportStatus.ProjectFileNewer, projectName, projectFilePath);
+            return new(DaVinciResolveExportStatus.ProjectFileNewer, projectName, projectFilePath, null);
         }
 
         // The bridge writes the .drp to projectFilePath; the push, the note and the queued backup
         // all rely on that file.
         BridgeResult result = await bridge.ExportProjectAsync(new(projectName, projectFilePath), cancellationToken);
-        if (result.Status is not BridgeStatus.Success)
+        if (result.Status is not BridgeStatus.Ok)
         {
             LogExportFailed(logger, DaVinciResolveBridge.FailureLevel(result.Status), shootingId, result.Status, result.Message);
             return new(MapExportStatus(result.Status), projectName, projectFilePath, result.Message);
@@ -440,8 +438,8 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
     /// </summary>
     private static DaVinciResolveExportStatus Export(ResolveProjectPushResult? push) => push?.Status switch
         {
-            ResolveProjectPushStatus.Failed => DaVinciResolveExportStatus.PushFailed,
-            ResolveProjectPushStatus.ConflictOnCloud => DaVinciResolveExportStatus.PushConflict,
+            ResolveProjectPushStatus.Failed => DaVinciResolveExportStatus.Failed,
+            ResolveProjectPushStatus.Conflict => DaVinciResolveExportStatus.Conflict,
             _ => DaVinciResolveExportStatus.Exported,
         };
 
@@ -452,7 +450,7 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
         try
         {
             ResolveProjectPushResult result = await transfer.PushResolveProjectAsync(shootingId, projectFilePath, ResolveProjectFile.RelativePathOf(projectName), expectedCloudHash, cancellationToken);
-            if (result.Status is ResolveProjectPushStatus.ConflictOnCloud)
+            if (result.Status is ResolveProjectPushStatus.Conflict)
                 LogPushConflict(logger, shootingId);
             else if (result.Status is ResolveProjectPushStatus.Failed)
                 LogPushFailed(logger, shootingId, result.Failure);
@@ -467,15 +465,15 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
 
     private static string? CloudHashAfter(ResolveProjectPushResult? push, string? before) => push?.Status switch
     {
-        ResolveProjectPushStatus.Pushed or ResolveProjectPushStatus.AlreadyOnCloud => push.ProjectFileHash,
-        ResolveProjectPushStatus.ShootingNotOnCloud or ResolveProjectPushStatus.NotConfigured => null,
+        ResolveProjectPushStatus.Pushed or ResolveProjectPushStatus.UpToDate => push.ProjectFileHash,
+        ResolveProjectPushStatus.NoManifest or ResolveProjectPushStatus.NotConfigured => null,
         _ => before,
     };
 
     /// <summary>Whether the file is not what was noted last — a change this device has not yet seen.</summary>
     private async Task<bool> IsForeignAsync(string projectFilePath, ResolveProjectSync? note, CancellationToken cancellationToken)
         => File.Exists(projectFilePath)
-            && note?.ProjectFileHash != await hasher.ComputeHashAsync(projectFilePath, progress: null, cancellationToken);
+            && note?.ProjectFileHash != await hasher.ComputeHashAsync(projectFilePath, bytesRead: null, cancellationToken);
 
     private async Task QueuePushAsync(Guid shootingId, CancellationToken cancellationToken)
     {
@@ -497,7 +495,7 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
         string projectFileHash;
         // When the file cannot be hashed, no note is written, so the next open takes the .drp in
         // again.
-        try { projectFileHash = await hasher.ComputeHashAsync(projectFilePath, progress: null, cancellationToken); }
+        try { projectFileHash = await hasher.ComputeHashAsync(projectFilePath, bytesRead: null, cancellationToken); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             LogNoteFailed(logger, ex, shootingId);
@@ -518,10 +516,10 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
 
     private static DaVinciResolveExportStatus MapExportStatus(BridgeStatus status) => status switch
     {
-        BridgeStatus.Success => DaVinciResolveExportStatus.Exported,
-        BridgeStatus.NotInstalled => DaVinciResolveExportStatus.NotInstalled,
-        BridgeStatus.TutorialMode => DaVinciResolveExportStatus.TutorialMode,
-        BridgeStatus.ScriptingDisabled => DaVinciResolveExportStatus.ScriptingDisabled,
+        BridgeStatus.Ok => DaVinciResolveExportStatus.Exported,
+        BridgeStatus.NotRunning => DaVinciResolveExportStatus.NotRunning,
+        BridgeStatus.Busy => DaVinciResolveExportStatus.Busy,
+        BridgeStatus.ScriptingUnavailable => DaVinciResolveExportStatus.ScriptingUnavailable,
         _ => DaVinciResolveExportStatus.Failed,
     };
 
@@ -536,7 +534,7 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
         // An expired lock, or a lock held by this machine, does not stop the release.
         if (locker is { } hostId && !HostIdentity.IsThisMachine(hostId)
             && !EditingLockDefaults.IsExpired(context.Shooting, DateTime.UtcNow))
-            return new(ResolveReleaseStatus.OpenElsewhere, 0, 0, 0);
+            return new(ResolveReleaseStatus.Locked, 0, 0, 0);
         string homeFolder = Path.Combine(context.LibraryRoot, context.RelativeFolder);
         // Only originals whose proxy already lies here are released.
         List<ProxyClip> proxyClips = ProxyClipsOf(context, ClipsOf(context), homeFolder);
@@ -545,15 +543,15 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
         // caller can tell a partial release.
         int withoutProxy = proxyClips.Where(clip => clip.OriginalHere).Count() - releasable.Count;
         if (releasable.Count is 0)
-            return new(withoutProxy > 0 ? ResolveReleaseStatus.NoProxies : ResolveReleaseStatus.NothingReleasable, 0, 0, withoutProxy);
+            return new(withoutProxy > 0 ? ResolveReleaseStatus.MissingProxies : ResolveReleaseStatus.NothingToRelease, 0, 0, withoutProxy);
 
         LocalCopyReleaseResult released = await copies.ReleaseWhileEditingAsync(shootingId, releasable, cancellationToken);
         ResolveReleaseStatus status = released.Status switch
         {
-            LocalCopyReleaseStatus.Released => withoutProxy > 0 ? ResolveReleaseStatus.NoProxies : ResolveReleaseStatus.Released,
-            LocalCopyReleaseStatus.PartiallyFinished => ResolveReleaseStatus.PartiallyReleased,
-            LocalCopyReleaseStatus.BackupFailed => ResolveReleaseStatus.BackupFailed,
-            _ => ResolveReleaseStatus.NothingReleasable,
+            LocalCopyReleaseStatus.Released => withoutProxy > 0 ? ResolveReleaseStatus.MissingProxies : ResolveReleaseStatus.Released,
+            LocalCopyReleaseStatus.NoRemoteStorage => ResolveReleaseStatus.NoRemoteStorage,
+            LocalCopyReleaseStatus.NotFullyBackedUp => ResolveReleaseStatus.NotFullyBackedUp,
+            _ => ResolveReleaseStatus.NothingToRelease,
         };
         LogOriginalsReleased(logger, shootingId, status, released.FilesDeleted, released.BytesFreed, withoutProxy);
         // Resolve is told to reload only when files were actually deleted, so it relinks to the
@@ -566,7 +564,7 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
     private async Task ReloadAsync(Guid shootingId, string projectName, CancellationToken cancellationToken)
     {
         BridgeResult result = await bridge.ReloadProjectAsync(projectName, cancellationToken);
-        if (result.Status is not BridgeStatus.Success)
+        if (result.Status is not BridgeStatus.Ok)
             LogReloadFailed(logger, DaVinciResolveBridge.FailureLevel(result.Status), shootingId, result.Status, result.Message);
     }
 
@@ -672,7 +670,7 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
 
     /// <summary>The shooting's video and audio clips that have a path, are not trashed and are not of the excluded retention.</summary>
     private static List<Asset> ClipsOf(EditingContext context)
-        => [.. context.Assets.Where(asset => asset is (Video or Audio) and { RelativePath: not null, TrashedAt: null, Retention: not AssetRetention.Compressor })];
+        => [.. context.Assets.Where(asset => asset is (Video or Audio) and { RelativePath: not null, TrashedAt: null, Retention: not AssetRetention.Archived })];
 
     private static List<string> ClipPaths<T>(EditingContext context, IEnumerable<Asset> clips) where T : Asset
         => [.. clips.OfType<T>().Select(asset => ClipPath(context, asset)).Where(File.Exists)];
@@ -741,10 +739,10 @@ public sealed partial class DaVinciResolveEditingService(IShootingRepository sho
 
     private async Task<EditingContext> LoadContextAsync(Guid shootingId, CancellationToken cancellationToken)
     {
-        Shooting shooting = await shootings.GetAsync(shootingId, cancellationToken) ?? throw new InvalidOperationException($"Shooting {shootingId} was not found.");
-        IReadOnlyList<Asset> all = await assets.GetByShootingIdAsync(shootingId, cancellationToken);
-        string library = shooting.LibraryRoot ?? throw new InvalidOperationException("The shooting has no local library folder.");
-        string folder = shooting.RelativeFolder ?? throw new InvalidOperationException("The shooting has no folder.");
+        Shooting shooting = await shootings.GetByIdAsync(shootingId, cancellationToken) ?? throw new InvalidOperationException($"Shooting {shootingId} was not found.");
+        IReadOnlyList<Asset> all = await assets.QueryAsync(new Core.Catalog.AssetQuery { ShootingId = shootingId }, cancellationToken);
+        string library = Core.Ingest.Files.LibraryRoots.Of(await settings.GetLibraryRootsAsync(cancellationToken), all.Select(asset => asset.RelativePath));
+        string folder = LibraryPathBuilder.ShootingRelativeFolder(all, shooting).Replace('/', Path.DirectorySeparatorChar);
         // WorkingRoot is the shooting folder as a full path; clips stored as Working resolve under
         // it.
         return new(shooting, all, library, Path.GetFullPath(Path.Combine(library, folder)), folder);

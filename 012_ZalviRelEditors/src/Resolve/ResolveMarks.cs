@@ -42,7 +42,7 @@ internal static class ResolveMarks
     {
         // A null rating or one outside 1..5 writes empty, so a rating of 0 is never seeded.
         string rating = asset.Rating is >= 1 and <= 5 ? asset.Rating.Value.ToString(System.Globalization.CultureInfo.InvariantCulture) : "";
-        string tag = asset.EditorPick == Core.Enums.Assets.EditorPick.Approved ? GoodTakeTag : "";
+        string tag = asset.EditorPick == Core.Enums.Assets.EditorPick.Picked ? GoodTakeTag : "";
         string keywords = string.Join(", ", AssetMarkWrites.HumanKeywords(asset));
         string color = ResolveClipColors.Of(asset.ColorLabel) ?? "";
 

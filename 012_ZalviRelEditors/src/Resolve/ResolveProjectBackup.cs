@@ -212,31 +212,29 @@ public sealed partial class ResolveProjectBackup : IDisposable
 
 		switch (result.Status)
 		{
-			case DaVinciResolveExportStatus.Completed:
-			// An export with errors still counts as a backup and starts the interval, only logged
-			// lower.
-			case DaVinciResolveExportStatus.CompletedWithErrors:
+			case DaVinciResolveExportStatus.Exported:
+			// A project already up to date still counts as a backup and starts the interval, only
+			// logged lower.
+			case DaVinciResolveExportStatus.UpToDate:
 				// The stamp is the pass start, not the export end, so a slow export does not push
 				// the next slot back.
 				_lastBackup[shootingId] = now;
 				_failedAt.Remove(shootingId);
 				LogBackedUp(
 					_logger,
-					result.Status == DaVinciResolveExportStatus.Completed ? LogLevel.Information : LogLevel.Debug,
+					result.Status == DaVinciResolveExportStatus.Exported ? LogLevel.Information : LogLevel.Debug,
 					shootingId,
 					result.Status);
 
 				return true;
 
 			// Resolve is not there yet: waiting for the app is no failure, no cooldown, the next pass takes it up.
-			case DaVinciResolveExportStatus.Busy:
+			case DaVinciResolveExportStatus.NotRunning:
 				return true;
 
 			// Resolve waits on an open dialog (a pending render box): the pass is back with the next one until
 			// it is handled, the cooldown does not pile up over it. The interval starts after Resolve reacts again.
-			case DaVinciResolveExportStatus.RenderInProgress:
-			case DaVinciResolveExportStatus.ProgressDialogOpen:
-			case DaVinciResolveExportStatus.DialogWithoutTitle:
+			case DaVinciResolveExportStatus.Busy:
 				LogWaiting(_logger, shootingId, result.Status);
 				return true;
 
@@ -266,8 +264,8 @@ public sealed partial class ResolveProjectBackup : IDisposable
 				_logger,
 				result.Status switch
 				{
-					ResolveMarksStatus.Success when result.Changes > 0 => LogLevel.Information,
-					ResolveMarksStatus.ConnectionLost => LogLevel.Warning,
+					ResolveMarksStatus.Synced when result.Changes > 0 => LogLevel.Information,
+					ResolveMarksStatus.BridgeError => LogLevel.Warning,
 					_ => LogLevel.Debug,
 				},
 				shootingId,

@@ -18,7 +18,7 @@ namespace ZalviRel.Editors.Resolve;
 public sealed partial class ResolveProjects(IServiceScopeFactory scopes, TimeProvider time, ILogger<ResolveProjects> logger, Func<bool> isResolveRunning) : IResolveProjects, IDisposable
 {
     /// <summary>
-    /// Three ResolveError answers in a row drop the shoot from the queue; any other outcome in
+    /// Three BridgeError answers in a row drop the shoot from the queue; any other outcome in
     /// between clears the count.
     /// </summary>
     internal const int BridgeErrorsBeforeGivingUp = 3;
@@ -66,7 +66,7 @@ public sealed partial class ResolveProjects(IServiceScopeFactory scopes, TimePro
         using (var scope = scopes.CreateScope())
         {
             var shooting = await scope.ServiceProvider.GetRequiredService<IShootingRepository>().GetByIdAsync(shootingId, cancellationToken);
-            if (shooting is not { Kind: ShootingKind.VideoShoot })
+            if (shooting is not { Kind: ShootingKind.Video })
             {
                 return;
             }
@@ -245,7 +245,7 @@ public sealed partial class ResolveProjects(IServiceScopeFactory scopes, TimePro
 
         var shooting = await services.GetRequiredService<IShootingRepository>().GetByIdAsync(shootingId, cancellationToken);
         // A shoot that is gone or no longer a video shoot leaves the queue.
-        if (shooting is not { Kind: ShootingKind.VideoShoot })
+        if (shooting is not { Kind: ShootingKind.Video })
         {
             return Turn.Done;
         }
@@ -261,17 +261,17 @@ public sealed partial class ResolveProjects(IServiceScopeFactory scopes, TimePro
             }
         }
 
-        var result = await services.GetRequiredService<IDaVinciResolveEditingService>().OpenAsync(shootingId, causedByARequest: false, cancellationToken);
+        var result = await services.GetRequiredService<IDaVinciResolveEditingService>().OpenAsync(shootingId, false, cancellationToken);
         switch (result.Status)
         {
             case DaVinciResolveOpenStatus.Opened:
                 LogProjectMade(logger, shootingId, result.ProjectName, result.ImportedClipCount);
                 return Turn.Done;
 
-            case DaVinciResolveOpenStatus.VideoShootNotFound:
+            case DaVinciResolveOpenStatus.NoAssets:
                 return Turn.Done;
 
-            case DaVinciResolveOpenStatus.ResolveError:
+            case DaVinciResolveOpenStatus.BridgeError:
             {
                 // Gone for good (mount), most of the time: three tries in turns, then the shoot
                 // leaves the queue and its project gets made when somebody opens it.
@@ -293,11 +293,11 @@ public sealed partial class ResolveProjects(IServiceScopeFactory scopes, TimePro
                 LogProjectFileUnavailable(logger, shootingId);
                 return Turn.Keep;
 
-            case DaVinciResolveOpenStatus.ResolveDisabled:
+            case DaVinciResolveOpenStatus.ScriptingUnavailable:
                 LogWaiting(logger, shootingId, result.Status);
                 return Turn.Pause;
 
-            case DaVinciResolveOpenStatus.ResolveNotFound:
+            case DaVinciResolveOpenStatus.NotRunning:
                 // Resolve still runs but was not found: wait RetryAfterFailure. Once it is gone,
                 // Stop waits only for the next tick.
                 if (isResolveRunning())

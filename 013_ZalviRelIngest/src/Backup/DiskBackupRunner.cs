@@ -198,7 +198,7 @@ public sealed partial class DiskBackupRunner : IDiskBackupRunner, IDisposable
             // Current is updated before Changed fires, so a handler reading it sees this report.
             runner.Current = value;
             activity?.Report(jobId, value.Files, value.TotalFiles, value.CurrentName,
-                new TransferBytes(value.Bytes, value.TotalBytes, TransferDirection.Export));
+                new TransferBytes(value.Bytes, value.TotalBytes, TransferDirection.Up));
             runner.Changed?.Invoke();
         }
     }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using ZalviRel.Core.Configuration;
+using ZalviRel.Core.Enums.Assets;
 using ZalviRel.Core.Ingest.Files;
 using ZalviRel.Core.Models.Assets;
 using ZalviRel.Core.Storage;
@@ -29,6 +30,7 @@ using ZalviRel.Interfaces.Storage.Backup;
 /// </remarks>
 public sealed partial class DiskBackupService(
         IAssetLocationRepository assets,
+        IAssetBinRepository bin,
         IShootingRepository shootings,
         IClientRepository clients,
         IProjectRepository projects,
@@ -177,6 +179,96 @@ public sealed partial class DiskBackupService(
 
         progress?.Report(new DiskBackupProgress(files + verified, plan.Files, bytes, plan.Bytes, null));
         return result;
+    }
+
+    /// <summary>
+    /// Measures a run onto <paramref name="targetRoot"/> without writing a file: every catalogued
+    /// file and every artefact beside them, each decided against the disk, the local roots and the
+    /// bucket. A refused plan comes back with what was measured up to the refusal.
+    /// </summary>
+    private async Task<PlannedSurvey> SurveyAsync(string targetRoot, bool verify, CancellationToken cancellationToken)
+    {
+        var working = await settings.GetValueAsync("WorkingRoot", cancellationToken);
+        var survey = new Survey(
+            Path.GetFullPath(targetRoot),
+            [.. (await settings.GetLibraryRootsAsync(cancellationToken)).Select(Path.GetFullPath)],
+            string.IsNullOrWhiteSpace(working) ? null : Path.GetFullPath(working),
+            [],
+            []);
+
+        // A target inside a root it backs up would copy the backup into itself on the next run.
+        if (survey.SourceRoots.Any(root => SourcePaths.IsUnder(survey.TargetRoot, root)))
+        {
+            return new PlannedSurvey(Empty(DiskBackupRefusal.TargetInsideLibrary), survey);
+        }
+
+        try
+        {
+            // Creating the target doubles as the writability test.
+            Directory.CreateDirectory(survey.TargetRoot);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+        {
+            return new PlannedSurvey(Empty(DiskBackupRefusal.TargetNotUsable), survey);
+        }
+
+        // The files this machine holds: the library and working storage. Archived assets already
+        // sit on their archive drives.
+        var catalog = (await assets.GetByStorageLocationAsync(StorageLocation.Home, cancellationToken))
+            .Concat(await assets.GetByStorageLocationAsync(StorageLocation.Working, cancellationToken))
+            .Where(asset => asset.RelativePath is not null)
+            .ToList();
+        var trashed = await bin.GetTrashedAsync(cancellationToken);
+        var planned = catalog.SelectMany(asset => PlanFilesOf(asset, survey.SourceRoots)).ToList();
+        planned.AddRange(PlanArtefactsOf(catalog, trashed, planned, survey.SourceRoots, cancellationToken));
+
+        survey = survey with { Assets = catalog, RemoteSizes = await RemoteSizesAsync(planned, cancellationToken) };
+        survey = survey with { Items = [.. planned.Select(file => Decide(file, survey, verify))] };
+
+        int Count(BackupSource source) => survey.Items.Count(item => item.Source == source);
+        var bytes = survey.Items.Where(item => item.Source is BackupSource.Disk or BackupSource.Bucket).Sum(item => item.SizeBytes);
+        // A target whose volume cannot be found counts as having no free space.
+        var available = SourcePaths.FindVolume(survey.TargetRoot)?.AvailableFreeSpace ?? 0;
+        var plan = new DiskBackupPlan(
+            DiskBackupRefusal.None,
+            Count(BackupSource.Disk) + Count(BackupSource.Bucket) + Count(BackupSource.Verify),
+            bytes,
+            Count(BackupSource.Disk),
+            Count(BackupSource.Bucket),
+            Count(BackupSource.Nowhere),
+            Count(BackupSource.AlreadyThere),
+            available);
+
+        if (survey.Items.Count == 0)
+        {
+            return new PlannedSurvey(plan with { Refusal = DiskBackupRefusal.NothingToBackUp }, survey);
+        }
+
+        return new PlannedSurvey(bytes > available ? plan with { Refusal = DiskBackupRefusal.NotEnoughSpace } : plan, survey);
+    }
+
+    /// <summary>
+    /// The bucket's sizes of the planned files' objects; empty when no bucket is configured or it
+    /// cannot be reached, so nothing is planned from it.
+    /// </summary>
+    private async Task<IReadOnlyDictionary<string, long>> RemoteSizesAsync(
+        IReadOnlyList<PlannedBackupFile> planned, CancellationToken cancellationToken)
+    {
+        if (await remoteStorage.GetSettingsAsync(cancellationToken) is not { IsConfigured: true })
+        {
+            return new Dictionary<string, long>();
+        }
+
+        try
+        {
+            return await remoteStorage.GetSizesAsync(
+                [.. planned.Select(file => file.ContentHash).OfType<string>().Distinct(StringComparer.Ordinal).Select(RemoteStorageDefaults.ObjectKey)],
+                cancellationToken);
+        }
+        catch (Exception) when (!cancellationToken.IsCancellationRequested)
+        {
+            return new Dictionary<string, long>();
+        }
     }
 
     /// <summary>

@@ -138,18 +138,18 @@ public sealed class RootRelocationService : IRootRelocationService
         // No root moves while any asset is still in working storage.
         if ((await _assets.GetByStorageLocationAsync(StorageLocation.Working, cancellationToken)).Count > 0)
         {
-            return new PlannedSurvey(Empty(RootRelocationRefusal.WorkingUnitsMustBeDecommissionedFirst), survey);
+            return new PlannedSurvey(Empty(RootRelocationRefusal.WorkingCopiesStaged), survey);
         }
 
         var locked = await _shootings.GetAllAsync(cancellationToken);
-        // A shooting with a committed import is treated as locked; any one of them blocks the move
+        // A shooting whose editing lock is held is treated as locked; any one of them blocks the move
         // for every root kind.
-        if (locked.Any(shooting => shooting.ImportCommitted != null))
+        if (locked.Any(shooting => shooting.EditingLockOwner != null))
         {
-            return new PlannedSurvey(Empty(RootRelocationRefusal.AShootingIsLocked), survey);
+            return new PlannedSurvey(Empty(RootRelocationRefusal.ShootingInEditing), survey);
         }
 
-        var cargo  = kind == RootKind.Library ? (await _assets.GetByStorageLocationAsync(StorageLocation.LibraryReal, cancellationToken)).ToList() : [];
+        var cargo  = kind == RootKind.Library ? (await _assets.GetByStorageLocationAsync(StorageLocation.Home, cancellationToken)).ToList() : [];
         var folders = OutermostFolders(survey.SourceRoot, cargo);
 
         // The offline folder belongs to no shooting but lives under the library root: when it exists it moves along,
@@ -190,7 +190,7 @@ public sealed class RootRelocationService : IRootRelocationService
         var required       = WillRename(survey, sameVolume) ? 0 : bytes + 1_073_741_824L;
         if (required > available)
         {
-            return new PlannedSurvey(Empty(RootRelocationRefusal.NotEnoughFreeSpace) with { AssetCount = cargo.Count, Bytes = bytes, RequiredBytes = required, AvailableBytes = available }, survey);
+            return new PlannedSurvey(Empty(RootRelocationRefusal.NotEnoughSpace) with { AssetCount = cargo.Count, Bytes = bytes, RequiredBytes = required, AvailableBytes = available }, survey);
         }
 
         // Reported to the caller, not refused: a root other hosts have shootings on can still be
@@ -215,12 +215,12 @@ public sealed class RootRelocationService : IRootRelocationService
     {
         if (survey.SourceRoot.Length > 0 && string.Equals(survey.SourceRoot, survey.TargetRoot, StringComparison.OrdinalIgnoreCase))
         {
-            return RootRelocationRefusal.SameFolder;
+            return RootRelocationRefusal.SameRoot;
         }
 
         if (survey.SourceRoot.Length > 0 && (SourcePaths.IsUnder(survey.TargetRoot, survey.SourceRoot) || SourcePaths.IsUnder(survey.SourceRoot, survey.TargetRoot)))
         {
-            return RootRelocationRefusal.Nested;
+            return RootRelocationRefusal.NestedRoots;
         }
 
         try
@@ -231,14 +231,14 @@ public sealed class RootRelocationService : IRootRelocationService
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
-            return RootRelocationRefusal.TargetUnwritable;
+            return RootRelocationRefusal.TargetNotUsable;
         }
 
         // Caught only after the target exists, since the string comparisons above cannot see a
         // junction or symlink between the two paths.
         if (survey.SourceRoot.Length > 0 && IsSameDirectory(survey.SourceRoot, survey.TargetRoot))
         {
-            return RootRelocationRefusal.SameFolder;
+            return RootRelocationRefusal.SameRoot;
         }
 
         return null;

@@ -69,12 +69,12 @@ public sealed partial class HostWorkRunner : IDisposable
                 using var scope = _scopes.CreateScope();
                 var services = scope.ServiceProvider;
 
-                // The row's name and whether this host can run analyses.
-                var analyses = services.GetServices<IHostWorkHandler>()
-                    .Any(handler => handler.Kind == HostWorkKind.Analysis);
+                // The row's name and whether this host can take render orders.
+                var renders = services.GetServices<IHostWorkHandler>()
+                    .Any(handler => handler.Kind == HostWorkKind.Render);
 
                 await services.GetRequiredService<IHostInventoryRepository>().TouchHostAsync(
-                    HostIdentity.Id, HostIdentity.Name, analysis: analyses, cancellationToken);
+                    HostIdentity.Id, HostIdentity.Name, canRender: renders, cancellationToken);
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
@@ -240,7 +240,7 @@ public sealed partial class HostWorkRunner : IDisposable
             // The handler receives the outer token, not running.Token. Cancelling the refresh
             // therefore never stops the work itself.
             var done = await handler.RunAsync(offer.ShootingId, reporter, cancellationToken);
-            outcome = done ? WorkRunOutcome.Finished : WorkRunOutcome.Stopped;
+            outcome = done ? WorkRunOutcome.Completed : WorkRunOutcome.Incomplete;
             LogWorkFinished(offer.Kind, offer.ShootingTitle, done);
         }
         catch (OperationCanceledException)

@@ -200,10 +200,10 @@ public sealed class InventoryDiscoveryService : IInventoryDiscoveryService
         {
             walk.Candidates.Add(new InventoryCandidate(
                 directory.FullName,
-                DisplayName: string.IsNullOrEmpty(directory.Name) ? directory.FullName : directory.Name,
+                SuggestedTitle: string.IsNullOrEmpty(directory.Name) ? directory.FullName : directory.Name,
                 mediaFiles + childMediaFiles,
                 bytes + childBytes,
-                NotLocalTapes: notLocal + childNotLocal,
+                NotLocalCount: notLocal + childNotLocal,
                 earliest,
                 latest));
         }

@@ -1,13 +1,12 @@
 using ZalviRel.Core.Catalog;
+using ZalviRel.Core.Configuration;
 using ZalviRel.Core.Enums;
 using ZalviRel.Core.Enums.Assets;
-using ZalviRel.Core.Enums.Files;
 using ZalviRel.Core.Ingest;
 using ZalviRel.Core.Ingest.Files;
 using ZalviRel.Core.Ingest.Inventory;
 using ZalviRel.Core.Ingest.Scan;
 using ZalviRel.Core.Models.Shootings;
-using ZalviRel.Core.Reporting;
 using ZalviRel.Interfaces.Editing;
 using ZalviRel.Interfaces.Ingest;
 using ZalviRel.Interfaces.Media;
@@ -190,8 +189,8 @@ public sealed partial class InventoryImportService(
             ProductionDate = production,
             Kind = scan.Items.Any(item => item is { IsKnown: false, Returning: null }
                 && item.File.MediaType == AssetMediaType.Photo)
-                ? ShootingKind.Stills
-                : ShootingKind.Mixed,
+                ? ShootingKind.Photo
+                : ShootingKind.Video,
         };
         // The shooting is stored before the import runs, because the import files assets under its
         // Id.
@@ -199,7 +198,7 @@ public sealed partial class InventoryImportService(
 
         // The same fileProgress is passed to the import, so import phases report into the second
         // half of the folder's count.
-        var result = await ingest.ImportAsync(scan, shooting.Id, copyFiles: true, queueAnalysis, fileProgress, cancellationToken);
+        var result = await ingest.ImportAsync(scan, shooting.Id, moveSourceFiles: false, queueAnalysis, fileProgress, cancellationToken);
 
         // Announce each shooting the import filed into, or the created one when it reports none.
         foreach (var importedShootingId in result.ShootingIds.DefaultIfEmpty(shooting.Id))
@@ -313,7 +312,7 @@ public sealed partial class InventoryImportService(
             return await verify.SweepAsync(
                 entry.FolderPath,
                 sourceShootingFolder,
-                removeEmptiedFolders: true,
+                deleteSources: true,
                 removed,
                 cancellationToken,
                 folderPaths,

@@ -1,4 +1,5 @@
 using ZalviRel.Core.Enums;
+using ZalviRel.Core.Ingest.Files;
 using ZalviRel.Core.Media;
 using ZalviRel.Core.Models.Assets;
 using ZalviRel.Interfaces.Ingest;
@@ -36,7 +37,7 @@ public sealed class CaptureMetadataBackfillService(
 
         // With no activity tracker the job id is Guid.Empty, and the progress and finish calls are
         // skipped.
-        var job = activity?.Start(BackgroundJobKind.CaptureMetadataBackfill) ?? Guid.Empty;
+        var job = activity?.Start(BackgroundJobKind.MetadataBackfill, string.Empty) ?? Guid.Empty;
         try
         {
             return await BackfillAsync(candidates, job, cancellationToken);
@@ -70,7 +71,10 @@ public sealed class CaptureMetadataBackfillService(
                 CaptureMetadata? metadata = null;
                 try
                 {
-                    metadata = await extractor.ExtractAsync(asset, roots, cancellationToken);
+                    // A file that is not here is not read: the extractor would answer it with
+                    // empty metadata, which would end the asset's candidacy.
+                    if (asset.RelativePath is not null && LibraryRoots.Combine(roots, asset.RelativePath) is var path && File.Exists(path))
+                        metadata = await extractor.ExtractAsync(path, AssetKind.Of(asset), cancellationToken);
                 }
                 catch (OperationCanceledException)
                 {
@@ -88,13 +92,13 @@ public sealed class CaptureMetadataBackfillService(
                 if (metadata is null)
                     continue;
 
-                await analyses.SaveCaptureMetadataAsync(asset.Id, metadata, cancellationToken);
+                await analyses.SetCaptureMetadataAsync(asset.Id, metadata, cancellationToken);
                 recorded++;
             }
 
             // Progress is capped at the total count, so 450 ids report 200/450, 400/450, then
-            // 450/450 = 1.0.
-            activity?.ReportProgress(job, (double)Math.Min(offset + PageSize, candidateIds.Count) / candidateIds.Count);
+            // 450/450.
+            activity?.Report(job, Math.Min(offset + PageSize, candidateIds.Count), candidateIds.Count);
         }
 
         return recorded;

@@ -245,8 +245,8 @@ public partial class Account
             {
                 _passwordError = outcome switch
                 {
-                    PasswordChangeOutcome.CurrentPasswordIncorrect => L["Account_PasswordCurrentWrong"],
-                    PasswordChangeOutcome.Rejected => L["Account_PasswordRejected"],
+                    PasswordChangeOutcome.CurrentPasswordWrong => L["Account_PasswordCurrentWrong"],
+                    PasswordChangeOutcome.NewPasswordRejected => L["Account_PasswordRejected"],
                     _ => L["Account_PasswordFailed"],
                 };
                 return;

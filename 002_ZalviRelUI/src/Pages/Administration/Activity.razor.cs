@@ -143,8 +143,8 @@ public class Activity : ComponentBase, IDisposable
     /// </summary>
     private static BadgeVariant OutcomeVariant(WorkRunOutcome outcome) => outcome switch
     {
-        WorkRunOutcome.Succeeded => BadgeVariant.Secondary,
-        WorkRunOutcome.CompletedWithErrors => BadgeVariant.Destructive,
+        WorkRunOutcome.Completed => BadgeVariant.Secondary,
+        WorkRunOutcome.Failed => BadgeVariant.Destructive,
         _ => BadgeVariant.Outline,
     };
 

@@ -167,7 +167,7 @@ public class Server : ComponentBase, IDisposable
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            _status = SystemInfoStatus.Unavailable;
+            _status = SystemInfoStatus.Unreachable;
             _info = null;
             _message = ex.Message;
         }

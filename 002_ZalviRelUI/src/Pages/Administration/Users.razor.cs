@@ -1,7 +1,6 @@
 using BlazorBlueprint.Components;
 using BlazorBlueprint.Icons.Lucide.Components;
 using ZalviRel.Core.Enums.Accounts;
-using ZalviRel.Core.Interfaces;
 using ZalviRel.Core.Models;
 using ZalviRel.Interfaces.Repositories.Platform;
 using ZalviRel.UI.Localization;
@@ -131,9 +130,9 @@ public class Users : ComponentBase
 
       try
       {
-         // An unchecked box invites as Viewer, which the roster labels as member. Only the
+         // An unchecked box invites as Member. Only the
          // checkbox can make someone Admin at invite time.
-         var role = _inviteAsAdmin ? UserRole.Admin : UserRole.Viewer;
+         var role = _inviteAsAdmin ? UserRole.Admin : UserRole.Member;
          // The trimmed email is sent, but the success message uses the Email on the returned user,
          // so it shows whatever the repository stored.
          var user = await Repository!.InviteAsync(_inviteEmail.Trimmed(), role);
@@ -160,8 +159,8 @@ public class Users : ComponentBase
    private async Task ToggleRoleAsync(User user)
    {
       // Any role other than Admin is treated as promotable, so the toggle only ever switches
-      // between Admin and Viewer.
-      var target = user.Role == UserRole.Admin ? UserRole.Viewer : UserRole.Admin;
+      // between Admin and Member.
+      var target = user.Role == UserRole.Admin ? UserRole.Member : UserRole.Admin;
 
       try
       {
@@ -192,8 +191,8 @@ public class Users : ComponentBase
       try
       {
          var applied = deactivate
-             ? await Repository!.DeactivateAsync(user.Id)
-             : await Repository!.ReactivateAsync(user.Id);
+             ? await Repository!.SetActiveAsync(user.Id, false)
+             : await Repository!.SetActiveAsync(user.Id, true);
 
          // As with the role toggle, a declined change is reported as the last-admin case, whether
          // the action was a deactivation or a reactivation.

@@ -442,9 +442,9 @@ public class SettingsBackup : ComponentBase, IDisposable
 
     private string BackupRefusalText(DiskBackupPlan plan) => plan.Refusal switch
     {
-        DiskBackupRefusal.PathIsNotWritable => L["Settings_PathNotCreatable"],
-        DiskBackupRefusal.InsideLibrary => L["Settings_DiskBackupInsideLibrary"],
-        DiskBackupRefusal.DoesNotFit =>
+        DiskBackupRefusal.TargetNotUsable => L["Settings_PathNotCreatable"],
+        DiskBackupRefusal.TargetInsideLibrary => L["Settings_DiskBackupInsideLibrary"],
+        DiskBackupRefusal.NotEnoughSpace =>
             L["Settings_DiskBackupNoSpace", ByteSize.Format(plan.Bytes), ByteSize.Format(plan.AvailableBytes)],
         DiskBackupRefusal.NothingToBackUp => L["Settings_DiskBackupNothing"],
         _ => L["Settings_PathNotCreatable"]

@@ -118,12 +118,12 @@ public class SettingsDevice : ComponentBase
         try
         {
             var snapshot = await SystemInfoProvider.GetAsync();
-            // Only Succeeded counts as success, so NotConfigured and any other status render in
+            // Only Available counts as success, so NotConfigured and any other status render in
             // the error style.
-            _serverCheckSucceeded = snapshot.Status is SystemInfoStatus.Succeeded;
+            _serverCheckSucceeded = snapshot.Status is SystemInfoStatus.Available;
             _serverCheckMessage = snapshot.Status switch
             {
-                SystemInfoStatus.Succeeded =>
+                SystemInfoStatus.Available =>
                     string.Format(System.Globalization.CultureInfo.CurrentCulture,
                         L["Settings_ServerTestSucceeded"].Value, snapshot.Info?.HostName ?? string.Empty),
                 SystemInfoStatus.NotConfigured => L["Settings_ServerNotConfigured"],
@@ -149,10 +149,10 @@ public class SettingsDevice : ComponentBase
         {
             switch (await Updates.CheckAsync())
             {
-                case AppUpdateCheckResult.UpToDate:
+                case AppUpdateCheckResult.Idle:
                     Toasts.Success(L["Settings_UpdateUpToDate"], L["Settings_UpdateTitle"]);
                     break;
-                case AppUpdateCheckResult.UpdateAvailable:
+                case AppUpdateCheckResult.Found:
                     Toasts.Success(
                         string.Format(System.Globalization.CultureInfo.CurrentCulture,
                             L["Update_AvailableText"].Value, Updates.AvailableVersion ?? string.Empty),
@@ -481,8 +481,8 @@ public class SettingsDevice : ComponentBase
                     string.Format(CultureInfo.CurrentCulture,
                         L["Settings_UpdateCurrentVersion"].Value, Updates.CurrentVersion ?? string.Empty));
                 // The available version is shown only while the update service reports a status
-                // other than None.
-                if (Updates.Status != AppUpdateStatus.None)
+                // other than Idle.
+                if (Updates.Status != AppUpdateStatus.Idle)
                 {
                     AddParagraph(content, 2, "form-hint",
                         string.Format(CultureInfo.CurrentCulture,

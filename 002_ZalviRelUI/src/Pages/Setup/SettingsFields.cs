@@ -6,5 +6,5 @@ internal static class SettingsFields
     /// <summary>
     /// Null becomes empty; whitespace-only input such as "  " also yields empty.
     /// </summary>
-    public static string Trimmed(string? value) => value?.Trim() ?? string.Empty;
+    public static string Trimmed(this string? value) => value?.Trim() ?? string.Empty;
 }

@@ -61,6 +61,7 @@ public partial class SettingsLibrary : ComponentBase, IDisposable
     [Inject] private ISettingsRepository Repository { get; set; } = null!;
     [Inject] private ToastService Toasts { get; set; } = null!;
     [Inject] private DialogService Dialogs { get; set; } = null!;
+    [Inject] private Services.CatalogProbe CatalogProbe { get; set; } = null!;
     [Inject] private IRootRelocationService Relocation { get; set; } = null!;
     [Inject] private IRootRelocationRunner RelocationRunner { get; set; } = null!;
     [Inject] private IFolderPicker FolderPicker { get; set; } = null!;
@@ -280,7 +281,7 @@ public partial class SettingsLibrary : ComponentBase, IDisposable
         var staged = await Repository.GetValueAsync("WorkingRoot", default);
         // Сброс недопустим, пока в рабочем корне лежат файлы.
         if (path.Length == 0 && !string.IsNullOrWhiteSpace(staged)
-            && (await AssetLocationRepository.GetByStorageLocationAsync(StorageLocation.LocalCancelled,
+            && (await AssetLocationRepository.GetByStorageLocationAsync(StorageLocation.Working,
                     default)).Count > 0)
         {
             _workingRootError = L["Settings_RelocationStaged"];
@@ -375,11 +376,11 @@ public partial class SettingsLibrary : ComponentBase, IDisposable
     private string RefusalText(RootRelocationPlan plan) => plan.Refusal switch
     {
         RootRelocationRefusal.SameRoot => L["Settings_RelocationSameRoot"],
-        RootRelocationRefusal.Nested => L["Settings_RelocationNestedRoots"],
-        RootRelocationRefusal.Unavailable => L["Settings_PathNotCreatable"],
-        RootRelocationRefusal.TaskRunning => L["Settings_RelocationInEditing"],
-        RootRelocationRefusal.WorkingRootStaged => L["Settings_RelocationStaged"],
-        RootRelocationRefusal.NoSpace => L["Settings_RelocationNoSpace",
+        RootRelocationRefusal.NestedRoots => L["Settings_RelocationNestedRoots"],
+        RootRelocationRefusal.TargetNotUsable => L["Settings_PathNotCreatable"],
+        RootRelocationRefusal.ShootingInEditing => L["Settings_RelocationInEditing"],
+        RootRelocationRefusal.WorkingCopiesStaged => L["Settings_RelocationStaged"],
+        RootRelocationRefusal.NotEnoughSpace => L["Settings_RelocationNoSpace",
             ByteSize.Format(plan.RequiredBytes), ByteSize.Format(plan.AvailableBytes)],
         RootRelocationRefusal.LightroomCatalogOpen => plan.LightroomCatalogOpenShooting is not null
             ? L["Settings_RelocationLightroomOpenFormat", plan.LightroomCatalogOpenShooting]

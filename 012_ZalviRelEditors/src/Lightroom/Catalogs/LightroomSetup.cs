@@ -70,23 +70,23 @@ public sealed partial class LightroomSetup(
         string? catalog = NewestCatalog();
         if (catalog is null)
         {
-            return LightroomTemplateResult.NoCatalog;
+            return LightroomTemplateResult.NotFound;
         }
         // A catalog Lightroom has open may change while it is copied, so it is not adopted.
         if (LightroomCatalogFile.IsOpen(catalog))
         {
-            return LightroomTemplateResult.Open;
+            return LightroomTemplateResult.StillOpen;
         }
 
         // The format is read before the photo check, so a file that is not a Lightroom catalog is
         // reported as such rather than counted.
         if (LightroomCatalogFile.ReadFormatVersion(catalog) is not { } format)
         {
-            return LightroomTemplateResult.NotLightroom;
+            return LightroomTemplateResult.NotACatalog;
         }
         if (HasPhotos(catalog))
         {
-            return LightroomTemplateResult.HasPhotos;
+            return LightroomTemplateResult.NotEmpty;
         }
 
         Directory.CreateDirectory(TemplateFolder);
@@ -111,7 +111,7 @@ public sealed partial class LightroomSetup(
     {
         if (!OperatingSystem.IsMacOS())
         {
-            return LightroomPromptResult.NotNeeded;
+            return LightroomPromptResult.NotSupported;
         }
         // Preferences are only changed while Lightroom is closed; a running copy could write its
         // own values back over them.
@@ -124,7 +124,7 @@ public sealed partial class LightroomSetup(
         {
             return LightroomPreferences.DisableRelaunchPrompt()
                 ? LightroomPromptResult.Disabled
-                : LightroomPromptResult.NotLightroom;
+                : LightroomPromptResult.AlreadyDisabled;
         }
         catch (Exception exception) when (exception is InvalidOperationException or System.ComponentModel.Win32Exception)
         {

@@ -45,8 +45,8 @@ public sealed partial class LightroomLookIntake(
                 // The hash is computed before any thumbnail so both thumbnails and the published
                 // rendition are filed under the same content hash. The && short-circuits: if the
                 // preview fails, the full thumbnail is never attempted.
-                bool readable = await thumbnails.GeneratePreviewAsync(file.Path, AssetMediaType.Image, hash, cancellationToken) is not null
-                    && await thumbnails.GenerateAsync(file.Path, AssetMediaType.Image, hash, cancellationToken) is not null;
+                bool readable = await thumbnails.GeneratePreviewAsync(file.Path, AssetMediaType.Photo, hash, cancellationToken) is not null
+                    && await thumbnails.GenerateAsync(file.Path, AssetMediaType.Photo, hash, cancellationToken) is not null;
 
                 if (!readable)
                 {

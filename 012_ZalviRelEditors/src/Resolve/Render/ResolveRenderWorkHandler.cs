@@ -1,4 +1,5 @@
 using ZalviRel.Core.Configuration;
+using ZalviRel.Core.Editing.Resolve;
 using ZalviRel.Core.Editing.Resolve.Render;
 using ZalviRel.Core.Enums;
 using ZalviRel.Core.Enums.Renders;
@@ -76,7 +77,7 @@ public sealed partial class ResolveRenderWorkHandler : IHostWorkHandler
     }
 
     /// <inheritdoc />
-    public HostWorkKind Kind => HostWorkKind.ResolveRender;
+    public HostWorkKind Kind => HostWorkKind.Render;
 
     /// <summary>The DaVinci Resolve this device asks about itself, whichever this host is.</summary>
     public bool RequiresAcceptWork => false;
@@ -134,7 +135,7 @@ public sealed partial class ResolveRenderWorkHandler : IHostWorkHandler
         var job = _activity?.Start(BackgroundJobKind.ResolveRender, $"{order.ShootingTitle} · {order.TimelineName}");
         try
         {
-            if (!await run.Orders.UpdateAsync(order.Id, new RenderOrderProgress(RenderOrderStatus.Rendering), cancellationToken))
+            if (!await run.Orders.UpdateAsync(order.Id, new RenderOrderProgress(RenderOrderStatus.Rendering, 0), cancellationToken))
             {
                 // Another editor's host got to the order first.
                 return Outcome.Next;
@@ -149,7 +150,7 @@ public sealed partial class ResolveRenderWorkHandler : IHostWorkHandler
             // Cancellation is the host's own stop, not the order's fault: the order goes back to
             // waiting with CancellationToken.None, since the token passed in is already cancelled
             // and would abort this write too.
-            await run.Orders.UpdateAsync(order.Id, new RenderOrderProgress(RenderOrderStatus.Waiting), CancellationToken.None);
+            await run.Orders.UpdateAsync(order.Id, new RenderOrderProgress(RenderOrderStatus.Waiting, 0), CancellationToken.None);
             throw;
         }
         catch (Exception ex)
@@ -211,19 +212,19 @@ public sealed partial class ResolveRenderWorkHandler : IHostWorkHandler
         var opened = await run.Editing.OpenForRenderAsync(run.ShootingId, cancellationToken);
         switch (opened.Status)
         {
-            case DaVinciResolveOpenStatus.Launching:
+            case DaVinciResolveOpenStatus.Busy:
                 // Resolve is on its way in. The order goes back untouched, so the next pass picks
                 // it up rather than charging it for an editor being busy.
                 return await WaitAsync(run, order, cancellationToken);
 
-            case DaVinciResolveOpenStatus.ProjectMissing:
+            case DaVinciResolveOpenStatus.ProjectFileUnavailable:
                 return await FailAsync(run, order, "render.project_unavailable", opened.ErrorDetail);
 
-            case DaVinciResolveOpenStatus.LocationUnknown:
+            case DaVinciResolveOpenStatus.NoAssets:
                 return await FailAsync(run, order, "render.originals_missing", opened.ErrorDetail);
 
-            case DaVinciResolveOpenStatus.NotStarted:
-            case DaVinciResolveOpenStatus.NotAuthenticated:
+            case DaVinciResolveOpenStatus.NotRunning:
+            case DaVinciResolveOpenStatus.ScriptingUnavailable:
                 return await FailAsync(run, order, "render.resolve_not_started", opened.ErrorDetail);
 
             // Any status this switch does not name fails the order as a general render failure;
@@ -267,9 +268,9 @@ public sealed partial class ResolveRenderWorkHandler : IHostWorkHandler
             DeleteQuietly(staging);
         }
 
-        // The order is marked Sending at 100 percent before the upload, so a failed upload leaves
+        // The order is marked Uploading at 100 percent before the upload, so a failed upload leaves
         // the rendered file's name recorded on the order.
-        if (!await run.Orders.UpdateAsync(order.Id, new RenderOrderProgress(RenderOrderStatus.Sending, 100, OutputFileName: fileName), cancellationToken))
+        if (!await run.Orders.UpdateAsync(order.Id, new RenderOrderProgress(RenderOrderStatus.Uploading, 100, OutputFileName: fileName), cancellationToken))
         {
             // A false update means the order is no longer this host's, so nothing is uploaded or
             // marked done for it.
@@ -307,7 +308,7 @@ public sealed partial class ResolveRenderWorkHandler : IHostWorkHandler
 
         // A success without a job id is treated as a failure, since there is nothing to follow or
         // stop.
-        if (started.Status is not BridgeStatus.Succeeded || started.JobId is not { } jobId)
+        if (started.Status is not BridgeStatus.Ok || started.JobId is not { } jobId)
         {
             // Only the two reasons shown get their own codes; any other reason, including null,
             // becomes render.failed.
@@ -384,7 +385,7 @@ public sealed partial class ResolveRenderWorkHandler : IHostWorkHandler
             }
 
             var reading = await run.Bridge.GetProgressAsync(projectName, jobId, marks, cancellationToken);
-            if (reading.Status is not BridgeStatus.Succeeded)
+            if (reading.Status is not BridgeStatus.Ok)
             {
                 return await FailAsync(run, order, "render.failed", reading.Message);
             }
@@ -398,7 +399,7 @@ public sealed partial class ResolveRenderWorkHandler : IHostWorkHandler
                     stalls = 0;
                     break;
 
-                case ResolveRenderState.Completed:
+                case ResolveRenderState.Complete:
                     return null;
 
                 case ResolveRenderState.Stalled:
@@ -422,7 +423,7 @@ public sealed partial class ResolveRenderWorkHandler : IHostWorkHandler
             run.Progress?.Report(new HostWorkProgress(reading.Percent, 100));
             if (job is { } id)
             {
-                _activity?.Report(id, completed: reading.Percent, total: 100);
+                _activity?.Report(id, processed: reading.Percent, total: 100);
             }
 
             // Twice a minute, and only when the number actually moves: each write is an update to
@@ -444,7 +445,7 @@ public sealed partial class ResolveRenderWorkHandler : IHostWorkHandler
     private static async Task<Outcome> WaitAsync(Run run, RenderOrder order, CancellationToken cancellationToken)
     {
         // The update's result is ignored: whether or not the row still exists, the pass rests.
-        await run.Orders.UpdateAsync(order.Id, new RenderOrderProgress(RenderOrderStatus.Waiting), cancellationToken);
+        await run.Orders.UpdateAsync(order.Id, new RenderOrderProgress(RenderOrderStatus.Waiting, 0), cancellationToken);
         return Outcome.Rest;
     }
 
