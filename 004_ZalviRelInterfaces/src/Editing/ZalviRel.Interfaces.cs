@@ -93,6 +93,11 @@ namespace ZalviRel.Interfaces.Editing
         Task<BridgeResult> EnsureProjectAsync(BridgeRequest request, CancellationToken cancellationToken = default);
         /// <summary>Puts a Resolve project on a new name, as its shooting's folder was renamed.</summary>
         Task<BridgeResult> RenameProjectAsync(string oldName, string newName, CancellationToken cancellationToken = default);
+        Task<BridgeResult> ReadMarksAsync(string projectName, CancellationToken cancellationToken = default);
+        Task<BridgeResult> GetProjectModifiedAsync(string projectName, CancellationToken cancellationToken = default);
+        Task<BridgeResult> ExportProjectAsync(BridgeExportRequest request, CancellationToken cancellationToken = default);
+        Task<BridgeResult> ReloadProjectAsync(string projectName, CancellationToken cancellationToken = default);
+        Task<BridgeResult> RefreshMaterialsAsync(IReadOnlyList<string> changedFonts, CancellationToken cancellationToken = default);
     }
 }
 namespace ZalviRel.Interfaces.Editing
@@ -106,6 +111,12 @@ namespace ZalviRel.Interfaces.Editing
         /// The returned handle belongs to the caller, the same as with WatchExportsAsync.
         /// </summary>
         Task<IDisposable> WatchRendersAsync(Guid shootingId, Action onRendersChanged, CancellationToken cancellationToken = default);
+        Task<Core.Editing.Resolve.Marks.ResolveMarksResult> SyncMarksAsync(Guid shootingId, CancellationToken cancellationToken = default);
+        Task<DaVinciResolveExportResult> ExportProjectAsync(Guid shootingId, CancellationToken cancellationToken = default);
+        Task<DaVinciResolveExportResult> BackUpProjectAsync(Guid shootingId, CancellationToken cancellationToken = default);
+        Task<DaVinciResolveOpenResult> OpenForRenderAsync(Guid shootingId, CancellationToken cancellationToken = default);
+        Task<Core.Editing.Resolve.Render.ResolveProjectLocation> LocateProjectAsync(Guid shootingId, CancellationToken cancellationToken = default);
+        Task<Core.Editing.Resolve.Proxies.ResolveReleaseResult> ReleaseOriginalsAsync(Guid shootingId, CancellationToken cancellationToken = default);
     }
 }
 namespace ZalviRel.Interfaces.Editing
