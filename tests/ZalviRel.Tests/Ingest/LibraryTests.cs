@@ -1,6 +1,7 @@
 using ImageMagick;
 using ZalviRel.Core.Enums;
 using ZalviRel.Core.Ingest;
+using ZalviRel.Core.Ingest.Relocation;
 using ZalviRel.Core.Models.Assets;
 using ZalviRel.Core.Models.Shootings;
 using ZalviRel.Interfaces.Ingest;
@@ -96,5 +97,33 @@ public class LibraryTests(StandIn standIn)
 
         var again = await ingest.ScanAsync(card);
         Assert.Equal((0, 2), (again.NewCount, again.KnownCount));
+    }
+
+    [Fact]
+    public async Task TheLibraryRootMovesWithItsFilesAndTheSettingFollows()
+    {
+        var from = Path.Combine(standIn.DataDirectory, "root-from");
+        var to = Path.Combine(standIn.DataDirectory, "root-to");
+        var settings = standIn.Get<ISettingsRepository>();
+        await settings.SetValueAsync("LibraryRoot", from);
+        var shooting = new Shooting { Title = "Umzug" };
+        await standIn.Get<IShootingRepository>().AddAsync(shooting);
+        Directory.CreateDirectory(Path.Combine(from, "umzug"));
+        await File.WriteAllTextAsync(Path.Combine(from, "umzug", "photo.jpg"), "photo");
+        await standIn.Get<IAssetRepository>().AddAsync(new Asset
+        {
+            ContentHash = Guid.NewGuid().ToString("N"), FileName = "photo", FileExtension = ".jpg",
+            ShootingId = shooting.Id, RelativePath = "umzug/photo.jpg"
+        });
+
+        var runner = standIn.Get<IRootRelocationRunner>();
+        var ended = new TaskCompletionSource();
+        runner.Changed += () => { if (runner.Current is null) ended.TrySetResult(); };
+        Assert.True(runner.TryStart(RootKind.Library, to));
+        await ended.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Equal(to, await settings.GetValueAsync("LibraryRoot"));
+        Assert.Equal("photo", await File.ReadAllTextAsync(Path.Combine(to, "umzug", "photo.jpg")));
+        Assert.False(File.Exists(Path.Combine(from, "umzug", "photo.jpg")));
     }
 }
