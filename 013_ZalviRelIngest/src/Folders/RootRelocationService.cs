@@ -149,7 +149,8 @@ public sealed class RootRelocationService : IRootRelocationService
             return new PlannedSurvey(Empty(RootRelocationRefusal.ShootingInEditing), survey);
         }
 
-        var cargo  = kind == RootKind.Library ? (await _assets.GetByStorageLocationAsync(StorageLocation.Home, cancellationToken)).ToList() : [];
+        // Assets with no stored path have no file here to carry.
+        var cargo  = kind == RootKind.Library ? (await _assets.GetByStorageLocationAsync(StorageLocation.Home, cancellationToken)).Where(asset => asset.RelativePath is not null).ToList() : [];
         var folders = OutermostFolders(survey.SourceRoot, cargo);
 
         // The offline folder belongs to no shooting but lives under the library root: when it exists it moves along,

@@ -112,8 +112,8 @@ public class LibraryTests(StandIn standIn)
         await File.WriteAllTextAsync(Path.Combine(from, "umzug", "photo.jpg"), "photo");
         await standIn.Get<IAssetRepository>().AddAsync(new Asset
         {
-            ContentHash = Guid.NewGuid().ToString("N"), FileName = "photo", FileExtension = ".jpg",
-            ShootingId = shooting.Id, RelativePath = "umzug/photo.jpg"
+            ContentHash = await standIn.Get<IContentHasher>().ComputeHashAsync(Path.Combine(from, "umzug", "photo.jpg")),
+            FileName = "photo", FileExtension = ".jpg", ShootingId = shooting.Id, RelativePath = "umzug/photo.jpg"
         });
 
         var runner = standIn.Get<IRootRelocationRunner>();
