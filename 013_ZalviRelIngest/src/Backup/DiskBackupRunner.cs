@@ -126,7 +126,8 @@ public sealed partial class DiskBackupRunner : IDiskBackupRunner, IDisposable
         {
             _run = null;
             Current = null;
-            // Released only after _run and Current are cleared, so a new TryStart never has its
+            TargetRoot = null;
+            // Released only after _run, Current and TargetRoot are cleared, so a new TryStart never has its
             // state wiped by this finally.
             Interlocked.Exchange(ref _busy, 0);
             // Raised from the worker thread; handlers must marshal to their own context.

@@ -7,6 +7,8 @@ using ZalviRel.Core.Models.Shootings;
 using ZalviRel.Interfaces.Ingest;
 using ZalviRel.Interfaces.Repositories;
 using ZalviRel.Interfaces.Repositories.Assets;
+using ZalviRel.Interfaces.Storage.Backup;
+using ZalviRel.Core.Storage.DiskBackup;
 
 namespace ZalviRel.Tests.Ingest;
 
@@ -125,5 +127,36 @@ public class LibraryTests(StandIn standIn)
         Assert.Equal(to, await settings.GetValueAsync("LibraryRoot"));
         Assert.Equal("photo", await File.ReadAllTextAsync(Path.Combine(to, "umzug", "photo.jpg")));
         Assert.False(File.Exists(Path.Combine(from, "umzug", "photo.jpg")));
+    }
+
+    [Fact]
+    public async Task TheLibraryIsBackedUpToADiskFolderButNeverIntoItself()
+    {
+        var library = Path.Combine(standIn.DataDirectory, "backup-library");
+        await standIn.Get<ISettingsRepository>().SetValueAsync("LibraryRoot", library);
+        var shooting = new Shooting { Title = "Sicherung" };
+        await standIn.Get<IShootingRepository>().AddAsync(shooting);
+        Directory.CreateDirectory(Path.Combine(library, "sicherung"));
+        var source = Path.Combine(library, "sicherung", "photo.jpg");
+        await File.WriteAllTextAsync(source, "backed up");
+        await standIn.Get<IAssetRepository>().AddAsync(new Asset
+        {
+            ContentHash = await standIn.Get<IContentHasher>().ComputeHashAsync(source),
+            FileName = "photo", FileExtension = ".jpg", ShootingId = shooting.Id, RelativePath = "sicherung/photo.jpg"
+        });
+
+        var backups = standIn.Get<IDiskBackupService>();
+        Assert.Equal(DiskBackupRefusal.TargetInsideLibrary, (await backups.PlanAsync(Path.Combine(library, "backup"))).Refusal);
+
+        var target = Path.Combine(standIn.DataDirectory, "backup-disk");
+        var runner = standIn.Get<IDiskBackupRunner>();
+        var ended = new TaskCompletionSource();
+        runner.Changed += () => { if (runner.TargetRoot is null) ended.TrySetResult(); };
+        Assert.True(runner.TryStart(target));
+        await ended.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.NotNull(runner.LastResult);
+        Assert.Contains(Directory.EnumerateFiles(target, "photo.jpg", SearchOption.AllDirectories),
+            copy => File.ReadAllText(copy) == "backed up");
     }
 }
