@@ -1,9 +1,12 @@
+using System.Diagnostics;
 using ImageMagick;
 using ZalviRel.Core.Enums;
 using ZalviRel.Core.Ingest;
 using ZalviRel.Core.Ingest.Relocation;
 using ZalviRel.Core.Models.Assets;
 using ZalviRel.Core.Models.Shootings;
+using ZalviRel.Interfaces.Archive;
+using ZalviRel.Interfaces.Devices;
 using ZalviRel.Interfaces.Ingest;
 using ZalviRel.Interfaces.Repositories;
 using ZalviRel.Interfaces.Repositories.Assets;
@@ -158,5 +161,40 @@ public class LibraryTests(StandIn standIn)
         Assert.NotNull(runner.LastResult);
         Assert.Contains(Directory.EnumerateFiles(target, "photo.jpg", SearchOption.AllDirectories),
             copy => File.ReadAllText(copy) == "backed up");
+    }
+
+    [Fact]
+    public async Task AShootingIsArchivedToItsConnectedDrive()
+    {
+        var drive = Directory.CreateTempSubdirectory("zalvirel-archive-").FullName;
+        using (var mount = Process.Start("mount", ["-t", "tmpfs", "-o", "size=2g", "tmpfs", drive])) await mount.WaitForExitAsync();
+        try
+        {
+            var library = Path.Combine(standIn.DataDirectory, "archive-library");
+            await standIn.Get<ISettingsRepository>().SetValueAsync("LibraryRoot", library);
+            var shooting = new Shooting { Title = "Archiv", ProductionDate = new DateTime(2026, 3, 4) };
+            await standIn.Get<IShootingRepository>().AddAsync(shooting);
+            Directory.CreateDirectory(Path.Combine(library, "archiv"));
+            var source = Path.Combine(library, "archiv", "photo.jpg");
+            await File.WriteAllTextAsync(source, "archived");
+            await standIn.Get<IAssetRepository>().AddAsync(new Asset
+            {
+                ContentHash = await standIn.Get<IContentHasher>().ComputeHashAsync(source),
+                FileName = "photo", FileExtension = ".jpg", ShootingId = shooting.Id, RelativePath = "archiv/photo.jpg"
+            });
+            var target = await standIn.Get<IArchiveDriveScanner>().RegisterAsync(drive);
+
+            var result = await standIn.Get<IArchiveService>().BackUpShootingAsync(shooting.Id, target.TargetId);
+
+            Assert.True(result.Succeeded, string.Join("; ", result.Failures));
+            Assert.Contains(Directory.EnumerateFiles(drive, "photo.jpg", SearchOption.AllDirectories),
+                copy => File.ReadAllText(copy) == "archived");
+            Assert.True(File.Exists(source));
+        }
+        finally
+        {
+            using var unmount = Process.Start("umount", [drive]);
+            await unmount.WaitForExitAsync();
+        }
     }
 }
