@@ -131,6 +131,7 @@ public static class Program
         services.AddSingleton<IDiskBackupRunner, DiskBackupRunner>();
         services.AddScoped<IInventoryDiscoveryService, InventoryDiscoveryService>();
         services.AddScoped<IInventoryImportService, InventoryImportService>();
+        services.AddSingleton<IInventoryRunner, InventoryRunner>();
         services.AddHostWork();
         services.AddSingleton<IArchiveDriveScanner, ArchiveDriveScanner>();
         services.AddSingleton<IRemovableDeviceWatcher, PollingRemovableDeviceWatcher>();

@@ -167,12 +167,12 @@ public class Inbox : ComponentBase, IDisposable
 
     /// <summary>
     /// Raised by the notifier, possibly off the renderer's context, so the reload and re-render are
-    /// marshalled through InvokeAsync. Changes to any area other than the import queue leave the
+    /// marshalled through InvokeAsync. Changes to any area other than the uploads leave the
     /// list untouched.
     /// </summary>
     private async void OnCatalogChanged(CatalogArea area)
     {
-        if (area != CatalogArea.ImportQueue)
+        if (area != CatalogArea.Uploads)
         {
             return;
         }

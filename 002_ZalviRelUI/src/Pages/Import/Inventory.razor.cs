@@ -543,9 +543,9 @@ public class Inventory : ComponentBase, IDisposable
             card.OpenComponent<BbCardContent>(0);
             card.AddComponentParameter(1, "ChildContent", (RenderFragment)(content =>
             {
-                // No progress block is drawn until the runner reports a current title. The cancel
+                // No progress block is drawn until the runner reports a folder title. The cancel
                 // button is always shown.
-                if (Progress is { CurrentTitle: { } title } progress)
+                if (Progress is { FolderTitle: { } title } progress)
                 {
                     RenderText(content, 0, "p", null,
                         L["Inventory_ProgressFormat", progress.FoldersDone + 1, progress.FoldersTotal, title].Value);
