@@ -54,7 +54,7 @@ public partial class SplitEditor : ComponentBase, IAsyncDisposable
     private bool _notVideo;
 
     private readonly List<SplitSegment> _takes = [];
-    private AssetRetention _retention = AssetRetention.Archive;
+    private AssetRetention _retention = AssetRetention.Archived;
 
     private IReadOnlyList<SelectOption<AssetRetention>> _retentionOptions = [];
 
@@ -80,8 +80,8 @@ public partial class SplitEditor : ComponentBase, IAsyncDisposable
     {
         _retentionOptions =
         [
-            new SelectOption<AssetRetention>(AssetRetention.Archive, L["Split_RetentionArchive"]),
-            new SelectOption<AssetRetention>(AssetRetention.Discard, L["Split_RetentionDiscard"]),
+            new SelectOption<AssetRetention>(AssetRetention.Archived, L["Split_RetentionArchive"]),
+            new SelectOption<AssetRetention>(AssetRetention.Discarded, L["Split_RetentionDiscard"]),
         ];
     }
 
@@ -279,8 +279,8 @@ public partial class SplitEditor : ComponentBase, IAsyncDisposable
 
     /// <summary>Where the stream will really cut, for display only. The mark itself is
     /// never moved.</summary>
-    private double SnappedIn(double raw) => _probe?.SnapToKeyframe(raw, KeyframeSnap.Before) ?? raw;
-    private double SnappedOut(double raw) => _probe?.SnapToKeyframe(raw, KeyframeSnap.After) ?? raw;
+    private double SnappedIn(double raw) => _probe?.SnapToKeyframe(raw, KeyframeSnap.Floor) ?? raw;
+    private double SnappedOut(double raw) => _probe?.SnapToKeyframe(raw, KeyframeSnap.Ceil) ?? raw;
 
     private string BandStyle(double startSeconds, double endSeconds)
     {
