@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using ImageMagick;
+using ZalviRel.Core.Catalog;
 using ZalviRel.Core.Enums;
 using ZalviRel.Core.Ingest;
+using ZalviRel.Core.Ingest.Inventory;
 using ZalviRel.Core.Ingest.Relocation;
 using ZalviRel.Core.Models.Assets;
 using ZalviRel.Core.Models.Shootings;
@@ -196,5 +198,32 @@ public class LibraryTests(StandIn standIn)
             using var unmount = Process.Start("umount", [drive]);
             await unmount.WaitForExitAsync();
         }
+    }
+
+    [Fact]
+    public async Task AnOldFolderIsFoundByTheStocktakeAndImportedAsAShooting()
+    {
+        await standIn.Get<ISettingsRepository>().SetValueAsync("LibraryRoot", Library);
+        var drive = Directory.CreateTempSubdirectory("zalvirel-stocktake-").FullName;
+        var folder = Path.Combine(drive, "2019 Sommerfest");
+        Directory.CreateDirectory(folder);
+        using (var image = new MagickImage(MagickColors.Teal, 40, 30)) image.Write(Path.Combine(folder, "DSC_0001.JPG"));
+        await File.WriteAllTextAsync(Path.Combine(drive, "notes.txt"), "not media");
+
+        var found = await standIn.Get<IInventoryDiscoveryService>().DiscoverAsync([drive], minimumFileBytes: 1);
+        var candidate = Assert.Single(found.Candidates);
+        Assert.Equal(folder, candidate.FolderPath);
+
+        var runner = standIn.Get<IInventoryRunner>();
+        var ended = new TaskCompletionSource();
+        runner.Changed += () => { if (runner.Current is null) ended.TrySetResult(); };
+        Assert.True(runner.TryStart([new InventoryImportEntry(folder, "Sommerfest", null, null, candidate.MediaFileCount)], queueAnalysis: false));
+        await ended.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Equal(1, runner.LastResult.ShootingCount);
+        var shooting = (await standIn.Get<IShootingRepository>().GetByIdAsync(runner.LastResult.Folders[0].ShootingId!.Value))!;
+        Assert.Equal("Sommerfest", shooting.Title);
+        var asset = Assert.Single(await standIn.Get<IAssetRepository>().QueryAsync(new AssetQuery { ShootingId = shooting.Id }));
+        Assert.True(File.Exists(Path.Combine(Library, asset.RelativePath!)));
     }
 }
