@@ -1,7 +1,9 @@
+using ZalviRel.Core.Configuration;
 using ZalviRel.Core.Enums.Assets;
 using ZalviRel.Core.Ingest.Files;
 using ZalviRel.Core.Models.Assets;
 using ZalviRel.Core.Storage;
+using ZalviRel.Core.Storage.Remote;
 using ZalviRel.Interfaces.Repositories;
 using ZalviRel.Interfaces.Repositories.Assets;
 using ZalviRel.Interfaces.Storage;
@@ -14,14 +16,13 @@ namespace ZalviRel.Ingest.Maintenance;
 /// Throws assets away together, and releases the local copies kept for them in the same
 /// step. A local copy is only a duplicate of a footage file the shooting still owns — for
 /// a finalised photograph it is the shooting's own file — so once none of its files on any
-/// storage still needs it, it is deleted from the device and booked as released. Shooting
-/// folders are cleaned up in the same step: a shooting left empty loses its storage
-/// locations and its root folder, and every shooting that kept photographs is queued for
-/// the backup, so the bin and the storages agree after the throw. A destination that is
-/// unmounted keeps its directory but gets a queued deletion for when it returns.
+/// storage still needs it, it is deleted from the device and booked as released. Every
+/// shooting that lost photographs is queued for the backup, when the automatic backup is
+/// on, so the bin and the bucket agree after the throw.
 /// </summary>
 public sealed partial class AssetTrashService(
     IAssetBinRepository bin,
+    IAssetRepository catalog,
     IAssetLocationRepository locations,
     ILocalCopyService copies,
     ISettingsRepository settings,
@@ -29,14 +30,14 @@ public sealed partial class AssetTrashService(
     IBackupQueue? queue = null) : IAssetTrashService
 {
     /// <summary>
-    /// Returns how many shootings were affected by the throw, not how many assets; ids that resolve
-    /// to no asset give 0 without touching anything.
+    /// Returns how many assets were thrown away; ids that resolve to no asset give 0 without touching
+    /// anything.
     /// </summary>
     public async Task<int> TrashAsync(
         IReadOnlyCollection<Guid> assetIds,
         CancellationToken cancellationToken = default)
     {
-        var assets = await bin.GetByIdsAsync(assetIds, cancellationToken);
+        var assets = await catalog.GetByIdsAsync(assetIds, cancellationToken);
         if (assets.Count == 0)
             return 0;
 
@@ -63,27 +64,22 @@ public sealed partial class AssetTrashService(
 
         if (queue is not null)
         {
-            string? backupFolder = null;
+            var backup = false;
             try
             {
-                backupFolder = await settings.GetProductionDataBackupFolderAsync(cancellationToken);
+                backup = RemoteStorageDefaults.IsAutoBackupEnabled(
+                    await settings.GetValueAsync(RemoteStorageDefaults.AutoBackupSettingKey, cancellationToken));
             }
             catch (Exception exception)
             {
                 LogSettingsNotRead(exception);
             }
 
-            // Without a backup folder no shooting is queued, and its empty storage locations are
-            // not removed either.
-            if (backupFolder is not null)
+            // Without the automatic backup no shooting is queued.
+            if (backup)
             {
-                foreach (var shootingId in affected)
-                {
-                    // The empty-location removal runs before each enqueue, so the queued backup
-                    // already reflects the shooting's cleaned folders.
-                    await locations.RemoveIfEmptyAsync(shootingId, Guid.Empty, cancellationToken);
-                    await queue.EnqueueAsync(shootingId, backupFolder, cancellationToken);
-                }
+                foreach (var shootingId in affected.Select(asset => asset.ShootingId).OfType<Guid>().Distinct())
+                    queue.Enqueue(shootingId);
             }
         }
 
@@ -95,7 +91,7 @@ public sealed partial class AssetTrashService(
         // queue is local, so the deletions are recorded before the destination is
         // rewritten, and the originals' ledger is untouched by every directory removal.
         var candidates = assets
-            .Where(asset => asset.StorageLocation == StorageLocation.LocalMedia && asset.RelativePath is not null)
+            .Where(asset => asset.StorageLocation == StorageLocation.Home && asset.RelativePath is not null)
             .Select(asset => (asset.Id, Path: LibraryRoots.Combine(roots!, asset.RelativePath!)))
             .ToArray();
 
@@ -104,8 +100,8 @@ public sealed partial class AssetTrashService(
         {
             try
             {
-                if (await copies.ReleaseForShootingAsync(shootingId, candidates, cancellationToken)
-                    != LocalCopyReleaseResult.Released)
+                if ((await copies.ReleaseWhileEditingAsync(shootingId, [.. candidates.Select(candidate => candidate.Id)], cancellationToken))
+                    .Status != LocalCopyReleaseStatus.Released)
                 {
                     continue;
                 }
@@ -119,7 +115,8 @@ public sealed partial class AssetTrashService(
                         : null))
                     .Select(file => new AssetCopyRecord(file.Id, file.Size, string.Empty));
 
-                await copies.RecordReleasedAsync(shootingId, released2, cancellationToken);
+                await locations.RemoveCopiesAsync(AssetCopyKind.Library, HostIdentity.InstallationId,
+                    [.. released2.Select(record => record.AssetId)], cancellationToken);
             }
             catch (Exception exception)
             {
@@ -146,10 +143,8 @@ public sealed partial class AssetTrashService(
                 // A null third value here sets this booking apart from the release booking above,
                 // which passes an empty string.
                 var record = new AssetCopyRecord(assetId, new FileInfo(path).Length, null);
-                await copies.RecordReleasedAsync(
-                    assets.First(asset => asset.Id == assetId).ShootingId!.Value,
-                    new[] { record },
-                    cancellationToken);
+                await locations.RegisterCopiesAsync(AssetCopyKind.Library, HostIdentity.InstallationId,
+                    new[] { record }, DateTime.UtcNow, cancellationToken);
             }
             catch (Exception exception)
             {
@@ -165,7 +160,7 @@ public sealed partial class AssetTrashService(
 
     /// <summary>
     /// This one message is logged for failures reading either the library roots or the backup
-    /// folder.
+    /// setting.
     /// </summary>
     [LoggerMessage(Level = LogLevel.Warning, Message = "The backup setting or the library folders could not be read after throwing photographs away; the push is queued regardless and nothing is booked as a copy.")]
     private partial void LogSettingsNotRead(Exception exception);

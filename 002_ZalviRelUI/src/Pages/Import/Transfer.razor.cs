@@ -113,10 +113,10 @@ public partial class Transfer : ComponentBase, IDisposable
     private async Task LoadShootingsAsync()
     {
         IReadOnlyList<Core.Models.Shootings.Shooting> shootings = await Shootings.GetAllAsync();
-        // PostProduction shootings are never offered for push. Newest first, by production date,
+        // External material is never offered for push. Newest first, by production date,
         // falling back to creation time when there is none.
         _shootingOptions = [.. shootings
-            .Where(shooting => shooting.Kind != ShootingKind.PostProduction)
+            .Where(shooting => shooting.Kind != ShootingKind.External)
             .OrderByDescending(shooting => shooting.ProductionDate ?? shooting.Created)
             .Select(shooting => new SelectOption<Guid?>(shooting.Id, ShootingDisplay.Label(shooting, L)))];
     }
@@ -266,7 +266,7 @@ public partial class Transfer : ComponentBase, IDisposable
         _cancellation = cancellation;
         CancellationToken token = cancellation.Token;
 
-        Guid backgroundJob = Activity.Start(BackgroundJobKind.Restore, L["LocalCopy_RestoreAllTitle"]);
+        Guid backgroundJob = Activity.Start(BackgroundJobKind.LocalRestore, L["LocalCopy_RestoreAllTitle"]);
 
         int arrived = 0, files = 0;
         long bytes = 0;
@@ -329,7 +329,7 @@ public partial class Transfer : ComponentBase, IDisposable
             _cancellation?.Dispose();
             _cancellation = null;
             // Incomplete counts as a failure: the restore as a whole produced less than was asked of it.
-            Activity.Finish(backgroundJob, failureDetail: incomplete > 0 ? "localrestore.incomplete" : null);
+            Activity.Finish(backgroundJob, errorCode: incomplete > 0 ? "localrestore.incomplete" : null);
         }
 
         _restoreFailed = incomplete > 0;
@@ -365,7 +365,7 @@ public partial class Transfer : ComponentBase, IDisposable
 
         IReadOnlyList<Core.Models.Shootings.Shooting> all = await Shootings.GetAllAsync();
         // Locked shootings are filtered out before counting, so _bulkTotal covers only shootings
-        // actually attempted; ReleaseAsync can still report Locked when a lock was taken after
+        // actually attempted; ReleaseAsync can still report InUse when a lock was taken after
         // this query.
         List<Core.Models.Shootings.Shooting> eligible = [.. all.Where(shooting => shooting.EditingLockOwner is null)];
 
@@ -378,7 +378,7 @@ public partial class Transfer : ComponentBase, IDisposable
         _cancellation = cancellation;
         CancellationToken token = cancellation.Token;
 
-        Guid job = Activity.Start(BackgroundJobKind.ReleaseLocal, L["LocalCopy_ReleaseAllTitle"]);
+        Guid job = Activity.Start(BackgroundJobKind.LocalRelease, L["LocalCopy_ReleaseAllTitle"]);
 
         int freedShootings = 0, files = 0;
         long bytes = 0;
@@ -400,7 +400,7 @@ public partial class Transfer : ComponentBase, IDisposable
                     if (result.FilesDeleted > 0) freedShootings++;
                     // Locked or not-yet-backed-up shootings are counted as kept, not as failed:
                     // the release deliberately left them in place.
-                    if (result.Status is LocalCopyReleaseStatus.Locked or LocalCopyReleaseStatus.NotYetBackedUp) kept++;
+                    if (result.Status is LocalCopyReleaseStatus.InUse or LocalCopyReleaseStatus.NotFullyBackedUp) kept++;
                 }
                 catch (Exception exception) when (exception is not OperationCanceledException)
                 {
@@ -425,8 +425,8 @@ public partial class Transfer : ComponentBase, IDisposable
             _cancellation = null;
             // A final report with no current item clears the shooting title from the activity
             // before Finish.
-            Activity.Report(job, _bulkDone, _bulkTotal, currentItem: null, bytes: null);
-            Activity.Finish(job, failureDetail: failed > 0 ? "localrelease.incomplete" : null);
+            Activity.Report(job, _bulkDone, _bulkTotal, detail: null, bytes: null);
+            Activity.Finish(job, errorCode: failed > 0 ? "localrelease.incomplete" : null);
         }
 
         _releaseFailed = failed > 0;
