@@ -531,7 +531,7 @@ public sealed partial class SelfTestService(
                 $"The scan found {scan.Items.Count} of {expectedCount} test files.", []);
         }
 
-        // Files returning from the bin or after a purge are not imported, only the fresh ones.
+        // Files the library already holds, or still holds in the bin, are not imported, only the fresh ones.
         IngestResult result = await ingest.ImportAsync(scan, shootingId, cancellationToken: cancellationToken);
 
         // Sibling shootings are recorded before any failure check, so the cleanup removes them
