@@ -1,0 +1,47 @@
+using System.Reflection.Metadata;
+using System.Reflection.Metadata.Ecma335;
+using System.Reflection.PortableExecutable;
+using System.Resources;
+using System.Text.RegularExpressions;
+using ZalviRel.UI.Localization;
+
+namespace ZalviRel.Tests.UI;
+
+public partial class TextsTests
+{
+    /// <summary>Every key the compiled UI and desktop name (L["..."], nameof(Strings.X), keys handed
+    /// to helpers) has an English text; a literal that only begins keys (L[$"Prefix{value}"]) counts
+    /// when some key begins with it.</summary>
+    [Fact]
+    public void EveryKeyTheScreensUseHasAText()
+    {
+        var texts = new ResourceManager("ZalviRel.UI.Localization.Strings", typeof(Strings).Assembly)
+            .GetResourceSet(System.Globalization.CultureInfo.InvariantCulture, true, true)!
+            .Cast<System.Collections.DictionaryEntry>().Select(entry => (string)entry.Key).ToHashSet();
+
+        var missing = new[] { typeof(Strings).Assembly, typeof(ZalviRel.Desktop.Program).Assembly }
+            .SelectMany(assembly => Literals(assembly.Location))
+            .Where(literal => KeyPattern().IsMatch(literal))
+            .Where(key => !texts.Contains(key) && !texts.Any(text => text.StartsWith(key, StringComparison.Ordinal)))
+            .Distinct().Order().ToList();
+
+        Assert.True(missing.Count == 0, "No text for: " + string.Join(", ", missing));
+    }
+
+    private static IEnumerable<string> Literals(string path)
+    {
+        using var reader = new PEReader(File.OpenRead(path));
+        var metadata = reader.GetMetadataReader();
+        var handle = MetadataTokens.UserStringHandle(1);
+        var literals = new List<string>();
+        while (!handle.IsNil)
+        {
+            literals.Add(metadata.GetUserString(handle));
+            handle = metadata.GetNextHandle(handle);
+        }
+        return literals;
+    }
+
+    [GeneratedRegex("^[A-Z][A-Za-z0-9]*_[A-Z][A-Za-z0-9_]*$")]
+    private static partial Regex KeyPattern();
+}
