@@ -1,3 +1,4 @@
+using ZalviRel.Core.Storage.GoogleDrive;
 using ZalviRel.Interfaces.Archive;
 using ZalviRel.Interfaces.Authentication;
 using ZalviRel.Interfaces.Ingest;
@@ -11,6 +12,7 @@ using ZalviRel.Storage.GoogleDrive;
 using ZalviRel.Storage.Remote;
 using ZalviRel.Storage.Transfer;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace ZalviRel.Storage;
 
@@ -73,6 +75,8 @@ public static class DependencyInjection
 
 		// One shared HttpClient for every Google call — see GoogleDriveHttpClient.
 		services.AddSingleton<GoogleDriveHttpClient>();
+		// Google's own addresses, unless the program registered others before this.
+		services.TryAddSingleton(new GoogleDriveEndpoints());
 
 		services.AddScoped<IGoogleAccessTokens, LocalGoogleAccessTokens>();
 		services.AddScoped<IGoogleDriveStorage, GoogleDriveStorage>();

@@ -8,6 +8,7 @@ using ZalviRel.CatalogClient;
 using ZalviRel.CatalogClient.Services;
 using ZalviRel.Core.Configuration;
 using ZalviRel.Core.Configuration.Settings;
+using ZalviRel.Core.Storage.GoogleDrive;
 using ZalviRel.Desktop.Auth;
 using ZalviRel.Desktop.Components;
 using ZalviRel.Desktop.Media;
@@ -106,6 +107,12 @@ public static class Program
         services.AddSingleton<ICatalogNotifier, CatalogNotifier>();
 
         services.AddCatalogClient(configuration);
+        // Google's sign-in and Drive addresses, each Google's own unless the configuration names another.
+        services.AddSingleton(new GoogleDriveEndpoints(
+            configuration["GoogleDrive:AuthorizationEndpoint"] ?? GoogleDriveDefaults.AuthorizationEndpoint,
+            configuration["GoogleDrive:TokenEndpoint"] ?? GoogleDriveDefaults.TokenEndpoint,
+            configuration["GoogleDrive:ApiBaseUrl"] ?? GoogleDriveDefaults.ApiBaseUrl,
+            configuration["GoogleDrive:ResumableUploadUrl"] ?? GoogleDriveDefaults.ResumableUploadUrl));
         services.AddStorage();
         services.AddManagedStorage();
 

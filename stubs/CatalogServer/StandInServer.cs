@@ -35,6 +35,7 @@ public static class StandInServer
         builder.Services.AddSingleton<SignIn>();
         builder.Services.AddSingleton<Store>();
         builder.Services.AddSingleton<Bucket>();
+        builder.Services.AddSingleton<Google>();
 
         var app = builder.Build();
         var signIn = app.Services.GetRequiredService<SignIn>();
@@ -42,7 +43,7 @@ public static class StandInServer
         app.Use(async (context, next) =>
         {
             // The catalog, storage, system-info and update routes want a bearer this service issued
-            // (or the configured machine token); the sign-in and bucket routes check their own keys.
+            // (or the configured machine token); the sign-in, bucket and Google routes check their own keys.
             if (context.Request.Path.StartsWithSegments("/api"))
             {
                 context.Response.Headers["X-Catalog-Version"] = "1";
@@ -64,6 +65,7 @@ public static class StandInServer
         LibraryRoutes.Map(catalog, app);
         StorageRoutes.Map(app);
         SystemRoutes.Map(app);
+        Google.Map(app);
         return app;
     }
 

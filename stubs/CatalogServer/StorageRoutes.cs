@@ -2,6 +2,7 @@
 // this code: objects are files under Storage:Folder, reached through addresses the API signs.
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Mvc;
 
@@ -225,6 +226,7 @@ public static class StorageRoutes
     private sealed record CompleteRequest(string Key, string UploadId, List<FinishedPart> Parts);
     private sealed record AbortRequest(string Key, string UploadId);
     private sealed record GoogleLink(string? RefreshToken, string? Account);
+    private static readonly HttpClient GoogleTokens = new();
 
     /// <summary>The shape 002's <c>StorageUsage</c> has (not in Core).</summary>
     private sealed record StorageUsage(long UsedBytes, long? QuotaBytes);
@@ -279,14 +281,28 @@ public static class StorageRoutes
             bucket.CompleteAsync(complete.Key, complete.UploadId, [.. complete.Parts.Select(part => (part.PartNumber, part.ETag))]));
         api.MapPost("multipart/abort", ([FromBody] AbortRequest abort) => bucket.HasUpload(abort.Key, abort.UploadId) ? bucket.Abort(abort.UploadId) : Results.NotFound());
 
-        // Google Drive: the stand-in keeps the link and never calls Google, so it mints no access token.
+        // Google Drive: the server keeps the link (its account also as the catalog setting) and mints
+        // access tokens from its refresh token at Google's token endpoint, here the Google stand-in
+        // beside it (GoogleRoutes.cs).
         api.MapGet("google/status", () => s.Run(() => new { Connected = s.Google is not null, Account = s.Google?.Account }));
-        api.MapGet("google/token", () => s.Run(() => s.Google is null
-            ? Results.Text("No Google account is connected.", statusCode: 404)
-            : Results.Text("The stand-in server does not call Google, so it mints no access token.", statusCode: 501)));
+        api.MapGet("google/token", async (HttpRequest request) =>
+        {
+            (string RefreshToken, string ClientId)? link = null;
+            s.Run(() => { link = s.Google is { } google ? (google.RefreshToken, s.Settings.GetValueOrDefault("GoogleDriveClientId") ?? "") : null; return null; });
+            if (link is not { } held) return Results.Text("No Google account is connected.", statusCode: 404);
+            using var response = await GoogleTokens.PostAsync($"{request.Scheme}://{request.Host}/google/token", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["client_id"] = held.ClientId, ["refresh_token"] = held.RefreshToken, ["grant_type"] = "refresh_token",
+            }));
+            var body = await response.Content.ReadAsStringAsync();
+            if (!response.IsSuccessStatusCode) return Results.Text($"Google refused the refresh: {body}", statusCode: 502);
+            using var token = JsonDocument.Parse(body);
+            return Json(new { AccessToken = token.RootElement.GetProperty("access_token").GetString(), ExpiresIn = token.RootElement.GetProperty("expires_in").GetInt32() });
+        });
         api.MapPut("google/refresh-token", ([FromBody] GoogleLink link) => s.Run(() =>
         {
             s.Google = string.IsNullOrEmpty(link.RefreshToken) ? null : (link.RefreshToken, link.Account ?? "");
+            s.Settings["GoogleDriveAccount"] = s.Google?.Account ?? "";
             return Store.NoContent;
         }));
 

@@ -35,6 +35,10 @@ public sealed class StandIn : IAsyncLifetime
             ["Server:ApiToken"] = "zalvirel-standin-server-token",
             ["Supabase:Url"] = BaseUrl,
             ["Supabase:PublishableKey"] = "sb_publishable_zalvirel_standin",
+            ["GoogleDrive:AuthorizationEndpoint"] = BaseUrl + "/google/auth",
+            ["GoogleDrive:TokenEndpoint"] = BaseUrl + "/google/token",
+            ["GoogleDrive:ApiBaseUrl"] = BaseUrl + "/google/drive/v3/",
+            ["GoogleDrive:ResumableUploadUrl"] = BaseUrl + "/google/upload/drive/v3/files?uploadType=resumable",
         }).Build();
         Services = new ServiceCollection().AddDesktop(Configuration).BuildServiceProvider();
         Assert.Equal(DesktopSignInError.None, await Get<DesktopAuthenticationStateProvider>().SignInAsync(Administrator, Password));

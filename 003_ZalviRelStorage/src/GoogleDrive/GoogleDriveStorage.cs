@@ -18,6 +18,7 @@ public sealed partial class GoogleDriveStorage : IGoogleDriveStorage
     private ISettingsRepository _settings;
     private IGoogleAccessTokens _tokens;
     private ILogger<GoogleDriveStorage> _logger;
+    private GoogleDriveEndpoints _endpoints;
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
@@ -25,12 +26,14 @@ public sealed partial class GoogleDriveStorage : IGoogleDriveStorage
         GoogleDriveHttpClient http,
         ISettingsRepository settings,
         IGoogleAccessTokens tokens,
-        ILogger<GoogleDriveStorage> logger)
+        ILogger<GoogleDriveStorage> logger,
+        GoogleDriveEndpoints endpoints)
     {
         _http = http;
         _settings = settings;
         _tokens = tokens;
         _logger = logger;
+        _endpoints = endpoints;
     }
 
     public async Task<GoogleDriveSettings> GetSettingsAsync(CancellationToken cancellationToken = default)
@@ -81,11 +84,13 @@ public sealed partial class GoogleDriveStorage : IGoogleDriveStorage
         ArgumentException.ThrowIfNullOrWhiteSpace(redirectUri);
 
         var settings = await GetSettingsAsync(cancellationToken);
-        if (settings.HasClient == false) return new GoogleDriveCheck(false, null, null, null, null);
+        // The client ID is enough: where the secret is held by the server alone it reads empty here,
+        // and the proof key stands for it in the exchange.
+        if (string.IsNullOrWhiteSpace(settings.ClientId)) return new GoogleDriveCheck(false, null, null, null, null);
 
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, "https://oauth2.googleapis.com/token")
+            using var request = new HttpRequestMessage(HttpMethod.Post, _endpoints.TokenEndpoint)
             {
                 Content = new FormUrlEncodedContent(new Dictionary<string, string>
                 {
@@ -222,7 +227,7 @@ public sealed partial class GoogleDriveStorage : IGoogleDriveStorage
                 ["zalviRelContentHash"] = contentHash
             }
         };
-        using var request = new HttpRequestMessage(HttpMethod.Post, "https://www.googleapis.com/upload/drive/v3/files?uploadType=resumable")
+        using var request = new HttpRequestMessage(HttpMethod.Post, _endpoints.ResumableUploadUrl)
         {
             Content = JsonContent.Create(metadata, options: Json)
         };
@@ -422,7 +427,7 @@ public sealed partial class GoogleDriveStorage : IGoogleDriveStorage
     {
         // Relative paths must already be escaped by the caller. The base ends in a slash so
         // "files" joins as a path segment.
-        using var request = new HttpRequestMessage(method, "https://www.googleapis.com/drive/v3/" + relativePath) { Content = content };
+        using var request = new HttpRequestMessage(method, _endpoints.ApiBaseUrl + relativePath) { Content = content };
         return await SendRawAsync(request, cancellationToken);
     }
 

@@ -7,7 +7,7 @@ using ZalviRel.Interfaces.Storage.GoogleDrive;
 
 namespace ZalviRel.Storage.GoogleDrive;
 
-public sealed class LocalGoogleAccessTokens(ISettingsRepository settings, GoogleDriveHttpClient http) : IGoogleAccessTokens
+public sealed class LocalGoogleAccessTokens(ISettingsRepository settings, GoogleDriveHttpClient http, GoogleDriveEndpoints endpoints) : IGoogleAccessTokens
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private string? _accessToken;
@@ -30,7 +30,7 @@ public sealed class LocalGoogleAccessTokens(ISettingsRepository settings, Google
         if (!auth.IsConnected)
             throw new InvalidOperationException("No Google account is connected.");
 
-        using var request = new HttpRequestMessage(HttpMethod.Post, "https://oauth2.googleapis.com/token")
+        using var request = new HttpRequestMessage(HttpMethod.Post, endpoints.TokenEndpoint)
         {
             Content = new FormUrlEncodedContent(new Dictionary<string, string>
             {

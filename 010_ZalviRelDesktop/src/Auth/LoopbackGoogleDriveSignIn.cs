@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.Net;
@@ -7,6 +8,7 @@ using ZalviRel.UI.Services.Platform;
 using ZalviRel.Core.Storage.GoogleDrive;
 using ZalviRel.Interfaces.Storage.GoogleDrive;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace ZalviRel.Desktop.Auth;
 
@@ -19,16 +21,21 @@ namespace ZalviRel.Desktop.Auth;
 /// The page that comes back is answered with a screen that says the sign-in is done; from then on
 /// nothing of the port exists. The code exchange itself stays in the app.
 /// </summary>
-public sealed class LoopbackGoogleDriveSignIn : IGoogleDriveSignIn
+public sealed partial class LoopbackGoogleDriveSignIn : IGoogleDriveSignIn
 {
     /// <summary>How long to wait for the reply before the sign-in is taken to have failed.</summary>
     private static readonly TimeSpan RedirectTimeout = TimeSpan.FromMinutes(5);
 
     private IServiceScopeFactory scopeFactory;
+    private GoogleDriveEndpoints endpoints;
+    private ILogger<LoopbackGoogleDriveSignIn> logger;
 
-    public LoopbackGoogleDriveSignIn(IServiceScopeFactory scopes)
+    public LoopbackGoogleDriveSignIn(IServiceScopeFactory scopes, GoogleDriveEndpoints endpoints,
+        ILogger<LoopbackGoogleDriveSignIn> logger)
     {
         this.scopeFactory = scopes;
+        this.endpoints = endpoints;
+        this.logger = logger;
     }
 
     /// <summary>True: there is a machine here to receive it, on its own adress.</summary>
@@ -39,9 +46,10 @@ public sealed class LoopbackGoogleDriveSignIn : IGoogleDriveSignIn
         using var scope = this.scopeFactory.CreateScope();
         var storage = scope.ServiceProvider.GetRequiredService<IGoogleDriveStorage>();
 
-        // The client belongs to the installation: the app carries no key of its own.
+        // The client belongs to the installation: the app carries no key of its own. Its ID is
+        // enough here, as on the settings screen: the secret may be held by the server alone.
         var settings = await storage.GetSettingsAsync(cancellationToken);
-        if (!settings.HasClient)
+        if (string.IsNullOrWhiteSpace(settings.ClientId))
         {
             return new GoogleDriveCheck(false, null);
         }
@@ -59,7 +67,8 @@ public sealed class LoopbackGoogleDriveSignIn : IGoogleDriveSignIn
             // very same adress.
             var redirectUri = GoogleDriveAuthorization.RedirectUri(((IPEndPoint)listener.LocalEndpoint).Port);
             OpenBrowser(GoogleDriveAuthorization.BuildAuthorizationUrl(
-                settings.ClientId, redirectUri, GoogleDriveAuthorization.CreateCodeChallenge(verifier), state));
+                settings.ClientId, redirectUri, GoogleDriveAuthorization.CreateCodeChallenge(verifier), state,
+                this.endpoints.AuthorizationEndpoint));
 
             // Linked so that the caller's cancel and the five-minute limit both stop the wait.
             using var waitCancel = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
@@ -162,12 +171,27 @@ public sealed class LoopbackGoogleDriveSignIn : IGoogleDriveSignIn
 
     /// <summary>
     /// Puts the link on the machine's default browser. Only the studio's own Google adress is
-    /// ever opened here.
+    /// ever opened here. The link is logged as well, so that where no browser opens it can be
+    /// opened by hand while the sign-in waits.
     /// </summary>
-    private static void OpenBrowser(string url)
+    private void OpenBrowser(string url)
     {
-        // UseShellExecute hands the link to the default browser; the returned process is disposed
-        // at once and never waited on.
-        using var started = Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+        LogConsentPage(url);
+        try
+        {
+            // UseShellExecute hands the link to the default browser; the returned process is
+            // disposed at once and never waited on.
+            using var started = Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+        }
+        catch (Win32Exception exception)
+        {
+            LogNoBrowser(exception);
+        }
     }
+
+    [LoggerMessage(Level = LogLevel.Information, Message = "Google's consent page for the Drive sign-in: {Url}")]
+    private partial void LogConsentPage(string url);
+
+    [LoggerMessage(Level = LogLevel.Warning, Message = "No browser could be opened; the sign-in waits for the consent page to be opened by hand.")]
+    private partial void LogNoBrowser(Exception exception);
 }

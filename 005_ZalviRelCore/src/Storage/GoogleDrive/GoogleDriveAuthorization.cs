@@ -31,11 +31,12 @@ public static class GoogleDriveAuthorization
     public static string CreateState() => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(16));
 
     /// <summary>
-    /// Builds the consent URL. Offline access with a forced consent prompt is requested so the
-    /// reply can carry a refresh token.
+    /// Builds the consent URL on <paramref name="authorizationEndpoint"/> (Google's own when none is
+    /// given). Offline access with a forced consent prompt is requested so the reply can carry a
+    /// refresh token.
     /// </summary>
     public static string BuildAuthorizationUrl(string clientId, string redirectUri,
-        string codeChallenge, string state)
+        string codeChallenge, string state, string authorizationEndpoint = GoogleDriveDefaults.AuthorizationEndpoint)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(clientId);
         ArgumentException.ThrowIfNullOrWhiteSpace(redirectUri);
@@ -58,7 +59,7 @@ public static class GoogleDriveAuthorization
         // the scope URL reach the endpoint intact.
         var encoded = string.Join('&', query.Select(entry =>
             Uri.EscapeDataString(entry.Key) + "=" + Uri.EscapeDataString(entry.Value)));
-        return GoogleDriveDefaults.AuthorizationEndpoint + "?" + encoded;
+        return authorizationEndpoint + "?" + encoded;
     }
 
     /// <summary>
