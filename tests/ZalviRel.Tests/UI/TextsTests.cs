@@ -23,6 +23,9 @@ public partial class TextsTests
             .SelectMany(assembly => Literals(assembly.Location))
             .Where(literal => KeyPattern().IsMatch(literal))
             .Where(key => !texts.Contains(key) && !texts.Any(text => text.StartsWith(key, StringComparison.Ordinal)))
+            // A settings section's header also shows the section's introduction (SettingsSectionHeader).
+            .Concat(texts.Where(key => key.StartsWith("Settings_Section", StringComparison.Ordinal) && !key.EndsWith("Intro")
+                && key != "Settings_SectionsLabel" && !texts.Contains(key + "Intro")).Select(key => key + "Intro"))
             .Distinct().Order().ToList();
 
         Assert.True(missing.Count == 0, "No text for: " + string.Join(", ", missing));
