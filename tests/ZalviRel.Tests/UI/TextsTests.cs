@@ -3,6 +3,14 @@ using System.Reflection.Metadata.Ecma335;
 using System.Reflection.PortableExecutable;
 using System.Resources;
 using System.Text.RegularExpressions;
+using ZalviRel.Core.Diagnostics.SelfTests;
+using ZalviRel.Core.Enums;
+using ZalviRel.Core.Enums.Accounts;
+using ZalviRel.Core.Enums.Assets;
+using ZalviRel.Core.Enums.Materials;
+using ZalviRel.Core.Platform;
+using ZalviRel.Core.Storage.Transfer;
+using ZalviRel.Core.Work;
 using ZalviRel.UI.Localization;
 
 namespace ZalviRel.Tests.UI;
@@ -15,10 +23,7 @@ public partial class TextsTests
     [Fact]
     public void EveryKeyTheScreensUseHasAText()
     {
-        var texts = new ResourceManager("ZalviRel.UI.Localization.Strings", typeof(Strings).Assembly)
-            .GetResourceSet(System.Globalization.CultureInfo.InvariantCulture, true, true)!
-            .Cast<System.Collections.DictionaryEntry>().Select(entry => (string)entry.Key).ToHashSet();
-
+        var texts = Texts();
         var missing = new[] { typeof(Strings).Assembly, typeof(ZalviRel.Desktop.Program).Assembly }
             .SelectMany(assembly => Literals(assembly.Location))
             .Where(literal => KeyPattern().IsMatch(literal))
@@ -30,6 +35,35 @@ public partial class TextsTests
 
         Assert.True(missing.Count == 0, "No text for: " + string.Join(", ", missing));
     }
+
+    /// <summary>The keys the screens build from an enum's members (L[$"Prefix{value}"]) have a text
+    /// for every member.</summary>
+    [Fact]
+    public void EveryMemberOfAnEnumTheScreensNameHasAText()
+    {
+        var texts = Texts();
+        var built = new (string Prefix, Type Members)[]
+        {
+            ("State_", typeof(ShootingState)), ("Backup_State_", typeof(ShootingBackupState)),
+            ("CollectionVisibility_", typeof(CollectionVisibility)), ("Sort_", typeof(AssetSortOrder)),
+            ("Materials_Kind", typeof(MaterialKind)), ("Materials_Hint", typeof(MaterialKind)),
+            ("Transfer_Phase", typeof(ShootingTransferPhase)), ("FeatureTier_", typeof(FeatureTier)),
+            ("SeatModel_", typeof(SeatModel)), ("Audit_Action", typeof(AuditAction)),
+            ("Audit_Target", typeof(AuditTargetType)), ("Work_Kind", typeof(HostWorkKind)),
+            ("Work_Outcome", typeof(WorkRunOutcome)), ("SelfTest_Step_", typeof(SelfTestStepKind)),
+            ("SelfTest_Status_", typeof(SelfTestStatus)), ("Assets_Type", typeof(AssetMediaType)),
+        };
+
+        var missing = built.SelectMany(entry => Enum.GetNames(entry.Members).Select(name => entry.Prefix + name))
+            .Where(key => !texts.Contains(key)).ToList();
+
+        Assert.True(missing.Count == 0, "No text for: " + string.Join(", ", missing));
+    }
+
+    private static HashSet<string> Texts() =>
+        new ResourceManager("ZalviRel.UI.Localization.Strings", typeof(Strings).Assembly)
+            .GetResourceSet(System.Globalization.CultureInfo.InvariantCulture, true, true)!
+            .Cast<System.Collections.DictionaryEntry>().Select(entry => (string)entry.Key).ToHashSet();
 
     private static IEnumerable<string> Literals(string path)
     {
