@@ -19,6 +19,7 @@ using ZalviRel.Analysis.Services;
 using ZalviRel.Devices.Drives;
 using ZalviRel.Diagnostics;
 using ZalviRel.Devices.Watchers;
+using ZalviRel.Editors;
 using ZalviRel.Identity;
 using ZalviRel.Ingest.Backup;
 using ZalviRel.Ingest.Folders;
@@ -119,6 +120,8 @@ public static class Program
         services.AddSingleton(new PortfolioAvailability(true));
         // Accounts are administered on the server; the desktop invites and changes none.
         services.AddSingleton(new ZalviRel.UI.Services.AccountAdministration(false));
+        // The Resolve and Capture One handoffs, the Resolve queues, backup and renders.
+        services.AddEditors();
 
         // The media, device and ingest classes no Add* covers.
         services.AddSingleton<IContentHasher, XxHash128ContentHasher>();
@@ -227,6 +230,7 @@ public static class Program
         services.GetRequiredService<CatalogEventReceiver>().Start();
         services.StartBackupQueue();
         services.StartHostWork();
+        services.StartEditors();
     }
 
     private static SupabaseOptions IdentityOptions(IConfiguration configuration) =>

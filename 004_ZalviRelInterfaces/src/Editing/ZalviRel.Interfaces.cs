@@ -98,6 +98,10 @@ namespace ZalviRel.Interfaces.Editing
         Task<BridgeResult> ExportProjectAsync(BridgeExportRequest request, CancellationToken cancellationToken = default);
         Task<BridgeResult> ReloadProjectAsync(string projectName, CancellationToken cancellationToken = default);
         Task<BridgeResult> RefreshMaterialsAsync(IReadOnlyList<string> changedFonts, CancellationToken cancellationToken = default);
+        /// <summary>The Python and scripting paths found on this machine, Resolve's scripting switch and a live connection check.</summary>
+        Task<ResolveSetup> DetectSetupAsync(CancellationToken cancellationToken = default);
+        /// <summary>Turns on Resolve's external scripting in its preference files.</summary>
+        ResolveScriptingSwitch EnableExternalScripting();
     }
 }
 namespace ZalviRel.Interfaces.Editing

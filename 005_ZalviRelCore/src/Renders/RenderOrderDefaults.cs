@@ -28,9 +28,11 @@ public static class RenderOrderDefaults
     public const string RenderFailed = "render.failed";
     public const string UploadIncomplete = "render.upload_incomplete";
 
-    /// <summary>True for the three statuses the executor persists.</summary>
+    /// <summary>True for the statuses an order still takes progress in: the three the executor
+    /// persists and the waiting, rendering and uploading it reports on its way.</summary>
     public static bool IsOpen(RenderOrderStatus status) =>
-        status is RenderOrderStatus.Queued or RenderOrderStatus.Running or RenderOrderStatus.Failed;
+        status is RenderOrderStatus.Queued or RenderOrderStatus.Running or RenderOrderStatus.Failed
+            or RenderOrderStatus.Waiting or RenderOrderStatus.Rendering or RenderOrderStatus.Uploading;
 }
 
 /// <summary>One progress report for a render order.</summary>

@@ -7,8 +7,8 @@ namespace ZalviRel.Core.Editing.Resolve;
 /// Resolve's own saved setting, so <see cref="ExternalScriptingEnabled"/> is null when
 /// it could not be read — never guessed.</summary>
 public sealed record ResolveSetup(
-    string PythonPath,
-    string ScriptingApiPath,
+    string? PythonPath,
+    string? ScriptingApiPath,
     bool? ExternalScriptingEnabled,
     bool IsResolveRunning,
     BridgeResult Connection);

@@ -114,8 +114,8 @@ public sealed class ResolveRenderBridge(DaVinciResolveBridge bridge, TimeProvide
         => bridge.RunAsync("quit", new { }, cancellationToken);
 
     /// <summary>
-    /// Anything unrecognised, including null or a different casing, maps to Unknown rather than
-    /// throwing.
+    /// Anything unrecognised, including "failed", null or a different casing, maps to Failed
+    /// rather than throwing.
     /// </summary>
     internal static ResolveRenderState StateOf(string? state) => state switch
     {
@@ -124,7 +124,7 @@ public sealed class ResolveRenderBridge(DaVinciResolveBridge bridge, TimeProvide
         "cancelled" => ResolveRenderState.Cancelled,
         "stalled" => ResolveRenderState.Stalled,
         "missing" => ResolveRenderState.Missing,
-        _ => ResolveRenderState.Unknown
+        _ => ResolveRenderState.Failed
     };
 
     /// <summary>The answer a bridge command carries in its `render` key.</summary>
