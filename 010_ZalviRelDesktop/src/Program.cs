@@ -20,6 +20,7 @@ using ZalviRel.Analysis.Services;
 using ZalviRel.Devices.Drives;
 using ZalviRel.Diagnostics;
 using ZalviRel.Devices.Watchers;
+using ZalviRel.Editors;
 using ZalviRel.Identity;
 using ZalviRel.Ingest.Backup;
 using ZalviRel.Ingest.Folders;
@@ -126,6 +127,8 @@ public static class Program
         services.AddSingleton(new PortfolioAvailability(true));
         // Accounts are administered on the server; the desktop invites and changes none.
         services.AddSingleton(new ZalviRel.UI.Services.AccountAdministration(false));
+        // The Resolve and Capture One handoffs, the Resolve queues, backup and renders.
+        services.AddEditors();
 
         // The media, device and ingest classes no Add* covers.
         services.AddSingleton<IContentHasher, XxHash128ContentHasher>();
@@ -234,6 +237,7 @@ public static class Program
         services.GetRequiredService<CatalogEventReceiver>().Start();
         services.StartBackupQueue();
         services.StartHostWork();
+        services.StartEditors();
     }
 
     private static SupabaseOptions IdentityOptions(IConfiguration configuration) =>

@@ -221,16 +221,16 @@ public static class LibraryRoutes
         }, CatalogArea.RenderOrders));
         api.MapPost("render-orders/{id:guid}/progress", (Guid id, [FromBody] RenderOrderProgress progress) => s.Run(() =>
         {
-            if (s.Get(s.RenderOrders, id) is not { } order || !RenderOrderDefaults.IsOpen(order.Status)) return new RenderOrderChange(false);
+            if (s.Get(s.RenderOrders, id) is not { } order || !Ongoing(order.Status)) return new RenderOrderChange(false);
             var before = (order.Status, order.Percent, order.OutputFileName, order.ErrorCode, order.ErrorDetail);
             (order.Status, order.Percent, order.OutputFileName, order.ErrorCode, order.ErrorDetail) =
                 (progress.Status, Math.Clamp(progress.Percent, 0, 100), progress.OutputFileName ?? order.OutputFileName, progress.ErrorCode, progress.ErrorDetail);
-            order.FinishedAt = RenderOrderDefaults.IsOpen(order.Status) && order.Status != RenderOrderStatus.Failed ? null : order.FinishedAt ?? DateTime.UtcNow;
+            order.FinishedAt = Ongoing(order.Status) && order.Status != RenderOrderStatus.Failed ? null : order.FinishedAt ?? DateTime.UtcNow;
             return new RenderOrderChange(before != (order.Status, order.Percent, order.OutputFileName, order.ErrorCode, order.ErrorDetail));
         }, CatalogArea.RenderOrders));
         api.MapPost("render-orders/{id:guid}/cancel", (Guid id) => s.Run(() =>
         {
-            if (s.Get(s.RenderOrders, id) is not { } order || !RenderOrderDefaults.IsOpen(order.Status)) return new RenderOrderChange(false);
+            if (s.Get(s.RenderOrders, id) is not { } order || !Ongoing(order.Status)) return new RenderOrderChange(false);
             (order.Status, order.FinishedAt) = (RenderOrderStatus.Cancelled, DateTime.UtcNow);
             return new RenderOrderChange(true);
         }, CatalogArea.RenderOrders));
@@ -352,6 +352,11 @@ public static class LibraryRoutes
             ? Results.File(path, "image/jpeg") : Results.NotFound());
         api.MapGet("dump", () => Results.File(s.Dump(bucket.Keys("")), "application/json", "zalvirel-catalog.json"));
     }
+
+    /// <summary>An order takes progress until it ends: the statuses the executor persists and the
+    /// waiting, rendering and uploading the rendering host reports on its way.</summary>
+    private static bool Ongoing(RenderOrderStatus status) =>
+        RenderOrderDefaults.IsOpen(status) || status is RenderOrderStatus.Waiting or RenderOrderStatus.Rendering or RenderOrderStatus.Uploading;
 
     private static IResult Done(Func<object?> change)
     {
