@@ -8,6 +8,7 @@ using ZalviRel.CatalogClient;
 using ZalviRel.CatalogClient.Services;
 using ZalviRel.Core.Configuration;
 using ZalviRel.Core.Configuration.Settings;
+using ZalviRel.Core.Editing.Lightroom.Protocol;
 using ZalviRel.Desktop.Auth;
 using ZalviRel.Desktop.Components;
 using ZalviRel.Desktop.Media;
@@ -19,6 +20,10 @@ using ZalviRel.Analysis.Services;
 using ZalviRel.Devices.Drives;
 using ZalviRel.Diagnostics;
 using ZalviRel.Devices.Watchers;
+using ZalviRel.Editors.Lightroom;
+using ZalviRel.Editors.Lightroom.Catalogs;
+using ZalviRel.Editors.Lightroom.Looks;
+using ZalviRel.Editors.Materials;
 using ZalviRel.Identity;
 using ZalviRel.Ingest.Backup;
 using ZalviRel.Ingest.Folders;
@@ -152,6 +157,7 @@ public static class Program
         services.AddSingleton<MediaCacheSweeper>();
         services.AddSingleton<ServerMediaFetcher>();
         services.AddSingleton<IThumbnailUrlProvider, MediaUrls>();
+        AddLightroom(services);
 
         // Analysis: duplicates and sharpness need no models; subjects and detections wait for the
         // server's licence and fetch their models from the manifest the settings name.
@@ -227,7 +233,61 @@ public static class Program
         services.GetRequiredService<CatalogEventReceiver>().Start();
         services.StartBackupQueue();
         services.StartHostWork();
+        services.StartLightroom();
     }
+
+    /// <summary>Lightroom: the plug-in's bridge and its listener, the editing service, the looks,
+    /// the catalogs' backup and the exports' intake; and the materials Resolve and Lightroom share.</summary>
+    private static void AddLightroom(IServiceCollection services)
+    {
+        services.AddSingleton<LightroomBridge>();
+        services.AddSingleton<ILightroomBridge>(provider => provider.GetRequiredService<LightroomBridge>());
+        services.AddSingleton(provider => new LightroomBridgeListener(provider.GetRequiredService<LightroomBridge>(),
+            provider.GetRequiredService<IServiceScopeFactory>(), provider.GetRequiredService<ILogger<LightroomBridgeListener>>(),
+            LightroomBridgeEndpoint.DefaultPath));
+        services.AddSingleton<LightroomSync>();
+        services.AddSingleton<ILightroomSetup>(provider => new LightroomSetup(provider.GetRequiredService<ILightroomBridge>(),
+            provider.GetRequiredService<IServiceScopeFactory>(), provider.GetRequiredService<ILogger<LightroomSetup>>(),
+            Path.Combine(AppDirectories.DataDirectory, "LightroomTemplate")));
+        services.AddSingleton<LightroomRemovals>();
+        services.AddSingleton<ILightroomRemovals>(provider => provider.GetRequiredService<LightroomRemovals>());
+        services.AddSingleton<LightroomEditingService>();
+        services.AddSingleton<ILightroomEditingService>(provider => provider.GetRequiredService<LightroomEditingService>());
+        services.AddSingleton<LightroomLooks>();
+        services.AddSingleton<ILightroomLooks>(provider => provider.GetRequiredService<LightroomLooks>());
+        services.AddSingleton<LightroomLookIntake>();
+        services.AddSingleton<LightroomExportIntake>();
+        services.AddScoped<IHostWorkHandler, LightroomLooksWorkHandler>();
+        services.AddSingleton(provider => new LightroomCatalogBackup(provider.GetRequiredService<LightroomSync>(),
+            provider.GetRequiredService<IServiceScopeFactory>(), provider.GetRequiredService<TimeProvider>(), HostIdentity.Id,
+            provider.GetRequiredService<ILogger<LightroomCatalogBackup>>()));
+        services.AddScoped<ILocalFolderRepository, ZalviRel.CatalogClient.Repositories.LocalFolderRepository>();
+
+        services.AddSingleton(provider => new MaterialLibrary(provider.GetRequiredService<IServiceScopeFactory>(),
+            provider.GetRequiredService<ICatalogNotifier>(), provider.GetRequiredService<TimeProvider>(),
+            provider.GetRequiredService<ILogger<MaterialLibrary>>(),
+            Path.Combine(AppDirectories.DataDirectory, ZalviRel.Core.Materials.MaterialDefaults.FolderName), ResolveLutRoot(),
+            new UserFonts(UserFonts.DefaultFolder(), Path.Combine(AppDirectories.DataDirectory, "installed-fonts.json"),
+                provider.GetRequiredService<ILogger<UserFonts>>()),
+            () => provider.GetService<ZalviRel.Interfaces.Editing.Resolve.IResolveRenderBridge>()?.IsRunning() == true));
+        services.AddSingleton<IMaterialLibrary>(provider => provider.GetRequiredService<MaterialLibrary>());
+    }
+
+    /// <summary>Starts the Lightroom bridge's listener, the catalogs' backup and the materials' passes.</summary>
+    public static void StartLightroom(this IServiceProvider services)
+    {
+        services.GetRequiredService<LightroomBridgeListener>().StartAsync().GetAwaiter().GetResult();
+        services.GetRequiredService<LightroomCatalogBackup>().Start();
+        services.GetRequiredService<MaterialLibrary>().Start();
+    }
+
+    /// <summary>The folder DaVinci Resolve reads its LUTs from on this system.</summary>
+    private static string ResolveLutRoot() =>
+        OperatingSystem.IsWindows()
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Blackmagic Design", "DaVinci Resolve", "Support", "LUT")
+            : OperatingSystem.IsMacOS()
+                ? "/Library/Application Support/Blackmagic Design/DaVinci Resolve/LUT"
+                : "/opt/resolve/LUT";
 
     private static SupabaseOptions IdentityOptions(IConfiguration configuration) =>
         ZalviRel.Identity.DependencyInjection.ReadOptions(configuration);

@@ -1,12 +1,9 @@
-using ZalviRel.Core.Caching;
 using ZalviRel.Core.Editing;
-using ZalviRel.Core.Models;
 using ZalviRel.Core.Models.Assets;
-using ZalviRel.Core.Storage.Transfer;
-using ZalviRel.Interfaces.Persistence.Repositories;
+using ZalviRel.Interfaces.Repositories;
+using ZalviRel.Interfaces.Repositories.Assets;
 using ZalviRel.Interfaces.Storage;
 using ZalviRel.Interfaces.Storage.Backup;
-using ZalviRel.Media.Storage;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -54,10 +51,9 @@ public sealed partial class LightroomExportIntake : IDisposable
     {
       try
       {
-        // The transfer is asked with every requested photo, not only those of this shooting, and
-        // only originals are asked for, not thumbnails.
-        var result = await copies.TransferAsync(shootingId, thumbnails: false, originals: TransferScope.Selection, cancellationToken: cancellationToken, assets: assetIds.ToArray());
-        LogFetched(_logger, shootingId, result.TransferredCount, result.Outcome.FailedCount);
+        // The shooting's files are brought back from the cloud storage as one transfer.
+        var result = await copies.RestoreAsync(shootingId, cancellationToken: cancellationToken);
+        LogFetched(_logger, shootingId, result.Transferred, result.Failed.Count);
       }
       catch (Exception exception)
       {
@@ -92,41 +88,36 @@ public sealed partial class LightroomExportIntake : IDisposable
       // call throws.
       var root = (await services.GetRequiredService<ILocalFolderRepository>().GetLocationsAsync(Guid.Empty, cancellationToken)).FirstOrDefault()
         ?? throw new InvalidOperationException("No local working directory is configured.");
-      // A source extension other than the edited picture's format is told for, so that the picture is
-      // made the way the picture is made rather than the way the export is.
-      var format = MediaFileNaming.UseProductionEditFormat(fileName) ? null : PixelConstants.Format(fileName);
+      // The export's own extension is told for, so that the picture is stored as the type it is;
+      // without one it is stored as the edited picture's usual format.
+      var format = Path.GetExtension(fileName) is { Length: > 1 } extension ? extension.ToLowerInvariant() : null;
 
-      ExportIntakeResult result;
+      LightroomExportTaken result;
       try
       {
         // A missing original is told by FileNotFoundException; for a RAW photo an
         // InvalidOperationException is not caught here and reaches the caller.
-        result = await services.GetRequiredService<ILightroomEditingService>().AcceptExportAsync(photo, root, content, needsOriginal, format, cancellationToken);
+        result = await services.GetRequiredService<LightroomEditingService>().AcceptExportAsync(photo, root, content, needsOriginal, format, cancellationToken);
       }
       catch (FileNotFoundException)
       {
         LogOriginalMissing(_logger, assetId);
-        return new ExportIntakeResult(ExportIntakeStatus.UnknownFile, null);
+        return new ExportIntakeResult(ExportIntakeStatus.OriginalMissing, assetId, null!);
       }
-      catch (InvalidOperationException) when (photo.Type is not AssetType.RawImage)
+      catch (InvalidOperationException) when (!ZalviRel.Core.Ingest.Files.MediaFileTypes.IsRawPhoto(photo.FileExtension))
       {
         // For an ordinary picture, what was given is not in a format the studio reads.
-        LogNotTaken(_logger, assetId, ExportIntakeStatus.UnknownFile);
-        return new ExportIntakeResult(ExportIntakeStatus.UnknownFile, null);
+        LogNotTaken(_logger, assetId, ExportIntakeStatus.UnsupportedFormat);
+        return new ExportIntakeResult(ExportIntakeStatus.UnsupportedFormat, assetId, null!);
       }
 
-      // The backup is queued before the created files are checked, so a render is queued for every
-      // kind even when the answer turns out to be UnknownPhoto.
-      var sharedScene = result.SharedScene;
-      if (sharedScene is not null)
+      // The backup is queued before the created files are checked, so the shooting is queued even
+      // when the answer turns out to be AssetNotFound.
+      if (result.Asset.ShootingId is { } shootingId)
       {
         try
         {
-          var queue = services.GetRequiredService<IBackupQueue>();
-          foreach (var kind in MediaFileNaming.BackedUpKinds())
-          {
-            queue.Enqueue(result.EditedSource, sharedScene, result.Asset.Id, kind);
-          }
+          services.GetRequiredService<IBackupQueue>().Enqueue(shootingId);
         }
         catch (Exception exception)
         {
@@ -136,14 +127,14 @@ public sealed partial class LightroomExportIntake : IDisposable
         }
       }
 
-      // Both a null Outcome and zero files created give UnknownPhoto.
-      if (result.Outcome is not { FilesCreated: > 0 })
+      // Zero files created, where the photo has no shooting to place the export in, gives AssetNotFound.
+      if (result.FilesCreated == 0)
       {
-        LogNotTaken(_logger, assetId, ExportIntakeStatus.UnknownPhoto);
-        return new ExportIntakeResult(ExportIntakeStatus.UnknownPhoto, null);
+        LogNotTaken(_logger, assetId, ExportIntakeStatus.AssetNotFound);
+        return new ExportIntakeResult(ExportIntakeStatus.AssetNotFound, assetId, null!);
       }
 
-      return new ExportIntakeResult(ExportIntakeStatus.Accepted, result.Asset) { Outcome = result.Outcome };
+      return new ExportIntakeResult(ExportIntakeStatus.Linked, result.Asset.Id, result.Asset.EditedContentHash!, result.StoredPath);
     }
     finally
     {

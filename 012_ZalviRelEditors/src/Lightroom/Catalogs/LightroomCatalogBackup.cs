@@ -209,7 +209,7 @@ public sealed partial class LightroomCatalogBackup(
             return LightroomCatalogBackupOutcome.Skipped;
         }
         var shooting = await services.GetRequiredService<IShootingRepository>().GetByIdAsync(shootingId, cancellationToken);
-        if (shooting is null || shooting.Kind == ShootingKind.Virtual)
+        if (shooting is null || shooting.Kind == ShootingKind.Unsorted)
         {
             return LightroomCatalogBackupOutcome.Skipped;
         }
@@ -256,7 +256,7 @@ public sealed partial class LightroomCatalogBackup(
                 !open,
                 written?.CloudHash,
                 cancellationToken);
-            switch (result.Status)
+            switch (result?.Status)
             {
                 case LightroomCatalogPushStatus.Pushed:
                     // The change time read before the snapshot is recorded, so an edit made during
@@ -274,15 +274,15 @@ public sealed partial class LightroomCatalogBackup(
                     // The shooting itself has not gone up yet; it is queued so that it does.
                     services.GetService<IBackupQueue>()?.Enqueue(shootingId);
                     return LightroomCatalogBackupOutcome.NoManifest;
-                case LightroomCatalogPushStatus.Unmodified:
+                case LightroomCatalogPushStatus.UpToDate:
                     // The cloud already holds this content; no record is written, so the same
                     // check may repeat.
                     return LightroomCatalogBackupOutcome.Skipped;
-                case LightroomCatalogPushStatus.Conflicted:
+                case LightroomCatalogPushStatus.Conflict:
                     LogBackupConflict(logger, shootingId);
                     return LightroomCatalogBackupOutcome.Failed;
                 default:
-                    LogBackupFailed(logger, shootingId, result.Failed is { Count: > 0 } failures ? failures[0].Message : null);
+                    LogBackupFailed(logger, shootingId, result?.Failed is { Count: > 0 } failures ? failures[0].Message : null);
                     return LightroomCatalogBackupOutcome.Failed;
             }
         }

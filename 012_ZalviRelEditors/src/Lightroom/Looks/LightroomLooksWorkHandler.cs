@@ -58,7 +58,7 @@ public sealed partial class LightroomLooksWorkHandler : IHostWorkHandler
         _progressInterval = progressInterval ?? TimeSpan.FromSeconds(20);
     }
 
-    public HostWorkKind Kind => HostWorkKind.RenderLooks;
+    public HostWorkKind Kind => HostWorkKind.Looks;
 
     public bool RequiresAcceptWork => false;
 
@@ -222,7 +222,7 @@ public sealed partial class LightroomLooksWorkHandler : IHostWorkHandler
         }
 
         var command = new LightroomOpenCommand(
-            LightroomShooting.From(context.Shooting), open, current, Open: false, context.OpenIds);
+            LightroomShooting.From(context.Shooting), open, current, Show: false, context.OpenIds);
         // open.Count is passed alongside the command, so for Unsorted it is the filtered count.
         var sending = LightroomOpen.SendAsync(_bridge, command, open.Count, cancellationToken);
 
@@ -268,7 +268,7 @@ public sealed partial class LightroomLooksWorkHandler : IHostWorkHandler
     /// A picture that has no look yet.
     /// </summary>
     internal static bool MissesLook(Asset photo) =>
-        AssetKind.Of(photo) == AssetMediaType.Picture && photo.LookContentHash == null;
+        AssetKind.Of(photo) == AssetMediaType.Photo && photo.LookContentHash == null;
 
     [LoggerMessage(Level = LogLevel.Warning,
         Message = "Lightroom could not render looks for shooting {ShootingId}: {Error}")]
