@@ -132,6 +132,9 @@ public sealed partial class LightroomLooks : ILightroomLooks, IDisposable
 
     public void Dispose()
     {
+        // The container may dispose the one instance under both of its registrations.
+        if (_stop.IsCancellationRequested)
+            return;
         _bridge.StateChanged -= OnBridgeChanged;
         _stop.Cancel();
         _stop.Dispose();
