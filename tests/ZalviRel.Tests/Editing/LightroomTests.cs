@@ -148,6 +148,24 @@ public sealed class LightroomTests(StandIn standIn) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AnExportThePlugInPostsIsStoredInTheOutputFolderAndANonPictureIsRefused()
+    {
+        var (_, photo, folder) = await ShootingAsync("lightroom-posted");
+        using var lightroom = Lightroom();
+        var export = Picture(Path.Combine(standIn.DataDirectory, "posted", "photo.tif"), MagickColors.Olive);
+        var notAPicture = Path.Combine(standIn.DataDirectory, "posted", "photo.txt");
+        await File.WriteAllTextAsync(notAPicture, "no picture");
+
+        Assert.Contains("unsupportedFormat", await lightroom.ExportAsync(photo.Id, notAPicture));
+        Assert.Contains("linked", await lightroom.ExportAsync(photo.Id, export));
+
+        var edited = (await standIn.Get<IAssetRepository>().GetByIdAsync(photo.Id))!;
+        Assert.Equal("lightroom-posted/Output/photo.tif", edited.EditedRelativePath);
+        Assert.Equal(await standIn.Get<IContentHasher>().ComputeHashAsync(export), edited.EditedContentHash);
+        Assert.Equal(["photo.tif"], Directory.GetFiles(Path.Combine(folder, "Output")).Select(Path.GetFileName));
+    }
+
+    [Fact]
     public async Task LooksQueuedWhileLightroomRunsAreRenderedWhenItQuits()
     {
         var (shooting, photo, _) = await ShootingAsync("lightroom-looks");
