@@ -263,14 +263,13 @@ public static class Program
             provider.GetRequiredService<ILogger<LightroomCatalogBackup>>()));
         services.AddScoped<ILocalFolderRepository, ZalviRel.CatalogClient.Repositories.LocalFolderRepository>();
 
-        services.AddSingleton(provider => new MaterialLibrary(provider.GetRequiredService<IServiceScopeFactory>(),
+        services.AddSingleton<IMaterialLibrary>(provider => new MaterialLibrary(provider.GetRequiredService<IServiceScopeFactory>(),
             provider.GetRequiredService<ICatalogNotifier>(), provider.GetRequiredService<TimeProvider>(),
             provider.GetRequiredService<ILogger<MaterialLibrary>>(),
             Path.Combine(AppDirectories.DataDirectory, ZalviRel.Core.Materials.MaterialDefaults.FolderName), ResolveLutRoot(),
             new UserFonts(UserFonts.DefaultFolder(), Path.Combine(AppDirectories.DataDirectory, "installed-fonts.json"),
                 provider.GetRequiredService<ILogger<UserFonts>>()),
             () => provider.GetService<ZalviRel.Interfaces.Editing.Resolve.IResolveRenderBridge>()?.IsRunning() == true));
-        services.AddSingleton<IMaterialLibrary>(provider => provider.GetRequiredService<MaterialLibrary>());
     }
 
     /// <summary>Starts the Lightroom bridge's listener, the catalogs' backup and the materials' passes.</summary>
@@ -278,7 +277,7 @@ public static class Program
     {
         services.GetRequiredService<LightroomBridgeListener>().StartAsync().GetAwaiter().GetResult();
         services.GetRequiredService<LightroomCatalogBackup>().Start();
-        services.GetRequiredService<MaterialLibrary>().Start();
+        ((MaterialLibrary)services.GetRequiredService<IMaterialLibrary>()).Start();
     }
 
     /// <summary>The folder DaVinci Resolve reads its LUTs from on this system.</summary>

@@ -61,10 +61,13 @@ public sealed class LightroomTests(StandIn standIn) : IAsyncLifetime
         return (shooting, photo, folder);
     }
 
+    private static int _pictures;
+
+    /// <summary>A picture of its own size, so that no other test's picture has its content.</summary>
     private static string Picture(string path, MagickColor color)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        using var image = new MagickImage(color, 64, 48);
+        using var image = new MagickImage(color, (uint)(100 + Interlocked.Increment(ref _pictures)), 48);
         image.Write(path, MagickFormat.Jpeg);
         return path;
     }
