@@ -126,14 +126,16 @@ public sealed partial class LightroomBridgeListener(
         app.MapPost("/looks", async (HttpContext context) =>
         {
             var files = await ReadAsync<List<LightroomLookFile>>(context);
-            var accepted = await scopes.CreateScope().ServiceProvider.GetRequiredService<LightroomLookIntake>()
+            using var scope = scopes.CreateScope();
+            var accepted = await scope.ServiceProvider.GetRequiredService<LightroomLookIntake>()
                 .AcceptAsync(files, context.RequestAborted);
             return Answer(new LightroomLooksAnswer(accepted));
         });
 
         app.MapPost("/export", async (HttpContext context, Guid assetId, string fileName, bool? needsOriginal) =>
         {
-            var result = await scopes.CreateScope().ServiceProvider.GetRequiredService<LightroomExportIntake>()
+            using var scope = scopes.CreateScope();
+            var result = await scope.ServiceProvider.GetRequiredService<LightroomExportIntake>()
                 .AcceptAsync(assetId, fileName, context.Request.Body, needsOriginal ?? false, context.RequestAborted);
             return Answer(new LightroomExportAnswer(result.Status, result.StoredPath));
         });
