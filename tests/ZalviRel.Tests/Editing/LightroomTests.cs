@@ -169,6 +169,35 @@ public sealed class LightroomTests(StandIn standIn) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task OriginalsWithASmartPreviewAreReleasedOnlyOnceTheCloudHoldsThem()
+    {
+        var (shooting, photo, folder) = await ShootingAsync("lightroom-release");
+        using var lightroom = Lightroom();
+        await lightroom.HelloAsync();
+        var owner = Guid.NewGuid();
+        var opened = await OpenAsync(lightroom, shooting.Id, owner);
+        var editing = Get<ILightroomEditingService>();
+
+        async Task<LightroomReleaseResult> ReleaseAsync()
+        {
+            var releasing = editing.ReleaseOriginalsAsync(shooting.Id);
+            while (await lightroom.HandleNextAsync(TimeSpan.FromSeconds(20)) != LightroomBridgeProtocol.Commands.SmartPreviews)
+                Assert.True(lightroom.Handled.Count < 8);
+            return await releasing;
+        }
+
+        var refused = await ReleaseAsync();
+        await standIn.Get<ZalviRel.Interfaces.Storage.IShootingTransferService>().PushAsync(shooting.Id);
+        var released = await ReleaseAsync();
+        await standIn.Get<IShootingRepository>().ReleaseEditingLockAsync(shooting.Id, owner);
+
+        Assert.Equal(LightroomReleaseStatus.NotFullyBackedUp, refused.Status);
+        Assert.Equal((LightroomReleaseStatus.Released, 1, 1), (released.Status, released.SmartPreviews, released.FilesDeleted));
+        Assert.False(File.Exists(Path.Combine(folder, "photo.jpg")));
+        Assert.True(File.Exists(Path.Combine(Path.ChangeExtension(opened.OpenCatalog!, null) + " Smart Previews.lrdata", $"{photo.Id:N}.dng")));
+    }
+
+    [Fact]
     public async Task LooksQueuedWhileLightroomRunsAreRenderedWhenItQuits()
     {
         var (shooting, photo, _) = await ShootingAsync("lightroom-looks");
