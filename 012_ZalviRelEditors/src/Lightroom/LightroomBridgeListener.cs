@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace ZalviRel.Editors.Lightroom;
@@ -45,6 +46,8 @@ public sealed partial class LightroomBridgeListener(
     {
         var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
         builder.Logging.ClearProviders();
+        // The program's own start and end govern the listener, not the console's.
+        builder.Services.AddSingleton<IHostLifetime, ProgramLifetime>();
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, 0));
         _app = builder.Build();
         _app.Use(GuardAsync);
@@ -159,6 +162,14 @@ public sealed partial class LightroomBridgeListener(
             ?? throw new BadHttpRequestException("The request has no body.");
 
     private static IResult Answer<T>(T value) => Results.Json(value, LightroomBridgeProtocol.Json);
+
+    /// <summary>A lifetime that waits for nothing: the listener is stopped when the program disposes it.</summary>
+    private sealed class ProgramLifetime : IHostLifetime
+    {
+        public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+        public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+    }
 
     /// <summary>The end-editing action: the shooting and who ends it.</summary>
     private sealed record EndEditingRequest(Guid ShootingId, Guid Owner);

@@ -241,7 +241,7 @@ public sealed partial class LightroomEditingService(
             await content.CopyToAsync(file, cancellationToken);
         File.Move(staging, target, overwrite: true);
 
-        if (!await LinkAsync(services, place with { Root = root }, photo, target, cancellationToken))
+        if (await LinkAsync(services, place, photo, target, cancellationToken) is null)
         {
             File.Delete(target);
             throw new InvalidOperationException("The export is no picture the studio reads.");
@@ -276,7 +276,7 @@ public sealed partial class LightroomEditingService(
                      .OrderBy(File.GetLastWriteTimeUtc))
         {
             if (byName.TryGetValue(Path.GetFileNameWithoutExtension(export), out var photo)
-                && await LinkAsync(services, place, photo, export, cancellationToken))
+                && await LinkAsync(services, place, photo, export, cancellationToken) == true)
                 changed++;
         }
 
@@ -316,8 +316,11 @@ public sealed partial class LightroomEditingService(
         new(photo.Id, photo.ContentHash, PathOf(place, photo),
             new LightroomPhotoState(photo.Id, photo.EditorPick ?? EditorPick.None, photo.Rating ?? 0, photo.ColorLabel, AssetMarkWrites.HumanKeywords(photo)));
 
-    /// <summary>Links the file as the photo's edit, keeping the edit it replaces; false when it is no readable picture.</summary>
-    private async Task<bool> LinkAsync(IServiceProvider services, ShootingPlace place, Asset photo, string path, CancellationToken cancellationToken)
+    /// <summary>
+    /// Links the file as the photo's edit, keeping the edit it replaces: true when linked, false
+    /// when it is the edit already linked, null when it is no readable picture.
+    /// </summary>
+    private async Task<bool?> LinkAsync(IServiceProvider services, ShootingPlace place, Asset photo, string path, CancellationToken cancellationToken)
     {
         var hasher = services.GetRequiredService<IContentHasher>();
         var hash = await hasher.ComputeHashAsync(path, null, cancellationToken);
@@ -326,7 +329,7 @@ public sealed partial class LightroomEditingService(
 
         var thumbnails = services.GetRequiredService<IThumbnailService>();
         if (await thumbnails.GenerateAsync(path, AssetMediaType.Photo, hash, cancellationToken) is null)
-            return false;
+            return null;
         await thumbnails.GeneratePreviewAsync(path, AssetMediaType.Photo, hash, cancellationToken);
 
         var relative = Path.GetRelativePath(place.Root, path).Replace('\\', '/');
