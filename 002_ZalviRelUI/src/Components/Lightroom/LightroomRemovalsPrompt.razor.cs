@@ -8,7 +8,6 @@ using ZalviRel.Core.Models.Shootings;
 using ZalviRel.Interfaces.Editing;
 using ZalviRel.Interfaces.Repositories;
 using ZalviRel.Interfaces.Repositories.Assets;
-using ZalviRel.UI.Components.Shootings;
 using ZalviRel.UI.Localization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
@@ -96,7 +95,7 @@ public partial class LightroomRemovalsPrompt : ComponentBase, IDisposable
       });
 
       // Only the photos that were asked about; a dismissed or cancelled dialog counts as not confirmed.
-      await removals.ResolveAsync(shootingId, [.. shown.Select(asset => asset.Id)], confirmed: result is not null && !result.Cancelled);
+      await removals.ResolveAsync(shootingId, [.. shown.Select(asset => asset.Id)], trash: result is not null && !result.Cancelled);
     }
     catch (Exception exception)
     {

@@ -117,7 +117,7 @@ public partial class LightroomCompanion : ComponentBase, IDisposable
     /// <summary>
     /// A delivery needs at least one pick, and the gallery button is disabled at zero.
     /// </summary>
-    private int PickedCount => _assets.Count(asset => asset.EditorPick == EditorPick.Pick);
+    private int PickedCount => _assets.Count(asset => asset.EditorPick == EditorPick.Picked);
 
     protected override void OnInitialized()
     {
@@ -184,15 +184,9 @@ public partial class LightroomCompanion : ComponentBase, IDisposable
     {
         switch (area)
         {
-            // Ratings events take the cheaper reload path that skips the status calls.
-            case CatalogArea.Ratings:
-                // Ratings and flags change only the counters.
-                ScheduleReload(withStatus: false);
-                break;
-
             case CatalogArea.Assets:
             case CatalogArea.Shootings:
-                // Assets and the shooting also change the Lightroom and delivery status.
+                // Assets and the shooting change the counters and the Lightroom and delivery status.
                 ScheduleReload(withStatus: true);
                 break;
         }
@@ -356,19 +350,19 @@ public partial class LightroomCompanion : ComponentBase, IDisposable
                 Toasts.Success(L["LocalCopy_ReleasedFormat", release.FilesDeleted, ByteSize.Format(release.BytesFreed)], title);
                 break;
 
-            case LightroomReleaseStatus.NotBackedUp:
+            case LightroomReleaseStatus.NotFullyBackedUp:
                 Toasts.Warning(L["LocalCopy_NotBackedUp", ByteSize.Format(release.BytesFreed)], title);
                 break;
 
-            case LightroomReleaseStatus.BackupUnavailable:
+            case LightroomReleaseStatus.NoRemoteStorage:
                 Toasts.Error(L["Backup_NoTarget"], title);
                 break;
 
-            case LightroomReleaseStatus.MissingPreviews:
+            case LightroomReleaseStatus.MissingSmartPreviews:
                 Toasts.Warning(L["Lightroom_ReleaseMissingPreviewsFormat", release.WithoutPreview], title);
                 break;
 
-            case LightroomReleaseStatus.Nothing:
+            case LightroomReleaseStatus.NothingToRelease:
                 Toasts.Warning(L["LocalCopy_NothingToRelease"], title);
                 break;
 
@@ -378,7 +372,7 @@ public partial class LightroomCompanion : ComponentBase, IDisposable
                 Toasts.Error(L["Editing_LockedMessage", LockOwnerName], L["Editing_LockedTitle"]);
                 break;
 
-            case LightroomReleaseStatus.LightroomUnavailable:
+            case LightroomReleaseStatus.NotConnected:
                 Toasts.Error(L["Lightroom_NotConnected"], title);
                 break;
 
@@ -414,11 +408,11 @@ public partial class LightroomCompanion : ComponentBase, IDisposable
                     Toasts.Success(L["Lightroom_AiKeywordsWrittenFormat", result.Written], title);
                     break;
 
-                case LightroomAiKeywordsStatus.AlreadyApplied:
+                case LightroomAiKeywordsStatus.UpToDate:
                     Toasts.Success(L["Lightroom_AiKeywordsUpToDate"], title);
                     break;
 
-                case LightroomAiKeywordsStatus.LightroomUnavailable:
+                case LightroomAiKeywordsStatus.NotConnected:
                     Toasts.Error(L["Lightroom_NotConnected"], title);
                     break;
 
@@ -504,7 +498,7 @@ public partial class LightroomCompanion : ComponentBase, IDisposable
 
             switch (result.Outcome)
             {
-                case ShootingDeliveryOutcome.Published:
+                case ShootingDeliveryOutcome.Created:
                 case ShootingDeliveryOutcome.Updated:
                     Toasts.Success(L["Delivery_GalleryReadyFormat", result.Items], L["Delivery_Title"]);
                     break;
@@ -577,11 +571,11 @@ public partial class LightroomCompanion : ComponentBase, IDisposable
                     Toasts.Warning(L["Delivery_NoGallery"], L["Delivery_Title"]);
                     break;
 
-                case ClientMailOutcome.NoRecipient:
+                case ClientMailOutcome.NoClientEmail:
                     Toasts.Warning(L["Delivery_NoClientEmail"], L["Delivery_Title"]);
                     break;
 
-                case ClientMailOutcome.NoServer:
+                case ClientMailOutcome.NoMailServer:
                     Toasts.Warning(L["Delivery_NoMailServer"], L["Delivery_Title"]);
                     break;
 

@@ -78,10 +78,10 @@ public class ShootingCopyRows : ComponentBase
 
     protected override void OnParametersSet()
     {
-        // Destroyed files are left out, so the count holds only files that can still have a copy
-        // anywhere. Example: 40 assets with 3 destroyed gives 27 + 10 = 37. Each copy place is
+        // Discarded files are left out, so the count holds only files that can still have a copy
+        // anywhere. Example: 40 assets with 3 discarded gives 27 + 10 = 37. Each copy place is
         // measured against this number when the row is drawn.
-        _copyableCount = ShootingAssets.Count(asset => asset.Retention != AssetRetention.Destroyed);
+        _copyableCount = ShootingAssets.Count(asset => asset.Retention != AssetRetention.Discarded);
 
         // A different set of connected drives means a different shooting shown (the
         // shell re-resolves them per shown shooting): a picker open from before must
@@ -320,7 +320,7 @@ public class ShootingCopyRows : ComponentBase
         var now = Environment.TickCount64;
         // The Result phase always renders, so the final state shows even within 100 ms of the last
         // render.
-        if (progress.Phase != ShootingTransferPhase.Result && now - _lastDriveRender < 100) return;
+        if (progress.Phase != ShootingTransferPhase.Completed && now - _lastDriveRender < 100) return;
 
         _lastDriveRender = now;
         _ = InvokeAsync(StateHasChanged);
@@ -347,7 +347,7 @@ public class ShootingCopyRows : ComponentBase
     /// </summary>
     private string PlaceName(ShootingCopyPlace place) => place.Kind switch
     {
-        AssetCopyKind.RemoteStorage => L["Copies_CloudStorage"],
+        AssetCopyKind.Bucket => L["Copies_CloudStorage"],
         AssetCopyKind.GoogleDrive => L["Drive_CardTitle"],
         _ => PlaceNames.GetValueOrDefault(place.TargetId, place.TargetId.ToString()[..8])
     };
@@ -358,15 +358,15 @@ public class ShootingCopyRows : ComponentBase
     /// </summary>
     private bool IsOutOfReach(ShootingCopyPlace place) => place.Kind switch
     {
-        AssetCopyKind.CacheHost => place.TargetId != HostIdentity.InstallationId,
+        AssetCopyKind.HostAsSource => place.TargetId != HostIdentity.InstallationId,
         AssetCopyKind.ArchiveDrive => !ConnectedDrives.Contains(place.TargetId),
         _ => false
     };
 
     /// <summary>Files kept only on an archive drive that is not connected.</summary>
     private int StrandedOnArchive => ShootingAssets.Count(asset =>
-        asset.StorageLocation == StorageLocation.ArchiveDrive
-        && asset.Retention != AssetRetention.Destroyed
+        asset.StorageLocation == StorageLocation.Archive
+        && asset.Retention != AssetRetention.Discarded
         && (asset.ArchiveTargetId is not { } id || !ConnectedDrives.Contains(id)));
 
     private bool _localCopyBusy;
@@ -399,8 +399,8 @@ public class ShootingCopyRows : ComponentBase
             _localCopyMessage = result.Status switch
             {
                 LocalCopyReleaseStatus.Released => L["LocalCopy_ReleasedFormat", result.FilesDeleted, ByteSize.Format(result.BytesFreed)],
-                LocalCopyReleaseStatus.NotBackedUp => L["LocalCopy_NotBackedUp", ByteSize.Format(result.BytesFreed)],
-                LocalCopyReleaseStatus.NoBackupTarget => L["Backup_NoTarget"],
+                LocalCopyReleaseStatus.NotFullyBackedUp => L["LocalCopy_NotBackedUp", ByteSize.Format(result.BytesFreed)],
+                LocalCopyReleaseStatus.NoRemoteStorage => L["Backup_NoTarget"],
                 LocalCopyReleaseStatus.InUse => L["LocalCopy_InUse"],
                 _ => L["LocalCopy_NothingToRelease"]
             };
@@ -513,7 +513,7 @@ public class ShootingCopyRows : ComponentBase
         builder.AddAttribute(4, "class", "backup-status");
         // A shooting with no backup state shows a dash. The copy-place, Drive and release/restore
         // sections below are also hidden for it.
-        if (BackupState == ShootingBackupState.None)
+        if (BackupState == ShootingBackupState.NoAssets)
         {
             builder.AddMarkupContent(5, "—");
         }
@@ -556,7 +556,7 @@ public class ShootingCopyRows : ComponentBase
         builder.CloseElement();
 
         // Copy places
-        if (BackupState != ShootingBackupState.None)
+        if (BackupState != ShootingBackupState.NoAssets)
         {
             builder.OpenElement(21, "dt");
             builder.AddContent(22, L["Copies_Title"].Value);
@@ -683,7 +683,7 @@ public class ShootingCopyRows : ComponentBase
         }
 
         // Google Drive
-        if (DriveConnected && BackupState != ShootingBackupState.None)
+        if (DriveConnected && BackupState != ShootingBackupState.NoAssets)
         {
             builder.OpenElement(83, "dt");
             builder.AddContent(84, L["Drive_CardTitle"].Value);
@@ -773,7 +773,7 @@ public class ShootingCopyRows : ComponentBase
                 button.AddContent(130, L["Action_Cancel"].Value)));
             builder.CloseComponent();
         }
-        else if (BackupState != ShootingBackupState.None)
+        else if (BackupState != ShootingBackupState.NoAssets)
         {
             // Release is offered only when this machine holds the files. Restore is offered only
             // when the files are not here and a backup exists to restore from.

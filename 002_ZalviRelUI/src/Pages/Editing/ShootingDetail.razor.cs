@@ -24,7 +24,6 @@ using ZalviRel.Interfaces.Repositories.Assets;
 using ZalviRel.Interfaces.Repositories.Hosts;
 using ZalviRel.Interfaces.Storage.GoogleDrive;
 using ZalviRel.Interfaces.Work;
-using ZalviRel.Ingest.Editing;
 using ZalviRel.UI.Components;
 using ZalviRel.UI.Components.Gallery;
 using ZalviRel.UI.Localization;
@@ -76,7 +75,7 @@ public partial class ShootingDetail : ComponentBase, IDisposable
     private ILightroomEditingService? LightroomEditing { get; set; }
 
     /// <summary>Photos go through Lightroom when it is the chosen editor and available here.</summary>
-    private bool UsesLightroom => _photoEditor == PhotoEditor.Lightroom && LightroomEditing is not null;
+    private bool UsesLightroom => _photoEditor == PhotoEditor.LightroomClassic && LightroomEditing is not null;
 
     private IMediaCachePublisher? MediaPublisher { get; set; }
     [Inject] private Services.Editing.EditingSessionProvider Session { get; set; } = default!;
@@ -150,14 +149,14 @@ public partial class ShootingDetail : ComponentBase, IDisposable
             switch (result.Outcome)
             {
                 case ShootingDeliveryOutcome.Created:
-                case ShootingDeliveryOutcome.Ready:
+                case ShootingDeliveryOutcome.Updated:
                     // Created and Ready both mean the gallery exists, so the status is fetched
                     // again to show the new link and counts.
                     Toasts.Success(L["Delivery_GalleryReadyFormat", result.Items], title);
                     _delivery = await Delivery.GetStatusAsync(Id);
                     break;
 
-                case ShootingDeliveryOutcome.NoVisibleAssets:
+                case ShootingDeliveryOutcome.NoKeepers:
                     Toasts.Warning(L["Delivery_NoKeepers"], title);
                     break;
 
@@ -223,11 +222,11 @@ public partial class ShootingDetail : ComponentBase, IDisposable
                     Toasts.Warning(L["Delivery_NoGallery"], title);
                     break;
 
-                case ClientMailOutcome.NoRecipient:
+                case ClientMailOutcome.NoClientEmail:
                     Toasts.Warning(L["Delivery_NoClientEmail"], title);
                     break;
 
-                case ClientMailOutcome.NoMailSetup:
+                case ClientMailOutcome.NoMailServer:
                     Toasts.Warning(L["Delivery_NoMailServer"], title);
                     break;
 
@@ -266,7 +265,7 @@ public partial class ShootingDetail : ComponentBase, IDisposable
             // Only keepers go into the collection. With none the method returns, and the finally
             // block still clears the busy flag.
             var keepers = _assets
-                .Where(asset => asset.EditorPick == EditorPick.Keeper)
+                .Where(asset => asset.EditorPick == EditorPick.Picked)
                 .Select(asset => asset.Id)
                 .ToList();
 
@@ -789,7 +788,7 @@ public partial class ShootingDetail : ComponentBase, IDisposable
 
         // Archive target names are loaded only when some archive copy exists, which saves the
         // query otherwise.
-        if (_copies.Any(place => place.Kind == AssetCopyKind.Archive))
+        if (_copies.Any(place => place.Kind == AssetCopyKind.ArchiveDrive))
         {
             foreach (var target in await ArchiveTargets.GetAllAsync())
             {
@@ -797,7 +796,7 @@ public partial class ShootingDetail : ComponentBase, IDisposable
             }
         }
 
-        if (_copies.Any(place => place.Kind == AssetCopyKind.Work))
+        if (_copies.Any(place => place.Kind == AssetCopyKind.HostAsSource))
         {
             // Host ids share the dictionary with archive target ids; they are Guids, so the two
             // kinds do not collide in practice.
@@ -832,7 +831,7 @@ public partial class ShootingDetail : ComponentBase, IDisposable
         {
             _assets = [];
             ApplyAssetFilter();
-            _backupState = ShootingBackupState.NotStarted;
+            _backupState = ShootingBackupState.NoAssets;
             _presence = [];
         }
         else
@@ -849,7 +848,7 @@ public partial class ShootingDetail : ComponentBase, IDisposable
             _assets = await assetsTask;
             ApplyAssetFilter();
             // A shooting with no backup state entry counts as NotStarted.
-            _backupState = (await statesTask).GetValueOrDefault(Id, ShootingBackupState.NotStarted);
+            _backupState = (await statesTask).GetValueOrDefault(Id, ShootingBackupState.NoAssets);
             _presence = await presenceTask;
             copies = await copiesTask;
         }
@@ -915,6 +914,9 @@ public partial class ShootingDetail : ComponentBase, IDisposable
     /// <summary>Saving needs a title.</summary>
     private bool CanSave => !string.IsNullOrWhiteSpace(_editing?.Title);
 
+    /// <summary>The shooting carries an editing lock, held here or elsewhere.</summary>
+    private bool IsEditingLocked => _shooting?.EditingLockOwner is not null;
+
     private bool IsLockHeldElsewhere => _shooting is not null
         && EditingLockDefaults.IsHeldElsewhere(_shooting, Session.SessionId, HostIdentity.Id);
 
@@ -933,7 +935,7 @@ public partial class ShootingDetail : ComponentBase, IDisposable
             ? new List<Asset>(_assets.Where(asset => asset.EditedRelativePath is null))
             : _assets;
 
-        PickedCount = _assets.Count(asset => asset.EditorPick == EditorPick.Keeper);
+        PickedCount = _assets.Count(asset => asset.EditorPick == EditorPick.Picked);
         ClipCount = _assets.Count(asset => asset is Video or Audio);
         // Video and audio are left out. Each shared name counts all of its photos: two files named
         // IMG_1.JPG and three named img_2.jpg give 5, since case is ignored.
@@ -987,7 +989,7 @@ public partial class ShootingDetail : ComponentBase, IDisposable
     {
         // Each new Id resets the editor choice to Lightroom and shows the loading state until the
         // load ends.
-        _photoEditor = PhotoEditor.Lightroom;
+        _photoEditor = PhotoEditor.LightroomClassic;
         _loading = true;
         await LoadAsync();
     }
@@ -998,7 +1000,7 @@ public partial class ShootingDetail : ComponentBase, IDisposable
     private void OnCatalogChanged(CatalogArea area)
     {
         // Other catalog areas do not concern this page and trigger no reload.
-        if (area is CatalogArea.ShootingWork or CatalogArea.ShootingAssets)
+        if (area is CatalogArea.Shootings or CatalogArea.Assets)
         {
             ScheduleReload();
         }

@@ -68,7 +68,7 @@ public partial class ShootingRenderOrders
         try
         {
             // An unreachable catalog shows an empty list instead of failing the page.
-            _orders = await Orders.GetForShootingAsync(Shooting.Id);
+            _orders = await Orders.GetForShootingAsync(Shooting.Id, RenderOrderDefaults.RecentPerShooting);
         }
         catch (HttpRequestException)
         {
@@ -80,7 +80,7 @@ public partial class ShootingRenderOrders
     {
         // Only render changes affect this list; other catalog areas are ignored to avoid needless
         // reloads.
-        if (area != CatalogArea.Renders)
+        if (area != CatalogArea.RenderOrders)
         {
             return;
         }
@@ -110,7 +110,7 @@ public partial class ShootingRenderOrders
         {
             var options = await renders.GetOptionsAsync(Shooting.Id);
             // Ordering needs a connected bridge, an open project and at least one timeline.
-            if (options.Status != BridgeStatus.Connected || !options.ProjectOpen || options.Timelines.Count == 0)
+            if (options.Status != BridgeStatus.Ok || !options.ProjectOpen || options.Timelines.Count == 0)
             {
                 Toasts.Warning(L["Resolve_RenderNeedsProject"], L["Resolve_CardTitle"]);
                 return;

@@ -1,5 +1,6 @@
 using BlazorBlueprint.Components;
 using BlazorBlueprint.Icons.Lucide.Components;
+using ZalviRel.Core.Catalog;
 using ZalviRel.Core.Editing.Resolve;
 using ZalviRel.Core.Ingest;
 using ZalviRel.Core.Ingest.Scan;
@@ -70,11 +71,11 @@ public partial class ShootingResolveCard
             var opened =
                 await ResolveService.OpenAsync(
                     Shooting.Id,
-                    useControlFile: true);
+                    includeAllAssets: true);
             // Statuses without a case here show no toast, but Changed still fires.
             switch (opened.Status)
             {
-                case DaVinciResolveOpenStatus.Success:
+                case DaVinciResolveOpenStatus.Opened:
                     // Opening without originals takes precedence over the clip count, so a zero
                     // count is not reported in that case.
                     if (opened.WithoutOriginals)
@@ -97,7 +98,7 @@ public partial class ShootingResolveCard
                         L["Resolve_OpenedFormat", opened.ImportedClipCount],
                         L["Resolve_CardTitle"]);
                     break;
-                case DaVinciResolveOpenStatus.ResolveNotRunning:
+                case DaVinciResolveOpenStatus.NotRunning:
                     Toasts.Error(
                         L["Resolve_NotRunning"],
                         L["Resolve_CardTitle"]);
@@ -107,12 +108,12 @@ public partial class ShootingResolveCard
                         L["Resolve_ScriptingUnavailable"],
                         L["Resolve_CardTitle"]);
                     break;
-                case DaVinciResolveOpenStatus.NoClipsOnDisk:
+                case DaVinciResolveOpenStatus.NoAssets:
                     Toasts.Warning(
                         L["Resolve_NoClipFiles"],
                         L["Resolve_CardTitle"]);
                     break;
-                case DaVinciResolveOpenStatus.ResolveBusy:
+                case DaVinciResolveOpenStatus.Busy:
                     Toasts.Warning(
                         L["Resolve_Busy"],
                         L["Resolve_CardTitle"]);
@@ -155,14 +156,14 @@ public partial class ShootingResolveCard
             // Statuses without a case here show no toast, but Changed still fires.
             switch (exported.Status)
             {
-                case DaVinciResolveExportStatus.Success:
+                case DaVinciResolveExportStatus.Exported:
                 // Having nothing to export is reported the same way as a real export.
-                case DaVinciResolveExportStatus.NothingToExport:
+                case DaVinciResolveExportStatus.UpToDate:
                     Toasts.Success(
                         L["Resolve_ExportSucceeded"],
                         L["Resolve_CardTitle"]);
                     break;
-                case DaVinciResolveExportStatus.ResolveNotRunning:
+                case DaVinciResolveExportStatus.NotRunning:
                     Toasts.Error(
                         L["Resolve_NotRunning"],
                         L["Resolve_CardTitle"]);
@@ -172,7 +173,7 @@ public partial class ShootingResolveCard
                         L["Resolve_ScriptingUnavailable"],
                         L["Resolve_CardTitle"]);
                     break;
-                case DaVinciResolveExportStatus.ResolveBusy:
+                case DaVinciResolveExportStatus.Busy:
                     Toasts.Warning(
                         L["Resolve_Busy"],
                         L["Resolve_CardTitle"]);
@@ -182,12 +183,12 @@ public partial class ShootingResolveCard
                         L["Resolve_ExportFailedFormat", exported.ErrorDetail ?? ""],
                         L["Resolve_CardTitle"]);
                     break;
-                case DaVinciResolveExportStatus.NewerOnDisk:
+                case DaVinciResolveExportStatus.ProjectFileNewer:
                     Toasts.Warning(
                         L["Resolve_ProjectFileNewer"],
                         L["Resolve_CardTitle"]);
                     break;
-                case DaVinciResolveExportStatus.PushConflict:
+                case DaVinciResolveExportStatus.Conflict:
                     Toasts.Warning(
                         L["Resolve_PushConflict"],
                         L["Resolve_CardTitle"]);
@@ -267,7 +268,7 @@ public partial class ShootingResolveCard
         switch (release.Status)
         {
             // Success is localized here from the typed fields.
-            case Core.Editing.Resolve.Proxies.ResolveReleaseStatus.Success:
+            case Core.Editing.Resolve.Proxies.ResolveReleaseStatus.Released:
                 Toasts.Success(
                     L["LocalCopy_ReleasedFormat", release.FilesDeleted, ByteSize.Format(release.BytesFreed)],
                     title);
@@ -275,7 +276,7 @@ public partial class ShootingResolveCard
             case Core.Editing.Resolve.Proxies.ResolveReleaseStatus.NothingToRelease:
                 Toasts.Warning(L["LocalCopy_NothingToRelease"], title);
                 break;
-            case Core.Editing.Resolve.Proxies.ResolveReleaseStatus.Unverified:
+            case Core.Editing.Resolve.Proxies.ResolveReleaseStatus.NotFullyBackedUp:
                 Toasts.Warning(
                     L["LocalCopy_NotBackedUp", ByteSize.Format(release.BytesFreed)],
                     title);
@@ -285,10 +286,10 @@ public partial class ShootingResolveCard
                     L["Resolve_ReleaseMissingProxiesFormat", release.WithoutProxy],
                     title);
                 break;
-            case Core.Editing.Resolve.Proxies.ResolveReleaseStatus.NoBackupTarget:
+            case Core.Editing.Resolve.Proxies.ResolveReleaseStatus.NoRemoteStorage:
                 Toasts.Error(L["Backup_NoTarget"], title);
                 break;
-            case Core.Editing.Resolve.Proxies.ResolveReleaseStatus.LockedByOther:
+            case Core.Editing.Resolve.Proxies.ResolveReleaseStatus.Locked:
                 // Uses the lock owner name currently held on the shooting, which may predate the
                 // refresh that Changed triggers; a missing name becomes empty.
                 Toasts.Error(
@@ -301,6 +302,54 @@ public partial class ShootingResolveCard
                 Toasts.Error(L["LocalCopy_Failed"], title);
                 break;
         }
+    }
+
+    /// <summary>
+    /// Links the renders named like the shooting's videos to them, then files the other new renders
+    /// of the Resolve render folder into the shooting as assets of their own.
+    /// </summary>
+    private async Task ImportRendersAsync()
+    {
+        if (Busy)
+        {
+            return;
+        }
+
+        await BusyChanged.InvokeAsync(true);
+        try
+        {
+            var location = await ResolveService.LocateProjectAsync(Shooting.Id);
+            var folder = Path.Combine(location.ShootFolder, OutputFolderName, ResolveRenderFolderName);
+            if (!Directory.Exists(folder))
+            {
+                Toasts.Warning(L["Resolve_NoRenders"], L["Resolve_ImportRendersButton"]);
+                return;
+            }
+
+            var linked = await ResolveService.LinkRendersAsync(Shooting.Id);
+            var shootingAssets = await AssetRepository.QueryAsync(new AssetQuery { ShootingId = Shooting.Id });
+            var scan = await IngestService.ScanAsync(folder);
+            IReadOnlyList<IngestScanItem> renders =
+                [.. scan.Items.Where(item => !item.IsKnown && item.Returning is null && !ClaimedByTheLinker(shootingAssets, item))];
+            var imported = renders.Count == 0 ? 0 : (await IngestService.ImportAsync(new IngestScanResult
+            {
+                SourceRoot = scan.SourceRoot,
+                Items = renders,
+                UnreadablePaths = scan.UnreadablePaths,
+            }, Shooting.Id)).ImportedCount;
+            Toasts.Success(L["Resolve_RendersImportedFormat", imported, linked], L["Resolve_ImportRendersButton"]);
+        }
+        catch (Exception exception) when (
+            exception is HttpRequestException or IOException or UnauthorizedAccessException)
+        {
+            Toasts.Error(L["Resolve_ImportRendersFailed"], L["Resolve_ImportRendersButton"]);
+        }
+        finally
+        {
+            await BusyChanged.InvokeAsync(false);
+        }
+
+        await Changed.InvokeAsync();
     }
 
     /// <summary>

@@ -152,10 +152,10 @@ public partial class SettingsApplications : ComponentBase, IDisposable
                     _lightroomTemplateOutdated = false;
                     Toasts.Success(L["Lightroom_TemplateAdopted"], L["Settings_PhotoEditorTitle"]);
                     break;
-                case LightroomTemplateResult.FileMissing:
+                case LightroomTemplateResult.NotFound:
                     Toasts.Error(L["Lightroom_TemplateNotFound"], L["Settings_PhotoEditorTitle"]);
                     break;
-                case LightroomTemplateResult.FileInUse:
+                case LightroomTemplateResult.StillOpen:
                     Toasts.Error(L["Lightroom_TemplateStillOpen"], L["Settings_PhotoEditorTitle"]);
                     break;
                 case LightroomTemplateResult.NotEmpty:
@@ -199,7 +199,7 @@ public partial class SettingsApplications : ComponentBase, IDisposable
             case LightroomPromptResult.LightroomRunning:
                 Toasts.Error(L["Lightroom_PromptQuitFirst"], L["Settings_PhotoEditorTitle"]);
                 break;
-            case LightroomPromptResult.Windows:
+            case LightroomPromptResult.NotSupported:
                 Toasts.Error(L["Lightroom_PromptWindows"], L["Settings_PhotoEditorTitle"]);
                 break;
             default:
@@ -258,7 +258,7 @@ public partial class SettingsApplications : ComponentBase, IDisposable
             case ResolveScriptingSwitch.ResolveRunning:
                 Toasts.Error(L["Resolve_ScriptingQuitFirst"], L["Settings_ResolveTitle"]);
                 break;
-            case ResolveScriptingSwitch.PrefsUnreadable:
+            case ResolveScriptingSwitch.PreferencesMissing:
                 Toasts.Error(L["Resolve_ScriptingPreferencesMissing"], L["Settings_ResolveTitle"]);
                 break;
             default:

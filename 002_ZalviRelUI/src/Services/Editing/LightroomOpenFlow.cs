@@ -19,7 +19,7 @@ public static class LightroomOpenFlow
     {
         var switchCatalog = false;
         var takeOver = false;
-        var catalog = LightroomCatalogRestoreMode.Ask;
+        var catalog = LightroomCatalogRestoreMode.OnlyIfMissing;
 
         // At most four opens: one per prompt type plus the final attempt. If every round still
         // asks, the loop ends as Failed.
@@ -43,7 +43,7 @@ public static class LightroomOpenFlow
                     continue;
                 }
 
-                case LightroomOpenStatus.SessionElsewhere when !takeOver:
+                case LightroomOpenStatus.Locked when !takeOver:
                 {
                     if (!await AskTakeOverAsync(dialogs, l, result.LockedBy, result.BackedUpAt)) return result;
                     takeOver = true;
@@ -52,13 +52,13 @@ public static class LightroomOpenFlow
 
                 // Cancel here is a real answer, keeping the local catalog, so unlike the other
                 // prompts it never ends the flow.
-                case LightroomOpenStatus.CatalogDiffers when catalog == LightroomCatalogRestoreMode.Ask:
+                case LightroomOpenStatus.CatalogDiffers when catalog == LightroomCatalogRestoreMode.OnlyIfMissing:
                 {
                     var dialog = await dialogs.ConfirmAsync(l["Lightroom_CatalogDiffersTitle"],
                         l["Lightroom_CatalogDiffersText", Moment(result.BackedUpAt), Moment(result.LocalChangedAt)],
                         new ConfirmDialogOptions { ConfirmText = l["Lightroom_CatalogTakeCloud"], CancelText = l["Lightroom_CatalogKeepLocal"] });
-                    // Either choice leaves Ask, so this prompt is shown at most once per open.
-                    catalog = dialog.Confirmed ? LightroomCatalogRestoreMode.FromBackup : LightroomCatalogRestoreMode.KeepLocal;
+                    // Either choice leaves OnlyIfMissing, so this prompt is shown at most once per open.
+                    catalog = dialog.Confirmed ? LightroomCatalogRestoreMode.TakeCloud : LightroomCatalogRestoreMode.KeepLocal;
                     continue;
                 }
 
@@ -68,7 +68,7 @@ public static class LightroomOpenFlow
         }
 
         // Reached only when four rounds each ended in a prompt.
-        return new LightroomOpenResult(LightroomOpenStatus.Failed);
+        return new LightroomOpenResult(LightroomOpenStatus.Failed, 0, 0);
     }
 
     /// <summary>True when the operator confirms taking over a shooting held by another session.</summary>
@@ -99,7 +99,7 @@ public static class LightroomOpenFlow
                 else toasts.Success(l["Lightroom_OpenedFormat", result.Photos], title);
                 return;
 
-            case LightroomOpenStatus.NoPhotosForFilter:
+            case LightroomOpenStatus.NoPhotos:
                 toasts.Warning(l["Lightroom_NoPhotos"], title);
                 return;
 
@@ -111,16 +111,16 @@ public static class LightroomOpenFlow
                 toasts.Error(l["Lightroom_OpenNoTemplate"], title);
                 return;
 
-            case LightroomOpenStatus.TimedOut:
+            case LightroomOpenStatus.DidNotStart:
                 toasts.Error(l["Lightroom_OpenDidNotStart"], title);
                 return;
 
-            case LightroomOpenStatus.LightroomNotInstalled:
+            case LightroomOpenStatus.NotInstalled:
                 toasts.Error(l["Lightroom_OpenNotInstalled"], title);
                 return;
 
             // These statuses reach here only when their prompt was cancelled, so nothing is shown.
-            case LightroomOpenStatus.SessionElsewhere:
+            case LightroomOpenStatus.Locked:
             case LightroomOpenStatus.OtherCatalogOpen:
             case LightroomOpenStatus.CatalogDiffers:
                 return;
