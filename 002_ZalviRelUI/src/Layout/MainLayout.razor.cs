@@ -1,6 +1,7 @@
 using BlazorBlueprint.Components;
 using BlazorBlueprint.Primitives.Services;
 using ZalviRel.UI.Components;
+using ZalviRel.UI.Components.Lightroom;
 using ZalviRel.UI.Localization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -83,5 +84,9 @@ public class MainLayout : LayoutComponentBase
         builder.AddMarkupContent(38, "\n    ");
         builder.AddMarkupContent(39, "<span class=\"dismiss\">🗙</span>");
         builder.CloseElement();
+
+        // Asks about the photos deleted in Lightroom wherever the program is on screen.
+        builder.OpenComponent<LightroomRemovalsPrompt>(40);
+        builder.CloseComponent();
     }
 }

@@ -4,6 +4,7 @@ using System.Reflection.PortableExecutable;
 using System.Resources;
 using System.Text.RegularExpressions;
 using ZalviRel.Core.Diagnostics.SelfTests;
+using ZalviRel.Core.Editing.Lightroom.Export;
 using ZalviRel.Core.Enums;
 using ZalviRel.Core.Enums.Accounts;
 using ZalviRel.Core.Enums.Assets;
@@ -52,6 +53,9 @@ public partial class TextsTests
             ("Audit_Target", typeof(AuditTargetType)), ("Work_Kind", typeof(HostWorkKind)),
             ("Work_Outcome", typeof(WorkRunOutcome)), ("SelfTest_Step_", typeof(SelfTestStepKind)),
             ("SelfTest_Status_", typeof(SelfTestStatus)), ("Assets_Type", typeof(AssetMediaType)),
+            ("ExportPreset_Sharpening_", typeof(LightroomExportSharpening)),
+            ("ExportPreset_SharpeningAmount_", typeof(LightroomExportSharpeningAmount)),
+            ("ExportPreset_Metadata_", typeof(LightroomExportMetadata)),
         };
 
         var missing = built.SelectMany(entry => Enum.GetNames(entry.Members).Select(name => entry.Prefix + name))
