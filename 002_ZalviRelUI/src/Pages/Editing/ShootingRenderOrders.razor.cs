@@ -304,10 +304,10 @@ public partial class ShootingRenderOrders
 
     private string StatusOf(Core.Models.Renders.RenderOrder order) => order.Status switch
     {
-        RenderOrderStatus.Pending => L["Resolve_RenderWaiting"],
-        RenderOrderStatus.Rendering => L["Resolve_RenderRenderingFormat", order.Percent],
+        RenderOrderStatus.Pending or RenderOrderStatus.Queued or RenderOrderStatus.Waiting => L["Resolve_RenderWaiting"],
+        RenderOrderStatus.Rendering or RenderOrderStatus.Running => L["Resolve_RenderRenderingFormat", order.Percent],
         RenderOrderStatus.Uploading => L["Resolve_RenderUploading"],
-        RenderOrderStatus.Completed => L["Resolve_RenderCompleted"],
+        RenderOrderStatus.Completed or RenderOrderStatus.Done => L["Resolve_RenderCompleted"],
         RenderOrderStatus.Failed => L["Resolve_RenderFailed"],
         _ => L["Resolve_RenderCancelled"],
     };
@@ -317,7 +317,7 @@ public partial class ShootingRenderOrders
     /// </summary>
     private static BlazorBlueprint.Components.BadgeVariant BadgeOf(RenderOrderStatus status) => status switch
     {
-        RenderOrderStatus.Completed => BlazorBlueprint.Components.BadgeVariant.Secondary,
+        RenderOrderStatus.Completed or RenderOrderStatus.Done => BlazorBlueprint.Components.BadgeVariant.Secondary,
         RenderOrderStatus.Failed => BlazorBlueprint.Components.BadgeVariant.Destructive,
         _ => BlazorBlueprint.Components.BadgeVariant.Outline,
     };
