@@ -1,5 +1,6 @@
 using ZalviRel.Core.Configuration;
 using ZalviRel.Editors.CaptureOne;
+using ZalviRel.Editors.Common;
 using ZalviRel.Editors.Resolve;
 using ZalviRel.Editors.Resolve.Proxies;
 using ZalviRel.Editors.Resolve.Render;
@@ -25,6 +26,7 @@ public static class DependencyInjection
         ArgumentNullException.ThrowIfNull(services);
 
         services.AddScoped<ICaptureOneEditingService, CaptureOneEditingService>();
+        services.AddScoped<IEditingEndService, EditingEndService>();
         // The Resolve service keeps its notes of this device under the program's data folder.
         services.AddScoped<IDaVinciResolveEditingService>(provider => ActivatorUtilities.CreateInstance<DaVinciResolveEditingService>(
             provider, Path.Combine(AppDirectories.DataDirectory, "Resolve", "Sync")));

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json;
 using ZalviRel.Core.Configuration;
+using ZalviRel.Core.Editing;
 using ZalviRel.Core.Editing.Resolve;
 using ZalviRel.Core.Editing.Resolve.Marks;
 using ZalviRel.Core.Editing.Resolve.Render;
@@ -111,6 +112,23 @@ public sealed class ResolveTests(StandIn standIn) : IDisposable
         Assert.Equal((RenderOrderStatus.Done, null), (order.Status, order.ErrorCode));
         Assert.True(File.Exists(Path.Combine(renderFolder, order.OutputFileName!)));
         await picked.Task.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
+    public async Task EndingTheEditingBacksUpTheProjectAndLiftsTheLockButLeavesAnotherSeatsLockBe()
+    {
+        var (shooting, _, _) = await OpenedAsync("abnahme");
+        var shootings = standIn.Get<IShootingRepository>();
+        var owner = Guid.NewGuid();
+        Assert.True(await shootings.TryAcquireEditingLockAsync(shooting.Id, owner, "Lena", false, HostIdentity.Id));
+        var ending = standIn.Get<IEditingEndService>();
+
+        Assert.Equal(EditingEndStatus.LockedByOther, (await ending.EndEditingAsync(shooting.Id, Guid.NewGuid())).Status);
+        var ended = await ending.EndEditingAsync(shooting.Id, owner);
+
+        Assert.Equal((EditingEndStatus.Ended, true), (ended.Status, ended.ProjectBackedUp));
+        Assert.Null((await shootings.GetByIdAsync(shooting.Id))!.EditingLockOwner);
+        Assert.Equal(EditingEndStatus.NotEditing, (await ending.EndEditingAsync(shooting.Id, owner)).Status);
     }
 
     private static string StandInData => Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, "resolve-standin");
