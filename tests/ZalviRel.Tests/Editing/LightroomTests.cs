@@ -1,3 +1,4 @@
+using Bunit;
 using ImageMagick;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Time.Testing;
@@ -11,6 +12,9 @@ using ZalviRel.Interfaces.Ingest;
 using ZalviRel.Interfaces.Repositories;
 using ZalviRel.Interfaces.Repositories.Assets;
 using ZalviRel.StandIn.Lightroom;
+using ZalviRel.Tests.UI;
+using ZalviRel.UI.Pages.Editing;
+using ZalviRel.UI.Services.Editing;
 
 namespace ZalviRel.Tests.Editing;
 
@@ -130,6 +134,28 @@ public sealed class LightroomTests(StandIn standIn) : IAsyncLifetime
         Assert.Equal(result.OpenCatalog, lightroom.CatalogPath);
         Assert.Equal(LightroomOpenStatus.OtherCatalogOpen,
             (await Get<ILightroomEditingService>().OpenAsync((await ShootingAsync("lightroom-other")).Shooting.Id, owner, "Lena")).Status);
+    }
+
+    [Fact]
+    public async Task TheShootingDetailShowsLightroomConnectedOpensTheShootingThereAndEndingTheEditingLiftsTheLock()
+    {
+        var (shooting, _, folder) = await ShootingAsync("lightroom-detail");
+        await using var window = Screens.Window(standIn.Configuration);
+        window.Services.StartLightroom();
+        using var lightroom = Lightroom();
+        await lightroom.HelloAsync();
+        var detail = window.Render<ShootingDetail>(parameters => parameters.Add(page => page.Id, shooting.Id));
+        detail.WaitForAssertion(() => Assert.Contains("Connected to Lightroom", detail.Markup), Screens.Wait);
+
+        var opening = Screens.Button(detail, "Open in Lightroom").ClickAsync(new());
+        await AnswerOpenAsync(lightroom);
+        await opening;
+        Assert.Equal(Path.Combine(folder, "Lightroom", "lightroom-detail.lrcat"), lightroom.CatalogPath);
+        var shootings = standIn.Get<IShootingRepository>();
+        Assert.Equal(window.Services.GetRequiredService<EditingSessionProvider>().SessionId, (await shootings.GetByIdAsync(shooting.Id))!.EditingLockOwner);
+
+        await Screens.Button(detail, "End editing").ClickAsync(new());
+        Assert.Null((await shootings.GetByIdAsync(shooting.Id))!.EditingLockOwner);
     }
 
     [Fact]

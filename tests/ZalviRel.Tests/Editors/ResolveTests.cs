@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Bunit;
 using System.Text.Json;
 using ZalviRel.Core.Configuration;
 using ZalviRel.Core.Editing;
@@ -19,6 +20,9 @@ using ZalviRel.Interfaces.Repositories.Assets;
 using ZalviRel.Interfaces.Repositories.Hosts;
 using ZalviRel.Interfaces.Work;
 using Microsoft.Extensions.DependencyInjection;
+using ZalviRel.Tests.UI;
+using ZalviRel.UI.Pages.Editing;
+using ZalviRel.UI.Pages.Setup;
 
 namespace ZalviRel.Tests.Editors;
 
@@ -31,8 +35,8 @@ public sealed class ResolveTests(StandIn standIn) : IDisposable
 
     private string Library => Path.Combine(standIn.DataDirectory, "resolve-library");
 
-    /// <summary>A video shooting with one clip, opened in Resolve.</summary>
-    private async Task<(Shooting Shooting, Video Clip, DaVinciResolveOpenResult Opened)> OpenedAsync(string folder)
+    /// <summary>A video shooting with one clip, opened in Resolve unless said otherwise.</summary>
+    private async Task<(Shooting Shooting, Video Clip, DaVinciResolveOpenResult Opened)> OpenedAsync(string folder, bool open = true)
     {
         var settings = standIn.Get<ISettingsRepository>();
         await settings.SetValueAsync("LibraryRoot", Library);
@@ -48,7 +52,41 @@ public sealed class ResolveTests(StandIn standIn) : IDisposable
             FileName = "A001", FileExtension = ".mp4", ShootingId = shooting.Id, RelativePath = $"{folder}/A001.mp4",
         };
         await standIn.Get<IAssetRepository>().AddAsync(clip);
-        return (shooting, clip, await standIn.Get<IDaVinciResolveEditingService>().OpenAsync(shooting.Id, true));
+        return (shooting, clip, open ? await standIn.Get<IDaVinciResolveEditingService>().OpenAsync(shooting.Id, true) : null!);
+    }
+
+    [Fact]
+    public async Task TheResolveCardOpensTheShootingInResolveAndPlacesARenderOrderTheStandInRenders()
+    {
+        var (shooting, _, _) = await OpenedAsync("vorfuehrung", open: false);
+        await standIn.Get<IHostInventoryRepository>().SetPresenceAsync(HostIdentity.Id, HostIdentity.Name, shooting.Id);
+        await standIn.Get<IHostInventoryRepository>().TouchHostAsync(HostIdentity.Id, HostIdentity.Name, canRender: true);
+        await using var window = Screens.Window(standIn.Configuration);
+        var detail = window.Render<ShootingDetail>(parameters => parameters.Add(page => page.Id, shooting.Id));
+
+        await Screens.Button(detail, "Open in Resolve").ClickAsync(new());
+        Assert.True(File.Exists(Path.Combine(StandInData, "Projects", "vorfuehrung.json")));
+        Python("pool.CreateTimelineFromClips('Main', pool.GetRootFolder().GetSubFolderList()[0].GetClipList())");
+        await Screens.Button(detail, "Render").ClickAsync(new());
+        await Screens.Button(detail, "Start render").ClickAsync(new());
+        var handler = window.Services.GetServices<IHostWorkHandler>().Single(handler => handler.Kind == HostWorkKind.Render);
+        Assert.True(await handler.RunAsync(shooting.Id));
+
+        detail.WaitForAssertion(() => Assert.Contains("Done", detail.Find(".render-order").TextContent), Screens.Wait);
+        await Screens.Button(detail, "End editing").ClickAsync(new());
+        Assert.Null((await standIn.Get<IShootingRepository>().GetByIdAsync(shooting.Id))!.EditingLockOwner);
+    }
+
+    [Fact]
+    public async Task TheApplicationsSettingsDetectTheResolveStandIn()
+    {
+        await standIn.Get<ISettingsRepository>().SetValueAsync(ResolveDefaults.ScriptingApiPathSettingKey, Path.Combine(StandInFolder, "Modules"));
+        await using var window = Screens.Window(standIn.Configuration);
+        var settings = window.Render<SettingsApplications>();
+
+        await Screens.Button(settings, "Detect").ClickAsync(new());
+
+        settings.WaitForAssertion(() => Assert.Contains("Connected", settings.Find("[data-resolve-setup]").TextContent), Screens.Wait);
     }
 
     [Fact]
