@@ -18,9 +18,24 @@ namespace ZalviRel.Tests.UI;
 
 public partial class TextsTests
 {
+    /// <summary>The keys the screens build from an enum's members (L[$"Prefix{value}"]).</summary>
+    private static readonly (string Prefix, Type Members)[] Built =
+    [
+        ("State_", typeof(ShootingState)), ("Backup_State_", typeof(ShootingBackupState)),
+        ("CollectionVisibility_", typeof(CollectionVisibility)), ("Sort_", typeof(AssetSortOrder)),
+        ("Materials_Kind", typeof(MaterialKind)), ("Materials_Hint", typeof(MaterialKind)),
+        ("Transfer_Phase", typeof(ShootingTransferPhase)), ("FeatureTier_", typeof(FeatureTier)),
+        ("SeatModel_", typeof(SeatModel)), ("Audit_Action", typeof(AuditAction)),
+        ("Audit_Target", typeof(AuditTargetType)), ("Work_Kind", typeof(HostWorkKind)),
+        ("Work_Outcome", typeof(WorkRunOutcome)), ("SelfTest_Step_", typeof(SelfTestStepKind)),
+        ("SelfTest_Status_", typeof(SelfTestStatus)), ("Assets_Type", typeof(AssetMediaType)),
+        ("ExportPreset_Sharpening_", typeof(LightroomExportSharpening)),
+        ("ExportPreset_SharpeningAmount_", typeof(LightroomExportSharpeningAmount)),
+        ("ExportPreset_Metadata_", typeof(LightroomExportMetadata)),
+    ];
+
     /// <summary>Every key the compiled UI and desktop name (L["..."], nameof(Strings.X), keys handed
-    /// to helpers) has an English text; a literal that only begins keys (L[$"Prefix{value}"]) counts
-    /// when some key begins with it.</summary>
+    /// to helpers) has an English text, but for the prefixes of the keys built from enums.</summary>
     [Fact]
     public void EveryKeyTheScreensUseHasAText()
     {
@@ -28,7 +43,7 @@ public partial class TextsTests
         var missing = new[] { typeof(Strings).Assembly, typeof(ZalviRel.Desktop.Program).Assembly }
             .SelectMany(assembly => Literals(assembly.Location))
             .Where(literal => KeyPattern().IsMatch(literal))
-            .Where(key => !texts.Contains(key) && !texts.Any(text => text.StartsWith(key, StringComparison.Ordinal)))
+            .Where(key => !texts.Contains(key) && !Built.Any(entry => entry.Prefix == key))
             // A settings section's header also shows the section's introduction (SettingsSectionHeader).
             .Concat(texts.Where(key => key.StartsWith("Settings_Section", StringComparison.Ordinal) && !key.EndsWith("Intro")
                 && key != "Settings_SectionsLabel" && !texts.Contains(key + "Intro")).Select(key => key + "Intro"))
@@ -37,28 +52,13 @@ public partial class TextsTests
         Assert.True(missing.Count == 0, "No text for: " + string.Join(", ", missing));
     }
 
-    /// <summary>The keys the screens build from an enum's members (L[$"Prefix{value}"]) have a text
-    /// for every member.</summary>
+    /// <summary>The keys the screens build from an enum's members have a text for every member.</summary>
     [Fact]
     public void EveryMemberOfAnEnumTheScreensNameHasAText()
     {
         var texts = Texts();
-        var built = new (string Prefix, Type Members)[]
-        {
-            ("State_", typeof(ShootingState)), ("Backup_State_", typeof(ShootingBackupState)),
-            ("CollectionVisibility_", typeof(CollectionVisibility)), ("Sort_", typeof(AssetSortOrder)),
-            ("Materials_Kind", typeof(MaterialKind)), ("Materials_Hint", typeof(MaterialKind)),
-            ("Transfer_Phase", typeof(ShootingTransferPhase)), ("FeatureTier_", typeof(FeatureTier)),
-            ("SeatModel_", typeof(SeatModel)), ("Audit_Action", typeof(AuditAction)),
-            ("Audit_Target", typeof(AuditTargetType)), ("Work_Kind", typeof(HostWorkKind)),
-            ("Work_Outcome", typeof(WorkRunOutcome)), ("SelfTest_Step_", typeof(SelfTestStepKind)),
-            ("SelfTest_Status_", typeof(SelfTestStatus)), ("Assets_Type", typeof(AssetMediaType)),
-            ("ExportPreset_Sharpening_", typeof(LightroomExportSharpening)),
-            ("ExportPreset_SharpeningAmount_", typeof(LightroomExportSharpeningAmount)),
-            ("ExportPreset_Metadata_", typeof(LightroomExportMetadata)),
-        };
 
-        var missing = built.SelectMany(entry => Enum.GetNames(entry.Members).Select(name => entry.Prefix + name))
+        var missing = Built.SelectMany(entry => Enum.GetNames(entry.Members).Select(name => entry.Prefix + name))
             .Where(key => !texts.Contains(key)).ToList();
 
         Assert.True(missing.Count == 0, "No text for: " + string.Join(", ", missing));
