@@ -92,9 +92,9 @@ public static class AssetOrigin
                 : AssetOriginState.OnDrive;
         }
 
-        // A copy that takes this host as its source means the file still sits here, so it wins
-        // over the release and drive checks below.
-        if (copies.Any(copy => copy.Kind == AssetCopyKind.HostAsSource && copy.TargetId == hostId))
+        // A copy that takes this host as its source, or a copy in this host's library, means the file
+        // still sits here, so it wins over the release and drive checks below.
+        if (copies.Any(copy => copy.Kind is AssetCopyKind.HostAsSource or AssetCopyKind.Library && copy.TargetId == hostId))
         {
             return AssetOriginState.Here;
         }

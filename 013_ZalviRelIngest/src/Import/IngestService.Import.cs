@@ -38,6 +38,7 @@ public sealed partial class IngestService
         Dictionary<ShootingKind, Target> targets = [];
         long totalBytes = incoming.Sum(item => item.File.SizeBytes), doneBytes = 0;
         bool cancelled = false;
+        List<AssetCopyRecord> landed = [];
         for (int index = 0; index < incoming.Count; index++)
         {
             IngestScanItem item = incoming[index];
@@ -63,6 +64,7 @@ public sealed partial class IngestService
 
                 Report(IngestPhase.Registering);
                 Asset asset = await RegisterAssetAsync(item, targetPath, libraryRoot, target.Shooting.Id, cancellationToken);
+                landed.Add(new AssetCopyRecord(asset.Id, item.File.SizeBytes));
                 if (queueAnalysis)
                 {
                     _analysis.Enqueue(asset.Id);
@@ -91,6 +93,12 @@ public sealed partial class IngestService
                 UndoLanding(item, targetPath, moved);
                 results.Add(new IngestItemResult(item.File, IngestItemStatus.Failed, targetPath!, error.Message));
             }
+        }
+
+        // What landed here is recorded as a copy in this installation's library, as a pull records it.
+        if (_locations is not null && landed.Count > 0)
+        {
+            await _locations.RegisterCopiesAsync(AssetCopyKind.Library, HostIdentity.InstallationId, landed, DateTime.UtcNow, CancellationToken.None);
         }
 
         if (moveSourceFiles && !cancelled)

@@ -48,6 +48,7 @@ public sealed partial class IngestService : IIngestService
     private ForegroundWork? _foreground;
     private IVideoProxyService? _proxies;
     private IRemoteStorage? _remote;
+    private IAssetLocationRepository? _locations;
 
     public IngestService(
         IAssetRepository assets,
@@ -63,7 +64,8 @@ public sealed partial class IngestService : IIngestService
         IAssetAnalysisQueue analysis,
         ForegroundWork? foreground = null,
         IVideoProxyService? proxies = null,
-        IRemoteStorage? remote = null)
+        IRemoteStorage? remote = null,
+        IAssetLocationRepository? locations = null)
     {
         _assets = assets;
         _hashIndex = hashIndex;
@@ -79,6 +81,7 @@ public sealed partial class IngestService : IIngestService
         _foreground = foreground;
         _proxies = proxies;
         _remote = remote;
+        _locations = locations;
         MediaTypes = IngestDefaults.ImportedMediaTypes;
     }
 

@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using ImageMagick;
 using ZalviRel.Core.Catalog;
+using ZalviRel.Core.Configuration;
+using ZalviRel.Core.Storage;
 using ZalviRel.Core.Enums;
 using ZalviRel.Core.Ingest;
 using ZalviRel.Core.Ingest.Inventory;
@@ -101,6 +103,9 @@ public class LibraryTests(StandIn standIn)
         Assert.Equal(2, runner.LastResult.ShootingIds.Count);
         var video = (await standIn.Get<IShootingRepository>().GetByIdAsync(runner.LastResult.ShootingIds.Single(id => id != shooting.Id)))!;
         Assert.Equal(ShootingKind.Video, video.Kind);
+        var photo = Assert.Single(await standIn.Get<IAssetRepository>().QueryAsync(new AssetQuery { ShootingId = shooting.Id }));
+        var copies = await standIn.Get<IAssetLocationRepository>().GetCopiesAsync(shooting.Id, photo.Id);
+        Assert.Equal(AssetOriginState.Here, AssetOrigin.Of(photo, copies, HostIdentity.InstallationId, new HashSet<Guid>()));
 
         var again = await ingest.ScanAsync(card);
         Assert.Equal((0, 2), (again.NewCount, again.KnownCount));
