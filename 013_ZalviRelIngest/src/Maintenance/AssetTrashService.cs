@@ -106,17 +106,9 @@ public sealed partial class AssetTrashService(
                     continue;
                 }
 
-                // A file that is already gone is booked with a null size, and every asset of the
-                // shooting is booked, not only the candidates.
-                var released2 = assets
-                    .Where(asset => asset.ShootingId == shootingId)
-                    .Select(asset => (asset.Id, Size: File.Exists(LibraryRoots.Combine(roots!, asset.RelativePath!))
-                        ? (long?)new FileInfo(LibraryRoots.Combine(roots!, asset.RelativePath!)).Length
-                        : null))
-                    .Select(file => new AssetCopyRecord(file.Id, file.Size, string.Empty));
-
+                // Every asset of the shooting is booked off this device, not only the candidates.
                 await locations.RemoveCopiesAsync(AssetCopyKind.Library, HostIdentity.InstallationId,
-                    [.. released2.Select(record => record.AssetId)], cancellationToken);
+                    [.. assets.Where(asset => asset.ShootingId == shootingId).Select(asset => asset.Id)], cancellationToken);
             }
             catch (Exception exception)
             {
