@@ -112,7 +112,7 @@ public sealed partial class SupabaseIdentityProvider : IIdentityProvider
          }
 
          // A refusal body that is not JSON throws JsonException and is reported as
-         // ProviderFailure, not as a rejected password.
+         // Unreachable, not as a rejected password.
          await using Stream body = await response.Content.ReadAsStreamAsync(cancellationToken);
          using JsonDocument payload = await JsonDocument.ParseAsync(body, cancellationToken: cancellationToken);
          string? code = ReadErrorCode(payload.RootElement);

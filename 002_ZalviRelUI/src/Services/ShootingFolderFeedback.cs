@@ -9,11 +9,11 @@ namespace ZalviRel.UI.Services;
 /// <summary>
 /// Turns a <see cref="ShootingFolderMoveResult"/> into admin-console toasts: a moved folder
 /// confirms, a refused one warns with the plain reason (plus a further warning when the linked
-/// project was not renamed), an occupied day target errors.
+/// project was not renamed), an existing target errors.
 /// </summary>
 public static class ShootingFolderFeedback
 {
-    /// <summary>Reports the outcome of one move; <c>silent</c> results say nothing.</summary>
+    /// <summary>Reports the outcome of one move; <c>unchanged</c> results say nothing.</summary>
     public static void Report(
         ToastService toasts,
         IStringLocalizer<Strings> localizer,
@@ -29,7 +29,7 @@ public static class ShootingFolderFeedback
         var message = result.Status == ShootingFolderMoveStatus.Moved
             ? localizer["ShootingFolder_Moved", result.Folder!]
             : localizer["ShootingFolder_" + result.Status];
-        // Severity tracks the status: Moved is success, an occupied day target is an error, and
+        // Severity tracks the status: Moved is success, an existing target is an error, and
         // any other refusal is a warning.
         switch (result.Status)
         {

@@ -193,7 +193,7 @@ public sealed partial class ShootingTransferService
             JsonSerializer.Serialize(BuildManifest(shooting, present, carried, merged), TransferPrimitives.ManifestJson), cancellationToken);
 
         booked.AddRange(present.Select(candidate => new AssetCopyRecord(candidate.Asset.Id, candidate.SizeBytes)));
-        // Cloud copies are booked under the empty id, with the push's start time.
+        // Bucket copies are booked under the empty id, with the push's start time.
         await locations.RegisterCopiesAsync(AssetCopyKind.Bucket,
             Guid.Empty, booked, startedAt, cancellationToken);
     }

@@ -27,7 +27,7 @@ public interface IShootingRepository
     Task AddAsync(Shooting shooting, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Takes the title to use for the general shootings it ensures.
+    /// Takes the title to use for the unsorted shooting it ensures.
     /// </summary>
     Task EnsureUnsortedAsync(string title, CancellationToken cancellationToken = default);
 

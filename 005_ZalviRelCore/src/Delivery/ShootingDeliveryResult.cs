@@ -1,7 +1,7 @@
 namespace ZalviRel.Core.Delivery;
 
 /// <summary>
-/// CollectionId, Url and AccessCode are nullable because outcomes other than Uploaded may have no
+/// CollectionId, Url and AccessCode are nullable because outcomes other than Created and Updated may have no
 /// collection to report.
 /// </summary>
 public sealed record ShootingDeliveryResult(

@@ -17,16 +17,16 @@ public static class IngestDefaults
         "System Volume Information", "$RECYCLE.BIN", ".Trashes", ".Trash", ".Spotlight-V100", ".fseventsd", ".TemporaryItems", "@eaDir", "lost+found"
     };
 
-    /// <summary>
-    /// The library folder under the OS Pictures folder, falling back to local application data
-    /// and then to the application's base directory.
-    /// </summary>
     /// <summary>The extra library roots as the "LibraryRoots" setting stores them, one per line.</summary>
     public static string FormatLibraryRoots(IEnumerable<string> roots) => string.Join('\n', roots);
 
     public static IReadOnlyList<string> ParseLibraryRoots(string? stored) =>
         (stored ?? string.Empty).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
+    /// <summary>
+    /// The library folder under the OS Pictures folder, falling back to local application data
+    /// and then to the application's base directory.
+    /// </summary>
     public static string DefaultLibraryRoot()
     {
         // DoNotVerify returns the path even if the folder does not exist yet. An empty result

@@ -9,8 +9,8 @@ namespace ZalviRel.Media.Portfolio;
 public static class PortfolioRenditionCache
 {
     /// <summary>
-    /// Example: hash "ab12…", size Large, Jpg, Watermarked gives cacheRoot/ab/ab12….large.wm.jpg;
-    /// Original drops ".wm" so both variants sit side by side.
+    /// Example: hash "ab12…", size Large, Jpeg, Watermarked gives cacheRoot/ab/ab12….large.wm.jpg;
+    /// Plain drops ".wm" so both variants sit side by side.
     /// </summary>
     public static string BuildPath(String cacheRoot, String contentHash, RenditionSize size, RenditionFormat format, RenditionVariant variant)
     {

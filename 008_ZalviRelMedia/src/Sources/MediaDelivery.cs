@@ -29,10 +29,6 @@ public static class MediaDelivery
         }
     }
 
-    /// <summary>
-    /// Extensions include the leading dot; matching is case-insensitive, and unknown ones are
-    /// served as a generic binary stream.
-    /// </summary>
     /// <summary>The file of an audio asset on this machine, with its content type; null for any
     /// other asset, or when the file is not here.</summary>
     public static async Task<RecordingFile?> FindRecordingAsync(Asset? asset, ISettingsRepository settings,
@@ -48,6 +44,10 @@ public static class MediaDelivery
         return File.Exists(path) ? new RecordingFile(path, AudioContentType(Path.GetExtension(path))) : null;
     }
 
+    /// <summary>
+    /// Extensions include the leading dot; matching is case-insensitive, and unknown ones are
+    /// served as a generic binary stream.
+    /// </summary>
     internal static string AudioContentType(string extension) => extension.ToLowerInvariant() switch
     {
         ".wav" => "audio/wav",

@@ -84,14 +84,14 @@ public sealed partial class VideoProxyService : IVideoProxyService, IDisposable
     /// <inheritdoc />
     public ProxyState GetState(string contentHash)
     {
-        // A proxy on disk wins over any in-memory state, so a cached video reads Complete even
+        // A proxy on disk wins over any in-memory state, so a cached video reads Ready even
         // after a restart.
         if (VideoProxyGenerator.VideoExists(_cacheRoot, contentHash))
         {
             return ProxyState.Ready;
         }
 
-        // Unknown hashes report None; entries are never removed after a job finishes, so the last
+        // Unknown hashes report Missing; entries are never removed after a job finishes, so the last
         // result stays visible.
         return _inFlight.TryGetValue(contentHash, out ProxyState state) ? state : ProxyState.Missing;
     }
@@ -126,12 +126,12 @@ public sealed partial class VideoProxyService : IVideoProxyService, IDisposable
             return;
         }
 
-        // Pending/Generating already mean "don't enqueue again"; Failed and Complete (whose proxy is gone)
-        // are workable and get a fresh Pending.
+        // Queued/Running already mean "don't enqueue again"; Failed and Ready (whose proxy is gone)
+        // are workable and get a fresh Queued.
         bool claimed = _inFlight.TryAdd(hash, ProxyState.Queued)
                        || _inFlight.TryUpdate(hash, ProxyState.Queued, ProxyState.Failed)
                        || _inFlight.TryUpdate(hash, ProxyState.Queued, ProxyState.Ready);
-        // Another caller holds this hash as Pending or Generating, so the existing job will cover
+        // Another caller holds this hash as Queued or Running, so the existing job will cover
         // it.
         if (!claimed)
         {
@@ -140,7 +140,7 @@ public sealed partial class VideoProxyService : IVideoProxyService, IDisposable
 
         ProxyJob job = new(hash, asset.RelativePath, asset.StorageLocation, asset.ArchiveTargetId);
         // Fails only after Dispose completed the writer; the claim is released so the hash is not
-        // left stuck at Pending.
+        // left stuck at Queued.
         if (!_queue.Writer.TryWrite(job))
         {
             _inFlight.TryRemove(hash, out _);
@@ -178,7 +178,7 @@ public sealed partial class VideoProxyService : IVideoProxyService, IDisposable
                 }
                 catch (OperationCanceledException)
                 {
-                    // Dispose: this job stays Generating, which dies with the process.
+                    // Dispose: this job stays Running, which dies with the process.
                     throw;
                 }
                 catch (Exception exception)

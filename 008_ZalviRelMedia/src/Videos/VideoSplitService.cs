@@ -136,7 +136,7 @@ public sealed partial class VideoSplitService(
         // The source is only deleted once every take is safely on disk; a partial failure keeps it
         // so the footage the failed takes covered survives.
         var allCut = created == segments.Count;
-        // Retention changes only when at least one take was created. Archive or other non-Keep
+        // Retention changes only when at least one take was created. Archived or other non-Keep
         // values apply even after a partial failure, but Discarded needs every segment cut, so with 2
         // of 3 takes made the source stays Keep.
         if (created > 0 && sourceRetention != AssetRetention.Keep

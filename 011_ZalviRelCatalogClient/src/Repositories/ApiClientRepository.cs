@@ -72,7 +72,7 @@ public sealed class ApiClientRepository(CatalogHttpClient catalog, ICatalogNotif
     }
 
     /// <summary>
-    /// Delete also signals the deleted-assets area, since a client's assets move to the deleted
+    /// Delete also signals the assets area, since a client's assets move to the deleted
     /// view with it.
     /// </summary>
     public async Task DeleteAsync(Guid id, CancellationToken cancellationToken = default)

@@ -84,7 +84,7 @@ public sealed class ShootingFolderService(
         var targetPath = IOPath.Combine(libraryRoot, targetFolder.Replace('/', IOPath.DirectorySeparatorChar));
 
         // A move can have stopped between moving the folder and recording the new folder.
-        // Redo finishes the rest instead of answering `ConflictingFolder` forever — the folder
+        // Redo finishes the rest instead of answering `TargetExists` forever — the folder
         // already holds this shooting’s files.
         var sourceExists = Directory.Exists(sourcePath);
         var targetExists = Directory.Exists(targetPath);
@@ -145,7 +145,7 @@ public sealed class ShootingFolderService(
         // reached.
         await locations.MoveRelativeFolderAsync(shootingId, currentFolder, targetFolder, cancellationToken);
 
-        // A footage shooting's Resolve project carries the folder's name, so it follows the rename.
+        // A video shooting's Resolve project carries the folder's name, so it follows the rename.
         BridgeResult? project = null;
         // Skipped on resume because the earlier attempt may already have renamed the project.
         // Skipped when the last folder segments match, because then only a parent folder changed.
@@ -279,11 +279,11 @@ public sealed class ShootingFolderService(
         var folderPattern = await settings.GetValueAsync("LibraryFolderPattern", cancellationToken);
         var batch = await assets.GetByIdsAsync(assetIds, cancellationToken);
 
-        // Assets of the other kind go to the sibling footage shooting, which is only prepared
+        // Assets of the other kind go to the sibling video shooting, which is only prepared
         // when something in the selection goes there.
         var chosen = await Prepare(target);
         // The sibling is created only if at least one asset would actually be filed there. Assets
-        // still importing are skipped anyway when files move, so they do not cause one to be
+        // in working storage are skipped anyway when files move, so they do not cause one to be
         // created.
         Destination? sibling = batch.Any(asset =>
             BelongsToSibling(asset) && (!moveFiles || asset.StorageLocation != StorageLocation.Working))
@@ -312,7 +312,7 @@ public sealed class ShootingFolderService(
             if (destination is null || asset.ShootingId != destination.Shooting.Id)
             {
                 // Destination null means a sibling-kind asset whose sibling was never prepared,
-                // which can only be an importing asset while moving files.
+                // which can only be an asset in working storage while moving files.
                 if (destination is null || (moveFiles && asset.StorageLocation == StorageLocation.Working))
                 {
                     skipped.Add($"{name}: staged in the working directory — finish editing first.");

@@ -87,9 +87,6 @@ public sealed partial class AssetTrashService(
         if (roots is null)
             return affected.Count;
 
-        // The shooting folders are emptied before the local originals go: the backup
-        // queue is local, so the deletions are recorded before the destination is
-        // rewritten, and the originals' ledger is untouched by every directory removal.
         var candidates = assets
             .Where(asset => asset.StorageLocation == StorageLocation.Home && asset.RelativePath is not null)
             .Select(asset => (asset.Id, Path: LibraryRoots.Combine(roots!, asset.RelativePath!)))
@@ -132,8 +129,6 @@ public sealed partial class AssetTrashService(
                 if (!File.Exists(path))
                     continue;
 
-                // A null third value here sets this booking apart from the release booking above,
-                // which passes an empty string.
                 var record = new AssetCopyRecord(assetId, new FileInfo(path).Length, null);
                 await locations.RegisterCopiesAsync(AssetCopyKind.Library, HostIdentity.InstallationId,
                     new[] { record }, DateTime.UtcNow, cancellationToken);
@@ -154,7 +149,7 @@ public sealed partial class AssetTrashService(
     /// This one message is logged for failures reading either the library roots or the backup
     /// setting.
     /// </summary>
-    [LoggerMessage(Level = LogLevel.Warning, Message = "The backup setting or the library folders could not be read after throwing photographs away; the push is queued regardless and nothing is booked as a copy.")]
+    [LoggerMessage(Level = LogLevel.Warning, Message = "The backup setting or the library folders could not be read after throwing photographs away; without the setting no push is queued, and without the folders nothing is released or booked as a copy.")]
     private partial void LogSettingsNotRead(Exception exception);
 
     [LoggerMessage(Level = LogLevel.Warning, Message = "The originals of the photographs thrown away from shooting {ShootingId} could not be released.")]

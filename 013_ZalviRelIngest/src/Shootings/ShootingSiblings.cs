@@ -25,7 +25,7 @@ internal static class ShootingSiblings
     /// <summary>
     /// The shooting an asset belongs in. A shooting holds exactly one kind, so an
     /// asset of another kind gets the sibling of its shooting — same client, project,
-    /// title and date — created if it is not there already. An archive target is
+    /// title and date — created if it is not there already. An unsorted target is
     /// never split.
     /// </summary>
     public static async Task<Shooting> EnsureAsync(

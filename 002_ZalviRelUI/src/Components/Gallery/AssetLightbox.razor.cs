@@ -370,10 +370,6 @@ public partial class AssetLightbox : ComponentBase, IAsyncDisposable
         return location == StorageLocation.Archive ? "Viewer_RevealArchived" : null;
     }
 
-    /// <summary>
-    /// If the combined path has no directory part, GetDirectoryName returns null and the root
-    /// itself is opened.
-    /// </summary>
     /// <summary>The roots the current asset's paths start from: the working root for a working
     /// copy, otherwise the library roots; null when the working root is not set.</summary>
     private async Task<IReadOnlyList<string>> ResolveStorageRootsAsync()
@@ -387,6 +383,10 @@ public partial class AssetLightbox : ComponentBase, IAsyncDisposable
         return string.IsNullOrWhiteSpace(working) ? null : [working];
     }
 
+    /// <summary>
+    /// If the combined path has no directory part, GetDirectoryName returns null and the root
+    /// itself is opened.
+    /// </summary>
     internal static string RevealFolder(string root, string relativePath) =>
         Path.GetDirectoryName(Path.Combine(root, relativePath)) ?? root;
 

@@ -94,7 +94,7 @@ public partial class LightroomRemovalsPrompt : ComponentBase, IDisposable
         Size = DialogSize.Medium
       });
 
-      // Only the photos that were asked about; a dismissed or cancelled dialog counts as not confirmed.
+      // Only the photos that were asked about; a dismissed or cancelled dialog trashes none of them.
       await removals.ResolveAsync(shootingId, [.. shown.Select(asset => asset.Id)], trash: result is not null && !result.Cancelled);
     }
     catch (Exception exception)

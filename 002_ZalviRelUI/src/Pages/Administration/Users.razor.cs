@@ -154,7 +154,7 @@ public class Users : ComponentBase
    }
 
    /// <summary>
-   /// Promotes a viewer, or demotes someone who is an admin, then reloads so the row reflects it.
+   /// Promotes a member, or demotes someone who is an admin, then reloads so the row reflects it.
    /// </summary>
    private async Task ToggleRoleAsync(User user)
    {

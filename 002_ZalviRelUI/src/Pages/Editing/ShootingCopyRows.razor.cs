@@ -318,7 +318,7 @@ public class ShootingCopyRows : ComponentBase
     {
         _driveProgress = progress;
         var now = Environment.TickCount64;
-        // The Result phase always renders, so the final state shows even within 100 ms of the last
+        // The Completed phase always renders, so the final state shows even within 100 ms of the last
         // render.
         if (progress.Phase != ShootingTransferPhase.Completed && now - _lastDriveRender < 100) return;
 

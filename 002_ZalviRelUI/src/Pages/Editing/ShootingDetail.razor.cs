@@ -150,7 +150,7 @@ public partial class ShootingDetail : ComponentBase, IDisposable
             {
                 case ShootingDeliveryOutcome.Created:
                 case ShootingDeliveryOutcome.Updated:
-                    // Created and Ready both mean the gallery exists, so the status is fetched
+                    // Created and Updated both mean the gallery exists, so the status is fetched
                     // again to show the new link and counts.
                     Toasts.Success(L["Delivery_GalleryReadyFormat", result.Items], title);
                     _delivery = await Delivery.GetStatusAsync(Id);
@@ -847,7 +847,7 @@ public partial class ShootingDetail : ComponentBase, IDisposable
 
             _assets = await assetsTask;
             ApplyAssetFilter();
-            // A shooting with no backup state entry counts as NotStarted.
+            // A shooting with no backup state entry counts as NoAssets.
             _backupState = (await statesTask).GetValueOrDefault(Id, ShootingBackupState.NoAssets);
             _presence = await presenceTask;
             copies = await copiesTask;

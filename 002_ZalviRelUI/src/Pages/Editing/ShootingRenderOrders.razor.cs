@@ -313,7 +313,7 @@ public partial class ShootingRenderOrders
     };
 
     /// <summary>
-    /// Only Completed and Failed get a distinct badge; open states share the outline style.
+    /// Only Completed, Done and Failed get a distinct badge; open states share the outline style.
     /// </summary>
     private static BlazorBlueprint.Components.BadgeVariant BadgeOf(RenderOrderStatus status) => status switch
     {

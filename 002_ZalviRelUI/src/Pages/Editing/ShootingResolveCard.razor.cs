@@ -267,7 +267,7 @@ public partial class ShootingResolveCard
         var title = L["Resolve_ReleaseButton"];
         switch (release.Status)
         {
-            // Success is localized here from the typed fields.
+            // Released is localized here from the typed fields.
             case Core.Editing.Resolve.Proxies.ResolveReleaseStatus.Released:
                 Toasts.Success(
                     L["LocalCopy_ReleasedFormat", release.FilesDeleted, ByteSize.Format(release.BytesFreed)],

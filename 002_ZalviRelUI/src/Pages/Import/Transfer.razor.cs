@@ -398,7 +398,7 @@ public partial class Transfer : ComponentBase, IDisposable
                     files += result.FilesDeleted;
                     bytes += result.BytesFreed;
                     if (result.FilesDeleted > 0) freedShootings++;
-                    // Locked or not-yet-backed-up shootings are counted as kept, not as failed:
+                    // Shootings in use or not fully backed up are counted as kept, not as failed:
                     // the release deliberately left them in place.
                     if (result.Status is LocalCopyReleaseStatus.InUse or LocalCopyReleaseStatus.NotFullyBackedUp) kept++;
                 }

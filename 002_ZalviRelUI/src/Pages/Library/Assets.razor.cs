@@ -410,7 +410,7 @@ public partial class Assets : ComponentBase, IDisposable
 
     private void OnCatalogChanged(CatalogArea area)
     {
-        // An asset was removed somewhere in the catalog: reload the results.
+        // An asset changed somewhere in the catalog: reload the results.
         if (area == CatalogArea.Assets)
         {
             _ = InvokeAsync(async () =>

@@ -102,7 +102,7 @@ public class Collections : ComponentBase, IDisposable
 
     /// <summary>
     /// The absolute public link of the edited collection (UX, Spec 007 P6-18 amended). Empty
-    /// until there is something to link: a collection without an access code (protected) or
+    /// until there is something to link: a collection without an access code (code) or
     /// without a slug (public).
     /// </summary>
     private string GalleryLink =>

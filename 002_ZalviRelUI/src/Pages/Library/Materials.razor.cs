@@ -124,7 +124,7 @@ public partial class Materials : ComponentBase, IDisposable
 
     private void Report(IReadOnlyList<MaterialAddResult> results)
     {
-        // AlreadyInLibrary counts as added, so picking files that are already present still shows
+        // AlreadyThere counts as added, so picking files that are already present still shows
         // the success toast.
         int added = results.Count(result => result.Status is MaterialAddStatus.Added or MaterialAddStatus.AlreadyThere);
         int unsupported = results.Count(result => result.Status == MaterialAddStatus.WrongKind);

@@ -399,11 +399,11 @@ public partial class Shootings : ComponentBase, IDisposable
         await ApplyFiltersAsync();
     }
 
-    // Library changes refresh the list, but not while a shooting is being edited.
+    // Shooting changes refresh the list, but not while a shooting is being edited.
     private void OnCatalogChanged(CatalogArea area)
     {
         // While the editor is open, catalogue changes are ignored, so a reload does not refresh
-        // the list under an edit in progress. Changes to areas other than the library are ignored
+        // the list under an edit in progress. Changes to areas other than the shootings are ignored
         // too.
         if (area == CatalogArea.Shootings && _editing is null)
         {
@@ -916,7 +916,7 @@ public partial class Shootings : ComponentBase, IDisposable
             RenderIcon(cell, 311, "pencil", L["Action_Edit"].Value);
             cell.CloseElement();
 
-            // Inbox shootings get no delete button in the list.
+            // Unsorted shootings get no delete button in the list.
             if (shooting.Kind != ShootingKind.Unsorted)
             {
                 cell.OpenElement(315, "button");

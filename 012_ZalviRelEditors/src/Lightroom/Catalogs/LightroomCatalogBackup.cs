@@ -109,7 +109,7 @@ public sealed partial class LightroomCatalogBackup(
                 }
                 if (outcome == LightroomCatalogBackupOutcome.Failed)
                 {
-                    // Conflicted also lands here, so a conflict is retried only after the
+                    // Conflict also lands here, so a conflict is retried only after the
                     // interval.
                     _failedAt[shootingId] = now;
                 }
@@ -249,7 +249,7 @@ public sealed partial class LightroomCatalogBackup(
                 () => LightroomCatalogSnapshot.Take(catalogPath, scratch.FullName, !open),
                 cancellationToken);
             // The hash last recorded goes with the push, so the cloud can tell a copy this device
-            // never saw and answer Conflicted instead of overwriting it.
+            // never saw and answer Conflict instead of overwriting it.
             var result = await transfer.PushLightroomCatalogAsync(
                 shootingId,
                 uploads,

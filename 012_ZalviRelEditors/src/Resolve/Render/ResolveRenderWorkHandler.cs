@@ -213,7 +213,7 @@ public sealed partial class ResolveRenderWorkHandler : IHostWorkHandler
         switch (opened.Status)
         {
             case DaVinciResolveOpenStatus.Busy:
-                // Resolve is on its way in. The order goes back untouched, so the next pass picks
+                // Resolve is busy. The order goes back untouched, so the next pass picks
                 // it up rather than charging it for an editor being busy.
                 return await WaitAsync(run, order, cancellationToken);
 
