@@ -214,8 +214,7 @@ public partial class LightroomCompanion : ComponentBase, IDisposable
             return;
         }
 
-        // The status request is OR-ed in and kept until a reload actually runs. A Ratings event
-        // that follows an Assets event in the same burst still reloads the status.
+        // The status request is OR-ed in and kept until a reload actually runs.
         _reloadStatus |= withStatus;
 
         _reload?.Cancel();

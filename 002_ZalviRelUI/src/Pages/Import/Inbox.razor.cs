@@ -131,7 +131,7 @@ public class Inbox : ComponentBase, IDisposable
         {
             _busy = false;
         }
-        // The list refreshes off the notifier's ImportQueue change; no
+        // The list refreshes off the notifier's Uploads change; no
         // LoadAsync needed here.
     }
 

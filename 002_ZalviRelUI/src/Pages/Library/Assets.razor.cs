@@ -63,7 +63,7 @@ public partial class Assets : ComponentBase, IDisposable
     private IReadOnlyList<SelectOption<Guid?>> _shootingOptions = Array.Empty<SelectOption<Guid?>>();
     private IReadOnlyList<SelectOption<Guid?>> _moveShootingOptions = Array.Empty<SelectOption<Guid?>>();
 
-    /// <summary>IDs of shootings in Store folders (photo shootings).</summary>
+    /// <summary>IDs of photo shootings.</summary>
     private HashSet<Guid> _photoShootingIds = [];
     private IReadOnlyList<SelectOption<AssetMediaType?>> _typeOptions = Array.Empty<SelectOption<AssetMediaType?>>();
     private IReadOnlyList<string> _cameraFacetOptions = Array.Empty<string>();
