@@ -111,6 +111,12 @@ public sealed partial class SupabaseIdentityProvider : IIdentityProvider
             return PasswordChangeOutcome.Changed;
          }
 
+         if ((int)response.StatusCode >= 500 || response.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
+         {
+            LogProviderFailed(endpoint, (int)response.StatusCode);
+            return PasswordChangeOutcome.Unreachable;
+         }
+
          // A refusal body that is not JSON throws JsonException and is reported as
          // Unreachable, not as a rejected password.
          await using Stream body = await response.Content.ReadAsStreamAsync(cancellationToken);
