@@ -290,7 +290,7 @@ public partial class AssetLightbox : ComponentBase, IAsyncDisposable
         // The view is reset before the empty check, so closing on an empty list still leaves no
         // stale flags behind.
         _renderedIndex = Index;
-        _dragging = false;
+        ResetView();
         _showOriginal = false;
         _previewFailed = false;
         _previewReady = false;
