@@ -791,6 +791,8 @@ public partial class Clients : ComponentBase
 
         cell.OpenElement(289, "div");
         cell.AddAttribute(290, "class", "row-actions");
+        // Clicks on the action buttons stay inside the cell and do not trigger the row click.
+        cell.AddEventStopPropagationAttribute(299, "onclick", true);
 
         cell.OpenElement(291, "a");
         cell.AddAttribute(292, "class", "icon-button");
