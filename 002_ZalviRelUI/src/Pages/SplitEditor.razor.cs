@@ -131,6 +131,9 @@ public class SplitEditor : ComponentBase, IDisposable
         // Cleared so that loading another Id registers the newly rendered video element again in
         // OnAfterRenderAsync.
         _videoRegistered = false;
+        _takes.Clear();
+        _inDraft = null;
+        _outDraft = null;
 
         _asset = await AssetRepository.GetByIdAsync(Id);
         if (_asset is null)

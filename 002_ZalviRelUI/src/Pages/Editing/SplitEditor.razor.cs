@@ -96,6 +96,9 @@ public partial class SplitEditor : ComponentBase, IAsyncDisposable
         _notFound = false;
         _notVideo = false;
         _videoRegistered = false;
+        _takes.Clear();
+        _inDraft = null;
+        _outDraft = null;
 
         _asset = await AssetRepository.GetByIdAsync(Id);
 
