@@ -219,7 +219,12 @@ namespace ZalviRel.UI.Pages
             }
             catch (OperationCanceledException)
             {
-                // Cancelled — either explicitly (CancelRun chose the next view) or because the source disappeared.
+                // Cancelled — either explicitly or because the source disappeared. A cancel while still
+                // scanning returns to the device step; a view chosen by the cancelling path is kept.
+                if (_view == IngestView.Scanning && ReferenceEquals(_scanCompletion, completion))
+                {
+                    _view = IngestView.Devices;
+                }
             }
             finally
             {
@@ -289,6 +294,10 @@ namespace ZalviRel.UI.Pages
                 var move = _moveSourceFiles && _activeDevice is null;
                 _result = await Task.Run(() => IngestService.ImportAsync(selection, shootingId, move, new EngineProgress(this), token), token);
                 _view = IngestView.Summary;
+            }
+            catch (OperationCanceledException)
+            {
+                _view = _scan is null ? IngestView.Devices : IngestView.Review;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
             {
