@@ -640,6 +640,7 @@ public partial class Assets : ComponentBase, IDisposable
             // After a move the results reload from the first page, because moved items may no
             // longer match the shooting filter.
             await ApplyFiltersAsync();
+            StateHasChanged();
         });
     }
 
