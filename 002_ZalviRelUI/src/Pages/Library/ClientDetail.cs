@@ -78,9 +78,9 @@ public class ClientDetail : ComponentBase
     private DateTime? ExpiryDate
     {
         get => AccessCodes.NamedExpiryDate(_access?.AccessCodeExpiresAt);
-        // The bound date box assigns through here. The save starts without being awaited, so the
-        // setter returns at once, and the stored expiry shows after SaveAccessAsync re-reads the
-        // record.
+        // The bound date box awaits SetExpiryAsync directly. Assigning here starts the save without
+        // awaiting it, so the setter returns at once, and the stored expiry shows after
+        // SaveAccessAsync re-reads the record.
         set => _ = SetExpiryAsync(value);
     }
 
@@ -410,7 +410,7 @@ public class ClientDetail : ComponentBase
             // whatever the UI culture is.
             builder.AddAttribute(36, "value", BindConverter.FormatValue(ExpiryDate, "yyyy-MM-dd", CultureInfo.InvariantCulture));
             builder.AddAttribute(37, "onchange", EventCallback.Factory.CreateBinder(
-                this, (DateTime? value) => ExpiryDate = value, ExpiryDate, "yyyy-MM-dd", CultureInfo.InvariantCulture));
+                this, (DateTime? value) => SetExpiryAsync(value), ExpiryDate, "yyyy-MM-dd", CultureInfo.InvariantCulture));
             // This tells the renderer that onchange updates "value", so the browser's edited value
             // is not overwritten by a stale render.
             builder.SetUpdatesAttributeName("value");
