@@ -176,6 +176,10 @@ public partial class Materials : ComponentBase, IDisposable
             Toasts.Success(L["Materials_MovedToBinFormat", material.FileName], L["Nav_Materials"]);
             await LoadAsync();
         }
+        catch (HttpRequestException)
+        {
+            Toasts.Error(L["Catalog_UnreachableTitle"], L["Nav_Materials"]);
+        }
         finally { _busy = false; }
     }
 
