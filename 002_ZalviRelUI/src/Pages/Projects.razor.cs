@@ -341,6 +341,7 @@ public class Projects : ComponentBase
         // The lambda captures this row's project, so each button edits or deletes its own row.
         builder.AddAttribute(11, "onclick",
             EventCallback.Factory.Create<MouseEventArgs>(this, () => BeginEdit(project)));
+        builder.AddEventStopPropagationAttribute(19, "onclick", true);
         RenderIcon(builder, 12, "pencil", L["Action_Edit"].Value);
         builder.CloseElement();
 
@@ -350,6 +351,7 @@ public class Projects : ComponentBase
         builder.AddAttribute(16, "title", L["Action_Delete"].Value);
         builder.AddAttribute(17, "onclick",
             EventCallback.Factory.Create<MouseEventArgs>(this, () => DeleteAsync(project)));
+        builder.AddEventStopPropagationAttribute(20, "onclick", true);
         RenderIcon(builder, 18, "trash-2", L["Action_Delete"].Value);
         builder.CloseElement();
 
