@@ -12,19 +12,19 @@ namespace ZalviRel.UI.Services;
 /// </summary>
 public sealed class CatalogProbe(ISettingsRepository settings)
 {
-    /// <summary>True when the catalog could not be reached and the operator has been told so.</summary>
+    /// <summary>True when the catalog answers; false when it could not be reached and the operator has been told so.</summary>
     public async Task<bool> SufficientOrReportsAsync(DialogService dialogs, IStringLocalizer<Strings> localizer)
     {
         try
         {
             await settings.GetValueAsync("LibraryFolderPattern");
-            return false;
+            return true;
         }
         catch (HttpRequestException)
         {
             await dialogs.ConfirmAsync(localizer["Catalog_UnreachableTitle"], localizer["Catalog_UnreachableText"],
                 new ConfirmDialogOptions { ConfirmText = localizer["Action_Close"] });
-            return true;
+            return false;
         }
     }
 }

@@ -82,7 +82,7 @@ public partial class SettingsLibrary : ComponentBase, IDisposable
         RelocationRunner.Changed += OnRelocationChanged;
         // Subscribe before the catalog probe. Dispose always unsubscribes, so the handler has to
         // be attached even when the page stops early.
-        _catalogUnreachable = await CatalogProbe.SufficientOrReportsAsync(Dialogs, L);
+        _catalogUnreachable = !await CatalogProbe.SufficientOrReportsAsync(Dialogs, L);
         // When the catalog is unreachable, only the two root cards are rendered. Naming and trash
         // values are never loaded, and the markup hides their cards.
         if (_catalogUnreachable)
