@@ -389,11 +389,11 @@ public sealed partial class GoogleDriveStorage : IGoogleDriveStorage
         {
             using var response = await SendAsync(HttpMethod.Get, $"files/{Uri.EscapeDataString(folderId)}?fields=id,trashed", null, cancellationToken);
             var metadata = await response.Content.ReadFromJsonAsync<DriveFileResponse>(Json, cancellationToken);
-            // Any non-success status, including 404, reaches the catch below as an
-            // HttpRequestException and counts as unusable rather than failing the caller.
+            // A 404 reaches the catch below as an HttpRequestException and counts as unusable;
+            // other failures propagate to the caller.
             return metadata is not null && metadata.Trashed == false;
         }
-        catch (Exception exception) when (exception is HttpRequestException or System.IO.IOException)
+        catch (HttpRequestException exception) when (exception.StatusCode == HttpStatusCode.NotFound)
         {
             LogFolderUnusable(folderId, exception);
             return false;
