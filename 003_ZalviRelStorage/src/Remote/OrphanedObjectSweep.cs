@@ -56,7 +56,7 @@ public sealed partial class OrphanedObjectSweep : IOrphanedObjectSweep
         var bytes = orphans.Sum(entry => entry.Value.SizeBytes);
         var deleted = 0;
         var failed = 0;
-        if (apply)
+        if (apply && survey.Complete)
         {
             foreach (var orphan in orphans)
             {
@@ -187,8 +187,8 @@ public sealed partial class OrphanedObjectSweep : IOrphanedObjectSweep
                 if (manifest == null)
                 {
                     this.LogUnreadableManifest(entry.Key);
-                    // Marks the survey incomplete. SweepAsync still runs, but DeletePurgedAsync
-                    // then refuses to delete.
+                    // Marks the survey incomplete. SweepAsync then only reports, and
+                    // DeletePurgedAsync refuses to delete.
                     complete = false;
                     continue;
                 }
