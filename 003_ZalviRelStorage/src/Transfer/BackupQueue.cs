@@ -427,8 +427,18 @@ public sealed partial class BackupQueue : IBackupQueue, IDisposable
             : activity.Start(BackgroundJobKind.Backup,
                 await TitleOrEmptyAsync(scope, shootingId, cancellationToken));
 
-        if (!(await scope.ServiceProvider.GetRequiredService<IRemoteStorage>()
-            .GetSettingsAsync(cancellationToken)).IsConfigured)
+        bool configured;
+        try
+        {
+            configured = (await scope.ServiceProvider.GetRequiredService<IRemoteStorage>()
+                .GetSettingsAsync(cancellationToken)).IsConfigured;
+        }
+        catch (Exception exception)
+        {
+            activity?.Finish(job, exception is OperationCanceledException ? null : "backup.failed");
+            throw;
+        }
+        if (!configured)
         {
             LogBackupSkipped(shootingId);
             activity?.Finish(job, "backup.no_target");
