@@ -65,7 +65,7 @@ public static class LibraryNaming
         {
             // Splitting on "/" only, with empty and blank parts dropped, means "a//b" or " / "
             // produce no empty directory levels.
-            var segments = Substitute(folderPattern, original: string.Empty, when, client, shooting.Title, contentHash: string.Empty)
+            var segments = Substitute(folderPattern, original: string.Empty, when, client?.Replace('/', '_'), shooting.Title?.Replace('/', '_'), contentHash: string.Empty)
                 .Split('/', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
             var folder = string.Join('/', segments.Select((segment, index) =>

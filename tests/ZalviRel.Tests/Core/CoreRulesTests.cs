@@ -84,6 +84,9 @@ public class CoreRulesTests
 
         Assert.Equal("Clients/Anna_ Berg/2026-05-01 Hochzeit (Video)", LibraryNaming.ShootingFolder(shooting, ""));
         Assert.Equal("Anna_ Berg/2026-05-01/Hochzeit (Video)", LibraryNaming.ShootingFolder(shooting, "{client}/{date}//{shooting}"));
+        // A slash in a name stays inside its own folder level.
+        var slashed = new Shooting { Title = "Tag 1/2", Client = new Client { Name = "Berg/Sohn" }, ProductionDate = new DateTime(2026, 5, 1) };
+        Assert.Equal("Berg_Sohn/Tag 1_2", LibraryNaming.ShootingFolder(slashed, "{client}/{shooting}"));
         Assert.Equal("IMG_1 - 2026-05-01.CR3",
             LibraryNaming.ExpandFileName("{original} - {date}", "IMG_1.CR3", new DateTime(2026, 5, 1), null, null, "abc"));
         Assert.Equal("a (3).jpg", LibraryPathBuilder.MakeUniqueFileName("a.jpg", name => name is "a.jpg" or "a (2).jpg"));
