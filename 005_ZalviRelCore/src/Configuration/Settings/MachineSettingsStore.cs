@@ -77,7 +77,20 @@ public sealed class MachineSettingsStore : IDisposable
             using var crossProcessLock = await LockAcrossProcessesAsync(cancellationToken);
             // Reloaded under both locks so a value another process wrote since the last read is
             // merged in rather than overwritten.
-            var values = Load();
+            // A read error propagates instead of reading as empty, which would write back only this key;
+            // a file that is not valid JSON still reads as no settings.
+            Dictionary<string, string> values;
+            try
+            {
+                values = File.Exists(_path)
+                    ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(_path))
+                      ?? new Dictionary<string, string>()
+                    : new Dictionary<string, string>();
+            }
+            catch (JsonException)
+            {
+                values = new Dictionary<string, string>();
+            }
             values[key] = value;
             // Pid-qualified so two processes landing on the same instant cannot name one shared temporary.
             // The lock above is what keeps their merge cycles apart; the distinct file just keeps the promote
