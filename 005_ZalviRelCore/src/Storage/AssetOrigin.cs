@@ -70,7 +70,7 @@ public static class AssetOrigin
         // every copy-based answer below.
         if (asset.Retention == AssetRetention.Discarded)
         {
-            return AssetOriginState.Here;
+            return AssetOriginState.Unknown;
         }
 
         if (asset.StorageLocation == StorageLocation.Working)
