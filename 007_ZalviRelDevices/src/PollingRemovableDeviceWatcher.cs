@@ -165,13 +165,21 @@ public sealed class PollingRemovableDeviceWatcher : IRemovableDeviceWatcher
     public void Dispose()
     {
         _cts.Cancel();
+        var allStopped = true;
         foreach (var thread in _pollThreads)
         {
             // Waits at most 3 seconds per thread; a scan stuck in GetDevices is left running as a
             // background thread.
-            thread.Join(TimeSpan.FromSeconds(3));
+            if (!thread.Join(TimeSpan.FromSeconds(3)))
+            {
+                allStopped = false;
+            }
         }
 
-        _cts.Dispose();
+        // A thread still scanning reads the token source when its scan returns, so it is kept.
+        if (allStopped)
+        {
+            _cts.Dispose();
+        }
     }
 }
