@@ -74,12 +74,15 @@ public sealed partial class PurgedFileCleanup(
 
             try
             {
+                var length = new FileInfo(path).Length;
                 File.Delete(path);
+                bytesFreed += length;
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             {
-                // A locked or denied file is left as is and not counted; its folder isn't marked
-                // as touched either.
+                // A locked or denied file is left as is and recorded as kept; its folder isn't
+                // marked as touched either.
+                keptPaths.Add(path);
                 continue;
             }
 
