@@ -58,6 +58,9 @@ namespace ZalviRel.Media.Thumbnails
             arguments.Add("4"); // JPEG quality 2-31 in ffmpeg's scale; 4 is generous for a thumbnail.
             arguments.Add(targetPath);
 
+            if (System.IO.File.Exists(targetPath))
+                System.IO.File.Delete(targetPath);
+
             // A zero exit code alone is not trusted; the file must also exist, since ffmpeg can
             // exit cleanly without writing a frame.
             return await FfmpegTools.RunAsync(ffmpegPath, arguments, Timeout, cancellationToken)
