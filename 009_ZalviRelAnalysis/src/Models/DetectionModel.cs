@@ -23,9 +23,10 @@ public sealed partial class DetectionModel(ModelStore store, ILogger<DetectionMo
     private OnnxObjectDetector? _detector;
     /// <summary>
     /// The first check of this flag runs without the lock, which is why it is checked again under
-    /// it. It is set before the awaits, so a failed or empty load is never retried.
+    /// it. It is set once the attempt has finished, whatever its outcome but cancellation, so a
+    /// failed or empty load is never retried.
     /// </summary>
-    private bool _attempted;
+    private volatile bool _attempted;
 
     /// <summary>The published descriptor this session loaded, or <c>null</c> while none is usable.</summary>
     internal ModelDescriptor? Descriptor => _descriptor;
@@ -56,6 +57,7 @@ public sealed partial class DetectionModel(ModelStore store, ILogger<DetectionMo
         // Cancellation while waiting throws before the flag is set, so a later call can still
         // attempt the load.
         await _load.WaitAsync(cancellationToken);
+        var cancelled = false;
         try
         {
             if (_attempted)
@@ -63,10 +65,9 @@ public sealed partial class DetectionModel(ModelStore store, ILogger<DetectionMo
                 return;
             }
 
-            // One attempt per session, whatever its outcome.
-            _attempted = true;
-            // Cancellation during the load is rethrown rather than logged. The flag is already
-            // set, so detection stays off for the rest of the session.
+            // One attempt per session, whatever its outcome but cancellation.
+            // Cancellation during the load is rethrown rather than logged, and does not count as
+            // the attempt: the next caller starts the load again.
             var descriptor = await store.GetModelAsync(ModelTask.ObjectDetection, cancellationToken);
             if (descriptor is null)
             {
@@ -98,8 +99,15 @@ public sealed partial class DetectionModel(ModelStore store, ILogger<DetectionMo
             _detector = null;
             _descriptor = null;
         }
+        catch (OperationCanceledException)
+        {
+            cancelled = true;
+            throw;
+        }
         finally
         {
+            if (!cancelled)
+                _attempted = true;
             _load.Release();
         }
     }
