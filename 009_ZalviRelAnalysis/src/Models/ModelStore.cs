@@ -82,15 +82,20 @@ public sealed partial class ModelStore(HttpClient http, ModelStoreOptions option
     /// The newest published model answering to the task, or <c>null</c> while none is published.
     /// </summary>
     /// <remarks>
-    /// Newest is the highest version, compared as strings, ordinally and ignoring case.
+    /// Newest is the highest version, compared by its numeric parts; versions that do not parse
+    /// rank below those that do and are compared as strings, ordinally and ignoring case.
     /// </remarks>
     public async Task<ModelDescriptor?> GetModelAsync(
         ModelTask task, CancellationToken cancellationToken = default) =>
         (await GetManifestAsync(cancellationToken))
         .Models
         .Where(model => model.Task == task)
-        .OrderByDescending(model => model.Version, StringComparer.OrdinalIgnoreCase)
+        .OrderByDescending(model => ParseVersion(model.Version))
+        .ThenByDescending(model => model.Version, StringComparer.OrdinalIgnoreCase)
         .FirstOrDefault();
+
+    private static Version? ParseVersion(string? value) =>
+        Version.TryParse(value, out var parsed) ? parsed : null;
 
     /// <summary>
     /// The local path of a model file, downloaded under its own hash as its name.
