@@ -30,7 +30,7 @@ public sealed partial class SubjectModel : IDisposable
     private ModelDescriptor? _descriptor;
     private OnnxImageEncoder? _encoder;
     private VocabularyEmbeddings? _vocabulary;
-    private bool _attempted;
+    private volatile bool _attempted;
 
     public SubjectModel(ModelStore store, ILogger<SubjectModel> logger)
     {
@@ -75,14 +75,14 @@ public sealed partial class SubjectModel : IDisposable
         // Cancellation while waiting throws before the try, so the finally does not release a
         // semaphore that was never taken.
         await _load.WaitAsync(cancellationToken);
+        var cancelled = false;
         try
         {
             if (_attempted)
                 return;
-            // This is set before the awaits below so that every outcome, including an exception,
-            // counts as the one attempt. Callers then see nulls instead of repeating a failing
-            // load on every image.
-            _attempted = true;
+            // This is set in the finally below, once the attempt has ended, so that every outcome
+            // except cancellation, including an exception, counts as the one attempt. Callers then
+            // see nulls instead of repeating a failing load on every image.
 
             var descriptor = await _models.GetModelAsync(ModelTask.ZeroShotEmbedding, cancellationToken);
             if (descriptor is null)
@@ -118,8 +118,16 @@ public sealed partial class SubjectModel : IDisposable
             _vocabulary = null;
             _descriptor = null;
         }
+        catch (OperationCanceledException)
+        {
+            // A cancelled load does not count as the attempt; the next caller starts it again.
+            cancelled = true;
+            throw;
+        }
         finally
         {
+            if (!cancelled)
+                _attempted = true;
             _load.Release();
         }
     }
