@@ -158,6 +158,7 @@ public sealed class ExportIntakeService : IExportIntakeService
         // The staging name starts with a dot and carries a GUID, so concurrent uploads never
         // collide and the watcher's export-extension rule ignores the partial file.
         var stagingPath = Path.Combine(destination, $".{uploadedFileName}.incoming_{Guid.NewGuid():N}");
+        var replacesExport = File.Exists(finalPath);
 
         try
         {
@@ -221,12 +222,15 @@ public sealed class ExportIntakeService : IExportIntakeService
         try
         {
             await _assets.ModifyAsync(asset, cancellationToken);
+            foreach (var sibling in shootingAssets.Where(other => other.Id != asset.Id && sharesWritableFile(other)))
+                await _assets.ModifyAsync(sibling, cancellationToken);
         }
         catch (Exception exception)
         {
-            // The database update failed, so the newly written export is removed again. Otherwise
-            // the file would be on disk with no asset pointing to it.
-            File.Delete(finalPath);
+            // The database update failed, so a newly written export is removed again. Otherwise
+            // the file would be on disk with no asset pointing to it. A replaced export is kept,
+            // because the stored asset may still point to it.
+            if (!replacesExport) File.Delete(finalPath);
             _logger.LogError(exception, "Updating {FileName} after its export was fixed", asset.FileName);
             return new ExportIntakeResult(ExportIntakeOutcome.Failed);
         }
