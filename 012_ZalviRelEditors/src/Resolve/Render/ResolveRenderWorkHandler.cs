@@ -200,10 +200,11 @@ public sealed partial class ResolveRenderWorkHandler : IHostWorkHandler
         // The restore runs for every order even when the shooting is already here, because copying
         // only what is missing makes the repeat cheap.
         var restored = await run.Copies.RestoreAsync(run.ShootingId, false, null, cancellationToken);
+        cancellationToken.ThrowIfCancellationRequested();
         if (restored.Cancelled || restored.Failed.Count > 0)
         {
-            // A cancelled restore fails the order rather than rethrowing, so an empty failure list
-            // can give an empty detail.
+            // A restore cancelled other than by the host's stop fails the order, so an empty
+            // failure list can give an empty detail.
             return await FailAsync(run, order, "render.originals_missing", string.Join(", ", restored.Failed.Select(failure => failure.FileName)));
         }
 
@@ -280,6 +281,7 @@ public sealed partial class ResolveRenderWorkHandler : IHostWorkHandler
         // The push sends the shooting, not only this file; the render folder has to hold the file
         // before this call for it to be included.
         var uploaded = await run.Transfers.PushAsync(run.ShootingId, progress: null, cancellationToken);
+        cancellationToken.ThrowIfCancellationRequested();
         if (uploaded.Cancelled || uploaded.Failed.Count > 0)
         {
             return await FailAsync(run, order, "render.upload_incomplete", string.Join(", ", uploaded.Failed.Select(failure => failure.FileName)));
