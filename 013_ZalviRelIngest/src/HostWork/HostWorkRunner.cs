@@ -256,7 +256,7 @@ public sealed partial class HostWorkRunner : IDisposable
             await running.CancelAsync();
             // The refresh loop must stop before the release. Otherwise a renewal still in flight
             // could land after the release and give back a lease this host no longer wants.
-            await refresh;
+            await refresh.ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
 
             // Hand the shooting back first, so a host queued behind this one is not waiting
             // on how long the log's closing line takes to land.
