@@ -13,12 +13,12 @@ public static class AnalysisDefaults
     public const string MaxParallelismSettingKey = "AnalysisMaxParallelism";
 
     /// <summary>
-    /// BRISQUE score above which a shoot is labelled soft.
+    /// Sharpness score at or below which a shot is labelled soft.
     /// </summary>
     public const double SoftScoreThreshold = 250.0;
 
     /// <summary>
-    /// BRISQUE score bar for the &quot;very soft&quot; label.
+    /// Sharpness score at or below which a shot is labelled &quot;very soft&quot;.
     /// </summary>
     public const double VerySoftScoreThreshold = 80.0;
 

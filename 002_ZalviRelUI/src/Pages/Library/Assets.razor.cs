@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.Extensions.Localization;
 using BlazorBlueprint.Icons.Lucide.Components;
 using BlazorBlueprint.Primitives;
+using ZalviRel.Core.Analysis;
 using ZalviRel.Core.Catalog;
 using ZalviRel.Core.Enums;
 using ZalviRel.Core.Enums.Assets;
@@ -244,8 +245,8 @@ public partial class Assets : ComponentBase, IDisposable
         _sharpnessOptions =
         [
             new SelectOption<double?>(null, L["Filter_AnySharpness"]),
-            new SelectOption<double?>(250, L["Filter_SharpnessSoft"]),
-            new SelectOption<double?>(80, L["Filter_SharpnessVerySoft"])
+            new SelectOption<double?>(AnalysisDefaults.SoftScoreThreshold, L["Filter_SharpnessSoft"]),
+            new SelectOption<double?>(AnalysisDefaults.VerySoftScoreThreshold, L["Filter_SharpnessVerySoft"])
         ];
 
         Notifier.Changed += OnCatalogChanged;
