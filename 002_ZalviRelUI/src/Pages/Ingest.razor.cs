@@ -17,7 +17,7 @@ using Microsoft.Extensions.Localization;
 namespace ZalviRel.UI.Pages
 {
     /// <summary>
-    /// Ingests media from a removable device or a connected folder into the shared library, attaching it to a shooting (W-029).
+    /// Ingests media from a removable device or a connected folder into the shared library, attaching it to a shooting.
     /// </summary>
     /// <remarks>The page is a five-step surface — pick a source, scan it, review, import, summary — backed by one injected engine.</remarks>
     [Route("/ingest")]
@@ -84,19 +84,19 @@ namespace ZalviRel.UI.Pages
         /// <summary>Lists shootings for the destination picker and stores inline-created shootings.</summary>
         [Inject] private IShootingRepository ShootingRepository { get; set; } = default!;
 
-        /// <summary>Resolves clients for the inline new-shooting form (ICR-011 §3.2 #8).</summary>
+        /// <summary>Resolves clients for the inline new-shooting form.</summary>
         [Inject] private IClientRepository ClientRepository { get; set; } = default!;
 
         /// <summary>Refreshed after a shooting is created inline.</summary>
         [Inject] private SidebarCounts SidebarCounts { get; set; } = default!;
 
-        /// <summary>Opens the OS-native folder picker for non-device ingest (W-038 #3).</summary>
+        /// <summary>Opens the OS-native folder picker for non-device ingest.</summary>
         [Inject] private IFolderPicker FolderPicker { get; set; } = default!;
 
-        /// <summary>Reports import failures and lost source devices (ICR-011 §3.2 #6).</summary>
+        /// <summary>Reports import failures and lost source devices.</summary>
         [Inject] private ToastService Toasts { get; set; } = default!;
 
-        /// <summary>Resolves scan-grid thumbnail URLs from local thumbnail files (ICR-011 §3.2 #1).</summary>
+        /// <summary>Resolves scan-grid thumbnail URLs from local thumbnail files.</summary>
         [Inject] private IThumbnailUrlProvider ThumbnailUrls { get; set; } = default!;
 
         [Inject] private IStringLocalizer<Strings> L { get; set; } = default!;
@@ -114,7 +114,7 @@ namespace ZalviRel.UI.Pages
         private Guid? _shootingId;
         private bool _moveSourceFiles;
 
-        /// <summary>Inline new-shooting draft; non-null while the form is open (ICR-011 §3.2 #8).</summary>
+        /// <summary>Inline new-shooting draft; non-null while the form is open.</summary>
         private Shooting? _newShooting;
 
         /// <summary>Raw discovered files, kept until a scan completes because grid tiles exist before file hashing.</summary>
@@ -149,7 +149,7 @@ namespace ZalviRel.UI.Pages
         /// <summary>Display name of the source being ingested; empty when none.</summary>
         private string ActiveSourceName => _sourceName ?? string.Empty;
 
-        /// <summary>Begins the scan step for a device (ICR-011 §3.2 #7).</summary>
+        /// <summary>Begins the scan step for a device.</summary>
         /// <param name="device">The device being ingested.</param>
         private Task BeginImportAsync(RemovableDevice device)
         {
@@ -174,7 +174,7 @@ namespace ZalviRel.UI.Pages
             await ScanSourceAsync(folderPath, folderPath);
         }
 
-        /// <summary>Starts the background scan of a source root; its discoveries stream into the grid (ICR-011 §3.2 #3).</summary>
+        /// <summary>Starts the background scan of a source root; its discoveries stream into the grid.</summary>
         /// <param name="sourceRoot">The directory to scan.</param>
         /// <param name="sourceName">The display name used by import toasts.</param>
         private async Task ScanSourceAsync(string sourceRoot, string sourceName)
@@ -356,7 +356,7 @@ namespace ZalviRel.UI.Pages
         /// <summary>Total size of the selected files.</summary>
         private long SelectedBytes => (_scanFiles ?? Array.Empty<IngestSourceFile>()).Where(file => _selectedPaths.ContainsKey(file.SourcePath)).Sum(file => file.SizeBytes);
 
-        /// <summary>Toggles one selectable tile; unhashed and known tiles are inert (ICR-011 §3.2 #11).</summary>
+        /// <summary>Toggles one selectable tile; unhashed and known tiles are inert.</summary>
         /// <param name="tile">The grid tile.</param>
         private void ToggleSelection(IngestTile tile)
         {
@@ -390,8 +390,7 @@ namespace ZalviRel.UI.Pages
         private void SelectNone() => _selectedPaths.Clear();
 
         /// <summary>
-        /// Loads shootings sorted newest-first, with the General shooting pinned first
-        /// (ICR-011 §3.1 Import destination, ADR-029).
+        /// Loads shootings sorted newest-first, with the General shooting pinned first.
         /// </summary>
         private async Task LoadShootingOptionsAsync()
         {
@@ -407,7 +406,7 @@ namespace ZalviRel.UI.Pages
             _shootingOptions = options;
         }
 
-        /// <summary>Opens the inline new-shooting form, loading client options (ICR-011 §3.2 #8).</summary>
+        /// <summary>Opens the inline new-shooting form, loading client options.</summary>
         private async Task BeginCreateShootingAsync()
         {
             var clients = await ClientRepository.GetAllAsync();
@@ -427,8 +426,7 @@ namespace ZalviRel.UI.Pages
         private bool CanSaveNewShooting => !string.IsNullOrWhiteSpace(_newShooting?.Title);
 
         /// <summary>
-        /// Saves the inline new shooting, reloads the options, and auto-selects it — the import may start with zero manual steps
-        /// (ICR-011 §3.2 #8).
+        /// Saves the inline new shooting, reloads the options, and auto-selects it — the import may start with zero manual steps.
         /// </summary>
         private async Task SaveNewShootingAsync()
         {
@@ -459,7 +457,7 @@ namespace ZalviRel.UI.Pages
                 : $"{shooting.Title} — {client}";
         }
 
-        /// <summary>Cancels the current scan or import (ICR-011 §3.2 #9).</summary>
+        /// <summary>Cancels the current scan or import.</summary>
         private void CancelRun() => _cancellation?.Cancel();
 
         /// <summary>Returns to the device step and forgets the finished run.</summary>
@@ -481,7 +479,7 @@ namespace ZalviRel.UI.Pages
             _selectedPaths.Clear();
         }
 
-        /// <summary>A device appeared or left; a gone source device interrupts an open run (ICR-011 §3.2 #16).</summary>
+        /// <summary>A device appeared or left; a gone source device interrupts an open run.</summary>
         /// <param name="sender">The watcher.</param>
         /// <param name="e">The device event.</param>
         private void OnDevicesChanged(object? sender, RemovableDeviceEventArgs e)
@@ -508,7 +506,7 @@ namespace ZalviRel.UI.Pages
             });
         }
 
-        /// <summary>Engine progress — renders at once when the run reaches its summary phase, otherwise throttled (ICR-011 §3.2 #3).</summary>
+        /// <summary>Engine progress — renders at once when the run reaches its summary phase, otherwise throttled.</summary>
         /// <param name="progress">The snapshot.</param>
         private void OnEngineProgress(IngestProgress progress)
         {
@@ -543,7 +541,7 @@ namespace ZalviRel.UI.Pages
         }
 
         /// <summary>
-        /// Requests a render from a non-Blazor thread, throttled to once per 100 ms unless forced (plan 1.2.0 §6.8).
+        /// Requests a render from a non-Blazor thread, throttled to once per 100 ms unless forced.
         /// One algorithm serves progress, discoveries, and tile observations.
         /// </summary>
         /// <param name="force">True to render immediately, bypassing the throttle.</param>
@@ -626,7 +624,7 @@ namespace ZalviRel.UI.Pages
                 : elapsed * ((double)(progress.TotalBytes - progress.ProcessedBytes) / progress.ProcessedBytes);
         }
 
-        /// <summary>Pipeline-row class: the CSS state-color modifier on its number circle, null when idle (ICR-011 §3.2 #14).</summary>
+        /// <summary>Pipeline-row class: the CSS state-color modifier on its number circle, null when idle.</summary>
         private string? PhaseClass(IngestPhase phase) => _progress?.Phase == phase ? "pipeline-active" : null;
 
         /// <summary>Consumed share of a device's capacity as a `width:N%` value — never below 0 or above 100.</summary>

@@ -1,7 +1,7 @@
 namespace ZalviRel.Interfaces.Analysis;
 
 /// <summary>
-/// Hands an asset's bytes to the background queue for analysis (AssetAnalysis.md §4.1). Called after
+/// Hands an asset's bytes to the background queue for analysis. Called after
 /// ingest and after a rotation or replacement; the queue itself decides what an asset actually needs.
 /// </summary>
 public interface IAssetAnalysisQueue

@@ -3,7 +3,7 @@ using ZalviRel.Core.Models.Assets;
 
 namespace ZalviRel.Interfaces.Analysis;
 
-/// <summary>One kind of analysis, run against bytes the queue has already fetched (AssetAnalysis.md §7).</summary>
+/// <summary>One kind of analysis, run against bytes the queue has already fetched.</summary>
 public interface IAssetAnalyzer
 {
     /// <summary>Which analysis this step performs — the slot <c>asset_analyses</c> rows hang off.</summary>
@@ -15,7 +15,7 @@ public interface IAssetAnalyzer
     /// <summary>
     /// Analyzes an asset, <b>updating the record (and any sidecar file) in place but not saving it</b>
     /// — the queue saves once after every step, so a picture is one write however many steps ran on
-    /// it (AssetAnalysis.md §4.4).
+    /// it.
     /// </summary>
     /// <returns>
     /// <see langword="true" /> when it produced an answer, or when none was possible on this build

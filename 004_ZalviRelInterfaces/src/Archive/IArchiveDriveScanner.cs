@@ -4,7 +4,7 @@ namespace ZalviRel.Interfaces.Archive;
 
 /// <summary>
 /// Finds archive drives and connected optical-media writers, and registers each — by its volume
-/// label or disc-type signature — so a drive or writer is recognised across letters and sessions (CONTRIBUTING rule 17, <c>StorageAndArchive.md</c> §10).
+/// label or disc-type signature — so a drive or writer is recognised across letters and sessions.
 /// </summary>
 public interface IArchiveDriveScanner
 {

@@ -4,8 +4,8 @@ using ZalviRel.Core.Editing;
 namespace ZalviRel.Interfaces.Archive;
 
 /// <summary>
-/// Puts a shooting's originals onto archive media — the step after editing ends (CONTRIBUTING rule 17,
-/// <c>StorageAndArchive.md</c> §10) — and releases its own storage copies once there are two of them.
+/// Puts a shooting's originals onto archive media — the step after editing ends
+/// — and releases its own storage copies once there are two of them.
 /// </summary>
 public interface IArchiveService
 {

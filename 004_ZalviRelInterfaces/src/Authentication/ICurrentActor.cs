@@ -6,21 +6,21 @@ namespace ZalviRel.Interfaces.Authentication;
 /// colour reads this; only the sign-in window sets it.
 /// </summary>
 /// <remarks>
-/// "Signing out" is the person toggling show-or-hide (IdentityAccess.md §6.2): <see cref="Id" /> is
+/// "Signing out" is the person toggling show-or-hide: <see cref="Id" /> is
 /// null either way while the workstation is unlocked, and nothing was signed in.
 /// </remarks>
 public interface ICurrentActor
 {
-    /// <summary>The user's UUID — null while the workstation is unlocked and no one is signed in (step 73).</summary>
+    /// <summary>The user's UUID — null while the workstation is unlocked and no one is signed in.</summary>
     Guid? Id {get;}
 
-    /// <summary>The user's name as shown — empty while the workstation is unlocked and no one is signed in (step 73).</summary>
+    /// <summary>The user's name as shown — empty while the workstation is unlocked and no one is signed in.</summary>
     string Name {get;}
 
     /// <summary>
     /// Whether this session may derive destructive release from a found-unused catalogue.
     /// Partial-send rollback is client-local and remains available while ordinary releases retain
-    /// user attribution behind a full-catalogue barrier (step 17).
+    /// user attribution behind a full-catalogue barrier.
     /// </summary>
     bool MayRemoveForGood {get;}
 

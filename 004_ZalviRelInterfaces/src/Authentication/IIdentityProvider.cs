@@ -5,19 +5,19 @@ namespace ZalviRel.Interfaces.Authentication;
 /// <summary>
 /// The hosted identity service as the application sees it: e-mail and password in, an attested
 /// principal out — on session creation and on silent renewal alike. Authentication is always
-/// remote (CONTRIBUTING, non-negotiable 10, <c>IdentityAccess.md</c> §5); for <c>Managed</c> and
+/// remote; for <c>Managed</c> and
 /// <c>Hybrid</c> the implementation is the configured remote identity service, never a local
-/// verifier or a local list of users (§14, rule 1).
+/// verifier or a local list of users.
 /// </summary>
 /// <remarks>
 /// The application works with an OpenID Connect identity provider, described by <c>BASE_URL</c>
-/// and optionally <c>IDENTITY_ISSUER_URL</c> (<c>IdentityAccess.md</c> §11.3). Conventional
+/// and optionally <c>IDENTITY_ISSUER_URL</c>. Conventional
 /// discovery is <c>{BASE_URL}/.well-known/openid-configuration</c>; a self-hosted service may
 /// publish the discovery document on another origin, which <c>IDENTITY_ISSUER_URL</c> declares
-/// and verification pins via <c>issuer_verification_mode: issuer_url</c> (see
-/// <c>IAMSERVICE_SETUP.md</c>). Until both are configured at build time this provider is
+/// and verification pins via <c>issuer_verification_mode: issuer_url</c>.
+/// Until both are configured at build time this provider is
 /// unavailable and sign-in is refused — it never substitutes a local account. <c>LOCAL</c> mode
-/// authenticates through one accepted remote application session instead (§17.4).
+/// authenticates through one accepted remote application session instead.
 /// </remarks>
 public interface IIdentityProvider
 {
@@ -29,7 +29,7 @@ public interface IIdentityProvider
     /// with a server-held account password during tool startup. Request rate limits and bounded
     /// lack-of-progress protection are server-side controls; people's ordinary account lockout and
     /// password policies belong to the identity service. Managed-service outage must not lock a
-    /// whole installation (SPECIFICATION.md §X74, IdentityAccess.md §2.12).
+    /// whole installation.
     /// </summary>
     Task<SignInResult> SignInAsync(string email, string password, CancellationToken cancellationToken = default);
 
@@ -37,7 +37,7 @@ public interface IIdentityProvider
     /// Refreshes an unmarked machine session (tool startup). A published principal is
     /// exchanged for a new <c>refresh_token</c>, replacing the old token, or replays through the
     /// 30-second grace window are handled server-side. Refresh submits only the public client ID
-    /// and scopes — never a client_secret or a machine JWT (AuthServer ADR-B6). The identity
+    /// and scopes — never a client_secret or a machine JWT. The identity
     /// service has a configured history ceiling; after that ceiling the old answer is fresh
     /// sign-in, never indefinite replay.
     /// </summary>
@@ -45,8 +45,8 @@ public interface IIdentityProvider
 
     /// <summary>
     /// Changes an ordinary user's provider-held password: the public reauthentication authenticates
-    /// the accountholder, and Account Management revokes their issued tokens on a successful change
-    /// (IdentityAccess.md §20.2). Every current window signs its signed-in user out after a successful
+    /// the accountholder, and Account Management revokes their issued tokens on a successful change.
+    /// Every current window signs its signed-in user out after a successful
     /// change — the server itself under <c>Basic</c>, the local API under <c>Hybrid</c>. Password lists
     /// and administrator enrollment remain unsupported until addressed publicly. The default reports
     /// the change as not supported.

@@ -3,8 +3,8 @@ using ZalviRel.Core.Authentication;
 namespace ZalviRel.Interfaces.Authentication;
 
 /// <summary>
-/// Where a cached authentication session lives while no one is using the application
-/// (CONTRIBUTING, non-negotiable 10). The desktop holds a local identity-provider refresh token
+/// Where a cached authentication session lives while no one is using the application.
+/// The desktop holds a local identity-provider refresh token
 /// through this boundary; the server's implementation holds a
 /// published principal and none.
 /// </summary>
@@ -13,7 +13,7 @@ namespace ZalviRel.Interfaces.Authentication;
 /// session — this is a property of the binding record. A
 /// multi-valued cache keyed by that location and machine is deliberate: ordinary device changes
 /// never cost prior device authorizations (session-start invariant for <c>UnboundDeviceTokenGranted</c>;
-/// sign-out revocation, <c>AuthServerBinding.md</c> §12.5).
+/// sign-out revocation).
 /// </remarks>
 public interface ISessionStore
 {

@@ -3,8 +3,8 @@ using ZalviRel.Core.Authentication;
 namespace ZalviRel.Interfaces.Authentication;
 
 /// <summary>
-/// Finds-or-creates the <c>accounts</c> row for the attested principal at catalogue-less scope
-/// (<c>IdentityAccess.md</c> §3.2, §7.4): a host credential or a supplied provider user ID resolves
+/// Finds-or-creates the <c>accounts</c> row for the attested principal at catalogue-less scope:
+/// a host credential or a supplied provider user ID resolves
 /// by exact <c>user_id</c>; when provisioning needs a catalogue name, that check still completes
 /// before the one host-owned publication and becomes its target. A known identity rebinds at once;
 /// an unknown one enters the same finite pending request by provider proof or supervised local name.

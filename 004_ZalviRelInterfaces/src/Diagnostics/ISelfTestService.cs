@@ -3,7 +3,7 @@ using ZalviRel.Core.Diagnostics.SelfTests;
 namespace ZalviRel.Interfaces.Diagnostics;
 
 /// <summary>
-/// Reports towers and what blocks, or would block, each (CONTRIBUTING, self-tests). Every check answers
+/// Reports towers and what blocks, or would block, each. Every check answers
 /// all three trouble states, never hides behind a general error.
 /// </summary>
 public interface ISelfTestService
@@ -17,14 +17,14 @@ public interface ISelfTestService
         IProgress<SelfTestStep> progress = null, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Writes a real file into every storage root and reads it back with the same duality tests
-    /// (<c>DiagnosticsAndSelfTests.md</c> §1.4, step 50.13): a <c>Down</c> ladder step means the
+    /// Writes a real file into every storage root and reads it back with the same duality tests:
+    /// a <c>Down</c> ladder step means the
     /// host tool would refuse to start, so something has to say that before anyone reads a log.
     /// </summary>
     Task<SelfTestStep> CheckStorageAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Confirms a catalogue backup can actually be read back (step 51.9): the host app dumps the
+    /// Confirms a catalogue backup can actually be read back: the host app dumps the
     /// live catalogue to a script, and this restores that script into a scratch database inside
     /// the transaction the build script already uses and rolls it back — nothing written. A fresh
     /// dump nobody has restored is an unproven assumption.

@@ -6,7 +6,7 @@ namespace ZalviRel.Interfaces.Diagnostics;
 /// Asks the machine that handles synchronization and backup to replace its server. The machine does
 /// the work itself: the replacement service takes its address from the binding it already holds, and
 /// its publication waits for the operation inside it — so the process that started the update is the
-/// one answering it (SelfUpdate.md §B.8).
+/// one answering it.
 /// </summary>
 public interface IServerUpdateService
 {
@@ -20,6 +20,6 @@ public interface IServerUpdateService
     /// </summary>
     Task<string> RequestAsync(CancellationToken cancellationToken = default);
 
-    /// <summary>Where the update stands, including — once it is in trouble — what was tried and what failed, so a user can see why (step 47).</summary>
+    /// <summary>Where the update stands, including — once it is in trouble — what was tried and what failed, so a user can see why.</summary>
     Task<ServerUpdateStatus> GetStatusAsync(CancellationToken cancellationToken = default);
 }

@@ -4,12 +4,12 @@ namespace ZalviRel.Interfaces.Diagnostics;
 
 /// <summary>
 /// Reads this machine's CPU, platform, memory and storage for the host tool's hardware screens and
-/// the machine's own inventory (CONTRIBUTING, diagnostics and host tooling).
+/// the machine's own inventory.
 /// </summary>
 /// <remarks>
 /// <para>A snapshot, not a live feed: a caller polls after an action changes the picture — a device
 /// attach, a parts deploy — rather than subscribing. Nothing ever changes the machine through this provider.</para>
-/// <para>Step 63A follows the write <b>authority</b> (SPECIFICATION.md §X64): whichever build is the
+/// <para>Reading follows the write <b>authority</b>: whichever build is the
 /// machine's Server reads the machine, however the machine was reached — the host tool's own route or
 /// a workplace window's relay. A workplace
 /// tool never reads its own machine once that machine is remote — the snapshot would describe Windows
@@ -20,9 +20,8 @@ public interface ISystemInfoProvider
 {
     /// <summary>
     /// True when the machine has no read seam — a workplace window with a binding — rather than
-    /// being one that could not be reached (step 63A-C4). A tool whose authority is on another
-    /// machine must say so, not invent a machine-down state from a read the client never makes
-    /// (diagnostics contract §1.4).
+    /// being one that could not be reached. A tool whose authority is on another
+    /// machine must say so, not invent a machine-down state from a read the client never makes.
     /// </summary>
     bool IsRemote {get;}
 

@@ -5,12 +5,12 @@ namespace ZalviRel.Interfaces.Editing;
 
 /// <summary>
 /// The connection that carries an installed plugin's commands — a loopback socket the server
-/// alone holds, opened on the machine Lightroom runs on (<c>LightroomIntegration.md</c> §5, §10).
+/// alone holds, opened on the machine Lightroom runs on.
 /// THE capability gate for Lightroom work: presence of the real
 /// <c>ZalviRelLightroomBridge</c> parts is required — the repo's
 /// <c>ZalviRelLightroomSetup</c> bundle, which adopts into a <c>.lrplugin</c> directory or
-/// archive, or a writable <c>.lrplugin</c> directory (adopted from its path) for development
-/// (<c>LightroomSetup.md</c>). The plugin registers its own settings menu items and connects
+/// archive, or a writable <c>.lrplugin</c> directory (adopted from its path) for development.
+/// The plugin registers its own settings menu items and connects
 /// outward.
 /// </summary>
 public interface ILightroomBridge

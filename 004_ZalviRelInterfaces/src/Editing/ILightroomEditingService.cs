@@ -13,7 +13,7 @@ public interface ILightroomEditingService
     /// Opens the selection's catalogue: restored from storage first — into its last workstation
     /// when it has one — unless Lightroom is already open on that file. <paramref name="catalog" />
     /// decides what a working file that already exists is: taken as it is, archived, or dropped
-    /// for a fresh copy of the template (step 12).
+    /// for a fresh copy of the template.
     /// </summary>
     Task<LightroomOpenResult> OpenAsync(
         Guid shootingId,
@@ -25,8 +25,8 @@ public interface ILightroomEditingService
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Writes the shooting's catalogue back in place of the source folder's working copy
-    /// (<c>LightroomWorkingCopy.md</c> §9, steps 13–15): Lightroom is closed, its catalogue
+    /// Writes the shooting's catalogue back in place of the source folder's working copy:
+    /// Lightroom is closed, its catalogue
     /// folder zipped, and the archive replaces whatever is there now — folder and catalogue
     /// alike — by write-then-swap, reported into storage folder by folder, with <c>.previews</c>
     /// and logs left out.

@@ -3,12 +3,12 @@ using ZalviRel.Core.Editing.Lightroom.Results;
 namespace ZalviRel.Interfaces.Editing;
 
 /// <summary>
-/// Confirms a shooting's files really are in Lightroom (step 12, <c>LightroomIntegration.md</c> §9.1) and
-/// resolves a dialog's remove-or-not answer (step 18, §9.2) — both opens read-only, so nothing the
+/// Confirms a shooting's files really are in Lightroom and
+/// resolves a dialog's remove-or-not answer — both opens read-only, so nothing the
 /// person is editing is interrupted. The dialog itself is raised on the server's own process through
 /// <see cref="DecisionWanted"/>, which any window of that process may subscribe to: a separate window
 /// of the same process cannot be reached over the loop, so the notification is this tool's own, not an
-/// API event — and only the one window whose last remix was the person's own answers it (§11.7).
+/// API event — and only the one window whose last remix was the person's own answers it.
 /// </summary>
 public interface ILightroomRemovals
 {
@@ -29,13 +29,12 @@ public interface ILightroomRemovals
     /// shooting. A shooting folder can hold more than one catalog competing for one shared state
     /// file, and a restored catalog serves a shooting other than its own — a question asked of any
     /// catalog that answers may be answered there, so in-turn work waits on the answer, not the
-    /// label (step 26, §11.7). <see cref="RequestDecision"/> raises the shooting's own answer. The
-    /// delay exists so the asker's preview render waits for the report's edit to be written down
-    /// (step 28).
+    /// label. <see cref="RequestDecision"/> raises the shooting's own answer. The
+    /// delay exists so the asker's preview render waits for the report's edit to be written down.
     /// </summary>
     bool HasReported(string catalogPath);
 
-    /// <summary>Waits up to the timeout for a report at that shooting, returning when one is made or the time is out. Ending the wait early matters: the caller must hold the tool's one Lightroom application, and must not hold the opening stage or the catalog edit for the whole wait (step 26).</summary>
+    /// <summary>Waits up to the timeout for a report at that shooting, returning when one is made or the time is out. Ending the wait early matters: the caller must hold the tool's one Lightroom application, and must not hold the opening stage or the catalog edit for the whole wait.</summary>
     Task WaitForReportAsync(
         string catalogPath, TimeSpan timeout, CancellationToken cancellationToken = default);
 
@@ -47,14 +46,14 @@ public interface ILightroomRemovals
 
     /// <summary>
     /// Opens the shooting's catalog read-only and confirms the still-missing files are present
-    /// there (rule 21, §9.1) — no revalidation writing a record. Opens only if the catalog is not
+    /// there — no revalidation writing a record. Opens only if the catalog is not
     /// already open, and never saves it.
     /// </summary>
     Task ConfirmPresentAsync(
         Guid shootingId, IReadOnlyCollection<Guid> assetIds, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Acts on them (step 18, §9.2) and reports the named assets — their exact presence proofs — to the host (rule 21):
+    /// Acts on them and reports the named assets — their exact presence proofs — to the host:
     /// releasing the working files, deprecating the records of those the
     /// host confirms are out of every plan, and unregistering the named assets only when that confirmed
     /// absence follows from accepting the remix. With <paramref name="trash"/> the removed

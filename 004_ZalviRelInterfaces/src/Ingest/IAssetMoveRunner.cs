@@ -3,8 +3,8 @@ using ZalviRel.Core.Ingest.Folders;
 namespace ZalviRel.Interfaces.Ingest;
 
 /// <summary>
-/// The single owner of the one asset move this application allows at a time
-/// (<c>Folders.md</c> §5.3). <see cref="Current" /> is the live, then terminal,
+/// The single owner of the one asset move this application allows at a time.
+/// <see cref="Current" /> is the live, then terminal,
 /// progress line; <see cref="Changed" /> fires on each advance and each terminal state
 /// on whatever thread produced it — a consumer marshals to its own dispatcher thread.
 /// </summary>
@@ -28,7 +28,7 @@ public interface IAssetMoveRunner
     /// <summary>
     /// Begins moving the given assets to the shooting when no move is running. Selection,
     /// shooting and folder validity are checked synchronously, before the move begins —
-    /// a refusal says which, and nothing moves (<c>Folders.md</c> §6.2.2).
+    /// a refusal says which, and nothing moves.
     /// </summary>
     /// <param name="shootingTitle">The target shooting's human title, echoed into the result for the summary.</param>
     bool TryStart(IReadOnlyCollection<Guid> assetIds, Guid shootingId, string shootingTitle);

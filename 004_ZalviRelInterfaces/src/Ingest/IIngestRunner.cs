@@ -5,8 +5,8 @@ namespace ZalviRel.Interfaces.Ingest;
 
 /// <summary>
 /// The single owner of the one import this tool allows at a time — one per session, also across
-/// workstations, because the Ready-for-editing rule switches the host's test gateways on or off
-/// (<c>Ingestion.md</c> §5.4, §7). <see cref="Current"/> is the live progress line;
+/// workstations, because the Ready-for-editing rule switches the host's test gateways on or off.
+/// <see cref="Current"/> is the live progress line;
 /// <see cref="Changed"/> fires on every advance and on the terminal state.
 /// </summary>
 public interface IIngestRunner
@@ -25,13 +25,13 @@ public interface IIngestRunner
 
     /// <summary>
     /// True while the started line is the LOCAL offline fallback rather than the client's relay:
-    /// composed copy by copy under the desktop's writer (step 59), byte-identical to a server
+    /// composed copy by copy under the desktop's writer, byte-identical to a server
     /// import by the writer's own guarantee. A workstation's request to stop abandons that copy
     /// and every later one, and its per-copy results are already settled on the server.
     /// </summary>
     bool Offline {get;}
 
-    /// <summary>How long the current import has been running, or null when none has (step 30, desktop C15).</summary>
+    /// <summary>How long the current import has been running, or null when none has.</summary>
     TimeSpan? Elapsed {get;}
 
     /// <summary>One event per progress advance, then one on the terminal state.</summary>
@@ -48,8 +48,8 @@ public interface IIngestRunner
 
     /// <summary>
     /// Composes a selection every one of whose copies is a document own device bytes already
-    /// uploaded to storage through an offline disposition — the client-composed offline import
-    /// (steps 59–60). The tool never sees a source folder on this path; whether the label then
+    /// uploaded to storage through an offline disposition — the client-composed offline import.
+    /// The tool never sees a source folder on this path; whether the label then
     /// offers it is the host's own derivation, not this argument.
     /// </summary>
     bool TryStartOffline(IngestScanResult selection, string sourceName);

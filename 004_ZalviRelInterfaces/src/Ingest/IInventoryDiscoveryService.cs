@@ -4,7 +4,7 @@ namespace ZalviRel.Interfaces.Ingest;
 
 /// <summary>
 /// Finds candidate shooting folders and their stable media records without writing
-/// (<c>Ingestion.md</c> §12.1, §12.6) — at load, and again whenever a filesystem change hints pictures arrived.
+/// — at load, and again whenever a filesystem change hints pictures arrived.
 /// </summary>
 public interface IInventoryDiscoveryService
 {

@@ -4,7 +4,7 @@ namespace ZalviRel.Interfaces.Ingest;
 
 /// <summary>
 /// Records an import inventory — the same transaction, shooting matching and
-/// sidecar rules and storage copy as the at-rest path (<c>Ingestion.md</c> §12.1, §12.6, §12.9) — and records
+/// sidecar rules and storage copy as the at-rest path — and records
 /// each candidate shooting's result independently, so one failure does not prevent later candidates.
 /// </summary>
 public interface IInventoryImportService

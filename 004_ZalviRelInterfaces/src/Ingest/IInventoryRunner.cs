@@ -2,7 +2,7 @@ using ZalviRel.Core.Ingest.Inventory;
 
 namespace ZalviRel.Interfaces.Ingest;
 
-/// <summary>The single owner of the one inventory import in progress (step 14A).</summary>
+/// <summary>The single owner of the one inventory import in progress.</summary>
 public interface IInventoryRunner
 {
     /// <summary>The current progress line, or <see cref="InventoryImportProgress.None"/> when idle.</summary>
@@ -21,6 +21,6 @@ public interface IInventoryRunner
     /// </summary>
     bool TryStart(IReadOnlyList<InventoryImportEntry> entries, bool queueAnalysis = true);
 
-    /// <summary>Requests cancellation. Done shootings are not rolled back — step 14A's cancellation policy.</summary>
+    /// <summary>Requests cancellation. Done shootings are not rolled back.</summary>
     void Cancel();
 }

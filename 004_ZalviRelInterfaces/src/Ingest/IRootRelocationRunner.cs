@@ -3,7 +3,7 @@ using ZalviRel.Core.Ingest.Relocation;
 
 namespace ZalviRel.Interfaces.Ingest;
 
-/// <summary>The single owner of the one storage-root relocation in progress (step 14B).</summary>
+/// <summary>The single owner of the one storage-root relocation in progress.</summary>
 public interface IRootRelocationRunner
 {
     /// <summary>The current progress line, or <see cref="WorkingMoveProgress.None"/> when idle.</summary>

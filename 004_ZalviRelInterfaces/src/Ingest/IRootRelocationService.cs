@@ -4,12 +4,12 @@ using ZalviRel.Core.Ingest.Relocation;
 namespace ZalviRel.Interfaces.Ingest;
 
 /// <summary>
-/// Moves or copies every record beneath one storage root to another (step 14B): folders named by
+/// Moves or copies every record beneath one storage root to another: folders named by
 /// their records' paths — never guessed back from layout rules — and every referenced file on
 /// disk, at the new paths the records already name only after every target is verified. Only a
 /// materialized working state whose Lightroom catalog is closed and whose Resolve state, or its
 /// established proof of absence, is durably recorded when local media changed may move;
-/// Resolve's media pool is never rewritten (step 12, <c>Editing.md</c> §11.6, CONTRIBUTING rule 26).
+/// Resolve's media pool is never rewritten.
 /// Archive and settled storage have no product BugBear route, so no exception here.
 /// </summary>
 public interface IRootRelocationService

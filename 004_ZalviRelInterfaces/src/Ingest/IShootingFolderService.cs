@@ -3,10 +3,10 @@ using ZalviRel.Core.Ingest.Folders;
 namespace ZalviRel.Interfaces.Ingest;
 
 /// <summary>
-/// Moves shooting folders so each sits where its shooting's settings say it belongs
-/// (<c>Folders.md</c> §5). Outside an open turn (rules 21, 22 — the host tool is a record
+/// Moves shooting folders so each sits where its shooting's settings say it belongs.
+/// Outside an open turn (the host tool is a record
 /// editor, the loop never runs) and always one at a time — a suspect carries request
-/// unfinished at step 15.
+/// unfinished.
 /// </summary>
 public interface IShootingFolderService
 {
@@ -27,9 +27,9 @@ public interface IShootingFolderService
 
     /// <summary>
     /// The inverse of the shooting-folder move: relocates the given assets' files so each sits
-    /// where its shooting's settings say it belongs (<c>Folders.md</c> §6.3, step 14E). Only
+    /// where its shooting's settings say it belongs. Only
     /// the folders change — the records keep their shooting_id and their raw file names. Outside
-    /// an open turn, like every other record write (step 29 split the editing guard per record).
+    /// an open turn, like every other record write (the editing guard is split per record).
     /// </summary>
     Task<AssetMoveResult> MoveAssetsToShootingAsync(
         IReadOnlyCollection<Guid> assetIds, Guid shootingId,

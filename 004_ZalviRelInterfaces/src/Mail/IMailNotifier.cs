@@ -1,6 +1,6 @@
 namespace ZalviRel.Interfaces.Mail;
 
-/// <summary>Asks for e-mail to be sent to someone (CONTRIBUTING, non-negotiable 44), without delaying the
+/// <summary>Asks for e-mail to be sent to someone, without delaying the
 /// caller — the work it is meant to help with — on whether the mail goes through.</summary>
 /// <remarks>
 /// Deliberately fire-and-forget: an invitation being recorded, or a page of a client's list being read,

@@ -5,7 +5,7 @@ namespace ZalviRel.Interfaces.Media;
 
 /// <summary>
 /// Removes a purged asset's preview and working-file copies from this machine's own storage
-/// (<c>Checks.md</c> §5.4) — the other half of a purge, next to the record cleanup that
+/// — the other half of a purge, next to the record cleanup that
 /// <see cref="IShootingPurger"/> owns. Each copy is removed only when a content hash against the
 /// shooting's storage copy proves it is a copy and not the person's own work; copies already gone
 /// are a no-op. What happens to <em>other</em> machines' copies is the rule's other branch —

@@ -5,9 +5,9 @@ namespace ZalviRel.Interfaces.Repositories;
 /// <summary>
 /// Archive-media records — drives, tapes, NAS locations and other archive media,
 /// optical disks too. A target is an archive medium under the no-deletion rule
-/// (<c>DataAndMigrations.md</c> §5.2, §6) — retiring one sets RetiredAt — and, when it has a
+/// — retiring one sets RetiredAt — and, when it has a
 /// physical identity known at scan time, unique by
-/// that identity with a registered copy reconciled in place (step 14C).
+/// that identity with a registered copy reconciled in place.
 /// </summary>
 public interface IArchiveTargetRepository
 {

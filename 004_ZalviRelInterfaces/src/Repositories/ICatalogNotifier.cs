@@ -4,21 +4,21 @@ namespace ZalviRel.Interfaces.Repositories;
 
 /// <summary>
 /// Today's one concrete catalogue notifier handles unscoped <see cref="CA" /> values; the result
-/// envelope also proves missed-notification recovery (step 38E). Forward-scroll keeps existing
+/// envelope also proves missed-notification recovery. Forward-scroll keeps existing
 /// windows current when an incoming event's receive cursor is behind. Authorization
 /// scopes, remote push semantics and changes made outside API transactions remain unimplemented.
 /// </summary>
 public interface ICatalogNotifier
 {
-    /// <summary>Raised whenever a consumer of the named area has been superseded. At most one invocation per change; listeners are dispatched from a background loop, not the writing thread (papercut 2026-08-09, "settings"; <c>InfrastructureLayers.md</c> §21.21). A listener that throws is logged and removed — it never affects the writer or other listeners. Every consumer either refreshes wholesale ('the beginning' holds only a revision count and no per-row state, so there is no finer grain to preserve) or recomputes through a grain it keeps/already had — the two runs of §19.9, and the argument check materialisation's timer reload closed (papercut 2026-08-09).</summary>
+    /// <summary>Raised whenever a consumer of the named area has been superseded. At most one invocation per change; listeners are dispatched from a background loop, not the writing thread. A listener that throws is logged and removed — it never affects the writer or other listeners. Every consumer either refreshes wholesale ('the beginning' holds only a revision count and no per-row state, so there is no finer grain to preserve) or recomputes through a grain it keeps/already had — the two runs, and the argument check materialisation's timer reload closed.</summary>
     event Action<CA> Changed;
 
     /// <summary>
     /// Raised once a background collection's media cache has finished republishing
-    /// (ContentExplorer.md §22.5) — separate from <see cref="Changed"/>, because the
+    /// — separate from <see cref="Changed"/>, because the
     /// downloadable resources keep their collection's id across that republish: a consumer that
     /// has cached one of the collection's files re-fetches exactly these, rather than the whole
-    /// cache or the collection row (step 74d). Never raised for a published collection.
+    /// cache or the collection row. Never raised for a published collection.
     /// </summary>
     event Action<Guid> CollectionRepublished;
 

@@ -5,8 +5,8 @@ namespace ZalviRel.Interfaces.Repositories;
 /// <summary>
 /// Collections and their ordered pictures. A collection is a story or a private portfolio
 /// assembled from pictures that already exist; assembling one never touches the pictures
-/// themselves (<c>DataAndMigrations.md</c> §5.2, §9) — not even flipping their PublicationState,
-/// which lives in the cache catalogue (steps 75–76).
+/// themselves — not even flipping their PublicationState,
+/// which lives in the cache catalogue.
 /// </summary>
 public interface ICollectionRepository
 {
@@ -22,7 +22,7 @@ public interface ICollectionRepository
     /// <summary>With its items in display order.</summary>
     Task<Collection> GetWithItemsAsync(Guid id, CancellationToken cancellationToken = default);
 
-    /// <summary>The story generated when a shooting settles, or null when none exists yet (step 29).</summary>
+    /// <summary>The story generated when a shooting settles, or null when none exists yet.</summary>
     Task<Collection> GetByShootingAsync(Guid shootingId, CancellationToken cancellationToken = default);
     /// <summary>
     /// Adds a new collection; its pictures are added later through AddItemsAsync.
@@ -34,16 +34,16 @@ public interface ICollectionRepository
     /// </summary>
     Task UpdateAsync(Collection collection, CancellationToken cancellationToken = default);
 
-    /// <summary>Destroys the collection's own file — the catalogue picture's business (step 74a/74b).</summary>
+    /// <summary>Destroys the collection's own file — the catalogue picture's business.</summary>
     Task DeleteAsync(Guid id, CancellationToken cancellationToken = default);
 
-    /// <summary>Every collection whose own file lives only in the archive folder (CONTRIBUTING, non-negotiable 60's carve-out) — nothing here may answer its request, because the backup's own catalogue answers for it (<c>archive.md</c> §2.5.1, step 81; the slug route's own fetch is the fallback when a collection has no block at all).</summary>
+    /// <summary>Every collection whose own file lives only in the archive folder — nothing here may answer its request, because the backup's own catalogue answers for it (the slug route's own fetch is the fallback when a collection has no block at all).</summary>
     Task<IReadOnlyList<Collection>> GetDeletedAsync(CancellationToken cancellationToken = default);
 
-    /// <summary>Brings one archived collection's file back from the archive folder (step 81) — the inverse of deleting a fetched copy (CONTRIBUTING, non-negotiable 60's carve-out).</summary>
+    /// <summary>Brings one archived collection's file back from the archive folder — the inverse of deleting a fetched copy.</summary>
     Task RestoreAsync(Guid id, CancellationToken cancellationToken = default);
 
-    /// <summary>Destroys every trace of one archived collection for good, its file included (step 81's closed-catalogue retention hard stop — CONTRIBUTING, non-negotiable 60's carve-out). Throws when the collection is not found.</summary>
+    /// <summary>Destroys every trace of one archived collection for good, its file included (the closed-catalogue retention hard stop). Throws when the collection is not found.</summary>
     Task PurgeAsync(Guid id, CancellationToken cancellationToken = default);
 
     // --- items and ordering ---------------------------------------------
@@ -63,9 +63,9 @@ public interface ICollectionRepository
     Task ReorderItemsAsync(
         Guid collectionId, IReadOnlyList<Guid> itemIds, CancellationToken cancellationToken = default);
 
-    // --- client surface (step 15C) ----------------------------------------
+    // --- client surface ----------------------------------------
 
-    /// <summary>One gallery's published items, in the client's own order — the work of many (CONTRIBUTING, non-negotiable 60), reading the cached block rather than re-decoding the collection's full JSON document per caller (steps 75/77/85).</summary>
+    /// <summary>One gallery's published items, in the client's own order — the work of many, reading the cached block rather than re-decoding the collection's full JSON document per caller.</summary>
     Task<IReadOnlyList<CollectionItem>> GetPublishedItemsAsync(
         string slug, CancellationToken cancellationToken = default);
 
@@ -76,19 +76,19 @@ public interface ICollectionRepository
     /// <summary>The collection whose access code the client typed, or null — never partially, and never for anything but a code this catalogue actually wrote.</summary>
     Task<Collection> GetByAccessCodeAsync(string typedCode, CancellationToken cancellationToken = default);
 
-    /// <summary>One picture's selection flag (§9.6) — the client's and its administrator's bookkeeping, never the catalogue transaction's (CONTRIBUTING, non-negotiable 6).</summary>
+    /// <summary>One picture's selection flag — the client's and its administrator's bookkeeping, never the catalogue transaction's.</summary>
     Task SetClientSelectionAsync(Guid itemId, bool selected, CancellationToken cancellationToken = default);
 
-    /// <summary>One picture's note (CONTRIBUTING, non-negotiable 6), replacing whatever was there; an empty string clears it.</summary>
+    /// <summary>One picture's note, replacing whatever was there; an empty string clears it.</summary>
     Task SetClientNoteAsync(Guid itemId, string note, CancellationToken cancellationToken = default);
 
-    /// <summary>Every gallery id this tool currently marks as selected (CONTRIBUTING, non-negotiable 60 — one query for the picture load, rather than one per picture).</summary>
+    /// <summary>Every gallery id this tool currently marks as selected (one query for the picture load, rather than one per picture).</summary>
     Task<IReadOnlyDictionary<Guid, int>> GetPickedCountsAsync(CancellationToken cancellationToken = default);
 
-    /// <summary>Marks this gallery submitted and publishes the picks to zalviRel (§10.6) — a privacy table's own write, and the only event a message can be made out of (CONTRIBUTING, non-negotiable 600).</summary>
+    /// <summary>Marks this gallery submitted and publishes the picks to zalviRel — a privacy table's own write, and the only event a message can be made out of.</summary>
     Task SubmitClientSelectionAsync(Guid collectionId, CancellationToken cancellationToken = default);
 
-    /// <summary>Records that a person who reached the gallery by its copyable browser link — not a picture request's Referer — looked at it (§12.7) — a privacy table's own write, never the catalogue transaction's (CONTRIBUTING, non-negotiable 6).</summary>
+    /// <summary>Records that a person who reached the gallery by its copyable browser link — not a picture request's Referer — looked at it — a privacy table's own write, never the catalogue transaction's.</summary>
     Task MarkOpenedByClientAsync(Guid collectionId, CancellationToken cancellationToken = default);
 
     /// <summary>

@@ -3,7 +3,7 @@ using ZalviRel.Core.Renders;
 
 namespace ZalviRel.Interfaces.Repositories;
 
-/// <summary>The queue of render jobs for a shooting (DESIGN.md §11.1, TECH_SPEC §4.2).</summary>
+/// <summary>The queue of render jobs for a shooting.</summary>
 public interface IRenderOrderRepository
 {
     /// <summary>Queues a manual render, stamping its correlation id and creation time, and returns the row.</summary>
@@ -18,7 +18,7 @@ public interface IRenderOrderRepository
     /// <summary>Claims the oldest queued, unclaimed order of the shooting for the host, or <c>null</c>.</summary>
     Task<RenderOrder?> GetNextAsync(Guid hostId, Guid shootingId, CancellationToken cancellationToken = default);
 
-    /// <summary>Records a progress snapshot, enforcing the §4.2 state machine; <c>false</c> when the id is unknown.</summary>
+    /// <summary>Records a progress snapshot, enforcing the state machine; <c>false</c> when the id is unknown.</summary>
     Task<bool> UpdateAsync(Guid id, RenderOrderProgress progress, CancellationToken cancellationToken = default);
 
     /// <summary>Cancels the order — only while <c>Queued</c> or <c>InProgress</c>; <c>false</c> otherwise.</summary>

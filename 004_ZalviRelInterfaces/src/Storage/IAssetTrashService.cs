@@ -2,7 +2,7 @@ namespace ZalviRel.Interfaces.Storage;
 
 /// <summary>
 /// Soft-deletes assets without touching any file: the recycle bin still reads dimensions, capture data
-/// and derivatives from the catalog (DESIGN.md §16.4, TECH_SPEC §8.1.2 — the row is the record).
+/// and derivatives from the catalog (the row is the record).
 /// Removing the bytes is what empties a bin, and is not done here.
 /// </summary>
 public interface IAssetTrashService

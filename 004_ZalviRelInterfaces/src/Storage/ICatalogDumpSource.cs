@@ -1,7 +1,7 @@
 namespace ZalviRel.Interfaces.Storage;
 
 /// <summary>
-/// The authoritative-copy source (DESIGN.md §16.2): a restorable dump of the catalog (TECH_SPEC §11.2).
+/// The authoritative-copy source: a restorable dump of the catalog.
 /// </summary>
 public interface ICatalogDumpSource
 {

@@ -3,7 +3,7 @@ using ZalviRel.Core.Storage.LightroomCatalog;
 namespace ZalviRel.Interfaces.Storage;
 
 /// <summary>
-/// The host's Lightroom catalog on the archive — the generation chain of <c>TECH_SPEC.md</c> 11.3,
+/// The host's Lightroom catalog on the archive — the generation chain,
 /// and the client's restore of it. One shooting's catalog travels as a generation chain on
 /// catalog traffic.
 /// </summary>
@@ -13,12 +13,12 @@ public interface ILightroomCatalogTransfer
     /// Pushes generation-hashed catalog files to the machine's <c>LightroomCatalog/&lt;shootingId&gt;/</c>
     /// folder. The machine extends the chain atomically (upload, verify size and hash, switch the
     /// anchor, delete the superseded objects) and answers what it holds now — the contract of
-    /// <c>PushLightroomCatalogAsync</c> in <c>ZalviRel.Desktop/Machine/SETUP.md</c> —
+    /// <c>PushLightroomCatalogAsync</c> —
     /// or <c>null</c> when the machine was unreachable or answered something else.
     /// </summary>
     /// <remarks>
     /// The <paramref name="expectedCloudHash"/> check needs no extra round trip: the machine's answer
-    /// carries its own cloud hash (SETUP.md 5), so agreement ends the push at zero requests.
+    /// carries its own cloud hash, so agreement ends the push at zero requests.
     /// Files already on the machine under that very hash are skipped instead of re-uploaded.
     /// <para/>
     /// Collection preconditions for such a push live on the caller, not the interface.

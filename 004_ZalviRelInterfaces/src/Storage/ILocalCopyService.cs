@@ -4,22 +4,21 @@ using ZalviRel.Core.Storage.Transfer;
 namespace ZalviRel.Interfaces.Storage;
 
 /// <summary>
-/// Local working copy per shooting after ingestion (DESIGN.md §16, TECH_SPEC §11) — the machine moves
+/// Local working copy per shooting after ingestion — the machine moves
 /// a whole shooting out and pulls it back as one transfer on its contracts.
 /// </summary>
 public interface ILocalCopyService
 {
     /// <summary>
     /// Copies a closed, uploaded shooting from its catalogized source to the machine and removes the
-    /// local copy only after the machine verifies every file (SETUP 7). Refused while the shooting is open,
+    /// local copy only after the machine verifies every file. Refused while the shooting is open,
     /// not yet uploaded, or already archived.
     /// </summary>
     Task<LocalCopyReleaseResult> ReleaseAsync(Guid shootingId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// The editing variant of <see cref="ReleaseAsync"/> — an open shooting may be pushed. The transfer
-    /// sends the files the machine does not hold under the same contract as archiving, verified
-    /// (SETUP 7.3, 7.4).
+    /// sends the files the machine does not hold under the same contract as archiving, verified.
     /// </summary>
     /// <param name="shootingId">The shooting to push.</param>
     /// <param name="assetIds">
@@ -39,8 +38,8 @@ public interface ILocalCopyService
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// "Bring the files back from the archive"
-    /// (REQUIREMENTS.md 5.13, TECH_SPEC 11.5): stream the shooting's machine-held
+    /// "Bring the files back from the archive":
+    /// stream the shooting's machine-held
     /// files to their host folders, verify each hash, switch the rows to local.
     /// </summary>
     /// <param name="includeArchived">

@@ -5,7 +5,7 @@ using ZalviRel.Core.Models.Materials;
 namespace ZalviRel.Interfaces.Storage;
 
 /// <summary>
-/// The host-resident studio materials (DESIGN.md §14.4.1–§14.4.2): overlay PNGs and backdrop JPEGs
+/// The host-resident studio materials: overlay PNGs and backdrop JPEGs
 /// the photographer places over the stage, and cube LUT files applied at export.
 /// <para/>
 /// Adding copies the source file bytes unchanged, so content_hash equals the source.
@@ -28,13 +28,13 @@ public interface IMaterialLibrary
 
     /// <summary>
     /// Copies local files into the material folder; the source file name is the display name.
-    /// Overlays must keep text away from the photo's edges (DESIGN.md 14.4).
+    /// Overlays must keep text away from the photo's edges.
     /// </summary>
     /// <returns>Receipts aligned one-to-one with the sources.</returns>
     Task<IReadOnlyList<MaterialAddResult>> AddAsync(MaterialKind kind, IReadOnlyList<string> sourcePaths, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Synchronizes the material folder and the catalog (DESIGN.md §16.7: the folder is the truth — files
+    /// Synchronizes the material folder and the catalog (the folder is the truth — files
     /// the folder lost get their rows softly deleted).
     /// </summary>
     Task SyncAsync(CancellationToken cancellationToken = default);

@@ -5,7 +5,7 @@ namespace ZalviRel.Core.Authentication;
 
 /// <summary>
 /// How a network address groups its clients for the access-code failure limit, so a code cannot
-/// be worked through by rotating addresses within one allocation ([F-207]).
+/// be worked through by rotating addresses within one allocation.
 /// </summary>
 public static class ClientAddress
 {

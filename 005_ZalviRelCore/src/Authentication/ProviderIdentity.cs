@@ -5,7 +5,7 @@ namespace ZalviRel.Core.Authentication;
 
 /// <summary>
 /// What a provider has asserted about a person, named in the studio's own terms and carrying no
-/// provider type ([F-202]).
+/// provider type.
 /// </summary>
 public sealed record ProviderIdentity(
     Guid ProviderUserId,

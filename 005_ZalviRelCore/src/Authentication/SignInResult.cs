@@ -2,7 +2,7 @@ namespace ZalviRel.Core.Authentication;
 
 /// <summary>
 /// The outcome of a sign-in attempt: either a failure reason, or the identity the provider
-/// asserted ([F-202]).
+/// asserted.
 /// </summary>
 public sealed record SignInResult(SignInFailure Failure, ProviderIdentity? Identity)
 {

@@ -4,8 +4,7 @@ using ZalviRel.Core.Enums.Assets;
 namespace ZalviRel.Core.Catalog;
 
 /// <summary>
-/// How well one storage place is covered, as the Storage page shows it ([P-7],
-/// [F-182], [F-321]).
+/// How well one storage place is covered, as the Storage page shows it.
 /// </summary>
 public sealed record CopyPlaceSummary(
     AssetCopyKind Kind,

@@ -13,15 +13,15 @@ public static class ServerConnectionDefaults
     public const string BaseUrlConfigurationKey = "Server:BaseUrl";
     public const string ApiTokenConfigurationKey = "Server:ApiToken";
 
-    /// <summary>Optional distinct token for the read-only catalog surface (#334 phase 4).</summary>
+    /// <summary>Optional distinct token for the read-only catalog surface.</summary>
     public const string CatalogApiTokenConfigurationKey = "Server:CatalogApiToken";
 
     public const string SystemInfoPath = "api/system-info";
 
-    /// <summary>Path under the same base URL for the read-only catalog sync API (#334).</summary>
+    /// <summary>Path under the same base URL for the read-only catalog sync API.</summary>
     public const string CatalogPath = "api/catalog";
 
-    /// <summary>Response header carrying the catalog wire-format version (#334 phase 3.6).</summary>
+    /// <summary>Response header carrying the catalog wire-format version.</summary>
     public const string CatalogWireVersionHeader = "X-Catalog-Version";
     /// <summary>
     /// A client presumably accepts catalog header values from MinimumCatalogWireVersion up to this

@@ -3,7 +3,7 @@ namespace ZalviRel.Core.Media;
 /// <summary>
 /// Pragmatic subset of "what the camera / editing app recorded" that the ingest
 /// pipeline actually surfaces. Photo fields come from ExifTool
-/// (<c>exif.exe -j</c>); video fields come from ffprobe (Phase 6).
+/// (<c>exif.exe -j</c>); video fields come from ffprobe.
 /// </summary>
 /// <remarks>
 /// Every field is nullable — ExifTool omits keys for tags it can't find, and
@@ -53,7 +53,7 @@ public sealed record CaptureMetadata
     /// <summary>EXIF <c>GPSLongitude</c>, decimal degrees.</summary>
     public double? GpsLongitude { get; init; }
 
-    // Video — ffprobe (Phase 6).
+    // Video — ffprobe.
 
     /// <summary>ffprobe video codec name, e.g. <c>vp9</c>, <c>hevc</c>.</summary>
     public string? VideoCodec { get; init; }

@@ -4,7 +4,7 @@ namespace ZalviRel.Core.Models;
 
 /// <summary>
 /// One account-administration event — a person created, amended, given or lost a role, or
-/// deactivated, with who did it and when (migration 029; idea 4 Phase A2).
+/// deactivated, with who did it and when.
 ///
 /// Distinct from the existing project-history events, which record what was done to media:
 /// those keep their own records. This one covers account administration, for which Phase A1

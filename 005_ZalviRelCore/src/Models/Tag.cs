@@ -4,14 +4,14 @@ namespace ZalviRel.Core.Models;
 
 /// <summary>
 /// Keyword metadata. A project's name is seeded as a tag, and a project's name can be
-/// changed, hence the need for tags separate to projects — remnants of this prototype’s origin (TG-3 / info 154).
+/// changed, hence the need for tags separate to projects — remnants of this prototype’s origin.
 /// </summary>
 public class Tag : BaseType
 {
     /// <summary>
-    /// Unique only <i>ignoring case and digits alone</i> (ADR 125): <c>Title</c> and
+    /// Unique only <i>ignoring case and digits alone</i>: <c>Title</c> and
     /// <c>title</c> are one tag, but <c>Title</c> and <c>Title 2</c> are two. No database
-    /// constraint backs that up — an expression unique index is not used here (ADR 125) — so
+    /// constraint backs that up — an expression unique index is not used here — so
     /// the family is recorded on the row as its own column and a partial unique index holds
     /// over that. See <see cref="TagKey"/>.
     /// </summary>

@@ -2,12 +2,12 @@ using ZalviRel.Core.Enums.Accounts;
 
 namespace ZalviRel.Core.Models;
 
-/// <summary>An identified operator of the suite (self-named only in this prototype — TG‑2).</summary>
+/// <summary>An identified operator of the suite (self-named only in this prototype).</summary>
 public class User : BaseType
 {
     /// <summary>
-    /// The upstream identity provider's stable subject id once this person has signed in (design
-    /// section 13). In production the token's <c>sub</c> is this identifier; matching falls back
+    /// The upstream identity provider's stable subject id once this person has signed in.
+    /// In production the token's <c>sub</c> is this identifier; matching falls back
     /// to email for users not yet linked, and the seed installer links the configured account by
     /// email on first sign-in.
     /// </summary>
@@ -22,9 +22,9 @@ public class User : BaseType
 
     /// <summary>
     /// The operator's profile picture, as a JPEG this library has already squared and
-    /// re-encoded — never arbitrary bytes a client chose. Orthogonal to <see cref="Role"/>
-    /// (idea 15 slice 13). Capped by the column's own <c>bytea</c> width (<c>names.md</c>
-    /// "Asset input limits"), not by a <c>[MaxLength]</c> the way <see cref="DisplayName"/> is:
+    /// re-encoded — never arbitrary bytes a client chose. Orthogonal to <see cref="Role"/>.
+    /// Capped by the column's own <c>bytea</c> width,
+    /// not by a <c>[MaxLength]</c> the way <see cref="DisplayName"/> is:
     /// that attribute's length-check is character-based and would never fire against a
     /// <c>byte[]</c>, which is neither a string nor a collection in Npgsql's view.
     /// </summary>
@@ -47,8 +47,8 @@ public class User : BaseType
     /// <summary>
     /// The one place an email address is normalised, so creation, import and sign-in can never
     /// disagree about whether two spellings are the same person. Trimming and lower-casing is the
-    /// whole rule; nothing clever, because "works for more clients" is preferred over "clean"
-    /// (project rule). Over-HTTP creation already does exactly this, inline, in
+    /// whole rule; nothing clever, because "works for more clients" is preferred over "clean".
+    /// Over-HTTP creation already does exactly this, inline, in
     /// <c>EndpointsAdmin</c>; this is that same definition given a name, so the catalog-file
     /// importer — which had nothing at all — cannot drift from it.
     /// </summary>

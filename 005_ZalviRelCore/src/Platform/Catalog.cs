@@ -48,12 +48,12 @@ public class Catalog : Models.BaseType
     /// by the person it was created for. Deliberately <i>not</i> cleared when an operator later
     /// connects from another machine and back — connecting is not "again", it is the same
     /// Catalog, and conflating the two would destroy the only signal the console's banner has
-    /// to tell the two apart. Sharing is additive — see <c>docs/multi-computer-access.md</c>.
+    /// to tell the two apart. Sharing is additive.
     /// </summary>
     public DateTime? TransferredAt { get; set; }
 
     /// <summary>
-    /// What ingest asked the Hub to account this Catalog's storage against (idea 5, phase 1),
+    /// What ingest asked the Hub to account this Catalog's storage against,
     /// or <c>null</c> for <i>no limit</i>. Deliberately not a default-style <c>0</c>: zero is a
     /// legal, if silly, quota that would refuse every backup.
     /// </summary>
@@ -62,7 +62,7 @@ public class Catalog : Models.BaseType
     /// party, so no check here can be what keeps a quota true — a dodged or stale client must
     /// be able to overshoot the Hub's limit too, otherwise the client is the thing deciding
     /// whether it may, which is the one architecture this service is built to refuse. What
-    /// actually holds is the disk's own capacity at the Hub (<c>limits.md</c>), and the Hub's
+    /// actually holds is the disk's own capacity at the Hub, and the Hub's
     /// <see cref="ArchiveGuard"/> keeps refusing work the disk cannot take regardless.
     /// </remarks>
     public long? StorageQuotaBytes { get; set; }
@@ -82,7 +82,7 @@ public class Catalog : Models.BaseType
     public long StorageUsedBytes { get; set; }
 }
 
-/// <summary>How much of a Hub's disk a Catalog is allowed to account for (idea 5, phase 1).</summary>
+/// <summary>How much of a Hub's disk a Catalog is allowed to account for.</summary>
 /// <param name="QuotaBytes">The declared limit — advice, not the enforcer (see <see cref="Catalog.StorageQuotaBytes"/>); <c>null</c> is no limit.</param>
 /// <param name="UsedBytes">Bytes the Catalog is holding, by the amount each asset declares for itself.</param>
 public sealed record CatalogStorage(long? QuotaBytes, long UsedBytes);

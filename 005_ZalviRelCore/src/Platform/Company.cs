@@ -1,8 +1,8 @@
 namespace ZalviRel.Core.Platform;
 
 /// <summary>
-/// An organisation. Owns one or more Catalogs (idea 4) and is what a corporate licence is
-/// issued to (slice 5). Every Account belongs to exactly one Company.
+/// An organisation. Owns one or more Catalogs and is what a corporate licence is
+/// issued to. Every Account belongs to exactly one Company.
 /// </summary>
 public class Company : Models.BaseType
 {

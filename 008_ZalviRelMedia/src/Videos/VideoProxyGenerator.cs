@@ -7,8 +7,8 @@ using Microsoft.Extensions.Logging;
 namespace ZalviRel.Media.Videos;
 
 /// <summary>
-/// <c>ffmpeg</c> encode and stills for one video's proxy (ADR 0035), split out of
-/// <see cref="VideoProxyService"/> (AGENTS.md §9).
+/// <c>ffmpeg</c> encode and stills for one video's proxy, split out of
+/// <see cref="VideoProxyService"/>.
 /// </summary>
 internal static partial class VideoProxyGenerator
 {
@@ -105,14 +105,14 @@ internal static partial class VideoProxyGenerator
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
-            // A failed artifact drops out and the next play re-requests it (ADR 0035).
+            // A failed artifact drops out and the next play re-requests it.
 
             LogGenerationFailed(logger, artifact, contentHash, exception);
             return false;
         }
     }
 
-    /// <summary>H.264/AAC mp4 at the fixed proxy bitrate, short edge 720 (ADR 0035).</summary>
+    /// <summary>H.264/AAC mp4 at the fixed proxy bitrate, short edge 720.</summary>
     private static IEnumerable<string> VideoArguments(string sourcePath, string outputPath) =>
     [
         "-y",

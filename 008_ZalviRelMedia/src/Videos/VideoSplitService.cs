@@ -18,7 +18,7 @@ using System.Text.Json;
 namespace ZalviRel.Media.Videos;
 
 /// <summary>
-/// Cuts a source video into new lossless files along chosen segments (#185).
+/// Cuts a source video into new lossless files along chosen segments.
 /// </summary>
 public sealed partial class VideoSplitService(
     IAssetRepository assets,

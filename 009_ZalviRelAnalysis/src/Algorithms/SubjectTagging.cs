@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 namespace ZalviRel.Analysis.Algorithms;
 
 /// <summary>
-/// Structural tagging (ADR-0011): CLIP image encoder input + vocabulary cosine match. Pure
+/// Structural tagging: CLIP image encoder input + vocabulary cosine match. Pure
 /// functions — the session, the logging and the copying sit in
 /// <see cref="ClipSubjectTagger" />, which is an adapter over this.
 /// </summary>
@@ -67,7 +67,7 @@ internal static class SubjectTagging
 
         var plane = height * width;
         var tensor = new float[PixelChannels * plane];
-        // Normalisation applies (X_c − μ_c) / σ_c to the channel value in [0, 1] (ADR-0011).
+        // Normalisation applies (X_c − μ_c) / σ_c to the channel value in [0, 1].
         for (var pixel = 0; pixel < plane; pixel++)
         {
             for (var channel = 0; channel < PixelChannels; channel++)
@@ -86,11 +86,11 @@ internal static class SubjectTagging
     /// <summary>
     /// The vocabulary terms clearing <paramref name="threshold" /> and lying within a close
     /// margin of the best similarity, ordered by similarity descending, capped at
-    /// <paramref name="maximum" /> (ADR-0011).
+    /// <paramref name="maximum" />.
     /// </summary>
     /// <remarks>
-    /// The boundary is inclusive — a term at exactly <paramref name="threshold" /> is emitted
-    /// (ADR-0011). Equal similarities fall back to term order so the selection is deterministic;
+    /// The boundary is inclusive — a term at exactly <paramref name="threshold" /> is emitted.
+    /// Equal similarities fall back to term order so the selection is deterministic;
     /// the cap removes the lowest similarities, never the vocabulary's order.
     /// </remarks>
     internal static IReadOnlyList<string> SelectTags(

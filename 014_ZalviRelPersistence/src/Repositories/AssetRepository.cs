@@ -92,7 +92,7 @@ public sealed class AssetRepository : IAssetRepository
             };
         }
 
-        // Multi-select lists (r15): empty/null = no constraint (matches null = all).
+        // Multi-select lists: empty/null = no constraint (matches null = all).
         if (cameraModels is { Count: > 0 })
         {
             // Assets with no camera model are excluded whenever a list is given. A list holding

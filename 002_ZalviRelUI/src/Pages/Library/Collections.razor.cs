@@ -42,19 +42,19 @@ public class Collections : ComponentBase, IDisposable
     private bool _itemsBusy;
 
     /// <summary>The visibility loaded with the collection being edited — the basis of the
-    /// opt-in decision (FR-034, DEC-024: switching to <c>Public</c> makes a
+    /// opt-in decision (switching to <c>Public</c> makes a
     /// previously internal collection world-visible, so it takes a deliberate confirmation).</summary>
     private CollectionVisibility _originalVisibility;
 
     /// <summary>The Watermark loaded with the collection being edited — compared on save so a
-    /// toggled watermark can be made gallery-delivery-effective (US3-17).</summary>
+    /// toggled watermark can be made gallery-delivery-effective.</summary>
     private bool _originalWatermark;
 
     /// <summary>The download-permission flag loaded with the collection being edited — compared
-    /// on save so a newly granted download permission reaches the private gallery (US3-18).</summary>
+    /// on save so a newly granted download permission reaches the private gallery.</summary>
     private bool _originalAllowZipDownload;
 
-    /// <summary>Cancels the rendition-progress subscription on disposal (US3-19).</summary>
+    /// <summary>Cancels the rendition-progress subscription on disposal.</summary>
     private IDisposable? _renditionSubscription;
 
     /// <summary>Whether the component has been disposed (guards the subscription callback).</summary>
@@ -64,8 +64,8 @@ public class Collections : ComponentBase, IDisposable
 
     private bool _duplicating;
 
-    /// <summary>The server's enforced base URL — the share/download links (UX, Spec 007 polish
-    /// P6-18) are absolute server URLs, not this app's UI URLs.</summary>
+    /// <summary>The server's enforced base URL — the share/download links
+    /// are absolute server URLs, not this app's UI URLs.</summary>
     private string? _serverBaseUrl;
 
     private IReadOnlyList<Collection> _collections = [];
@@ -101,7 +101,7 @@ public class Collections : ComponentBase, IDisposable
     private bool CanSave => !string.IsNullOrWhiteSpace(_editing?.Slug) && _slugError == null;
 
     /// <summary>
-    /// The absolute public link of the edited collection (UX, Spec 007 P6-18 amended). Empty
+    /// The absolute public link of the edited collection. Empty
     /// until there is something to link: a collection without an access code (code) or
     /// without a slug (public).
     /// </summary>
@@ -123,7 +123,7 @@ public class Collections : ComponentBase, IDisposable
     /// <inheritdoc />
     protected override async Task OnInitializedAsync()
     {
-        // The whole Portfolio area is gated on the optional Portfolio module (FR-048): without
+        // The whole Portfolio area is gated on the optional Portfolio module: without
         // it no content loads and no page body is rendered.
         if (!Portfolio.IsAvailable)
         {
@@ -166,8 +166,8 @@ public class Collections : ComponentBase, IDisposable
         _collections = await Repository.GetAllAsync();
         _pickedCounts = await Repository.GetPickedCountsAsync();
 
-        // The detail view owns gallery-image generation (US3-19) and broadcasts its progress
-        // through the portfolio rendition service (SP29, DEC-041) — take over an already
+        // The detail view owns gallery-image generation and broadcasts its progress
+        // through the portfolio rendition service — take over an already
         // ongoing generation when navigating back to this view (and re-render at its end).
         foreach (var collection in _collections)
         {
@@ -180,7 +180,7 @@ public class Collections : ComponentBase, IDisposable
         }
     }
 
-    /// <summary>The number of images the client has picked/saved for a collection's link (FR-035).</summary>
+    /// <summary>The number of images the client has picked/saved for a collection's link.</summary>
     private int PickedCountFor(Guid collectionId) => _pickedCounts.GetValueOrDefault(collectionId);
 
     /// <summary>Renders a UTC timestamp as the photographer's local short date/time.</summary>
@@ -242,14 +242,14 @@ public class Collections : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// The instant a collection's access-code expiry takes effect (UX, Spec 007 amended): the
+    /// The instant a collection's access-code expiry takes effect: the
     /// date set in the form is inclusive — the gallery/download stays open through the end of
     /// that day (<see cref="AccessCodes.ExpiryInstantUtc"/>); persisted in UTC.
     /// </summary>
     internal static DateTime ExpiryInstantUtc(DateTime date) => AccessCodes.ExpiryInstantUtc(date);
 
     /// <summary>
-    /// The date to show in the expiry field (UX 007 amended) for a stored expiry: the set day
+    /// The date to show in the expiry field for a stored expiry: the set day
     /// is end-inclusive (<see cref="ExpiryInstantUtc"/>), so the stored last-valid instant is
     /// displayed as its day — saving an unchanged collection then persists the same expiry
     /// within the same day, instead of shifting by a day per save as the naive date conversion
@@ -437,7 +437,7 @@ public class Collections : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Duplicates a collection (FR-042): the metadata and the image assignment are copied; the
+    /// Duplicates a collection: the metadata and the image assignment are copied; the
     /// copy comes back private, with a unique title (slug) and without an access code.
     /// </summary>
     private async Task DuplicateAsync(Collection collection)
@@ -535,7 +535,7 @@ public class Collections : ComponentBase, IDisposable
         return candidate;
     }
 
-    /// <summary>Sets or clears (SP139 — a second click on the set cover) an image as the
+    /// <summary>Sets or clears (a second click on the set cover) an image as the
     /// collection's cover thumbnail.</summary>
     private void SetCover(CollectionItem item)
     {
@@ -606,8 +606,8 @@ public class Collections : ComponentBase, IDisposable
         // blank is left out of the list.
         _editing.Texts = BuildTexts();
 
-        // FR-034, DEC-024: the opt-in to public exposure is a deliberate, explicit decision,
-        // never a default — switching to Public shows a confirmation first (US1-15).
+        // The opt-in to public exposure is a deliberate, explicit decision,
+        // never a default — switching to Public shows a confirmation first.
         if (_originalVisibility != CollectionVisibility.Public
             && _editing.Visibility == CollectionVisibility.Public)
         {
@@ -627,7 +627,7 @@ public class Collections : ComponentBase, IDisposable
         // just before writing.
         if (_editing.AccessCodeExpiresAt is { } expiresAt)
         {
-            // Inclusive day (UX 007 amended): the stored instant is the END of the chosen day,
+            // Inclusive day: the stored instant is the END of the chosen day,
             // not its start — without the normalisation a same-day expiry enforced as expired
             // the instant it was saved, so an access code could never validate.
             _editing.AccessCodeExpiresAt = ExpiryInstantUtc(expiresAt);
@@ -644,7 +644,7 @@ public class Collections : ComponentBase, IDisposable
             }
             else
             {
-                // The concurrency-conflict handling (FR-016) stays at this call site: the
+                // The concurrency-conflict handling stays at this call site: the
                 // repository performs the database write, the conflict message is the page's.
                 saved = await ConcurrencyFeedback.TrySaveAsync(
                     () => Repository.UpdateAsync(_editing!), Toasts,
@@ -669,14 +669,14 @@ public class Collections : ComponentBase, IDisposable
                 Notifier.NotifyCollectionRepublished(_editing.Id);
             }
 
-            // US3-17: a toggled watermark makes already-generated private-gallery images
+            // A toggled watermark makes already-generated private-gallery images
             // stale — the working state goes public like a visibility change does.
             if (_originalWatermark != _editing.Watermark)
             {
                 Notifier.NotifyCollectionRepublished(_editing.Id);
             }
 
-            // US3-18: a newly granted download permission must reach the personal gallery
+            // A newly granted download permission must reach the personal gallery
             // — republish the collection.
             if (!_originalAllowZipDownload && _editing.AllowZipDownload)
             {
@@ -707,7 +707,7 @@ public class Collections : ComponentBase, IDisposable
         return Task.CompletedTask;
     }
 
-    /// <summary>Puts the access code on the clipboard (UX 007 amended).</summary>
+    /// <summary>Puts the access code on the clipboard.</summary>
     private async Task CopyAccessCodeAsync(string code)
     {
         try
@@ -721,7 +721,7 @@ public class Collections : ComponentBase, IDisposable
         }
     }
 
-    /// <summary>Puts the public gallery link on the clipboard (UX, Spec 007 P6-18 amended).</summary>
+    /// <summary>Puts the public gallery link on the clipboard.</summary>
     private async Task CopyLinkAsync(string link)
     {
         try
@@ -782,7 +782,7 @@ public class Collections : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Subscriber callback of the portfolio rendition service (SP29, DEC-041): refreshes the
+    /// Subscriber callback of the portfolio rendition service: refreshes the
     /// running collection's gallery-image status. The service delivers on a thread-pool worker
     /// thread, while <see cref="ComponentBase.InvokeAsync(Action)"/> re-renders on the circuit's
     /// synchronization context.

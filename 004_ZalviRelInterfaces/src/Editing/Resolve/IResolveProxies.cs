@@ -2,10 +2,10 @@ namespace ZalviRel.Interfaces.Editing.Resolve;
 
 /// <summary>
 /// Editor-local Resolve-proxy build that waits for the shooting's turn at the one shared
-/// editing application (<c>LightroomWorkingCopy.md</c> §11.1; SPECIFICATION.md §X43/§X44.1,
-/// step 12). Automatic proxy building serves Keywords, Previews, or Looks — whichever of those
-/// open Resolve to need low-resolution working media; a Resolve render can always build its own
-/// (<c>rendering.md</c> R6.1), so a shooting that never reaches any of the three never builds one.
+/// editing application.
+/// Automatic proxy building serves Keywords, Previews, or Looks — whichever of those
+/// open Resolve to need low-resolution working media; a Resolve render can always build its own,
+/// so a shooting that never reaches any of the three never builds one.
 /// </summary>
 public interface IResolveProxies
 {

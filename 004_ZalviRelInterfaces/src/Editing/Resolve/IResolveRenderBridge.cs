@@ -6,7 +6,7 @@ namespace ZalviRel.Interfaces.Editing.Resolve;
 /// <summary>Owns DaVinci Resolve's complete hidden startup, relayed render options, jobs, and exit for the workbench.</summary>
 /// <remarks>
 /// Resolve can start its Workstation headlessly, listen for Resolve Control commands, and continue after that remote UI
-/// window closes (SPECIFICATION.md §X59). This boundary hides the adopted
+/// window closes. This boundary hides the adopted
 /// Workstation process and asks the workbench's own loopback bridge to start the installed zalviRel Control group, driven by
 /// Resolve's documented bridge objects. When
 /// the bridge is absent, Linux's documented headless Workstation process is started without replacing an already running one;
@@ -36,8 +36,7 @@ public interface IResolveRenderBridge
     /// <summary>
     /// Reads Resolve's job status, de-interleaving its one flag-color timeline. Pass
     /// the previous answer's marks (null first): Resolve wipes the whole timeline the
-    /// moment a job finishes, so the marks it cost are owed back to the person (DAVINCI-
-    /// C1-12).
+    /// moment a job finishes, so the marks it cost are owed back to the person.
     /// </summary>
     Task<ResolveRenderProgress> GetProgressAsync(
         string projectName,

@@ -9,8 +9,7 @@ namespace ZalviRel.Interfaces.Repositories.Assets;
 /// <summary>
 /// The artifacts of analysing an asset's bytes — capture metadata, sharpness, perceptual hash,
 /// detections, embedding, and the similarity queries over them — plus the freshness markers that say
-/// which recipe produced them and the work-list queries that decide what is left to be done
-/// (DESIGN.md §20.1, ADR 0027/0028, TECH_SPEC §7).
+/// which recipe produced them and the work-list queries that decide what is left to be done.
 /// </summary>
 public interface IAssetAnalysisRepository
 {
@@ -51,7 +50,7 @@ public interface IAssetAnalysisRepository
 
     /// <summary>
     /// The assets of the shooting that at least one active host recipe has not yet reached. A recipe set that is
-    /// empty has no work to be missing (§20.1).
+    /// empty has no work to be missing.
     /// </summary>
     Task<IReadOnlyList<Guid>> GetIdsPendingAnalysisInShootingAsync(Guid shootingId, IReadOnlyCollection<HostAnalyzerDescriptor> active, CancellationToken cancellationToken = default);
 }

@@ -4,8 +4,7 @@ using ZalviRel.Core.Models.Assets;
 namespace ZalviRel.Interfaces.Repositories.Assets;
 
 /// <summary>
-/// Asset lifecycle — soft-deletion, retained-purge and the cross-device reveal of purged assets
-/// (DESIGN.md §16.4, ADR 0027).
+/// Asset lifecycle — soft-deletion, retained-purge and the cross-device reveal of purged assets.
 /// </summary>
 public interface IAssetBinRepository
 {

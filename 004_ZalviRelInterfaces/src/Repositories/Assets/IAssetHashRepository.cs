@@ -5,13 +5,13 @@ namespace ZalviRel.Interfaces.Repositories.Assets;
 
 /// <summary>
 /// Lookups against an asset's content hash — membership tests, "was this already archived?", the
-/// Archive's list of known hashes, and the dedup probe's snapshot (DESIGN.md §16.4, TECH_SPEC §4.1, §8.2).
+/// Archive's list of known hashes, and the dedup probe's snapshot.
 /// </summary>
 public interface IAssetHashRepository
 {
     /// <summary>
     /// The accepted asset with the given <c>content_hash</c>, over the host's two catalogs taken together
-    /// (TECH_SPEC §4.1, §8.2) — so the answer is "do I have these bytes", not "do I have them in this one".
+    /// — so the answer is "do I have these bytes", not "do I have them in this one".
     /// When both hold a row, the shared catalog answers.
     /// </summary>
     Task<Asset?> GetByContentHashAsync(string contentHash, CancellationToken cancellationToken = default);
@@ -21,7 +21,7 @@ public interface IAssetHashRepository
     /// <see cref="GetByContentHashAsync"/>.
     /// </summary>
     /// <remarks>
-    /// The default catalog only, per TECH_SPEC §8.2: this is one leg of a probe, and the probe's snapshot is
+    /// The default catalog only: this is one leg of a probe, and the probe's snapshot is
     /// read from the shared catalog alone.
     /// </remarks>
     Task<IReadOnlyList<Asset>> GetByContentHashesAsync(
@@ -46,14 +46,14 @@ public interface IAssetHashRepository
     /// Where the host already has the bytes behind the given hashes — a file under its own folder or a copy in
     /// the Archive — one answer per hash.
     /// <para/>
-    /// The upload handoff is what asks (TECH_SPEC §16.5). Bytes already here are never handed in a second time.
+    /// The upload handoff is what asks. Bytes already here are never handed in a second time.
     /// </summary>
     Task<IReadOnlyList<KnownLocation>> GetKnownLocationsAsync(
         IReadOnlyCollection<string> hashes, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Every known content hash — accepted and deleted alike. The Archive's dump-before-every-run
-    /// check is content_hash coverage against this set (DESIGN.md §16.2).
+    /// check is content_hash coverage against this set.
     /// </summary>
     Task<IReadOnlyCollection<string>> GetAllContentHashesAsync(CancellationToken cancellationToken = default);
 }

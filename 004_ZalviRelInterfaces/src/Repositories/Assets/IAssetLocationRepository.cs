@@ -6,11 +6,11 @@ namespace ZalviRel.Interfaces.Repositories.Assets;
 
 /// <summary>
 /// An asset's whereabouts — where its bytes live, where the archive holds them, the edited version,
-/// and the move-and-relocate repair (DESIGN.md §16.3–§16.5, ADR 0027/0028, TECH_SPEC §16.2).
+/// and the move-and-relocate repair.
 /// </summary>
 public interface IAssetLocationRepository
 {
-    /// <summary>Accepted assets whose bytes live at the given location. Drives the host's startup archive-copy recovery (ADR 0028).</summary>
+    /// <summary>Accepted assets whose bytes live at the given location. Drives the host's startup archive-copy recovery.</summary>
     Task<IReadOnlyList<Asset>> GetByStorageLocationAsync(StorageLocation storageLocation, CancellationToken cancellationToken = default);
 
     /// <summary>Records the given location for an asset's bytes and clears any archive state.</summary>

@@ -4,8 +4,8 @@ using ZalviRel.Core.Enums.Assets;
 namespace ZalviRel.Interfaces.Repositories.Assets;
 
 /// <summary>
-/// Per-asset editorial metadata — the marks a photographer and editor set (DESIGN.md §17.5–§17.7,
-/// TECH_SPEC §4.1). An unset mark is <c>null</c>; setting it back to <c>null</c> clears it.
+/// Per-asset editorial metadata — the marks a photographer and editor set.
+/// An unset mark is <c>null</c>; setting it back to <c>null</c> clears it.
 /// </summary>
 public interface IAssetMarkRepository
 {
@@ -18,19 +18,19 @@ public interface IAssetMarkRepository
     /// <summary>Sets or clears each given asset's editor's-choice flag.</summary>
     Task SetEditorPickAsync(IReadOnlyCollection<Guid> assetIds, EditorPick? pick, CancellationToken cancellationToken = default);
 
-    /// <summary>Sets or clears each asset's color-label name. The name is opaque — the recognized set lives in the app (REQUIREMENTS.md F-10).</summary>
+    /// <summary>Sets or clears each asset's color-label name. The name is opaque — the recognized set lives in the app.</summary>
     Task SetColorLabelAsync(IReadOnlyCollection<Guid> assetIds, string? colorLabel, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Sets several looks at once — each asset's own marks to its own values. The per-asset counterpart to the
-    /// shared-looks set methods above, for when a selection mixes looks (REQUIREMENTS.md F-15).
+    /// shared-looks set methods above, for when a selection mixes looks.
     /// </summary>
     Task SetLooksAsync(IReadOnlyCollection<AssetLook> looks, CancellationToken cancellationToken = default);
 
-    /// <summary>Sets or clears an asset's retention (whether it survives the Rejected purge; DESIGN.md §16.4).</summary>
+    /// <summary>Sets or clears an asset's retention (whether it survives the Rejected purge).</summary>
     Task SetRetentionAsync(Guid assetId, AssetRetention retention, CancellationToken cancellationToken = default);
 
-    /// <summary>Sets or clears each given asset's retention — the multi-select counterpart to <see cref="SetRetentionAsync(Guid, AssetRetention, CancellationToken)"/> (ADR 0034).</summary>
+    /// <summary>Sets or clears each given asset's retention — the multi-select counterpart to <see cref="SetRetentionAsync(Guid, AssetRetention, CancellationToken)"/>.</summary>
     Task SetRetentionAsync(IReadOnlyCollection<Guid> assetIds, AssetRetention retention, CancellationToken cancellationToken = default);
 
     /// <summary>
@@ -48,10 +48,10 @@ public interface IAssetMarkRepository
 
     /// <summary>
     /// Puts the named tag on every given asset, beside whatever is there — one batch, for tagging a
-    /// selection (REQUIREMENTS.md F-22).
+    /// selection.
     /// </summary>
     Task AddTagAsync(IReadOnlyCollection<Guid> assetIds, string tagName, CancellationToken cancellationToken = default);
 
-    /// <summary>Takes the named tag off every given asset — only the link, never the tag itself (REQUIREMENTS.md F-22).</summary>
+    /// <summary>Takes the named tag off every given asset — only the link, never the tag itself.</summary>
     Task RemoveTagAsync(IReadOnlyCollection<Guid> assetIds, string tagName, CancellationToken cancellationToken = default);
 }

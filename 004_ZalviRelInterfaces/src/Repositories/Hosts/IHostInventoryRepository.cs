@@ -3,7 +3,7 @@ using ZalviRel.Core.Models.Shootings;
 
 namespace ZalviRel.Interfaces.Repositories.Hosts;
 
-/// <summary>The host inventory as the cloud sees it (DESIGN.md §7.5, TECH_SPEC §7.2): registration and presence.</summary>
+/// <summary>The host inventory as the cloud sees it: registration and presence.</summary>
 public interface IHostInventoryRepository
 {
     /// <summary>Upserts the host's registry row — its name, and its capability when declared — and stamps <c>last_seen_at</c> to now.</summary>

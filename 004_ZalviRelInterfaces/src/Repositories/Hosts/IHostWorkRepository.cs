@@ -4,17 +4,17 @@ using ZalviRel.Core.Work;
 namespace ZalviRel.Interfaces.Repositories.Hosts;
 
 /// <summary>
-/// The cloud's work queue on the host's behalf — its claim table and its run record (DESIGN.md §18,
-/// TECH_SPEC §7). The poller reads these instead of deriving pending work from its sync bookkeeping; the
-/// executor claims, runs, and reports through the same contracts (ADR 0030, 0031, 0032).
+/// The cloud's work queue on the host's behalf — its claim table and its run record.
+/// The poller reads these instead of deriving pending work from its sync bookkeeping; the
+/// executor claims, runs, and reports through the same contracts.
 /// <para/>
-/// A claim admits one host per (kind, shooting) pair — two hosts racing compare-and-swap and only one wins
-/// (ADR 0031). A claim lapses at its expiry; a host extends the lease once per progress report, so
+/// A claim admits one host per (kind, shooting) pair — two hosts racing compare-and-swap and only one wins.
+/// A claim lapses at its expiry; a host extends the lease once per progress report, so
 /// "no report inside the lease" is exactly what makes a vanished holder's work claimable again.
 /// </summary>
 public interface IHostWorkRepository
 {
-    /// <summary>Per-shooting work the host should pick up now — active shootings on the host's disk only (TECH_SPEC §7.1).</summary>
+    /// <summary>Per-shooting work the host should pick up now — active shootings on the host's disk only.</summary>
     /// <remarks>
     /// Active shootings, newest first.
     /// </remarks>
@@ -30,7 +30,7 @@ public interface IHostWorkRepository
     /// whose response was lost must not deny the holder its own work).
     /// </summary>
     /// <remarks>
-    /// The compare-and-swap that makes many hosts safe in one event (TECH_SPEC §7.2): a claim whose lease
+    /// The compare-and-swap that makes many hosts safe in one event: a claim whose lease
     /// has lapsed is taken over on the spot, and a takeover replaces the previous holder and start since
     /// the old run cannot be reported anymore.
     /// </remarks>
@@ -45,13 +45,13 @@ public interface IHostWorkRepository
     Task ReleaseAsync(HostWorkKind kind, Guid shootingId, Guid hostId, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Opens a run row for one execution (TECH_SPEC §7.3) and returns the id the host reports against.
+    /// Opens a run row for one execution and returns the id the host reports against.
     /// </summary>
     /// <remarks>
     /// Called once the host holds the claim and has enumerated the work, so the row says what the run is
     /// about rather than that something ran. Always paired with <see cref="FinishRunAsync"/>: a run that
     /// never reports a terminal outcome stays <c>Running</c> and is overtaken by the next run of the same
-    /// pair. <paramref name="shootingTitle"/> is copied onto the row (<c>shooting_title</c>, see ADR 0043)
+    /// pair. <paramref name="shootingTitle"/> is copied onto the row (<c>shooting_title</c>)
     /// for the same reason as the host name — nullable at the store, so a caller that cannot supply one
     /// leaves that column <c>NULL</c>.
     /// </remarks>
@@ -64,7 +64,7 @@ public interface IHostWorkRepository
         int total,
         CancellationToken cancellationToken = default);
 
-    /// <summary>Reports progress for the run <see cref="StartRunAsync"/> opened (ADR 0032).</summary>
+    /// <summary>Reports progress for the run <see cref="StartRunAsync"/> opened.</summary>
     /// <remarks>
     /// Bounded per <c>done</c> and per run id: a host reports at most every two per cent of
     /// <paramref name="total"/>, so a run of N items costs about 50 round trips however large N is.
@@ -74,12 +74,12 @@ public interface IHostWorkRepository
     /// <summary>Records the run's terminal outcome with its final progress — the cloud's view of what happened.</summary>
     Task FinishRunAsync(Guid runId, WorkRunOutcome outcome, int done, CancellationToken cancellationToken = default);
 
-    /// <summary>The most recent runs of any kind, newest first, at most <paramref name="limit"/> — across all hosts (ADR 0032).</summary>
+    /// <summary>The most recent runs of any kind, newest first, at most <paramref name="limit"/> — across all hosts.</summary>
     Task<IReadOnlyList<WorkRun>> GetRecentRunsAsync(int limit, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Records that media processing had nothing left to report on the shooting — the poller's only premise for
-    /// media readiness (TECH_SPEC §11.4).
+    /// media readiness.
     /// </summary>
     Task SetMediaPublishedAsync(Guid shootingId, DateTime completedAt, CancellationToken cancellationToken = default);
 }

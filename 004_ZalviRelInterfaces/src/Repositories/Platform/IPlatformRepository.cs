@@ -6,7 +6,7 @@ using ZalviRel.Core.Platform;
 namespace ZalviRel.Interfaces.Repositories.Platform;
 
 /// <summary>
-/// The platform rows of TECH_SPEC §4.1: one record per account, its licence, its company, its catalog, and the
+/// The platform rows: one record per account, its licence, its company, its catalog, and the
 /// decisions behind each of them.
 /// <para/>
 /// Signing in resolves an account; everything else on here concerns the rows that account decides to own.
@@ -28,19 +28,18 @@ public interface IPlatformRepository
 
     /// <summary>
     /// The account served by the given identity provider user id, or null when that identity is not yet an
-    /// account. A trashed account is returned too — sign-in decides what a trashed account may do
-    /// (TECH_SPEC 10.10.4).
+    /// account. A trashed account is returned too — sign-in decides what a trashed account may do.
     /// </summary>
     Task<Account?> GetAccountByProviderUserIdAsync(Guid providerUserId, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Resolves the non-sensitive identity of an account from the hosted identity provider (DESIGN.md §26.1,
-    /// TECH_SPEC §2.2). A known provider identity is seen again with its stored role (the email is
+    /// Resolves the non-sensitive identity of an account from the hosted identity provider.
+    /// A known provider identity is seen again with its stored role (the email is
     /// refreshed from the identity record), a known email gets the provider identity attached — the role
     /// of a row that never signed in as that identity is honoured — and an unknown one creates an account
-    /// of the customer role in the customer's own <em>new</em> catalog (ADR 0044).
+    /// of the customer role in the customer's own <em>new</em> catalog.
     /// A trashed account is returned untouched, so "this identity was once an account" stays visible;
-    /// the sign-in flow decides what such an account may do (TECH_SPEC 10.10.4).
+    /// the sign-in flow decides what such an account may do.
     /// </summary>
     /// <returns>The resolved account and whether it was created by this call.</returns>
     Task<AccountSignInResolution> ResolveSignInAsync(
@@ -49,8 +48,8 @@ public interface IPlatformRepository
 
     /// <summary>
     /// Invites an employee of a company, or adds a member of the vendor team (<paramref name="role"/> Vendor) — a profile row with no identity until its
-    /// first sign-in, when the email is matched to its provider identity and claimed (TECH_SPEC 10.10.4). Admin-only on the server; inviting an email
-    /// which already belongs to an account is refused, naming who holds it (§24.2).
+    /// first sign-in, when the email is matched to its provider identity and claimed. Admin-only on the server; inviting an email
+    /// which already belongs to an account is refused, naming who holds it.
     /// </summary>
     Task<Account> InviteAsync(
         string email, Guid? companyId = null,
@@ -58,7 +57,7 @@ public interface IPlatformRepository
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Creates a company (REQUIREMENTS.md F-28, TECH_SPEC 24.2). The account named by
+    /// Creates a company. The account named by
     /// <paramref name="ownerEmail"/> becomes the company's <see cref="UserRole.Admin"/>.
     /// </summary>
     Task<Company> CreateCompanyAsync(string name, string ownerEmail, CancellationToken cancellationToken = default);
@@ -73,8 +72,8 @@ public interface IPlatformRepository
     Task<Licence?> GetLicenceAsync(Guid accountId, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Creates or replaces the account's licence record (ADR 0027/0035, DESIGN.md §5.13). Keyed on the account:
-    /// a second call amends the one row, it does not add one (TECH_SPEC 4.1).
+    /// Creates or replaces the account's licence record. Keyed on the account:
+    /// a second call amends the one row, it does not add one.
     /// </summary>
     /// <param name="accountId">The account licensed.</param>
     /// <param name="seatModel">Which seat shape the licence grants.</param>
@@ -84,7 +83,7 @@ public interface IPlatformRepository
     /// <param name="portfolioImageLimit">The account's image-package cap, or <c>null</c> for the tier's own default.</param>
     /// <param name="galleryImageLimit">The account's gallery image cap, or <c>null</c> for the tier's own default.</param>
     /// <param name="galleryVideoSecondsPerClip">The account's video cap per gallery clip, or <c>null</c> for the tier's own default.</param>
-    /// <param name="validUntil">When the licence expires, or null for a perpetual licence (ADR 0040).</param>
+    /// <param name="validUntil">When the licence expires, or null for a perpetual licence.</param>
     Task<Licence> SetLicenceAsync(
         Guid accountId, SeatModel seatModel, FeatureTier featureTier,
         Guid? companyId = null, string? contractNumber = null,
@@ -97,14 +96,13 @@ public interface IPlatformRepository
     #region Accounts
 
     /// <summary>
-    /// Trashes the account, or restores it from the trash (DESIGN.md 5.13, TECH_SPEC 7.2).
+    /// Trashes the account, or restores it from the trash.
     /// </summary>
     /// <returns>Whether anything changed — an unknown account and the no-op both answer false.</returns>
     Task<bool> SetAccountActiveAsync(Guid accountId, bool active, Guid actingAccountId, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Grants or reclaims the platform function — whether an account is a member of the vendor's company
-    /// (ADR 0044, DESIGN.md F-28).
+    /// Grants or reclaims the platform function — whether an account is a member of the vendor's company.
     /// </summary>
     /// <returns>Whether anything changed — an unknown account and the no-op both answer false.</returns>
     Task<bool> SetVendorAdminAsync(Guid accountId, bool isVendorAdmin, Guid actingAccountId, CancellationToken cancellationToken = default);
@@ -114,12 +112,12 @@ public interface IPlatformRepository
     #region Catalogs
 
     /// <summary>
-    /// The catalogs, oldest first — the vendor's inventory (F-29) and the portal's selectable scopes.
+    /// The catalogs, oldest first — the vendor's inventory and the portal's selectable scopes.
     /// </summary>
     Task<IReadOnlyList<Catalog>> GetCatalogsAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Moves a catalog to an owner — an account or a company (REQUIREMENTS.md F-28).
+    /// Moves a catalog to an owner — an account or a company.
     /// </summary>
     Task<CatalogTransfer?> AssignCatalogOwnerAsync(
         Guid catalogId, Guid? ownerAccountId, Guid? ownerCompanyId, CancellationToken cancellationToken = default);
@@ -146,8 +144,7 @@ public interface IPlatformRepository
     Task<Catalog> CreateCatalogAsync(string name, Guid ownerAccountId, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Whether the account may use the catalog: its own or any catalog; for a company member, its company's
-    /// (ADR 0044).
+    /// Whether the account may use the catalog: its own or any catalog; for a company member, its company's.
     /// </summary>
     Task<bool> MayAccessCatalogAsync(Guid catalogId, Guid accountId, CancellationToken cancellationToken = default);
 
@@ -161,11 +158,11 @@ public interface IPlatformRepository
     Task<CatalogStorage?> GetStorageAsync(Guid catalogId, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Reserves the bytes for an incoming accepted transmission (TECH_SPEC 4.1).
+    /// Reserves the bytes for an incoming accepted transmission.
     /// </summary>
     /// <remarks>
     /// Admission starts a transmission's bytes flowing, so the quota has to be taken then, not rechecked at
-    /// completion: between the two several transmissions may admit against one residual (TECH_SPEC 16.2).
+    /// completion: between the two several transmissions may admit against one residual.
     /// Refused — reserving nothing — when the reservation would pass the quota.
     /// </remarks>
     Task<bool> TryReserveStorageAsync(Guid catalogId, long bytes, long? defaultQuotaBytes, CancellationToken cancellationToken = default);
@@ -184,18 +181,18 @@ public interface IPlatformRepository
     #region Transfers
 
     /// <summary>
-    /// Moves a catalog to a company (TECH_SPEC 10.10.6), together with what revokes or cascades in the same
-    /// step (ADR 0034).
+    /// Moves a catalog to a company, together with what revokes or cascades in the same
+    /// step.
     /// </summary>
     /// <remarks>
-    /// Refused — by <see cref="CatalogTransfer.Refusal"/> — when the move is not allowed (ADR 0044).
+    /// Refused — by <see cref="CatalogTransfer.Refusal"/> — when the move is not allowed.
     /// One statement, because a transfer that revoked before it knew what it would cascade to would destroy a
-    /// grant and then find its destination gone (TECH_SPEC 4.1).
+    /// grant and then find its destination gone.
     /// </remarks>
     Task<CatalogTransfer> TransferCatalogToCompanyAsync(Guid catalogId, Guid companyId, Guid actingAccountId, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Moves a catalog back out of a company and into a single account (TECH_SPEC 10.10.6) — the vendor can
+    /// Moves a catalog back out of a company and into a single account — the vendor can
     /// hand a customer their catalog outright.
     /// </summary>
     Task<CatalogTransfer> TransferCatalogToAccountAsync(Guid catalogId, Guid targetAccountId, Guid actingAccountId, CancellationToken cancellationToken = default);

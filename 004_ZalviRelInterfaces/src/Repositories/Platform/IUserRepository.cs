@@ -5,7 +5,7 @@ using ZalviRel.Core.Models;
 namespace ZalviRel.Interfaces.Repositories.Platform;
 
 /// <summary>
-/// User administration — profiles with roles, invitations, and deactivation (DESIGN.md §17.2–17.4).
+/// User administration — profiles with roles, invitations, and deactivation.
 /// </summary>
 public interface IUserRepository
 {

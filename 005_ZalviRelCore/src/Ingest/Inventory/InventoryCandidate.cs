@@ -2,7 +2,7 @@ namespace ZalviRel.Core.Ingest.Inventory;
 
 /// <summary>
 /// One volume folder that looks like a shoot worth ingesting — produced by the
-/// inventory scan (roadmap 2.2): a folder holding camera media files, minus the
+/// inventory scan: a folder holding camera media files, minus the
 /// ones already known to the catalog.
 ///
 /// Counts and times are about the media files the scan saw in that folder only,

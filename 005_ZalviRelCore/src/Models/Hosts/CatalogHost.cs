@@ -2,7 +2,7 @@ namespace ZalviRel.Core.Models.Hosts;
 
 /// <summary>
 /// A computer running ingest against the same host database — the name the rest of the system
-/// calls "host" only because "machine" already meant a physical device elsewhere (info 11). The
+/// calls "host" only because "machine" already meant a physical device elsewhere. The
 /// catalog-database record of one.
 /// </summary>
 /// <remarks>
@@ -13,8 +13,8 @@ namespace ZalviRel.Core.Models.Hosts;
 /// code holds or sends any of them.
 /// </para>
 /// <para>
-/// <c>CatalogVendor</c> selected the host's first-party identity before per-host records existed
-/// (ENDEAVOURS). A vendor now groups many hosts; legacy label columns still denormalise the
+/// <c>CatalogVendor</c> selected the host's first-party identity before per-host records existed.
+/// A vendor now groups many hosts; legacy label columns still denormalise the
 /// clocking name for display.
 /// </para>
 /// <para>
@@ -41,8 +41,8 @@ public class CatalogHost
     /// check, not an attestation that it is currently running.</summary>
     public DateTime LastSeenAt { get; set; }
 
-    /// <summary>Whether this host's edit application requires the SERVER's discovery database
-    /// (design issue 148): when <c>true</c>, discovery here is one-way — the server's discovery
+    /// <summary>Whether this host's edit application requires the SERVER's discovery database:
+    /// when <c>true</c>, discovery here is one-way — the server's discovery
     /// is imported wholesale and nothing of this host's own local discovery ever crosses to it.
     /// Deliberately cleared only by a person drawing discovery horizontally: this host's view is
     /// then taken on trust (typically ingest prebuilt for a client's own network, with no

@@ -40,6 +40,6 @@ public class Material
     public DateTime AddedAt { get; set; }
 
     /// <summary>Cleared materials leave the screen but stay recorded — this column is the sole
-    /// reason the table reads "soft-deleted" rather than "deleted" (its own resolution, MATERIALS-AND-LOGS item 13).</summary>
+    /// reason the table reads "soft-deleted" rather than "deleted".</summary>
     public DateTime? TrashedAt { get; set; }
 }

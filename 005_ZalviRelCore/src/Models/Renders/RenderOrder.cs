@@ -3,11 +3,11 @@ using ZalviRel.Core.Enums.Renders;
 namespace ZalviRel.Core.Models.Renders;
 
 /// <summary>
-/// A standing offer to render one of a shooting's timelines (render-orders design, point 1).
+/// A standing offer to render one of a shooting's timelines.
 ///
 /// Credential-less by construction, exactly like the executor's own view of
 /// <c>render_requests</c>: every name an order carries was copied across at capture time and is
-/// re-read afterwards (design point 12), so neither endpoint's schema shape crosses the
+/// re-read afterwards, so neither endpoint's schema shape crosses the
 /// boundary — the same seam the render-evidence exchange already uses.
 /// </summary>
 public class RenderOrder
@@ -48,7 +48,7 @@ public class RenderOrder
     public DateTime RequestedAt { get; set; }
 
     /// <summary>What the button carried at capture: the on-screen Cut page's timeline and preset
-    /// names (a preset snapshot travels with the order, idea 2026-09-18a point 2).</summary>
+    /// names (a preset snapshot travels with the order).</summary>
     public required string TimelineName { get; set; }
 
     /// <summary>
@@ -77,7 +77,7 @@ public class RenderOrder
     /// <summary>The single rendered file this order produced — null until one exists.</summary>
     public string? OutputFileName { get; set; }
 
-    /// <summary>Stable code, display copy mapped per context (the problem-codes rule); null unless failed.</summary>
+    /// <summary>Stable code, display copy mapped per context; null unless failed.</summary>
     public string? ErrorCode { get; set; }
 
     /// <summary>
@@ -90,8 +90,8 @@ public class RenderOrder
     public DateTime? FinishedAt { get; set; }
 
     /// <summary>Stamped the instant Aurora speaks the order's <i>own</i> completion — a status
-    /// discovery never surprises its own console with (idea 2026-11-17c). Null until then, and
+    /// discovery never surprises its own console with. Null until then, and
     /// the read this table is designed around: an announcement is "now", everything before it
-    /// is state, so there is no watermark to hold or lose (handoff 2026-11-23d, the hazard).</summary>
+    /// is state, so there is no watermark to hold or lose.</summary>
     public DateTime? NotifiedAt { get; set; }
 }

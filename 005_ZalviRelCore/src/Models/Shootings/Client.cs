@@ -1,7 +1,7 @@
 namespace ZalviRel.Core.Models.Shootings;
 /// <summary>
-/// A company, or a person — the two cases share every fact about a client (design section
-/// 6): they work for, or sit with, the photographers, and they appear in the same
+/// A company, or a person — the two cases share every fact about a client:
+/// they work for, or sit with, the photographers, and they appear in the same
 /// relationships. Only <see cref="Name"/> is required; contact details are
 /// optional extras that a headless CLI daemon may never have occasion to fill in.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace ZalviRel.Core.Models.Shootings;
 
 /// <summary>
-/// Job metadata (design section 8): the promoted core columns plus a free-form
+/// Job metadata: the promoted core columns plus a free-form
 /// properties bag. A project may have a <see cref="Client"/>, but need not — not
 /// every shooting is paid work.
 /// </summary>
@@ -25,7 +25,7 @@ public class Project : BaseType, ISoftDeletable
     /// </summary>
     public string? Description { get; set; }
 
-    // ISoftDeletable — Phase H. ALIGNMENT with the KnowledgeStore tables these will
+    // ISoftDeletable. ALIGNMENT with the KnowledgeStore tables these will
     // one day share: KnowledgeStore's entity graph config is the model to follow —
     // `DeletedAt timestamptz NULL` here maps to its canonical `deleted_at` / `Column()`,
     // and an ISoftDeletable derived class's query filter to its

@@ -4,9 +4,9 @@ using ZalviRel.Core.Enums;
 namespace ZalviRel.Core.Models.Shootings;
 
 /// <summary>
-/// One coherent capture session (design section 6): bounded in time and place, always
+/// One coherent capture session: bounded in time and place, always
 /// inside a <see cref="Project"/>. This prototype decides from a single capture path;
-/// the design-later signals below are explicitly unused until then (item 7).
+/// the design-later signals below are explicitly unused until then.
 /// </summary>
 public class Shooting : BaseType, ISoftDeletable
 {
@@ -41,11 +41,11 @@ public class Shooting : BaseType, ISoftDeletable
 
     /// <summary>When the files must be with the client. UTC, nullable — many shootings
     /// have a production date but no agreed due date yet. Metadata only, displayed
-    /// alongside budget fields (S10-3): nothing is enforced or scheduled against it yet.</summary>
+    /// alongside budget fields: nothing is enforced or scheduled against it yet.</summary>
     public DateTime? DueDate { get; set; }
 
     /// <summary>When the finished edit was actually delivered, or null while it is still
-    /// outstanding (ENDEAVOURS → S10-2 / design section 8). Orthogonal to
+    /// outstanding. Orthogonal to
     /// <see cref="BaseType.ArchivedAt"/>, which is the supersede axis — a shooting can be
     /// delivered and still the current version of its contents.</summary>
     public DateTime? DeliveredAt { get; set; }
@@ -60,7 +60,7 @@ public class Shooting : BaseType, ISoftDeletable
     public bool IsGeneral { get; set; }
 
     /// <summary>
-    /// Which vendor owns this shooting for editing (ENDEAVOURS → S10-8). Derived from the clocking
+    /// Which vendor owns this shooting for editing. Derived from the clocking
     /// host using first-party host identity, not a <c>users</c> account — this prototype has no
     /// operator identity concept. Stored as the owning host's id and that vendor's display name
     /// (operators may relabel vendors), so the owner survives a label change without a redundant
@@ -88,7 +88,7 @@ public class Shooting : BaseType, ISoftDeletable
     /// <summary>
     /// When the holding operator last confirmed the lock, while it is held — renewal was
     /// invisible to a single Hub, and every mode the Hub is yet to reach with multi-Hub
-    /// discovery is shared (info 9; ENDEAVOURS and the "Chrono" view).
+    /// discovery is shared.
     /// </summary>
     /// <remarks>
     /// Deliberately not <see cref="BaseType.UpdatedAt"/>. That column means "when this
@@ -98,8 +98,8 @@ public class Shooting : BaseType, ISoftDeletable
     /// and it must keep firing no matter how often — clock skew across machines can put a
     /// renewal's stamp <i>before</i> a progress stamp already written, and a renewal that
     /// silently refuses when that happens is what an earlier build called "frozen".
-    /// So: nullable, an unkeyed column rather than an event, and never sequence-stamped
-    /// (design 083 item 4's bright line) — recovery after losing one update is routine,
+    /// So: nullable, an unkeyed column rather than an event, and never sequence-stamped —
+    /// recovery after losing one update is routine,
     /// and a sequence would force every <see cref="SoftDelete"/> site to opt in by hand.
     /// </remarks>
     public DateTime? EditingLockRenewedAt { get; set; }
@@ -107,7 +107,7 @@ public class Shooting : BaseType, ISoftDeletable
     /// <summary>
     /// The most recently completed backup boundary this Hub accepted for this shooting. The
     /// time is when the source said the run happened, not when this Hub received the report.
-    /// Not yet a multi-computer archive-backup attestation — see the foundation FDR.
+    /// Not yet a multi-computer archive-backup attestation.
     /// </summary>
     [NotMapped]
     public DateTime? LastBackupAt { get; set; }
@@ -117,8 +117,8 @@ public class Shooting : BaseType, ISoftDeletable
     public DateTime? LastDriveBackupAt { get; set; }
 
     /// <summary>
-    /// A project-management fact, not archive media custody (options/ 2026-06-08; the
-    /// options→plans promotion, 2026-07-10). An operator may still tell the truth correctly:
+    /// A project-management fact, not archive media custody.
+    /// An operator may still tell the truth correctly:
     /// Media Ruled-Out can mean "none of the media files are used".
     /// </summary>
     public DateTime? MediaPublishedAt { get; set; }
@@ -131,7 +131,7 @@ public class Shooting : BaseType, ISoftDeletable
 
     /// <summary>
     /// Uninterpreted by ingest. A vendor, or a vendor's client, may ask procedure questions
-    /// of her archive (idea 37). Stamped by the Hub when someone confirms that lawful copies
+    /// of her archive. Stamped by the Hub when someone confirms that lawful copies
     /// have left that vendor's installation.
     /// </summary>
     public DateTime? DeletedAt { get; set; }

@@ -3,7 +3,7 @@ using ZalviRel.Core.Models.Hosts;
 namespace ZalviRel.Core.Models.Shootings;
 
 /// <summary>
-/// <i>Which</i> shootings a host currently clocks (info 14, trouble 060). Its own relation
+/// <i>Which</i> shootings a host currently clocks. Its own relation
 /// rather than the previous single <c>CurrentShootingId</c> column, so switching shootings is
 /// leaving one row and arriving at another rather than an overwrite that forgets where the
 /// host was.
@@ -42,6 +42,6 @@ public class ShootingPresence
     /// This is what <i>ages the clock mark out</i>, and it never compops its own write count: a
     /// host standing at a shooting for an afternoon stamps this again and again, and a sequence
     /// bumped by every confirmation would answer "did anything change since you last read this"
-    /// with "yes" for every mark, forever (design 083's exclusion list).</summary>
+    /// with "yes" for every mark, forever.</summary>
     public DateTime UpdatedAt { get; set; }
 }

@@ -15,10 +15,10 @@ using Microsoft.Extensions.Logging;
 // photographer makes in Lightroom, and it is the file whose loss costs most. So every minute
 // this service goes over the shootings it watches — those this device holds the editing lock
 // of and those open in Lightroom — and, when a catalog has changed, uploads a consistent copy
-// of it to the cloud storage; an open catalog goes up at most every fifteen minutes (§12, §122).
+// of it to the cloud storage; an open catalog goes up at most every fifteen minutes.
 //
 // What it leaves behind in the shooting folder is the record of what it last sent to the
-// cloud storage, so that a device coming to the shooting knows a copy exists (§122).
+// cloud storage, so that a device coming to the shooting knows a copy exists.
 namespace ZalviRel.Editors.Lightroom.Catalogs;
 public sealed partial class LightroomCatalogBackup(
     LightroomSync sync,
@@ -63,7 +63,7 @@ public sealed partial class LightroomCatalogBackup(
     private bool _seeded;
     // Starts the background pass. Called once, at application start-up.
     public void Start() => RunAsync(_stop.Token);
-    // Sends the catalog without waiting out the interval of an open one (§12.3).
+    // Sends the catalog without waiting out the interval of an open one.
     public async Task<LightroomCatalogBackupOutcome> BackUpNowAsync(Guid shootingId, CancellationToken cancellationToken)
     {
         // Waits out a pass in progress, so a forced backup never runs beside one.
@@ -77,7 +77,7 @@ public sealed partial class LightroomCatalogBackup(
             _gate.Release();
         }
     }
-    // One pass over the watched catalogs, to which the ones open in Lightroom are added (§12.2).
+    // One pass over the watched catalogs, to which the ones open in Lightroom are added.
     internal async Task PassAsync(IReadOnlyCollection<Guid> openInLightroom, CancellationToken cancellationToken)
     {
         await _gate.WaitAsync(cancellationToken);
@@ -134,7 +134,7 @@ public sealed partial class LightroomCatalogBackup(
         }
     }
     // Adds the shootings this device holds the editing lock of to the watched ones, so that
-    // their catalogs go up without waiting for Lightroom to open them (§12.1, §12.2).
+    // their catalogs go up without waiting for Lightroom to open them.
     internal async Task SeedWithOwnLocksAsync(CancellationToken cancellationToken)
     {
         using var scope = scopes.CreateScope();
@@ -176,7 +176,7 @@ public sealed partial class LightroomCatalogBackup(
         try
         {
             // Once, on first use, before anything else: a catalog of a shooting this device
-            // holds the lock of is uploaded on the first pass (§12.2). A seeding that failed
+            // holds the lock of is uploaded on the first pass. A seeding that failed
             // is retried on the next tick rather than forgotten.
             if (!_seeded)
             {
@@ -244,7 +244,7 @@ public sealed partial class LightroomCatalogBackup(
         try
         {
             // Taken off the thread that started us: a project catalog that has grown with
-            // every edit costs real time to copy (§110).
+            // every edit costs real time to copy.
             var uploads = await Task.Run(
                 () => LightroomCatalogSnapshot.Take(catalogPath, scratch.FullName, !open),
                 cancellationToken);

@@ -8,7 +8,7 @@ public static class LightroomCatalogFile
     private const string Extension = ".lrcat";
     // The shooting's catalog inside shootingFolder, named for the shooting folder and copied
     // from the template. Never overwrites one already there: the copy then fails, so an
-    // existing catalog wins over a re-initialisation (§122.3).
+    // existing catalog wins over a re-initialisation.
     public static string Create(string shootingFolder, string templatePath)
     {
         var directory = Directory.CreateDirectory(Path.Combine(shootingFolder, "Lightroom"));

@@ -3,7 +3,7 @@ using ZalviRel.Core.Editing.Lightroom.Protocol;
 
 namespace ZalviRel.Core.Editing.Lightroom.Export;
 
-// #336: export-preset list persistence + built-in “factory” presets.
+// Export-preset list persistence + built-in “factory” presets.
 //
 // The list is stored as one JSON blob under `SettingKey`. The blob is a simple
 // `List<LightroomExportPreset>` serialized with `LightroomBridgeProtocol.Json`.
