@@ -228,7 +228,7 @@ public static class StorageRoutes
     private sealed record GoogleLink(string? RefreshToken, string? Account);
     private static readonly HttpClient GoogleTokens = new();
 
-    /// <summary>The shape 002's <c>StorageUsage</c> has (not in Core).</summary>
+    /// <summary>The shape the UI's <c>StorageUsage</c> has (not in Core).</summary>
     private sealed record StorageUsage(long UsedBytes, long? QuotaBytes);
 
     public static void Map(WebApplication app)
