@@ -89,9 +89,9 @@ public sealed partial class SubjectAnalyzer : IAssetAnalyzer
             return false;
         }
 
-        // The 0.07 and the 8 are passed to SelectTags as they stand; what they bound is decided by
-        // that method.
-        var tags = SubjectTagging.SelectTags(embedding, vocabulary, 0.07, 8);
+        // The threshold and the cap are passed to SelectTags as they stand; what they bound is
+        // decided by that method.
+        var tags = SubjectTagging.SelectTags(embedding, vocabulary, AnalysisDefaults.SubjectTagThreshold, AnalysisDefaults.MaxSubjectTags);
 
         // The vector is filed under the model that produced it, for grouping and search.
         await _analyses.SetEmbeddingAsync(asset.Id, Embeddings.Pack(embedding), descriptor.Key, cancellationToken);

@@ -1,5 +1,6 @@
 using System.IO;
 using ZalviRel.Core.Enums.Assets;
+using ZalviRel.Core.Media;
 using ZalviRel.Core.Models.Assets;
 using ZalviRel.Core.Storage;
 using ZalviRel.Interfaces.Archive;
@@ -36,17 +37,17 @@ public sealed partial class ThumbnailService(ISettingsRepository settings, IArch
     /// <summary>Snapshot-free entry point: the caller already holds the data it wants to thumbnail.</summary>
     public Task<string?> GenerateAsync(string sourcePath, AssetMediaType mediaType, string contentHash,
         CancellationToken cancellationToken = default) =>
-        GenerateCoreAsync(_cacheRoot, longEdgePixels: 512, jpegQuality: 80, sourcePath, mediaType, contentHash, cancellationToken);
+        GenerateCoreAsync(_cacheRoot, longEdgePixels: ThumbnailDefaults.LongEdgePixels, jpegQuality: ThumbnailDefaults.JpegQuality, sourcePath, mediaType, contentHash, cancellationToken);
 
     public Task<string?> GeneratePreviewAsync(string sourcePath, AssetMediaType mediaType, string contentHash,
         CancellationToken cancellationToken = default) =>
-        GenerateCoreAsync(_previewCacheRoot, longEdgePixels: 2560, jpegQuality: 90, sourcePath, mediaType, contentHash, cancellationToken);
+        GenerateCoreAsync(_previewCacheRoot, longEdgePixels: 2560, jpegQuality: ThumbnailDefaults.PreviewJpegQuality, sourcePath, mediaType, contentHash, cancellationToken);
 
     public Task<string?> GetOrCreateAsync(Asset asset, string? contentHash = null, CancellationToken cancellationToken = default) =>
-        GetOrCreateCoreAsync(asset, contentHash, _cacheRoot, longEdgePixels: 512, jpegQuality: 80, cancellationToken);
+        GetOrCreateCoreAsync(asset, contentHash, _cacheRoot, longEdgePixels: ThumbnailDefaults.LongEdgePixels, jpegQuality: ThumbnailDefaults.JpegQuality, cancellationToken);
 
     public Task<string?> GetOrCreatePreviewAsync(Asset asset, string? contentHash = null, CancellationToken cancellationToken = default) =>
-        GetOrCreateCoreAsync(asset, contentHash, _previewCacheRoot, longEdgePixels: 2560, jpegQuality: 90, cancellationToken);
+        GetOrCreateCoreAsync(asset, contentHash, _previewCacheRoot, longEdgePixels: 2560, jpegQuality: ThumbnailDefaults.PreviewJpegQuality, cancellationToken);
 
     private static string? TryGetCached(string cacheRoot, string? contentHash)
     {

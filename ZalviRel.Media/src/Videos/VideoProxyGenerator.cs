@@ -118,10 +118,10 @@ internal static partial class VideoProxyGenerator
         "-y",
         "-loglevel", "error",
         "-i", sourcePath,
-        "-vf", $"scale=-2:{720}",
+        "-vf", $"scale=-2:{ProxyDefaults.ProxyHeight}",
         "-c:v", "libx264",
-        "-preset", "veryfast",
-        "-crf", 23.ToString(System.Globalization.CultureInfo.InvariantCulture),
+        "-preset", ProxyDefaults.ProxyPreset,
+        "-crf", ProxyDefaults.ProxyCrf.ToString(System.Globalization.CultureInfo.InvariantCulture),
         "-pix_fmt", "yuv420p",
         "-c:a", "aac",
         "-b:a", "128k",
@@ -135,11 +135,11 @@ internal static partial class VideoProxyGenerator
     {
         // An unknown or zero duration falls back to 80 seconds, which gives one frame per second
         // and still fills all 80 tiles.
-        double seconds = durationSeconds > 0 ? durationSeconds : 80;
+        double seconds = durationSeconds > 0 ? durationSeconds : ProxyDefaults.FilmstripFrameCount;
 
         // One frame every (seconds / columns), then one row of `columns` frames — exactly the count the player maps onto the timeline.
 
-        double frameSeconds = 80 / seconds;
+        double frameSeconds = ProxyDefaults.FilmstripFrameCount / seconds;
         // Worked example: a 400-second video gives fps=0.2, one frame every 5 seconds, so 80
         // frames at height 90 tile into a single 80x1 image.
         return
@@ -149,8 +149,8 @@ internal static partial class VideoProxyGenerator
             "-i", inputPath,
             "-frames:v", "1",
             "-vf", string.Create(System.Globalization.CultureInfo.InvariantCulture,
-                $"fps={frameSeconds:0.######},scale=-2:{90},tile={80}x1"),
-            "-q:v", 6.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                $"fps={frameSeconds:0.######},scale=-2:{ProxyDefaults.FilmstripFrameHeight},tile={ProxyDefaults.FilmstripFrameCount}x1"),
+            "-q:v", ProxyDefaults.FilmstripJpegQuality.ToString(System.Globalization.CultureInfo.InvariantCulture),
             outputPath,
         ];
     }
@@ -164,7 +164,7 @@ internal static partial class VideoProxyGenerator
         "-loglevel", "error",
         "-i", sourcePath,
         "-filter_complex",
-        $"showwavespic=s={2000}x{160}:colors=#6b7280",
+        $"showwavespic=s={ProxyDefaults.WaveformWidth}x{ProxyDefaults.WaveformHeight}:colors=#6b7280",
         "-frames:v", "1",
         outputPath,
     ];

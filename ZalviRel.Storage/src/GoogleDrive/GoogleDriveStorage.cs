@@ -247,10 +247,10 @@ public sealed partial class GoogleDriveStorage : IGoogleDriveStorage
     {
         // 8 MiB is a multiple of 256 KiB, which resumable uploads require for every chunk except
         // the last.
-        var buffer = new byte[8 * 1024 * 1024];
+        var buffer = new byte[GoogleDriveDefaults.UploadChunkBytes];
         long offset = 0;
         long confirmed = 0;
-        using var source = new FileStream(file.FullName, FileMode.Open, FileAccess.Read, FileShare.Read, 8 * 1024 * 1024, useAsync: true);
+        using var source = new FileStream(file.FullName, FileMode.Open, FileAccess.Read, FileShare.Read, GoogleDriveDefaults.UploadChunkBytes, useAsync: true);
         while (true)
         {
             cancellationToken.ThrowIfCancellationRequested();

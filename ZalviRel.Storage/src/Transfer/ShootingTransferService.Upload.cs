@@ -48,7 +48,7 @@ public sealed partial class ShootingTransferService
         List<ShootingManifestArtefact> artefacts = [];
         var cancelled = false;
         var sync = new Lock();
-        var parallel = new ParallelOptions { MaxDegreeOfParallelism = 8, CancellationToken = cancellationToken };
+        var parallel = new ParallelOptions { MaxDegreeOfParallelism = TransferPrimitives.TransferConcurrency, CancellationToken = cancellationToken };
         try
         {
             await Parallel.ForEachAsync(missing, parallel, async (candidate, token) =>

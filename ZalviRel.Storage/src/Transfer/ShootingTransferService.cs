@@ -110,7 +110,7 @@ public sealed partial class ShootingTransferService(
         // At most eight manifests are read at once.
         await Parallel.ForAsync(0, manifestKeys.Count, new ParallelOptions
         {
-            MaxDegreeOfParallelism = 8,
+            MaxDegreeOfParallelism = TransferPrimitives.TransferConcurrency,
             CancellationToken = cancellationToken
         }, async (index, token) => manifests[index] = await primitives.TryReadManifestAsync(manifestKeys[index], token));
 

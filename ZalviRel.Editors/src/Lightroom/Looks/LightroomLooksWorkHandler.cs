@@ -74,7 +74,7 @@ public sealed partial class LightroomLooksWorkHandler : IHostWorkHandler
         // A missing removals service does not block; only a removals service that reports false
         // for this catalog does.
         if (!_bridge.IsConnected
-            || _bridge.Plugin is not { Protocol: 12 } current
+            || _bridge.Plugin is not { Protocol: LightroomBridgeProtocol.Version } current
             || _removals?.HasReported(current.CatalogPath) == false
             || !_sync.Watched.Contains(shootingId))
         {
