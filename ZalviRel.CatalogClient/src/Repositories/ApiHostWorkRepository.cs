@@ -114,9 +114,7 @@ public sealed class ApiHostWorkRepository : IHostWorkRepository
         int limit, CancellationToken cancellationToken = default)
     {
         // limit is passed as given; this method does not check it for zero or negative values.
-        var runs = await _client.GetAsync<List<WorkRun>>($"work/runs?limit={limit}", cancellationToken);
-
-        return runs;
+        return await _client.GetAsync<List<WorkRun>>($"work/runs?limit={limit}", cancellationToken);
     }
 
     /// <inheritdoc/>

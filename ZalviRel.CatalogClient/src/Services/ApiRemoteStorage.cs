@@ -70,7 +70,7 @@ public sealed partial class ApiRemoteStorage(CatalogHttpClient client, HttpClien
         var sizes = await GetSizesAsync([key], cancellationToken);
         // A key the API leaves out of the answer means no such object, reported as null rather
         // than as zero.
-        return sizes.TryGetValue(key, out var size) ? size : (long?)null;
+        return sizes.TryGetValue(key, out var size) ? size : null;
     }
 
     /// <summary>

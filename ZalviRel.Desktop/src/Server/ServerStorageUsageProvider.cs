@@ -39,7 +39,6 @@ public sealed class ServerStorageUsageProvider(CatalogHttpClient client) : IStor
     /// </summary>
     public async Task<StorageUsage> RecountAsync(CancellationToken cancellationToken = default)
     {
-        StorageUsage usage = await _client.SendAsync<StorageUsage>(HttpMethod.Post, $"{UsagePath}/recount", cancellationToken);
-        return usage;
+        return await _client.SendAsync<StorageUsage>(HttpMethod.Post, $"{UsagePath}/recount", cancellationToken);
     }
 }

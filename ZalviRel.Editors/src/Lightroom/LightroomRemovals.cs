@@ -151,7 +151,7 @@ public sealed partial class LightroomRemovals : ILightroomRemovals, IDisposable
 
             // The held set and the new report are merged, so an asset reported missing once stays
             // held even when a later report from an unloaded catalog omits it.
-            HashSet<Guid> removed = [.. held?.Assets ?? (IReadOnlyList<Guid>)[], .. report.AssetIds];
+            HashSet<Guid> removed = [.. held?.Assets ?? [], .. report.AssetIds];
 
             // What the catalog still has stands. The file is rewritten from the union first, so the
             // removal outlives a restart whether or not anything of it was left to hold on to.

@@ -171,8 +171,8 @@ public sealed partial class SupabaseIdentityProvider : IIdentityProvider
             return SignInResult.Failed(SignInFailure.Unreachable);
          }
 
-         await using Stream body2 = await response.Content.ReadAsStreamAsync(cancellationToken);
-         using JsonDocument payload = await JsonDocument.ParseAsync(body2, cancellationToken: cancellationToken);
+         await using Stream responseBody = await response.Content.ReadAsStreamAsync(cancellationToken);
+         using JsonDocument payload = await JsonDocument.ParseAsync(responseBody, cancellationToken: cancellationToken);
          // Any other non-success status, 4xx except 429, is read as a refusal by the visitor's
          // credentials.
          return response.IsSuccessStatusCode

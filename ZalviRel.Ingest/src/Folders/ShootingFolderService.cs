@@ -473,11 +473,10 @@ public sealed class ShootingFolderService(
         Directory.CreateDirectory(targetDirectory);
 
         var sidecars = MediaSidecars.FindAll(sourcePath);
-        var targetFolder = targetDirectory;
         var sourceFileName = IOPath.GetFileName(sourcePath);
         // A name clash in the target gets a unique name, checked for the sidecars' incoming names
         // too, so no sidecar overwrites an existing file.
-        var targetFileName = MediaFileNaming.MakeUniqueMediaName(targetFolder, sourceFileName, [.. sidecars.Select(MediaSidecars.Incoming)]);
+        var targetFileName = MediaFileNaming.MakeUniqueMediaName(targetDirectory, sourceFileName, [.. sidecars.Select(MediaSidecars.Incoming)]);
         File.Move(sourcePath, IOPath.Combine(targetDirectory, targetFileName));
         foreach (var sidecar in sidecars)
         {

@@ -110,10 +110,10 @@ public sealed partial class CaptureMetadataExtractor : ICaptureMetadataExtractor
 			CameraMake = NullIfEmpty(summary.Make),
 			CameraModel = NullIfEmpty(summary.Model),
 			LensModel = NullIfEmpty(lens.Lens) ?? NullIfEmpty(lens.MakerNotes.Lens),
-			FocalLengthMm = other.FocalLength > 0 ? (double)other.FocalLength : null,
-			Aperture = other.Aperture > 0 ? (double)other.Aperture : null,
-			Iso = other.IsoSpeed > 0 ? (int)Math.Round((double)other.IsoSpeed) : null,
-			ExposureTimeSeconds = other.Shutter > 0 ? (double)other.Shutter : null,
+			FocalLengthMm = other.FocalLength > 0 ? other.FocalLength : null,
+			Aperture = other.Aperture > 0 ? other.Aperture : null,
+			Iso = other.IsoSpeed > 0 ? (int)Math.Round(other.IsoSpeed) : null,
+			ExposureTimeSeconds = other.Shutter > 0 ? other.Shutter : null,
 			DateTaken = other.Timestamp > 0
 				? DateTime.SpecifyKind(DateTimeOffset.FromUnixTimeSeconds(other.Timestamp).LocalDateTime, DateTimeKind.Unspecified)
 				: null,
@@ -218,10 +218,10 @@ public sealed partial class CaptureMetadataExtractor : ICaptureMetadataExtractor
 			string? codec = stream.TryGetProperty("codec_name", out JsonElement codecElement)
 				? codecElement.GetString() : null;
 			double? fps = VideoProbeService.ParseRational(VideoProbeService.Text(stream, "r_frame_rate"));
-			int? width = stream.TryGetProperty("width", out JsonElement widthElement) && widthElement.TryGetInt32(out int width1)
-				? width1 : null;
-			int? height = stream.TryGetProperty("height", out JsonElement heightElement) && heightElement.TryGetInt32(out int height1)
-				? height1 : null;
+			int? width = stream.TryGetProperty("width", out JsonElement widthElement) && widthElement.TryGetInt32(out int parsedWidth)
+				? parsedWidth : null;
+			int? height = stream.TryGetProperty("height", out JsonElement heightElement) && heightElement.TryGetInt32(out int parsedHeight)
+				? parsedHeight : null;
 			(width, height) = DisplayedSize(stream, width, height);
 			return new CaptureMetadata
 			{

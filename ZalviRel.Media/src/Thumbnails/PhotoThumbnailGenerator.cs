@@ -58,7 +58,7 @@ internal static class PhotoThumbnailGenerator
                 var embedded = ToMagickImage(thumbnail);
                 // The long edges are compared because orientation is not yet applied; the maximum
                 // dimension is the same either way.
-                if (EmbeddedPreviewSuffices((int)Math.Max(embedded.Width, embedded.Height), longEdgePixels, (int)Math.Max(raw.Width, raw.Height)))
+                if (EmbeddedPreviewSuffices((int)Math.Max(embedded.Width, embedded.Height), longEdgePixels, Math.Max(raw.Width, raw.Height)))
                     return embedded;
                 // The preview is too small, so it is disposed here and the code falls through to a
                 // full sensor decode.

@@ -29,7 +29,7 @@ public sealed class ResolveProxyEncoder : IResolveProxyEncoder
         Directory.CreateDirectory(Path.GetDirectoryName(proxyPath)!);
         // The name is fixed per proxy, so two concurrent encodes of the same proxy would share
         // this file.
-        var partiallWritten = proxyPath + ".ingestpart";
+        var partPath = proxyPath + ".ingestpart";
         try
         {
             // Source size only adds headroom.
@@ -37,15 +37,15 @@ public sealed class ResolveProxyEncoder : IResolveProxyEncoder
             var timeout = BaseTimeout
                 + TimeSpan.FromMinutes(sourceLength / BytesPerTimeoutMinute);
             if (!await FfmpegTools.RunAsync(
-                    ffmpegPath, Arguments(sourcePath, partiallWritten),
-                    timeout, cancellationToken) || !File.Exists(partiallWritten))
+                    ffmpegPath, Arguments(sourcePath, partPath),
+                    timeout, cancellationToken) || !File.Exists(partPath))
             {
                 return false;
             }
 
             // Overwrite replaces any earlier proxy, so a re-encode always ends with the newest
             // output.
-            File.Move(partiallWritten, proxyPath, overwrite: true);
+            File.Move(partPath, proxyPath, overwrite: true);
             return true;
         }
         catch (IOException)
@@ -56,11 +56,11 @@ public sealed class ResolveProxyEncoder : IResolveProxyEncoder
         }
         finally
         {
-            if (File.Exists(partiallWritten))
+            if (File.Exists(partPath))
             {
                 // The partial file is removed after a failed or timed-out encode, so a truncated
                 // proxy is never left behind.
-                File.Delete(partiallWritten);
+                File.Delete(partPath);
             }
         }
     }

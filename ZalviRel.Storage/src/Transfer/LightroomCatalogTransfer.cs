@@ -297,10 +297,10 @@ public sealed partial class LightroomCatalogTransfer : ILightroomCatalogTransfer
             // overwrites any existing copy.
             foreach (ShootingManifestArtefact entry in travelling.Where(static entry => !LightroomCatalogFolder.IsCatalog(entry.RelativePath)))
             {
-                string local2 = Path.Combine(shootingFolder, entry.RelativePath.Replace('/', Path.DirectorySeparatorChar));
-                Directory.CreateDirectory(Path.GetDirectoryName(local2)!);
-                await primitives.FetchVerifiedAsync(entry.ContentHash, local2 + ".ingestpart", $"'{entry.RelativePath}'", cancellationToken: cancellationToken).ConfigureAwait(false);
-                File.Move(local2 + ".ingestpart", local2, true);
+                string artefactPath = Path.Combine(shootingFolder, entry.RelativePath.Replace('/', Path.DirectorySeparatorChar));
+                Directory.CreateDirectory(Path.GetDirectoryName(artefactPath)!);
+                await primitives.FetchVerifiedAsync(entry.ContentHash, artefactPath + ".ingestpart", $"'{entry.RelativePath}'", cancellationToken: cancellationToken).ConfigureAwait(false);
+                File.Move(artefactPath + ".ingestpart", artefactPath, true);
             }
 
             // The catalog is renamed into place last.

@@ -129,11 +129,11 @@ public sealed partial class ResolveProjectTransfer : IResolveProjectTransfer
         }
 
         // A shooting whose editing lock is held by another machine is not written to.
-        Shooting? current2 = await shootings.GetByIdAsync(shootingId, cancellationToken);
+        Shooting? shooting = await shootings.GetByIdAsync(shootingId, cancellationToken);
         // A lock with an owner but no host id counts as held by another machine. Only a lock
         // recorded for this machine, or no lock at all, lets the write through.
-        if (current2?.EditingLockOwner is not null
-            && (current2.EditingLockHostId is not { } holder || !HostIdentity.IsThisMachine(holder)))
+        if (shooting?.EditingLockOwner is not null
+            && (shooting.EditingLockHostId is not { } holder || !HostIdentity.IsThisMachine(holder)))
         {
             return new ResolveProjectPushResult(ResolveProjectPushStatus.Conflict, null, null);
         }

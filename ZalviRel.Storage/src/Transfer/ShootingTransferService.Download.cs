@@ -62,8 +62,8 @@ public sealed partial class ShootingTransferService
                         Report(ShootingTransferPhase.Registering);
                         // The record is added only after the file and its sidecar are in place, so
                         // an asset record never points at a file that did not land.
-                        Guid assetId2 = await RegisterAssetAsync(entry, targetPath, libraryRoot, localShootingId, cancellationToken);
-                        landed.Add(new AssetCopyRecord(assetId2, entry.SizeBytes));
+                        Guid newAssetId = await RegisterAssetAsync(entry, targetPath, libraryRoot, localShootingId, cancellationToken);
+                        landed.Add(new AssetCopyRecord(newAssetId, entry.SizeBytes));
                     }
                     else
                     {

@@ -105,9 +105,7 @@ public sealed partial class ShootingTransferService
         IReadOnlyCollection<string> recorded = await hashIndex.GetExistingHashesAsync(
             [.. manifest.Assets.Select(asset => asset.ContentHash).Distinct(StringComparer.Ordinal)],
             cancellationToken);
-        // The index answer is held in a local so the filter's lambda captures a plain variable.
-        var known = recorded;
-        List<ShootingManifestAsset> missing = [.. manifest.Assets.Where(asset => !known.Contains(asset.ContentHash))];
+        List<ShootingManifestAsset> missing = [.. manifest.Assets.Where(asset => !recorded.Contains(asset.ContentHash))];
 
         // Content this library has buried for good is not brought back by a pull.
         if (missing.Count > 0)
@@ -155,19 +153,19 @@ public sealed partial class ShootingTransferService
                     .Replace('/', Path.DirectorySeparatorChar)), stranded[entry.ContentHash].Id, BringHome: true)));
         // Materialised once, so the hash set, the byte total and the download all read the same
         // list.
-        List<PullItem> work1 = [.. work];
+        List<PullItem> pullItems = [.. work];
 
         Dictionary<string, Asset> localByHash = localAssets.DistinctBy(asset => asset.ContentHash, StringComparer.Ordinal)
             .ToDictionary(asset => asset.ContentHash, StringComparer.Ordinal);
-        HashSet<string> fetching = [.. work1.Select(item => item.Entry.ContentHash)];
+        HashSet<string> fetching = [.. pullItems.Select(item => item.Entry.ContentHash)];
         // Only files left alone are checked for divergence; a file being fetched is not counted,
         // whatever its record says.
         var diverged = manifest.Assets.Count(entry => !fetching.Contains(entry.ContentHash)
             && localByHash.TryGetValue(entry.ContentHash, out Asset? local) && Diverges(local, entry));
         // The total comes from the manifest's sizes, so progress is measured against what the
         // bucket says it holds.
-        var totalBytes = work1.Sum(item => item.Entry.SizeBytes);
-        return new PullPlan(work1, stranded, diverged, totalBytes);
+        var totalBytes = pullItems.Sum(item => item.Entry.SizeBytes);
+        return new PullPlan(pullItems, stranded, diverged, totalBytes);
     }
 
     /// <summary>
@@ -369,7 +367,7 @@ public sealed partial class ShootingTransferService
     {
         // Up to eight artefacts are fetched at once; the lock guards the failure list shared
         // between them.
-        var parallel = new ParallelOptions { MaxDegreeOfParallelism = 8, CancellationToken = cancellationToken };
+        var parallel = new ParallelOptions { MaxDegreeOfParallelism = TransferPrimitives.TransferConcurrency, CancellationToken = cancellationToken };
         var sync = new Lock();
         IEnumerable<ShootingManifestArtefact> artefacts = manifest.Artefacts
             .Where(artefact => !LightroomCatalogFolder.Contains(artefact.RelativePath));

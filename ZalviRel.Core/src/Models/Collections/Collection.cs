@@ -75,30 +75,30 @@ public class Collection : BaseType, ISoftDeletable
         ArgumentNullException.ThrowIfNull(existing);
 
         // Lowercase ASCII letters and digits only: anything else becomes a dash.
-        var wordy = new string(
+        var baseSlug = new string(
             title.ToLowerInvariant()
                 .Select(character => char.IsAsciiLetterLower(character) || char.IsAsciiDigit(character) ? character : '-')
                 .ToArray()).Trim('-');
         // Collapses runs of dashes one pass at a time, so "a   b" becomes "a-b" rather than
         // "a---b".
-        while (wordy.Contains("--", StringComparison.Ordinal))
+        while (baseSlug.Contains("--", StringComparison.Ordinal))
         {
-            wordy = wordy.Replace("--", "-", StringComparison.Ordinal);
+            baseSlug = baseSlug.Replace("--", "-", StringComparison.Ordinal);
         }
 
         // A title with no ASCII letters or digits trims to empty, so it gets a fixed fallback
         // word.
-        if (wordy.Length == 0)
+        if (baseSlug.Length == 0)
         {
-            wordy = "gallery";
+            baseSlug = "gallery";
         }
 
-        var candidate = wordy;
+        var candidate = baseSlug;
         // Compared case-insensitively against every existing slug, soft-deleted ones included;
         // with "party" and "party-2" taken, this yields "party-3". Numbering starts at 2.
         for (var attempt = 2; existing.Any(other => string.Equals(other.Slug, candidate, StringComparison.OrdinalIgnoreCase)); attempt++)
         {
-            candidate = $"{wordy}-{attempt.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
+            candidate = $"{baseSlug}-{attempt.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
         }
 
         return candidate;

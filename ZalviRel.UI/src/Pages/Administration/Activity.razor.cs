@@ -197,13 +197,13 @@ public class Activity : ComponentBase, IDisposable
         builder.OpenComponent<BbFormFieldSelect<int>>(62);
         builder.AddComponentParameter(63, "Value", _runLimit);
         builder.AddComponentParameter(64, "ValueChanged", EventCallback.Factory.Create<int>(this, OnRunLimitChangedAsync));
-        builder.AddComponentParameter(65, "Options", (IEnumerable<SelectOption<int>>)_runLimitOptions);
+        builder.AddComponentParameter(65, "Options", _runLimitOptions);
         builder.CloseComponent();
         builder.CloseElement();
         builder.CloseElement();
 
         builder.OpenComponent<BbDataGrid<WorkRun>>(67);
-        builder.AddComponentParameter(68, "Items", (IEnumerable<WorkRun>)_runs);
+        builder.AddComponentParameter(68, "Items", _runs);
         // Keying rows by Id lets the grid match rows across the 5 s refreshes instead of
         // rebuilding them.
         builder.AddComponentParameter(69, "ItemKey", (Func<WorkRun, object>)(r => r.Id));

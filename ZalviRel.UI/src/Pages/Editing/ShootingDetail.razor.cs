@@ -1382,8 +1382,8 @@ public partial class ShootingDetail : ComponentBase, IDisposable
                 content.AddComponentParameter(33, "BackupState", _backupState);
                 content.AddComponentParameter(34, "Presence", _presence);
                 content.AddComponentParameter(35, "Copies", _copies);
-                content.AddComponentParameter(36, "PlaceNames", (IReadOnlyDictionary<Guid, string>)_copyPlaceNames);
-                content.AddComponentParameter(37, "ConnectedDrives", (IReadOnlySet<Guid>)_connectedDrives);
+                content.AddComponentParameter(36, "PlaceNames", _copyPlaceNames);
+                content.AddComponentParameter(37, "ConnectedDrives", _connectedDrives);
                 content.AddComponentParameter(38, "DriveConnected", _driveConnected);
                 content.AddComponentParameter(39, "Changed", EventCallback.Factory.Create(this, LoadAsync));
                 content.AddComponentParameter(40, "Busy", _editorBusy);

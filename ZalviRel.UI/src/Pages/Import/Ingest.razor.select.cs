@@ -35,7 +35,7 @@ public partial class Ingest
         var clients = await ClientRepository.GetAllAsync();
         _newShootingClientOptions =
         [
-            new SelectOption<Guid?>((Guid?)null, L["Option_NoClient"]),
+            new SelectOption<Guid?>(null, L["Option_NoClient"]),
             .. clients.Select(client => new SelectOption<Guid?>(client.Id, client.Name))
         ];
 

@@ -603,7 +603,7 @@ public partial class Shootings : ComponentBase, IDisposable
         EventCallback<TValue> valueChanged, Expression<Func<TValue>> valueExpression)
     {
         builder.OpenComponent<BbFormFieldSelect<TValue>>(sequence);
-        builder.AddComponentParameter(sequence + 1, "Options", (IEnumerable<SelectOption<TValue>>)options);
+        builder.AddComponentParameter(sequence + 1, "Options", options);
         builder.AddComponentParameter(sequence + 2, "Placeholder", placeholder);
         builder.AddComponentParameter(sequence + 3, "Value", value);
         builder.AddComponentParameter(sequence + 4, "ValueChanged", valueChanged);
@@ -712,7 +712,7 @@ public partial class Shootings : ComponentBase, IDisposable
     private void RenderGrid(RenderTreeBuilder builder)
     {
         builder.OpenComponent<BbDataGrid<Shooting>>(198);
-        builder.AddComponentParameter(199, "Items", (IEnumerable<Shooting>)_shootings);
+        builder.AddComponentParameter(199, "Items", _shootings);
         // Rows are keyed by id, so the grid keeps rows matched to the same shootings after a
         // reload.
         builder.AddComponentParameter(200, "ItemKey", (Func<Shooting, object>)(s => s.Id));

@@ -104,9 +104,8 @@ public partial class SettingsApplications : ComponentBase, IDisposable
 
     private async Task SaveLightroomAutoReleaseAsync()
     {
-        var cancellation = default(CancellationToken);
         await Repository.SetValueAsync("AutoReleaseAfterEditing",
-            _lightroomAutoRelease ? "true" : "false", cancellation);
+            _lightroomAutoRelease ? "true" : "false");
         Toasts.Success(L["Settings_Saved"], L["Settings_PhotoEditorTitle"]);
     }
 
