@@ -115,11 +115,12 @@ public partial class SettingsLibrary : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Читает корень библиотеки (без значения — умолчание) и рабочий корень.
+    /// Читает корень библиотеки (без значения — умолчание), дополнительные корни и рабочий корень.
     /// </summary>
     private async Task LoadRootsAsync()
     {
         var stored = await Repository.GetValueAsync("LibraryRoot", default);
+        _extraLibraryRoots = [.. IngestDefaults.ParseLibraryRoots(await Repository.GetValueAsync("LibraryRoots", default))];
         _libraryRoot = stored ?? IngestDefaults.DefaultLibraryRoot();
         // The saved value comes from the stored setting, not from the default. When nothing is
         // stored, the field shows the default while the saved value is empty, so
