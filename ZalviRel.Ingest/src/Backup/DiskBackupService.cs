@@ -365,7 +365,7 @@ public sealed partial class DiskBackupService(
             }
         }
 
-        var folders = catalog.Concat(trashed)
+        var folders = catalog.Concat(trashed).Where(asset => asset.RelativePath is not null)
             .Select(asset => Path.GetDirectoryName(asset.RelativePath.Replace('/', Path.DirectorySeparatorChar)))
             .OfType<string>().Where(folder => folder.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 

@@ -119,11 +119,11 @@ public sealed partial class AssetTrashService(
         // still on this device must not hide in its storage location once the
         // originals on another destination are gone: while its file sits in the
         // shooting folder, the copy is registered again.
-        foreach (var (assetId, path) in assets.Select(asset =>
+        foreach (var (assetId, path) in assets.Where(asset => asset.RelativePath is not null).Select(asset =>
                      (asset.Id, Path: LibraryRoots.Combine(roots!, asset.RelativePath!))))
         {
-            // Every thrown asset is looked at here, including ones not on local media; only files
-            // still on disk are booked again.
+            // Every thrown asset with a stored path is looked at here, including ones not on local
+            // media; only files still on disk are booked again.
             try
             {
                 if (!File.Exists(path))

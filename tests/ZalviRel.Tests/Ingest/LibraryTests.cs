@@ -154,6 +154,10 @@ public class LibraryTests(StandIn standIn)
             ContentHash = await standIn.Get<IContentHasher>().ComputeHashAsync(source),
             FileName = "photo", FileExtension = ".jpg", ShootingId = shooting.Id, RelativePath = "sicherung/photo.jpg"
         });
+        // A trashed asset with no file in the library, as one not on local media is.
+        var elsewhere = new Asset { ContentHash = "sicherung-elsewhere", FileName = "clip", FileExtension = ".mp4", ShootingId = shooting.Id };
+        await standIn.Get<IAssetRepository>().AddAsync(elsewhere);
+        await standIn.Get<IAssetBinRepository>().TrashAsync([elsewhere.Id]);
 
         var backups = standIn.Get<IDiskBackupService>();
         Assert.Equal(DiskBackupRefusal.TargetInsideLibrary, (await backups.PlanAsync(Path.Combine(library, "backup"))).Refusal);

@@ -75,9 +75,12 @@ public class LocalCopyTests(StandIn standIn)
     [Fact]
     public async Task TrashedAssetsGoToTheBinAndKeepTheirFiles()
     {
-        var (_, asset, file) = await PhotoShootingAsync("ausschuss");
+        var (shooting, asset, file) = await PhotoShootingAsync("ausschuss");
+        // One without a file in the library, as an asset not on local media is.
+        var elsewhere = new Asset { ContentHash = "ausschuss-elsewhere", FileName = "clip", FileExtension = ".mp4", ShootingId = shooting.Id };
+        await standIn.Get<IAssetRepository>().AddAsync(elsewhere);
 
-        Assert.Equal(1, await standIn.Get<IAssetTrashService>().TrashAsync([asset.Id]));
+        Assert.Equal(2, await standIn.Get<IAssetTrashService>().TrashAsync([asset.Id, elsewhere.Id]));
 
         Assert.Contains(await standIn.Get<IAssetBinRepository>().GetTrashedAsync(), trashed => trashed.Id == asset.Id);
         Assert.True(File.Exists(file));
