@@ -96,12 +96,14 @@ public sealed partial class DiskBackupRunner : IDiskBackupRunner, IDisposable
         using CancellationTokenSource run = CancellationTokenSource.CreateLinkedTokenSource(_shutdown.Token);
         _run = run;
 
-        using IServiceScope scope = _scopes.CreateScope();
-        IBackgroundActivity? activity = scope.ServiceProvider.GetService<IBackgroundActivity>();
-        // Without an activity service the job id stays empty and every activity call is skipped.
-        Guid job = activity?.Start(BackgroundJobKind.DiskBackup, targetRoot) ?? Guid.Empty;
+        IBackgroundActivity? activity = null;
+        Guid job = Guid.Empty;
         try
         {
+            using IServiceScope scope = _scopes.CreateScope();
+            activity = scope.ServiceProvider.GetService<IBackgroundActivity>();
+            // Without an activity service the job id stays empty and every activity call is skipped.
+            job = activity?.Start(BackgroundJobKind.DiskBackup, targetRoot) ?? Guid.Empty;
             IDiskBackupService backup = scope.ServiceProvider.GetRequiredService<IDiskBackupService>();
             DiskBackupResult result = await backup.RunAsync(
                 targetRoot,

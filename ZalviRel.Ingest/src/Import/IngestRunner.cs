@@ -152,23 +152,25 @@ public sealed partial class IngestRunner : IIngestRunner, IDisposable
 	  // cleared in finally before the next run can start.
 	  using var cancellation = run.Cancellation;
 
-	  // Scoped work: the ingest service and the database it writes through.
-	  using var scope = _scopes.CreateScope();
-	  var services = scope.ServiceProvider;
-
-	  // Absent before the catalog exists — the service arrives only for installed estates, so
-	  // construction has to find it rather than require it.
-	  var activity = services.GetService<IBackgroundActivity>();
-	  // Without the activity service the job id is Guid.Empty and every activity call below is
-	  // skipped through the null-conditional.
-	  var job = activity?.Start(
-		run.ShootingId is null
-		  ? BackgroundJobKind.OfflineCopy
-		  : BackgroundJobKind.Import,
-		run.SourceName) ?? Guid.Empty;
-
+	  IBackgroundActivity? activity = null;
+	  var job = Guid.Empty;
 	  try
 		{
+		  // Scoped work: the ingest service and the database it writes through.
+		  using var scope = _scopes.CreateScope();
+		  var services = scope.ServiceProvider;
+
+		  // Absent before the catalog exists — the service arrives only for installed estates, so
+		  // construction has to find it rather than require it.
+		  activity = services.GetService<IBackgroundActivity>();
+		  // Without the activity service the job id is Guid.Empty and every activity call below is
+		  // skipped through the null-conditional.
+		  job = activity?.Start(
+			run.ShootingId is null
+			  ? BackgroundJobKind.OfflineCopy
+			  : BackgroundJobKind.Import,
+			run.SourceName) ?? Guid.Empty;
+
 		  var ingest = services.GetRequiredService<IIngestService>();
 		  var result = run.ShootingId is { } shootingId
 			? await ingest.ImportAsync(
